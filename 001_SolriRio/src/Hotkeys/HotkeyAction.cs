@@ -1,0 +1,12 @@
+namespace SolriRio.Hotkeys;
+
+/// <summary>
+/// The operations a hotkey can trigger.
+/// </summary>
+public enum HotkeyAction
+{
+    InputLogin,
+    InputPassword,
+    InputOtp,
+    AddAccount,
+}

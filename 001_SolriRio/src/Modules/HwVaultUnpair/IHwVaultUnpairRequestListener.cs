@@ -1,0 +1,9 @@
+namespace SolriRio.Modules.HwVaultUnpair;
+
+public interface IHwVaultUnpairRequestListener
+{
+    /// <summary>
+    /// Must run before unpair requests are handled.
+    /// </summary>
+    Task InitializeAsync();
+}

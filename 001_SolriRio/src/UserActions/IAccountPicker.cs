@@ -1,0 +1,11 @@
+using SolriRio.Common.PasswordManager.Storage;
+
+namespace SolriRio.UserActions;
+
+public interface IAccountPicker
+{
+    /// <summary>
+    /// Chooses one account when several candidates match.
+    /// </summary>
+    Task<AccountRecord> PickAsync(IReadOnlyList<AccountRecord> candidates, CancellationToken cancellationToken);
+}

@@ -1,0 +1,11 @@
+using SolriRio.Common.PasswordManager.Storage;
+
+namespace SolriRio.UserActions;
+
+public interface IPasswordInputProvider
+{
+    /// <summary>
+    /// Returns the password as bytes so the buffer can be cleared after typing.
+    /// </summary>
+    Task<byte[]> CollectAsync(AccountRecord account, CancellationToken cancellationToken);
+}

@@ -1,0 +1,14 @@
+using SolriRio.ViewModels.Controls.MobileAuthenticator;
+using Microsoft.UI.Xaml.Media;
+
+namespace SolriRio.Utils;
+
+public enum SignalQuality
+{
+    /// <summary>
+    /// Ordered from the best to the worst signal.
+    /// </summary>
+    Good,
+    Normal,
+    Bad
+}

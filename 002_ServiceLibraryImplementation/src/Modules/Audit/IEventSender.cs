@@ -1,0 +1,10 @@
+namespace ServiceLibrary.Implementation.Modules.Audit;
+
+internal interface IEventSender
+{
+    /// <summary>
+    /// Starts periodic delivery.
+    /// </summary>
+    void Start();
+    Task FlushAsync();
+}

@@ -1,0 +1,35 @@
+using ZALNELIO.FwUpdate;
+using SolriRio.Common.PubSubMessages;
+using SolriRio.Common.Utils;
+using SolriRio.Common.VaultStatusReport;
+using Meta.Lib;
+using Meta.Lib.Modules.PubSub;
+using Microsoft.Extensions.Logging;
+using ServiceLibrary.Implementation.Modules.Audit;
+using ServiceLibrary.Implementation.Modules.Controllers.Commands;
+using ServiceLibrary.Implementation.Modules.Controllers.Messages;
+using ServiceLibrary.Implementation.Modules.HwVault.ConnectionWorkflow;
+using ServiceLibrary.Implementation.Modules.Hes;
+using ServiceLibrary.Implementation.Modules.Hes.Messages;
+using ServiceLibrary.Implementation.Modules.Hes.Responses;
+using ServiceLibrary.Implementation.Modules.Licensing;
+using ServiceLibrary.Implementation.Modules.Services.Commands;
+using ServiceLibrary.Implementation.Modules.Services.Events;
+using ServiceLibrary.Implementation.ServerCommunication.Models;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+
+namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionProcessors;
+
+interface IHwVaultManualConnectionProcessor
+{
+    /// <summary>
+    /// Both dependencies arrive at start, not through the constructor.
+    /// </summary>
+    void Start(IHwVaultUnlockTrigger trigger, IHwVaultWorkingStatus workingStatus);
+
+    void Stop();
+
+    /// <summary>The user tapped the reader's gravity well.</summary>
+    Task StartTapConnectionAsync(string windowsDeviceId);
+}

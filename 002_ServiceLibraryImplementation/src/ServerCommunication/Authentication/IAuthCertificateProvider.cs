@@ -1,0 +1,12 @@
+using System.Security.Cryptography.X509Certificates;
+
+namespace ServiceLibrary.Implementation.ServerCommunication.Authentication
+{
+    internal interface IAuthCertificateProvider
+    {
+        /// <summary>
+        /// This takes no server address, unlike the token calls.
+        /// </summary>
+        X509Certificate2 GetAuthenticationCertificate();
+    }
+}

@@ -1,0 +1,10 @@
+namespace ServiceLibrary.Implementation.ServerCommunication
+{
+    internal interface IServerAddressProvider
+    {
+        /// <summary>
+        /// The address is read-only here; callers take it as given.
+        /// </summary>
+        public string Address { get; }
+    }
+}

@@ -1,0 +1,73 @@
+using SolriRio.Common;
+using ValvavanUri;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Collections.Generic;
+
+namespace ServiceLibrary.Implementation.Settings.Registry
+{
+    class RegistryServerAddressSetting
+    {
+        public static string GetServerAddress(ILogger log)
+        {
+            try
+            {
+                var rootKey = RegistryUtils.ApplicationRegistryRoot.GetRootRegistryKey(false);
+                if (rootKey is null)
+                    throw new KeyNotFoundException($"Couldn't find root registry key. ({RegistryUtils.ApplicationRegistryRoot.RootKeyPath})");
+
+                object addressObj = rootKey.GetValue(khclConstants.RegistryKey_ServerAddress);
+
+                if (addressObj == null)
+                    throw new ArgumentNullException($"client_server_address value is null or empty. " +
+                        $"Please specify server address in registry under value client_server_address. " +
+                        $"Key: HKLM\\SOFTWARE\\Valvavan\\DesktopApp");
+
+                if (!(addressObj is string))
+                    throw new FormatException("client_server_address could not be cast to string. " +
+                        "Check that its value has REG_SZ type");
+
+                // GetValue returns object?; both branches above already dispose of the
+                // null and non-string cases, so the cast only silences the NRT warning.
+                string address = (string)addressObj;
+
+                // Reached for REG_SZ values that are empty or whitespace only.
+                if (string.IsNullOrWhiteSpace(address))
+                    throw new ArgumentNullException($"client_server_address value is null or empty. " +
+                        $"Please specify server address in registry under value client_server_address. " +
+                        $"Key: HKLM\\SOFTWARE\\Valvavan\\DesktopApp");
+
+                if (System.Uri.TryCreate(address, System.UriKind.Absolute, out System.Uri? uri))
+                {
+                    if (uri.Scheme == System.Uri.UriSchemeHttp ||
+                        uri.Scheme == System.Uri.UriSchemeHttps)
+                    {
+                        // Returns the original string, not the parsed Uri's normalized form.
+                        return address;
+                    }
+                }
+
+                throw new ArgumentException($"Specified server address: ('{address}'), is not a correct absolute uri");
+            }
+            catch (Exception ex)
+            {
+                log.LogError(ex, nameof(RegistryServerAddressSetting));
+            }
+
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Writes a string value with no validation. Unlike the getter, a missing root key throws
+        /// to the caller.
+        /// </summary>
+        public static void SetServerAddress(string address)
+        {
+            var rootKey = RegistryUtils.ApplicationRegistryRoot.GetRootRegistryKey(true);
+            if (rootKey is null)
+                throw new KeyNotFoundException($"Couldn't find root registry key. ({RegistryUtils.ApplicationRegistryRoot.RootKeyPath})");
+
+            rootKey.SetValue(khclConstants.RegistryKey_ServerAddress, address);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace SolriRio.Common.PubSubMessages.Server.Messages
+{
+    public class ConnectToServerMessage
+    {
+        public ConnectToServerMessage()
+        {
+        }
+    }
+}

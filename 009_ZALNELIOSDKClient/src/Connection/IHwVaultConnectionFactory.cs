@@ -1,0 +1,6 @@
+namespace ZALNELIO.SDK.Client.Connection;
+
+public interface IHwVaultConnectionFactory
+{
+    public IHwVaultConnection CreateConnection();
+}
