@@ -1,4 +1,3 @@
-using SolriRio.Common.Modules.HwVault;
 
 namespace SolriRio.Common.HwVault
 {

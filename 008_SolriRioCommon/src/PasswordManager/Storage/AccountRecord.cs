@@ -12,7 +12,7 @@ public sealed class AccountRecord
     public uint TimestampUnixSeconds { get; init; }
     public string? AllowedWorkstations { get; init; }
     /// <summary>
-    /// Any login type other than None marks the account as an unlock account.
+    /// Any login type other than WebApp marks the account as an unlock account.
     /// </summary>
-    public bool IsUnlockAccount => LoginType != LoginType.None;
+    public bool IsUnlockAccount => LoginType != LoginType.WebApp;
 }

@@ -20,7 +20,7 @@ namespace SolriRio.Common.PubSubMessages.HwVault
             // empty.
             if (string.IsNullOrWhiteSpace(device.DeviceName))
             {
-                return device.DeviceInformationId;
+                return device.DeviceId;
             }
 
             return device.DeviceName;
