@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Threading.Tasks;
 
 namespace SolriRio.Common.Modules.ServiceProperties
@@ -9,6 +10,16 @@ namespace SolriRio.Common.Modules.ServiceProperties
         /// </summary>
         bool PLALimitReached { get; set; }
         bool TpmEnabled { get; set; }
+    }
+
+    /// <summary>Service properties that raise PropertyChanged when a value changes.</summary>
+    public interface IObservableServiceProperties : IServiceProperties, INotifyPropertyChanged
+    {
+    }
+
+    /// <summary>Publishes the service's property changes on the bus (the service side).</summary>
+    public interface IServicePropertiesProvider
+    {
     }
 
     public interface IServicePropertiesObserver
