@@ -10,7 +10,7 @@ public interface IEventFactory
     /// is involved.
     /// </summary>
     WorkstationEventRequest Create(string eventType,
-                                   string eventTrigger = EventTriggers.User,
+                                   string eventTrigger = WorkstationEventTriggers.UserInitiated,
                                    string vaultName = null,
                                    string vaultKind = null);
 

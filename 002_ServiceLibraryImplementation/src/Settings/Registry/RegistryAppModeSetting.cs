@@ -1,4 +1,4 @@
-using SolriRio.Common;
+using SolriRio.Common.RegistryUtils;
 using SolriRio.Common.AppMode;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
@@ -21,22 +21,22 @@ namespace ServiceLibrary.Implementation.Settings.Registry
                 if (registryKey is null)
                 {
                     log.LogWarning("Root registry key {RootKeyPath} is unavailable; {Value} was not seeded.",
-                        RegistryUtils.ApplicationRegistryRoot.RootKeyPath, khclConstants.RegistryKey_AppMode);
+                        ApplicationRegistryRoot.RootKeyPath, ApplicationRegistryValues.APP_MODE);
                     return;
                 }
 
-                if (!ShouldSeed(registryKey.GetValue(khclConstants.RegistryKey_AppMode)))
+                if (!ShouldSeed(registryKey.GetValue(ApplicationRegistryValues.APP_MODE)))
                     return;
 
                 // Stored as a DWORD holding the enum's number.
-                registryKey.SetValue(khclConstants.RegistryKey_AppMode, (int)SeededDefault, RegistryValueKind.DWord);
+                registryKey.SetValue(ApplicationRegistryValues.APP_MODE, (int)SeededDefault, RegistryValueKind.DWord);
                 log.LogInformation("{Value} was absent; seeded with the default {Default}.",
-                    khclConstants.RegistryKey_AppMode, SeededDefault);
+                    ApplicationRegistryValues.APP_MODE, SeededDefault);
             }
             catch (Exception ex)
             {
                 log.LogWarning(ex, "Failed to seed {Value}; the mode is resolved from the registry as before.",
-                    khclConstants.RegistryKey_AppMode);
+                    ApplicationRegistryValues.APP_MODE);
             }
         }
 

@@ -1,4 +1,4 @@
-using SolriRio.Common;
+using SolriRio.Common.RegistryUtils;
 using SolriRio.Common.HwVault;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
@@ -18,27 +18,27 @@ namespace ServiceLibrary.Implementation.Settings.Registry
         {
             try
             {
-                RegistryKey rootKey = RegistryUtils.ApplicationRegistryRoot.GetRootRegistryKey(writable: true)
-                    ?? RegistryUtils.ApplicationRegistryRoot.CreateRootRegistryKey();
+                RegistryKey rootKey = ApplicationRegistryRoot.GetRootRegistryKey(writable: true)
+                    ?? ApplicationRegistryRoot.CreateRootRegistryKey();
 
                 if (rootKey is null)
                 {
                     log.LogWarning("Root registry key {RootKeyPath} is unavailable; {Value} was not seeded.",
-                        RegistryUtils.ApplicationRegistryRoot.RootKeyPath, khclConstants.RegistryKey_FirmwareReleaseStage);
+                        ApplicationRegistryRoot.RootKeyPath, ApplicationRegistryValues.FIRMWARE_RELEASE_STAGE);
                     return;
                 }
 
-                if (!ShouldSeed(rootKey.GetValue(khclConstants.RegistryKey_FirmwareReleaseStage)))
+                if (!ShouldSeed(rootKey.GetValue(ApplicationRegistryValues.FIRMWARE_RELEASE_STAGE)))
                     return;
 
-                rootKey.SetValue(khclConstants.RegistryKey_FirmwareReleaseStage, (int)Default, RegistryValueKind.DWord);
+                rootKey.SetValue(ApplicationRegistryValues.FIRMWARE_RELEASE_STAGE, (int)Default, RegistryValueKind.DWord);
                 log.LogInformation("{Value} was absent; seeded with the default {Default}.",
-                    khclConstants.RegistryKey_FirmwareReleaseStage, Default);
+                    ApplicationRegistryValues.FIRMWARE_RELEASE_STAGE, Default);
             }
             catch (Exception ex)
             {
                 log.LogWarning(ex, "Failed to seed {Value}; the default still applies when it is read.",
-                    khclConstants.RegistryKey_FirmwareReleaseStage);
+                    ApplicationRegistryValues.FIRMWARE_RELEASE_STAGE);
             }
         }
 
@@ -56,21 +56,21 @@ namespace ServiceLibrary.Implementation.Settings.Registry
         {
             try
             {
-                RegistryKey rootKey = RegistryUtils.ApplicationRegistryRoot.GetRootRegistryKey(writable: false);
+                RegistryKey rootKey = ApplicationRegistryRoot.GetRootRegistryKey(writable: false);
                 if (rootKey is null)
                 {
                     log.LogWarning("Root registry key {RootKeyPath} not found; defaulting firmware release stage to {Default}.",
-                        RegistryUtils.ApplicationRegistryRoot.RootKeyPath, Default);
+                        ApplicationRegistryRoot.RootKeyPath, Default);
                     return Default;
                 }
 
                 // Resolve handles a missing value, so a key without it also yields Default.
-                return Resolve(rootKey.GetValue(khclConstants.RegistryKey_FirmwareReleaseStage), log);
+                return Resolve(rootKey.GetValue(ApplicationRegistryValues.FIRMWARE_RELEASE_STAGE), log);
             }
             catch (Exception ex)
             {
                 log.LogError(ex, "Failed to read {Value}; defaulting to {Default}.",
-                    khclConstants.RegistryKey_FirmwareReleaseStage, Default);
+                    ApplicationRegistryValues.FIRMWARE_RELEASE_STAGE, Default);
                 return Default;
             }
         }
@@ -94,7 +94,7 @@ namespace ServiceLibrary.Implementation.Settings.Registry
 
                 default:
                     log.LogWarning("{Value} is {Type}, not a DWORD; defaulting firmware release stage to {Default}.",
-                        khclConstants.RegistryKey_FirmwareReleaseStage, rawValue.GetType().Name, Default);
+                        ApplicationRegistryValues.FIRMWARE_RELEASE_STAGE, rawValue.GetType().Name, Default);
                     return Default;
             }
 
@@ -103,7 +103,7 @@ namespace ServiceLibrary.Implementation.Settings.Registry
             if (!Enum.IsDefined(typeof(FirmwareReleaseStage), dword))
             {
                 log.LogWarning("{Value} = {Raw} is out of range; defaulting firmware release stage to {Default}.",
-                    khclConstants.RegistryKey_FirmwareReleaseStage, dword, Default);
+                    ApplicationRegistryValues.FIRMWARE_RELEASE_STAGE, dword, Default);
                 return Default;
             }
 

@@ -1,4 +1,4 @@
-using SolriRio.Common;
+using SolriRio.Common.RegistryUtils;
 using ValvavanUri;
 using Microsoft.Extensions.Logging;
 using System;
@@ -12,11 +12,11 @@ namespace ServiceLibrary.Implementation.Settings.Registry
         {
             try
             {
-                var rootKey = RegistryUtils.ApplicationRegistryRoot.GetRootRegistryKey(false);
+                var rootKey = ApplicationRegistryRoot.GetRootRegistryKey(false);
                 if (rootKey is null)
-                    throw new KeyNotFoundException($"Couldn't find root registry key. ({RegistryUtils.ApplicationRegistryRoot.RootKeyPath})");
+                    throw new KeyNotFoundException($"Couldn't find root registry key. ({ApplicationRegistryRoot.RootKeyPath})");
 
-                object addressObj = rootKey.GetValue(khclConstants.RegistryKey_ServerAddress);
+                object addressObj = rootKey.GetValue(ApplicationRegistryValues.SERVER_ADDRESS);
 
                 if (addressObj == null)
                     throw new ArgumentNullException($"client_server_address value is null or empty. " +
@@ -63,11 +63,11 @@ namespace ServiceLibrary.Implementation.Settings.Registry
         /// </summary>
         public static void SetServerAddress(string address)
         {
-            var rootKey = RegistryUtils.ApplicationRegistryRoot.GetRootRegistryKey(true);
+            var rootKey = ApplicationRegistryRoot.GetRootRegistryKey(true);
             if (rootKey is null)
-                throw new KeyNotFoundException($"Couldn't find root registry key. ({RegistryUtils.ApplicationRegistryRoot.RootKeyPath})");
+                throw new KeyNotFoundException($"Couldn't find root registry key. ({ApplicationRegistryRoot.RootKeyPath})");
 
-            rootKey.SetValue(khclConstants.RegistryKey_ServerAddress, address);
+            rootKey.SetValue(ApplicationRegistryValues.SERVER_ADDRESS, address);
         }
     }
 }

@@ -11,7 +11,7 @@ internal static class HwVaultManagerToastTitleExtensions
 
         if (string.IsNullOrEmpty(windowsDeviceId))
         {
-            return HwVaultToastTitle.DefaultTitle;
+            return HwVaultToastTitle.Fallback;
         }
 
         var device = hwVaultManager.TryGetConnectedDevice(windowsDeviceId);
