@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace ServiceLibrary.Implementation.NamedPipes
 {
-    internal interface ICommunication
+    public interface ICommunication
     {
         /// <summary>
         /// Launches named pipe:  Start listener for ICommunicationServer and Connection and message processing for ICommunicationClient
@@ -16,7 +16,7 @@ namespace ServiceLibrary.Implementation.NamedPipes
     /// A server adds an identity and writing; messages and client arrivals and departures come in
     /// as events.
     /// </summary>
-    internal interface ICommunicationServer : ICommunication
+    public interface ICommunicationServer : ICommunication
     {
         event EventHandler<MessageReceivedEventArgs>? MessageReceivedEvent;
         event EventHandler<ClientConnectedEventArgs>? ClientConnectedEvent;

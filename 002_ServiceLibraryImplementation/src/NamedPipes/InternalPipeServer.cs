@@ -8,17 +8,17 @@ using Microsoft.Extensions.Logging;
 
 namespace ServiceLibrary.Implementation.NamedPipes
 {
-    internal class ClientConnectedEventArgs : EventArgs
+    public class ClientConnectedEventArgs : EventArgs
     {
         public string ClientId { get; set; } = string.Empty;
     }
 
-    internal class ClientDisconnectedEventArgs : EventArgs
+    public class ClientDisconnectedEventArgs : EventArgs
     {
         public string ClientId { get; set; } = string.Empty;
     }
 
-    internal class MessageReceivedEventArgs : EventArgs
+    public class MessageReceivedEventArgs : EventArgs
     {
         public byte[]? Buffer { get; set; }
 

@@ -21,10 +21,16 @@ namespace ServiceLibrary.Implementation.NamedPipes
         private readonly ILogger _log;
         private readonly SynchronizationContext? _synchronizationContext;
         private readonly IDictionary<string, ICommunicationServer> _servers;
+        private readonly Func<string, ICommunicationServer>? _createServer;
 
-        public PipeServer(string serverId, ILogger log)
+        /// <summary>
+        /// createServer makes one listening instance for the pipe name; by default a Windows
+        /// message-mode pipe instance.
+        /// </summary>
+        public PipeServer(string serverId, ILogger log, Func<string, ICommunicationServer>? createServer = null)
         {
             _log = log;
+            _createServer = createServer;
             ServerId = serverId;
             // Events reach subscribers by posting to this context, so they arrive asynchronously
             // rather than on the pipe callback thread.
@@ -106,10 +112,10 @@ namespace ServiceLibrary.Implementation.NamedPipes
 
         private void StartNamedPipeServer()
         {
-            var server = new InternalPipeServer(ServerId, MaxNumberOfServerInstances, _log);
+            var server = _createServer?.Invoke(ServerId) ?? new InternalPipeServer(ServerId, MaxNumberOfServerInstances, _log);
             // The instance is registered before Run so it is already tracked when its first
             // callback fires.
-            _servers[server.Id] = server;
+            _servers[server.ServerId] = server;
             server.ClientConnectedEvent += ClientConnectedHandler;
             server.ClientDisconnectedEvent += ClientDisconnectedHandler;
             server.MessageReceivedEvent += MessageReceivedHandler;
@@ -201,9 +207,9 @@ namespace ServiceLibrary.Implementation.NamedPipes
             try
             {
                 var serverId = string.Empty;
-                if (sender is InternalPipeServer server)
+                if (sender is ICommunicationServer server)
                 {
-                    serverId = server.Id;
+                    serverId = server.ServerId;
                 }
                 var args = new MessageReceivedEventArgs()
                 {

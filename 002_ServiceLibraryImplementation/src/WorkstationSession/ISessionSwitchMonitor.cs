@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using System;
 using System.Runtime.Versioning;
-using static Meta.Lib.Win32.User32;
 
 namespace ServiceLibrary.Implementation.WorkstationSession
 {

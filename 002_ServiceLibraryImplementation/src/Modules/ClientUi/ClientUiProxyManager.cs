@@ -80,7 +80,7 @@ namespace ServiceLibrary.Implementation.Modules.ClientUi
         {
             // The current-and-new purpose carries two PINs, which this method cannot return as one
             // string.
-            if (purpose == HwVaultPinPromptPurpose.CurrentAndNew)
+            if (purpose == HwVaultPinPromptPurpose.ChangeRequiredWithCurrent)
                 throw new ArgumentException(
                     "A prompt for the current and new PIN goes through GetCurrentAndNewPinAsync.",
                     nameof(purpose));
@@ -97,7 +97,7 @@ namespace ServiceLibrary.Implementation.Modules.ClientUi
         {
             // A reply without both the current and the new PIN counts the same as none.
             var answer = await PromptPinAsync(
-                notificationId, timeoutMilliseconds, HwVaultPinPromptPurpose.CurrentAndNew,
+                notificationId, timeoutMilliseconds, HwVaultPinPromptPurpose.ChangeRequiredWithCurrent,
                 minimumPinLength, cancellationToken);
 
             // Both strings must be non-empty; the channel turns an empty old PIN into null and an

@@ -58,13 +58,13 @@ namespace ServiceLibrary.Implementation.Modules.ClientUi
 
         public Task ShowPinUiAsync(string deviceId, HwVaultPinPromptPurpose purpose, int minimumPinLength)
         {
-            // Create and Change ask for a new PIN; CurrentAndNew sets only askOldPin. Any other
-            // purpose asks for a plain PIN. The minimum length is not passed on.
+            // Setup and ChangeRequired ask for a new PIN; ChangeRequiredWithCurrent sets only
+            // askOldPin. Any other purpose asks for a plain PIN. The minimum length is not passed on.
             var (newPin, askOldPin) = purpose switch
             {
-                HwVaultPinPromptPurpose.Create => (true, false),
-                HwVaultPinPromptPurpose.Change => (true, false),
-                HwVaultPinPromptPurpose.CurrentAndNew => (false, true),
+                HwVaultPinPromptPurpose.Setup => (true, false),
+                HwVaultPinPromptPurpose.ChangeRequired => (true, false),
+                HwVaultPinPromptPurpose.ChangeRequiredWithCurrent => (false, true),
                 _ => (false, false),
             };
             return _credentialProvider.ShowPinUi(deviceId, newPin, askOldPin);

@@ -104,7 +104,7 @@ namespace ServiceLibrary.Implementation.Modules.ClientUi
             {
                 NotificationsTypes.Warning =>
                     ShowNotificationMessageFactory.GetWarningNotificationMessage(title, message, null),
-                NotificationsTypes.Information =>
+                NotificationsTypes.Informational =>
                     ShowNotificationMessageFactory.GetInformationalNotificationMessage(title, message, null),
                 NotificationsTypes.Success =>
                     ShowNotificationMessageFactory.GetSuccessNotificationMessage(title, message, null),
@@ -266,11 +266,11 @@ namespace ServiceLibrary.Implementation.Modules.ClientUi
 
         private static HwVaultPinDialogMode MapPinDialogMode(HwVaultPinPromptPurpose purpose) => purpose switch
         {
-            HwVaultPinPromptPurpose.ChangePin => HwVaultPinDialogMode.ChangePin,
-            HwVaultPinPromptPurpose.ConfirmBindingPin => HwVaultPinDialogMode.NewPin,
-            HwVaultPinPromptPurpose.ConfirmExportPin => HwVaultPinDialogMode.Export,
+            HwVaultPinPromptPurpose.Setup => HwVaultPinDialogMode.WithConfirm,
+            HwVaultPinPromptPurpose.ChangeRequired => HwVaultPinDialogMode.ChangeRequired,
+            HwVaultPinPromptPurpose.ChangeRequiredWithCurrent => HwVaultPinDialogMode.ChangeRequiredWithCurrent,
 
-            _ => HwVaultPinDialogMode.EnterPin,
+            _ => HwVaultPinDialogMode.EnterOnly,
         };
     }
 }

@@ -10,6 +10,8 @@ namespace ServiceLibrary.Implementation.Modules.PowerMonitoring
         /// </summary>
         WmiSystemMonitor,
         NativePowerEvents,
-        SystemEvents
+        SystemEvents,
+        // Kernel-Power 506/507: entering and leaving Modern Standby.
+        ModernStandby
     }
 }

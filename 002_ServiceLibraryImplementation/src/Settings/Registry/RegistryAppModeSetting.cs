@@ -8,7 +8,7 @@ namespace ServiceLibrary.Implementation.Settings.Registry
 {
     internal static class RegistryAppModeSetting
     {
-        public const AppMode SeededDefault = AppMode.Normal;
+        public const AppMode SeededDefault = AppMode.Standard;
 
         /// <summary>
         /// Writes the default only when the value is absent. An existing value of any type or

@@ -8,7 +8,7 @@ namespace ServiceLibrary.Implementation.Settings.Registry
 {
     internal static class RegistryFirmwareReleaseStageSetting
     {
-        public const FirmwareReleaseStage Default = FirmwareReleaseStage.Stable;
+        public const FirmwareReleaseStage Default = FirmwareReleaseStage.Release;
 
         /// <summary>
         /// Opens the root key for writing, creating it only if opening returns null. The default is
@@ -50,7 +50,7 @@ namespace ServiceLibrary.Implementation.Settings.Registry
 
         /// <summary>
         /// Never throws. A missing key, a failed read or a bad value all yield Default, which is
-        /// Stable.
+        /// Release.
         /// </summary>
         public static FirmwareReleaseStage GetReleaseStage(ILogger log)
         {

@@ -1,5 +1,4 @@
 using SolriRio.Common.RegistryUtils;
-using ValvavanUri;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
