@@ -69,7 +69,7 @@ public sealed class DeviceInspector
             // treated as a key.
             if (device.ProductId == DonglePid)
             {
-                var dongle = DongleVersionReply.TryRead(commandPort);
+                var dongle = UsbPorts.ReadDongleVersion(commandPort);
                 // A dongle that does not answer has no identity to speak of, and the
                 // reply's absent fields collapse individually, so an older dongle
                 // loses its serial without losing its identity.

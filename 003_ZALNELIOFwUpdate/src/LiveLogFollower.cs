@@ -29,7 +29,7 @@ public sealed class LiveLogFollower
     public LiveLogFollower(Func<string?> currentPort, Func<string, ILiveLogPort>? open = null, TimeSpan? checkInterval = null)
     {
         _currentPort = currentPort;
-        _open = open ?? SerialLiveLogPort.Open;
+        _open = open ?? UsbPorts.OpenLiveLog;
         _checkInterval = checkInterval ?? PresenceCheckInterval;
     }
 
