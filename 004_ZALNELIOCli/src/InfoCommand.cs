@@ -98,19 +98,19 @@ internal static class InfoCommand
         table.AddRow(Markup.Escape(name), fact.HasValue ? Markup.Escape(fact.Value!) : "[grey]—[/]", Colour(fact));
 
     /// <summary>
-    /// Device-sourced facts are green, computed or product-identity ones yellow, and any other
+    /// Device-stated facts are green, derived or assumed ones yellow, and any other
     /// source grey; the note is escaped because it is shown as markup.
     /// </summary>
     private static string Colour(DeviceFact fact) => fact.Source switch
     {
-        FactSource.Device => $"[green]{Markup.Escape(fact.SourceNote)}[/]",
-        FactSource.Computed => $"[yellow]{Markup.Escape(fact.SourceNote)}[/]",
-        FactSource.ProductIdentity => $"[yellow]{Markup.Escape(fact.SourceNote)}[/]",
+        FactSource.Stated => $"[green]{Markup.Escape(fact.SourceNote)}[/]",
+        FactSource.Derived => $"[yellow]{Markup.Escape(fact.SourceNote)}[/]",
+        FactSource.Assumed => $"[yellow]{Markup.Escape(fact.SourceNote)}[/]",
         _ => $"[grey]{Markup.Escape(fact.SourceNote)}[/]"
     };
 
     /// <summary>
-    /// The source is written lowercase in JSON, so "Device" becomes "device".
+    /// The source is written lowercase in JSON, so "Stated" becomes "stated".
     /// </summary>
     private static object Fact(DeviceFact fact) => new { value = fact.Value, source = fact.Source.ToString().ToLowerInvariant() };
 }

@@ -69,7 +69,7 @@ internal sealed class InstallCommand
         }
         else
         {
-            image = await FetchFromCatalogAsync(description, allowedVariant, cli, cancellationToken)
+            image = await FetchFromCatalogAsync(verb, description, allowedVariant, cli, cancellationToken)
                 .ConfigureAwait(false);
         }
 
@@ -268,7 +268,7 @@ internal sealed class InstallCommand
         yield return Path.Combine(directory, "zephyr.metadata.json");
     }
 
-    private async Task<PendingImage> FetchFromCatalogAsync(DeviceDescription description,
+    private async Task<PendingImage> FetchFromCatalogAsync(Verb verb, DeviceDescription description,
         string allowedVariant, CommandLine cli, CancellationToken cancellationToken)
     {
         var modelCode = ResolveModelCode(description, cli);
@@ -302,7 +302,7 @@ internal sealed class InstallCommand
                     : "Check the model code with --model.");
         }
 
-        var chosen = ChooseBuild(candidates, description, cli, allowedVariant);
+        var chosen = ChooseBuild(verb, candidates, description, cli, allowedVariant);
 
         // A build whose version did not parse is not refused here.
         EnforceNotOlderThanRunning(chosen.ParsedVersion, description.Version.Value);
@@ -351,7 +351,7 @@ internal sealed class InstallCommand
         return description.EffectiveModelCode ?? "ZALNELIO0";
     }
 
-    private FirmwareCatalogEntry ChooseBuild(IReadOnlyList<FirmwareCatalogEntry> candidates,
+    private FirmwareCatalogEntry ChooseBuild(Verb verb, IReadOnlyList<FirmwareCatalogEntry> candidates,
         DeviceDescription description, CommandLine cli, string allowedVariant)
     {
         // An exact --version wins over --latest and over asking; an unpublished version lists what
@@ -375,7 +375,7 @@ internal sealed class InstallCommand
             // Takes index 0 as the newest, so ForVariant must return builds newest first.
             var newest = candidates[0];
 
-            if (cli.Verb == Verb.Update)
+            if (verb == Verb.Update)
             {
                 // Only `update`: "this device is already current" is a successful outcome —
                 // change-role never refuses this way, because installing the opposite variant can
@@ -520,8 +520,8 @@ internal sealed class InstallCommand
 
                 result = await client.UpdateAsync(
                     image.Bytes,
-                    upload: uploadProgress,
-                    stage: stages,
+                    progress: uploadProgress,
+                    stages: stages,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
 
                 if (after is not null)
@@ -540,10 +540,10 @@ internal sealed class InstallCommand
 
     private static string StageLabel(UpdateStage stage) => stage switch
     {
-        UpdateStage.OfferingImage => "Marking the new image for install",
-        UpdateStage.MarkedPending => "Restarting the device",
-        UpdateStage.WaitingForRestart => "Reconnecting — the device drops off USB and comes back",
-        UpdateStage.VerifyingBoot => "Checking what the device booted",
+        UpdateStage.MarkingForTest => "Marking the new image for install",
+        UpdateStage.Resetting => "Restarting the device",
+        UpdateStage.Reconnecting => "Reconnecting — the device drops off USB and comes back",
+        UpdateStage.Verifying => "Checking what the device booted",
         UpdateStage.Confirming => "Confirming the new image",
         _ => stage.ToString(),
     };

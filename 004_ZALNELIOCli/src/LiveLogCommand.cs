@@ -39,7 +39,7 @@ internal static class LiveLogCommand {
 		// The follower re-reads the port name by handle, compared without case, so a device that
 		// comes back under a new name is still found.
 		var follower = new LiveLogFollower(
-			currentPortName: () => resolver.All().FirstOrDefault(d => string.Equals(d.Handle, device.Handle, StringComparison.OrdinalIgnoreCase))?.LogPortName);
+			currentPort: () => resolver.All().FirstOrDefault(d => string.Equals(d.Handle, device.Handle, StringComparison.OrdinalIgnoreCase))?.LogPortName);
 		try {
 			CliAnsiConsole.Info(
 				$"Following the live log on [bold]{Markup.Escape(port)}[/]. " +
@@ -60,10 +60,10 @@ internal static class LiveLogCommand {
 						}
 						file?.WriteLine(line);
 					},
-					report: static (what, portName) => {
+					onEvent: static (what, portName) => {
 						// The report delegates are static, so they can use only their arguments
 						// and the console, never the output writers.
-						if (what == LiveLogPortEvent.Disappeared) {
+						if (what == LiveLogPortEvent.Lost) {
 							CliAnsiConsole.Info($"[yellow]--- the device went away (a reset?); waiting for {Markup.Escape(portName)} to come back ---[/]");
 						} else {
 							CliAnsiConsole.Info($"[grey]--- {Markup.Escape(portName)} is back; following again ---[/]");
@@ -83,8 +83,8 @@ internal static class LiveLogCommand {
 						}
 						file?.WriteLine(line);
 					},
-					report: static (what, portName) => {
-						if (what == LiveLogPortEvent.Disappeared) {
+					onEvent: static (what, portName) => {
+						if (what == LiveLogPortEvent.Lost) {
 							CliAnsiConsole.Info($"[yellow]--- the device went away (a reset?); waiting for {Markup.Escape(portName)} to come back ---[/]");
 						} else {
 							CliAnsiConsole.Info($"[grey]--- {Markup.Escape(portName)} is back; following again ---[/]");

@@ -269,7 +269,7 @@ internal static class LogCommand {
 		ILogPageSource channel;
 		try {
 			channel = dongle
-				? new DongleLogChannel(port)
+				? UsbPorts.OpenDongleLog(port)
 				: new Hk5CommandChannel(port);
 		} catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException) {
 			throw new CliFailure(
@@ -304,10 +304,10 @@ internal static class LogCommand {
 					});
 				return result!;
 			} catch (DeviceLogReadException exception) {
-				// Only UnsupportedByFirmware and Refused count as device failures; any other
+				// Only Unsupported and Refused count as device failures; any other
 				// outcome is reported as no answer, an environment problem.
 				throw exception.Outcome switch {
-					LogPageOutcome.UnsupportedByFirmware => new CliFailure(
+					LogPageOutcome.Unsupported => new CliFailure(
 						ExitCode.DeviceFailure,
 						"This firmware cannot read its log over USB.",
 						dongle
@@ -340,9 +340,9 @@ internal static class LogCommand {
 	/// </remarks>
 	private static byte[] Fetch(ILogPageSource channel, string port, uint seq, ushort offset) {
 		var reply = channel.TryGetLogPage(seq, offset);
-		// A page is taken only on Ok, where Page is not null; every other outcome throws with the
+		// A page is taken only on Page, where Page is not null; every other outcome throws with the
 		// device's error text or the port name.
-		return reply.Outcome is LogPageOutcome.Ok
+		return reply.Outcome is LogPageOutcome.Page
 			? reply.Page!
 			: throw new DeviceLogReadException(reply.Outcome, reply.Error ?? $"no answer on {port}");
 	}

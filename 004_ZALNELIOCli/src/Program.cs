@@ -1,6 +1,7 @@
 using ZALNELIO.FwUpdate;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using Spectre.Console;
 
 namespace ZALNELIO.Cli;
 
@@ -108,8 +109,7 @@ internal static class Program
         ILogger logger = NullLogger.Instance;
         // The DeviceResolver shares the Interaction with the commands, so choosing among several
         // attached devices follows the same prompt and no-prompt rules.
-        var resolver = new DeviceResolver(
-            new WindowsUsbDeviceEnumerator(0x1915), interaction);
+        var resolver = new DeviceResolver(UsbPorts.Enumerator, interaction);
         // Running with no verb opens the menu only on an interactive console. A script gets the
         // usage text and exit code 2 and is never prompted.
         if (cli.Verb is Verb.None)
