@@ -1,0 +1,159 @@
+// Stand-in for the ranging dongle on its serial port (IDongleSerialPort): it reads the command lines the
+// host writes and answers them from its own state - firmware identity, a bond pool of fixed size, the
+// armed vault and its link, scanning - with the replies and the +ADV/+PAIR/+CONN/+DISC/+FAIL lines the
+// real firmware sends. The vaults it can hear are the SimulatedVaults it was given.
+using System.Collections.Concurrent;
+using System.Text;
+using ZALNELIO.SDK.Client.Connection.Dongle.Session;
+
+namespace HwVaultSim;
+
+public sealed class SimulatedDongle(string serial, int bondCapacity, params SimulatedVault[] inRange) : IDongleSerialPort
+{
+    private readonly BlockingCollection<byte[]> _output = new();
+    private readonly List<ulong> _bonds = [];
+    private ulong? _armed, _peer;
+    private bool _scanning, _open;
+
+    public bool IsOpen => _open;
+
+    public void Open() => _open = true;
+
+    public int Read(byte[] buffer, int offset, int count)
+    {
+        if (!_output.TryTake(out byte[]? chunk, 100))
+            return 0;
+        // Replies are short; a longer one than the buffer would be cut.
+        int n = Math.Min(chunk.Length, count);
+        Array.Copy(chunk, 0, buffer, offset, n);
+        return n;
+    }
+
+    public void Write(string text)
+    {
+        foreach (string line in text.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+            Answer(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries));
+    }
+
+    public void Dispose()
+    {
+        _open = false;
+        _output.CompleteAdding();
+    }
+
+    private void Answer(string[] words)
+    {
+        string arg = words.Length > 1 ? words[1] : string.Empty;
+        ulong? address = arg.Length == 12 && ulong.TryParse(arg, System.Globalization.NumberStyles.AllowHexSpecifier, null, out ulong a) ? a : null;
+        switch (words[0])
+        {
+            case "version":
+                Send($"OK variant=dongle version=2.1.0 serial={serial} model=RD1");
+                break;
+            case "status":
+                Send($"OK connected={YesNo(_peer is not null)}{Address(" peer=", _peer)} relay={YesNo(_peer is not null)} relaymax=244{Address(" auto=", _armed)} scanning={YesNo(_scanning)} ranging=no");
+                break;
+            case "scan":
+                _scanning = arg == "on";
+                Send("OK");
+                if (_scanning)
+                    foreach (SimulatedVault vault in inRange)
+                        Send($"+ADV addr={vault.BluetoothAddress:X12} type=random rssi=-52 name={vault.Name}");
+                break;
+            case "bonds":
+                Send($"OK capacity={bondCapacity} bonds={string.Join(',', _bonds.Select(b => b.ToString("X12")))}");
+                break;
+            case "pair" when address is { } key:
+                Pair(key);
+                break;
+            case "unpair" when arg == "all":
+                _bonds.Clear();
+                Disarm();
+                Send("OK");
+                break;
+            case "unpair" when address is { } key && _bonds.Remove(key):
+                if (_armed == key)
+                    Disarm();
+                Send("OK");
+                break;
+            case "arm" when address is { } key && _bonds.Contains(key):
+                _armed = key;
+                Send("OK");
+                Link();
+                break;
+            case "disarm":
+                Send("OK");
+                Disarm();
+                break;
+            case "resume":
+                Send("OK");
+                Link();
+                break;
+            case "disconnect" when _peer is not null:
+                Send("OK");
+                _peer = null;
+                Send("+DISC host");
+                break;
+            case "unpair" or "arm":
+                Send("+FAIL not-bonded");
+                break;
+            case "disconnect":
+                Send("+FAIL not-connected");
+                break;
+            default:
+                Send("+FAIL unknown-command");
+                break;
+        }
+    }
+
+    /// <summary>A pairing runs to its end at once: the vault's owner confirms it or not.</summary>
+    private void Pair(ulong key)
+    {
+        SimulatedVault? vault = inRange.FirstOrDefault(v => v.BluetoothAddress == key);
+        if (_bonds.Count >= bondCapacity && !_bonds.Contains(key))
+        {
+            Send("+FAIL bonds-full 28");
+            return;
+        }
+        if (vault is null)
+        {
+            Send("+FAIL not-found");
+            return;
+        }
+        Send("OK");
+        Send($"+PAIR pending {key:X12}");
+        if (!vault.UserConfirms)
+        {
+            Send($"+PAIR fail {key:X12} timeout");
+            return;
+        }
+        if (!_bonds.Contains(key))
+            _bonds.Add(key);
+        Send($"+PAIR ok {key:X12}");
+    }
+
+    /// <summary>Connects to the armed vault when it is in range.</summary>
+    private void Link()
+    {
+        if (_armed is { } armed && _peer is null && inRange.Any(v => v.BluetoothAddress == armed))
+        {
+            _peer = armed;
+            Send($"+CONN {armed:X12}");
+        }
+    }
+
+    private void Disarm()
+    {
+        _armed = null;
+        if (_peer is null)
+            return;
+        _peer = null;
+        Send("+DISC disarmed");
+    }
+
+    private static string YesNo(bool value) => value ? "yes" : "no";
+
+    private static string Address(string key, ulong? value) => value is { } v ? key + v.ToString("X12") : string.Empty;
+
+    private void Send(string line) => _output.Add(Encoding.ASCII.GetBytes(line + "\n"));
+}
