@@ -244,7 +244,9 @@ public sealed class HwVaultManager : IHwVaultManager
             if (!_links.Remove(vaultId, out Link? current) || current != link)
                 return;
         }
-        ClientDisconnecting?.Invoke(this, new HwVaultDisconnectingEventArgs(link.Device.WindowsDeviceId));
+        // A released (detached) vault already left its session.
+        if (!link.Detached)
+            ClientDisconnecting?.Invoke(this, new HwVaultDisconnectingEventArgs(link.Device.WindowsDeviceId));
         try
         {
             if (disconnect)
@@ -256,7 +258,8 @@ public sealed class HwVaultManager : IHwVaultManager
             _logger.LogWarning(ex, "Vault {VaultId}: closing the link failed.", vaultId);
         }
         _logger.LogInformation("Vault {VaultId} disconnected.", vaultId);
-        ClientDisconnected?.Invoke(this, new HwVaultDisconnectedEventArgs(link.Device.WindowsDeviceId));
+        if (!link.Detached)
+            ClientDisconnected?.Invoke(this, new HwVaultDisconnectedEventArgs(link.Device.WindowsDeviceId));
     }
 
     private PairedHwVault? Find(string id) =>
