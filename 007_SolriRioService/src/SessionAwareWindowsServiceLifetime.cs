@@ -54,8 +54,9 @@ namespace SolriRio.Service
             // has been logged.
             base.OnSessionChange(changeDescription);
             LogSessionChange(changeDescription);
-            // The SCM gives the session id as an int, while the notifier takes it as a uint.
-            _notifier.Notify((uint)changeDescription.SessionId, changeDescription.Reason);
+            // The SCM gives the session id as an int, while the notifier takes it as a uint; its
+            // SessionChangeReason has the same numbers as SessionSwitchReason.
+            _notifier.Notify((uint)changeDescription.SessionId, (Microsoft.Win32.SessionSwitchReason)changeDescription.Reason);
         }
 
         private void LogSessionChange(SessionChangeDescription changeDescription)
