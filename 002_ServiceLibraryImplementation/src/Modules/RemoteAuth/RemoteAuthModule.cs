@@ -6,7 +6,6 @@ using ServiceLibrary.Implementation.Modules.CredentialProvider;
 using ServiceLibrary.Implementation.Modules.RemoteAuth.Messages;
 using ServiceLibrary.Implementation.PubSubMessages;
 using ServiceLibrary.Implementation.ScreenActivation;
-using ServiceLibrary.Models.WorkstationEvents;
 
 namespace ServiceLibrary.Implementation.Modules.RemoteAuth;
 

@@ -12,13 +12,11 @@ namespace ServiceLibrary.Implementation.Modules.Server
                 return string.Empty;
             }
 
+            // The host keeps its port; https unless the address itself asks for http.
             string host = GetHostFromAddress(address);
+            string scheme = address.Trim().StartsWith("http://", StringComparison.OrdinalIgnoreCase) ? Uri.UriSchemeHttp : Uri.UriSchemeHttps;
 
-            string uriString = new UriBuilder
-            {
-                Scheme = "https",
-                Host = host,
-            }.ToString();
+            string uriString = new UriBuilder($"{scheme}://{host}").ToString();
 
             return uriString;
         }

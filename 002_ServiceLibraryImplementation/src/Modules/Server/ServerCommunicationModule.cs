@@ -19,17 +19,12 @@ using System;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using SolriRio.Common.Utils.Security;
-using SolriRio.Common.Utils.Server;
 using ServiceLibrary.Implementation.ServerCommunication.Failures;
 using ServiceLibrary.Implementation.ServerCommunication.MessagesCommunication;
 using ServiceLibrary.Implementation.Utils;
 using Meta.Lib.Modules.PubSub;
-using SolriRio.Common.Messages.Credential;
 using ServiceLibrary.Implementation.Modules.CredentialProvider.Messages;
 using Microsoft.Extensions.Logging;
-using ServiceLibrary.Implementation.PubSubMessages.Email;
-using Valvavan.SDK.Communication.WebSockets;
 using Meta.Lib.Utils;
 
 namespace ServiceLibrary.Implementation.Modules.Server
@@ -173,7 +168,7 @@ namespace ServiceLibrary.Implementation.Modules.Server
 
         /// <summary>
         /// Makes at most 3 attempts. Only an HttpRequestException that is not classified as
-        /// Unauthorized leads to a retry, after 3 s and then 10 s. Every other outcome replies once
+        /// NotAuthorized leads to a retry, after 3 s and then 10 s. Every other outcome replies once
         /// and leaves the loop.
         /// </summary>
         private async Task ChangeServerAddress(ChangeServerAddressMessage args)
@@ -191,13 +186,13 @@ namespace ServiceLibrary.Implementation.Modules.Server
                     _logger.LogInformation($"Client requested server address change to \"{_address}\"");
 
                     // A blank address means the client cleared the server. The reply carries
-                    // RelyingPartyNotFound and an empty address.
+                    // AddressIsEmpty and an empty address.
                     if (string.IsNullOrWhiteSpace(_address))
                     {
                         _logger.LogInformation($"Clearing server address and shutting down connection");
 
                         await MetaPubSubUtils.SafePublish(_metaPubSub,
-                             new ChangeServerAddressMessageReply(ServerFailure.RelyingPartyNotFound, ""));
+                             new ChangeServerAddressMessageReply(ServerFailure.AddressIsEmpty, ""));
 
                         break;
                     }
@@ -242,7 +237,7 @@ namespace ServiceLibrary.Implementation.Modules.Server
                 {
                     var failure = ServerFailureClassifier.Classify(hrex);
 
-                    if (failure == ServerFailure.Unauthorized)
+                    if (failure == ServerFailure.NotAuthorized)
                     {
                         _logger.LogError(hrex, "Happened HttpRequestException 401 while connection to server");
                         await MetaPubSubUtils.SafePublish(_metaPubSub,
@@ -417,13 +412,13 @@ namespace ServiceLibrary.Implementation.Modules.Server
         private async Task OnConnectToServer(ConnectToServerMessage msg)
         {
             // Without a saved address no connection is attempted. The reply carries
-            // RelyingPartyNotFound.
+            // AddressIsEmpty.
             if (string.IsNullOrEmpty(_address))
             {
                 _logger.LogInformation("Connection to server cancelled because there isn't saved any server address");
 
                 await MetaPubSubUtils.SafePublish(_metaPubSub,
-                    new ConnectToServerMessageReply(string.Empty, ServerFailure.RelyingPartyNotFound));
+                    new ConnectToServerMessageReply(string.Empty, ServerFailure.AddressIsEmpty));
 
                 return;
             }
@@ -432,13 +427,13 @@ namespace ServiceLibrary.Implementation.Modules.Server
             // new connection.
             CancelDelayedDisconnect();
 
-            // A DNS failure is reported as NetworkError without any connect attempt.
+            // A DNS failure is reported as NetworkUnavailable without any connect attempt.
             if (!await WaitForNetworkBeforeServerOperationsAsync(_address))
             {
                 _logger.LogWarning("Connection to server aborted: DNS could not resolve server host (network unavailable).");
 
                 await MetaPubSubUtils.SafePublish(_metaPubSub,
-                    new ConnectToServerMessageReply(string.Empty, ServerFailure.NetworkError));
+                    new ConnectToServerMessageReply(string.Empty, ServerFailure.NetworkUnavailable));
 
                 return;
             }
@@ -447,7 +442,7 @@ namespace ServiceLibrary.Implementation.Modules.Server
             // both success and failure.
             VersionCompatibilityStatus versionCompatibilityResult = await CheckVersionCompatibilityAsync(_address);
 
-            // Uses the same retry rule as the address change: only non-Unauthorized
+            // Uses the same retry rule as the address change: only non-NotAuthorized
             // HttpRequestException retries, with waits of 3 s and then 10 s.
             for (int attempt = 0; attempt < 3; attempt++)
             {
@@ -462,7 +457,8 @@ namespace ServiceLibrary.Implementation.Modules.Server
                             new ConnectToServerMessageReply(_connection.GetConnectionId(), null, versionCompatibilityResult.ToString()));
 
                         // State changes are followed only after a successful connect, so
-                        // reconnects can be reported.
+                        // reconnects can be reported; once, however often it connects.
+                        _connection.HubConnectionStateChanged -= Connection_HubConnectionStateChanged;
                         _connection.HubConnectionStateChanged += Connection_HubConnectionStateChanged;
                         break;
                     }
@@ -480,7 +476,7 @@ namespace ServiceLibrary.Implementation.Modules.Server
                 {
                     ServerFailure failure = ServerFailureClassifier.Classify(hrex);
 
-                    if (failure == ServerFailure.Unauthorized)
+                    if (failure == ServerFailure.NotAuthorized)
                     {
                         _logger.LogError(hrex, "Happened HttpRequestException 401 while connection to server");
                         await MetaPubSubUtils.SafePublish(_metaPubSub,
@@ -537,7 +533,6 @@ namespace ServiceLibrary.Implementation.Modules.Server
                 _logger.LogInformation("Automatically reconnected to server");
                 await MetaPubSubUtils.SafePublish(_metaPubSub,
                              new AutoReconnectedToServerMessage(_connection.GetConnectionId()));
-                _connection.HubConnectionStateChanged += Connection_HubConnectionStateChanged;
             }
             else if (_connection.State == ConnectionState.Disconnected)
             {

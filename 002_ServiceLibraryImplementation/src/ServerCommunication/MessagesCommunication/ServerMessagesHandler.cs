@@ -76,7 +76,7 @@ namespace ServiceLibrary.Implementation.ServerCommunication.MessagesCommunicatio
                     // The action cause is recorded before the logon is published, and SafePublish
                     // with the logger keeps a failure here from blocking the unlock.
                     await _metaPubSub.SafePublish(
-                        new RecordWorkstationActionCauseMessage(WorkstationActionCause.MobileServer(isVscCause: true)),
+                        new RecordWorkstationActionCauseMessage(WorkstationActionCause.MobileServer(passwordless: true, mobileName: null)),
                         _logger);
 
                     await _metaPubSub.Publish(new LogonWithCertMessage(
@@ -128,12 +128,12 @@ namespace ServiceLibrary.Implementation.ServerCommunication.MessagesCommunicatio
 
                 if (msg != null)
                 {
-                    // Any outcome other than a successful save is reported as InternalError. The
+                    // Any outcome other than a successful save is reported as UnknownError. The
                     // reply does not carry a finer error code.
                     await _metaPubSub.Publish(
                         new SaveVscAuthCredentialsMessageReply(msg.CredentialsSaved
-                        ? Modules.VscAuth.Enums.CredentialsSavingErrorCode.Success
-                        : Modules.VscAuth.Enums.CredentialsSavingErrorCode.InternalError));
+                        ? Modules.VscAuth.Enums.CredentialsSavingErrorCode.Ok
+                        : Modules.VscAuth.Enums.CredentialsSavingErrorCode.UnknownError));
                 }
                 else
                 {
@@ -207,7 +207,7 @@ namespace ServiceLibrary.Implementation.ServerCommunication.MessagesCommunicatio
                     }
 
                     await _metaPubSub.SafePublish(
-                        new RecordWorkstationActionCauseMessage(WorkstationActionCause.MobileServer(isVscCause: false)),
+                        new RecordWorkstationActionCauseMessage(WorkstationActionCause.MobileServer(passwordless: false, mobileName: null)),
                         _logger);
 
                     await _metaPubSub.Publish(new LogonWithPasswordMessage(

@@ -10,6 +10,8 @@ namespace ServiceLibrary.Implementation.ServerCommunication.SignalR
         Closed,
         Error,
         NotApproved,
-        NotAuthorized
+        NotAuthorized,
+        Connecting,
+        Reconnecting
     }
 }
