@@ -1,0 +1,134 @@
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using CredentialProvider;
+using ManagementServer;
+using Meta.Lib.Modules.PubSub;
+using Microsoft.Extensions.Logging.Abstractions;
+using ServiceLibrary.Implementation.Modules.Audit;
+using ServiceLibrary.Implementation.Modules.CredentialProvider;
+using ServiceLibrary.Implementation.Modules.CredentialProvider.Messages;
+using ServiceLibrary.Implementation.Modules.RemoteAuth;
+using ServiceLibrary.Implementation.Modules.Server;
+using ServiceLibrary.Implementation.ScreenActivation;
+using ServiceLibrary.Implementation.ServerCommunication;
+using ServiceLibrary.Implementation.ServerCommunication.Authentication;
+using ServiceLibrary.Implementation.ServerCommunication.MessagesCommunication;
+using ServiceLibrary.Implementation.ServerCommunication.SignalR;
+using ServiceLibrary.Implementation.Utils;
+using SolriRio.Common.Audit;
+using SolriRio.Common.Enums;
+using SolriRio.Common.IO;
+using SolriRio.Common.PubSubMessages.Server.Messages;
+using SolriRio.Common.Workstation;
+using Valvavan.SharedMessages.Logon;
+using Workstation;
+
+namespace Security.Tests.Server;
+
+/// <summary>The service's server stack, wired as the service wires it, against the stand-in server on a free loopback port.</summary>
+internal sealed class ServerRig : IAsyncDisposable
+{
+    private sealed class Ids(string id) : IWorkstationIdProvider { public string LoadWorkstationId() => id; }
+
+    // The certificate seam: the Windows provider keeps it in LocalMachine\My, which is read-only here.
+    private sealed class Certificate : IAuthCertificateProvider
+    {
+        private readonly X509Certificate2 _cert = X509CertificateLoader.LoadPkcs12(CertificateUtils.CreateCertificate("pw", "CN=SolriRio App Certificate"), "pw");
+        public X509Certificate2 GetAuthenticationCertificate() => _cert;
+    }
+
+    public StandInServer Server = null!;
+    public readonly MetaPubSub Bus = new();
+    public readonly string WorkstationId = Guid.NewGuid().ToString();
+    public readonly SimulatedWorkstation Workstation = new();
+    public ServerAddressProvider Address = null!;
+    public WebApiClient Api = null!;
+    public AuthTokenProvider Tokens = null!;
+    public CredentialProviderProxy Proxy = null!;
+    public SignalRConnection Connection = null!;
+    public string Pipe = "test-cp-" + Guid.NewGuid().ToString("N");
+
+    public static async Task<ServerRig> StartAsync(Action<StandInServer>? configure = null)
+    {
+        var rig = new ServerRig { Server = await StandInServer.StartAsync() };
+        configure?.Invoke(rig.Server);
+        rig.Address = new ServerAddressProvider(NullLogger<ServerAddressProvider>.Instance);
+        rig.Address.Update(ServerAddress.Format(rig.Server.Address.ToString()));
+        rig.Api = new WebApiClient(rig.Address);
+        rig.Tokens = new AuthTokenProvider(rig.Api, new Certificate(),
+            new WorkstationInfoProvider(new Ids(rig.WorkstationId), NullLogger<WorkstationInfoProvider>.Instance), NullLogger<AuthTokenProvider>.Instance);
+        rig.Proxy = new CredentialProviderProxy(rig.Bus, NullLogger<CredentialProviderProxy>.Instance, _ => new FramedPipeServer(rig.Pipe));
+        var handler = new ServerMessagesHandler(rig.Bus, rig.Proxy, NullLogger<ServerMessagesHandler>.Instance);
+        rig.Connection = new SignalRConnection(rig.Tokens, handler, NullLogger<SignalRConnection>.Instance);
+        var sender = new MessagesSender(rig.Connection, rig.Bus, NullLogger<MessagesSender>.Instance);
+        _ = new ServerCommunicationModule(rig.Connection, rig.Workstation, rig.Bus, rig.Api, rig.Proxy, sender, handler, rig.Address,
+            NullLogger<ServerCommunicationModule>.Instance);
+        return rig;
+    }
+
+    public async Task<ConnectToServerMessageReply> ConnectAsync() =>
+        await Bus.Process<ConnectToServerMessage, ConnectToServerMessageReply>(new ConnectToServerMessage(), 20000);
+
+    public async ValueTask DisposeAsync()
+    {
+        Tokens.Revoke();
+        await Connection.Stop();
+        await Server.DisposeAsync();
+    }
+}
+
+public class ServerStackTests
+{
+    [Fact]
+    public async Task Connecting_signs_up_signs_the_challenge_gets_a_token_and_joins_the_hub()
+    {
+        await using var rig = await ServerRig.StartAsync();
+        var reply = await rig.ConnectAsync();
+
+        Assert.Null(reply.Failure);
+        Assert.True(rig.Server.IsRegistered(rig.WorkstationId));
+        Assert.Equal(rig.Server.ConnectionOf(rig.WorkstationId), reply.ServerConnectionId);
+        Assert.Equal("Ok", reply.VersionCompatibilityStatus);
+    }
+
+    [Fact]
+    public async Task An_audit_event_is_stored_sent_and_removed_from_the_store()
+    {
+        await using var rig = await ServerRig.StartAsync();
+        string dir = Path.Combine(Path.GetTempPath(), "audit-" + Guid.NewGuid().ToString("N"));
+        var store = new EventStore(dir, new JsonFileSerializer(), NullLogger<EventStore>.Instance);
+        var ev = new EventFactory(rig.Workstation, TimeProvider.System).Create("workstation_locked");
+        store.Save(ev);
+        using var sender = new EventSender(store, rig.Api, rig.Tokens, rig.Address, TimeProvider.System, NullLogger<EventSender>.Instance);
+
+        await sender.FlushAsync();
+
+        Assert.Equal("workstation_locked", rig.Server.Events[ev.EventId].GetProperty("eventType").GetString());
+        Assert.Empty(store.ReadAll());
+    }
+
+    [Fact]
+    public async Task A_phone_unlock_request_reaches_the_logon_screen_and_its_result_goes_back_to_the_phone()
+    {
+        await using var rig = await ServerRig.StartAsync();
+        var cpConnected = new TaskCompletionSource<string>();
+        rig.Bus.Subscribe<CredentialProvider_ConnectedMessage>(m => { cpConnected.TrySetResult(m.ClientId); return Task.CompletedTask; });
+        _ = new RemoteAuthModule(rig.Proxy, new MobileLogonCurtainLifter(new MetaPubSubScreenActivator(rig.Bus, NullLogger<MetaPubSubScreenActivator>.Instance),
+            rig.Workstation, NullLogger<MobileLogonCurtainLifter>.Instance), rig.Bus, NullLogger<RemoteAuthModule>.Instance);
+        rig.Proxy.Start();
+        await using var logonScreen = new CredentialProviderClient(rig.Pipe, new Dictionary<string, string> { ["ann"] = "secret" });
+        await logonScreen.ConnectAsync();
+        string routingId = await cpConnected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Null((await rig.ConnectAsync()).Failure);
+
+        var request = new UnlockWithPasswordSharedMessage("phone-1", "unlock-7", routingId, "ann", "secret");
+        await rig.Server.SendToWorkstationAsync(rig.WorkstationId,
+            new TransferData("phone-1", JsonSerializer.Serialize(request), typeof(UnlockWithPasswordSharedMessage).FullName!));
+
+        Assert.Equal(["ann", "secret", ""], logonScreen.Next(CredentialProviderClient.Logon).Fields);
+        var answer = await rig.Server.NextMessageToAsync("phone-1", TimeSpan.FromSeconds(10));
+        Assert.Equal(typeof(UnlockResultSharedMessage).FullName, answer.DataType);
+        Assert.Equal(new UnlockResultSharedMessage("unlock-7", true), JsonSerializer.Deserialize<UnlockResultSharedMessage>(answer.SerializedData));
+        rig.Proxy.Stop();
+    }
+}
