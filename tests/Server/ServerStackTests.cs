@@ -132,3 +132,59 @@ public class ServerStackTests
         rig.Proxy.Stop();
     }
 }
+
+public class ServerFailureTests
+{
+    private sealed class HubStandIn : ISignalRConnection
+    {
+        public event EventHandler<EventArgs>? HubConnectionStateChanged;
+        public event EventHandler<EventArgs>? SignalRActivity { add { } remove { } }
+        public ConnectionState State { get; set; }
+        public string? GetConnectionId() => "c1";
+        public Task StartAsync(string address) { State = ConnectionState.Connected; return Task.CompletedTask; }
+        public Task Stop() => Task.CompletedTask;
+        public Task SendMessage(string recipientId, TransferDataObject msg) => Task.CompletedTask;
+        public void Raise(ConnectionState state) { State = state; HubConnectionStateChanged?.Invoke(this, EventArgs.Empty); }
+    }
+
+    [Fact]
+    public async Task A_workstation_waiting_for_approval_is_told_so()
+    {
+        await using var rig = await ServerRig.StartAsync(s => s.RequireApproval = true);
+        Assert.Equal(ServerFailure.NotApproved, (await rig.ConnectAsync()).Failure);
+    }
+
+    [Fact]
+    public async Task A_refused_token_is_answered_at_once_without_retrying()
+    {
+        await using var rig = await ServerRig.StartAsync(s => s.TokenLifetime = TimeSpan.FromMinutes(-1));
+        var started = DateTime.UtcNow;
+        Assert.Equal(ServerFailure.NotAuthorized, (await rig.ConnectAsync()).Failure);
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(3));
+    }
+
+    [Fact]
+    public async Task Each_automatic_reconnect_is_announced_once()
+    {
+        var bus = new MetaPubSub();
+        var hub = new HubStandIn();
+        var address = new ServerAddressProvider(NullLogger<ServerAddressProvider>.Instance);
+        address.Update("http://127.0.0.1:1/");
+        var proxy = new CredentialProviderProxy(bus, NullLogger<CredentialProviderProxy>.Instance);
+        _ = new ServerCommunicationModule(hub, new SimulatedWorkstation(), bus, new WebApiClient(address), proxy, null!,
+            null!, address, NullLogger<ServerCommunicationModule>.Instance);
+        int announced = 0;
+        bus.Subscribe<AutoReconnectedToServerMessage>(_ => { Interlocked.Increment(ref announced); return Task.CompletedTask; });
+        await bus.Process<ConnectToServerMessage, ConnectToServerMessageReply>(new ConnectToServerMessage(), 20000);
+
+        hub.Raise(ConnectionState.Connected);
+        hub.Raise(ConnectionState.Connected);
+        await Task.Delay(200);
+        Assert.Equal(2, announced);
+    }
+
+    [Theory]
+    [InlineData("http://127.0.0.1:5080/path", "http://127.0.0.1:5080/")]
+    [InlineData(" server.example ", "https://server.example/")]
+    public void A_server_address_keeps_its_scheme_and_port(string typed, string saved) => Assert.Equal(saved, ServerAddress.Format(typed));
+}

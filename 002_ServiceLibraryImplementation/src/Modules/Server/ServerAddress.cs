@@ -16,7 +16,7 @@ namespace ServiceLibrary.Implementation.Modules.Server
             string host = GetHostFromAddress(address);
             string scheme = address.Trim().StartsWith("http://", StringComparison.OrdinalIgnoreCase) ? Uri.UriSchemeHttp : Uri.UriSchemeHttps;
 
-            string uriString = new UriBuilder($"{scheme}://{host}").ToString();
+            string uriString = new Uri($"{scheme}://{host}").ToString();
 
             return uriString;
         }
