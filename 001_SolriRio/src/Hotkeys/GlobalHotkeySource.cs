@@ -185,7 +185,7 @@ public sealed class GlobalHotkeySource : IGlobalHotkeyRegistration
             {
                 var err = Marshal.GetLastWin32Error();
                 // Win32 error 1409 means the chord is already taken as a hotkey.
-                var kind = err == 1409 ? HotkeyBindingError.AlreadyRegistered : HotkeyBindingError.Failed;
+                var kind = err == 1409 ? HotkeyBindingError.AlreadyRegistered : HotkeyBindingError.Unavailable;
                 errors[b.HotkeyId] = kind;
             }
         }

@@ -13,5 +13,8 @@ namespace SolriRio.Hotkeys
 
         /// <summary>The binding is not supported.</summary>
         Unsupported = 2,
+
+        /// <summary>Another program holds the chord (ERROR_HOTKEY_ALREADY_REGISTERED).</summary>
+        AlreadyRegistered = 3,
     }
 }

@@ -1,6 +1,5 @@
 using System.DirectoryServices.AccountManagement;
 using System.Text;
-using SolriRio.Valvavan.Contracts;
 using Microsoft.Extensions.Logging;
 
 namespace SolriRio.Services;

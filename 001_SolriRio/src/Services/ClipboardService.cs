@@ -77,7 +77,7 @@ namespace SolriRio.Services
         {
             var dataPackage = new DataPackage();
             dataPackage.SetText(text);
-            Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(dataPackage);
+            global::Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(dataPackage);
         }
     }
 }

@@ -1,5 +1,3 @@
-using SolriRio.Common.Logon;
-
 namespace SolriRio.Services;
 
 public interface IAdLogonPasswordChanger

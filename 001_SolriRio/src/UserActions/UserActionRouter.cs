@@ -108,7 +108,7 @@ namespace SolriRio.UserActions
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Unhandled error in hotkey action {Action}.", action);
-                _notifications.Notify("Action_Toast_Error".Localize(), Strings.ApplicationName, NotificationsTypes.Danger);
+                _notifications.Notify("Action_Toast_Error".Localize(), Strings.ApplicationName, NotificationsTypes.Error);
             }
             finally
             {

@@ -1,6 +1,3 @@
-using SolriRio.ViewModels.Controls.MobileAuthenticator;
-using Microsoft.UI.Xaml.Media;
-
 namespace SolriRio.Utils;
 
 public enum SignalQuality

@@ -12,11 +12,11 @@ public static class ServerFailurePresentation
     /// </summary>
     public static (string? title, string description, ServerFailureSeverity severity) Keys(SolriRio.Common.Enums.ServerFailure failure) => failure switch
     {
-        ServerFailure.EmptyAddress => (CantReachServer, "ServerAddress_Error_Clarification_AddressIsEmpty", ServerFailureSeverity.Error),
+        ServerFailure.AddressIsEmpty => (CantReachServer, "ServerAddress_Error_Clarification_AddressIsEmpty", ServerFailureSeverity.Error),
         ServerFailure.NetworkUnavailable => (CantReachServer, "ServerAddress_Error_Clarification_NetworkUnavailable", ServerFailureSeverity.Error),
         ServerFailure.ServerUnavailable => (CantReachServer, "ServerAddress_Error_Clarification_ServerUnavailable", ServerFailureSeverity.Error),
-        ServerFailure.WrongApprovedAddress => (null, "ServerAddress_Error_Clarification_NotApproved", ServerFailureSeverity.Warning),
-        ServerFailure.WrongResponse => (CantReachServer, "ServerAddress_Error_Clarification_UnauthorizedServer", ServerFailureSeverity.Error),
+        ServerFailure.NotApproved => (null, "ServerAddress_Error_Clarification_NotApproved", ServerFailureSeverity.Warning),
+        ServerFailure.NotAuthorized => (CantReachServer, "ServerAddress_Error_Clarification_UnauthorizedServer", ServerFailureSeverity.Error),
         _ => ("ServerAddress_Error_UnexpectedError", "ServerAddress_Error_Clarification_UnexpectedError", ServerFailureSeverity.Error),
     };
 

@@ -57,7 +57,7 @@ namespace SolriRio.Modules.HwVaultAuthentication
             lock (_sync)
             {
                 var current = _vaults.Devices.Where(d =>
-                    d.IsConnected && d.AuthState == HwVaultAuthStateDto.PIN_CHANGE_REQUIRED).ToList();
+                    d.IsConnected && d.AuthState == HwVaultAuthStateDto.PinChangeRequired).ToList();
 
                 foreach (var device in current)
                 {

@@ -118,11 +118,11 @@ namespace SolriRio.Modules.HwVaultAuthentication
             {
                 // The record copy leaves the catalog entry untouched; only the prompt sees the
                 // overridden state.
-                device = device with { AuthState = HwVaultAuthStateDto.PIN_CHANGE_REQUIRED };
+                device = device with { AuthState = HwVaultAuthStateDto.PinChangeRequired };
             }
-            else if (device.AuthState == HwVaultAuthStateDto.BLOCKED_TEMPORARILY)
+            else if (device.AuthState == HwVaultAuthStateDto.BootLocked)
             {
-                device = device with { AuthState = HwVaultAuthStateDto.REQUIRED_PIN };
+                device = device with { AuthState = HwVaultAuthStateDto.Unauthenticated };
             }
 
             // Bring the main window forward so the prompt is visible.
@@ -137,7 +137,7 @@ namespace SolriRio.Modules.HwVaultAuthentication
             {
                 // Checks the copy's state, so a forced PIN change or a vault already in that state
                 // gets the change message instead of the PIN one.
-                if (device.AuthState == HwVaultAuthStateDto.PIN_CHANGE_REQUIRED)
+                if (device.AuthState == HwVaultAuthStateDto.PinChangeRequired)
                 {
                     _notifications.Notify(
                         "HwVault_Notification_PinChangeToContinue".Localize(),

@@ -80,7 +80,7 @@ namespace SolriRio.Modules.HwVaultBattery
                 return;
 
             _logger.LogInformation("Warning the user: vault battery is {Percent}% and not charging.", percent);
-            _notifications.Notify(BuildMessage(percent), _notificationTitle.ForVault(deviceId), NotificationsTypes.Warn);
+            _notifications.Notify(BuildMessage(percent), _notificationTitle.ForVault(deviceId), NotificationsTypes.Warning);
         }
 
         private static string BuildMessage(int percent)

@@ -121,11 +121,11 @@ namespace SolriRio.Modules.HwVaultBinding
 
         private async Task ReportAsync(string vaultId, HwVaultWipeFlowResult result)
         {
-            // Any result other than Wiped or Unavailable, including future values, maps to Failed.
+            // Any result other than Wiped or NotConfirmed, including future values, maps to Failed.
             var outcome = result switch
             {
-                HwVaultWipeFlowResult.Wiped => HwVaultBindingResetOutcome.Reset,
-                HwVaultWipeFlowResult.Unavailable => HwVaultBindingResetOutcome.Unavailable,
+                HwVaultWipeFlowResult.Wiped => HwVaultBindingResetOutcome.Wiped,
+                HwVaultWipeFlowResult.NotConfirmed => HwVaultBindingResetOutcome.Declined,
                 _ => HwVaultBindingResetOutcome.Failed
             };
 

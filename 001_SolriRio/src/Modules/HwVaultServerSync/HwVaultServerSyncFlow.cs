@@ -23,7 +23,7 @@ namespace SolriRio.Modules.HwVaultServerSync
         /// A shared generic failure used when the reply is missing, malformed or refused.
         /// </summary>
         private static HwVaultIpcServerSyncResultDto Unexpected =>
-            HwVaultIpcServerSyncResultDto.Failed(Common.Enums.ServerFailure.InvalidResponse);
+            HwVaultIpcServerSyncResultDto.Failed(Common.Enums.ServerFailure.Unexpected);
 
         private readonly IHwVaultSessionAccessor _sessions;
         private readonly IPubSubPipeClient _pipeClient;
@@ -113,9 +113,9 @@ namespace SolriRio.Modules.HwVaultServerSync
 
             if (!result.IsSuccess)
             {
-                // ResourceNotFound is read as the vault going away mid-sync and is reported as
+                // HwVaultOffline is read as the vault going away mid-sync and is reported as
                 // null rather than a failure.
-                if (result.Failure is { Code: HwVaultIpcErrorCode.ResourceNotFound })
+                if (result.Failure is { Code: HwVaultIpcErrorCode.HwVaultOffline })
                 {
                     _logger.LogInformation(
                         "HwVault server sync: {HwVault} went offline during the sync.", hwVaultId);

@@ -70,7 +70,7 @@ namespace SolriRio.Modules.HwVaultTaskDelivery
             var vault = _vaults.Devices.FirstOrDefault(d => string.Equals(d.DeviceId, vaultId, StringComparison.OrdinalIgnoreCase));
             if (vault is null
                 || !vault.IsConnected
-                || vault.AuthState != HwVaultAuthStateDto.Verified)
+                || vault.AuthState != HwVaultAuthStateDto.Authenticated)
             {
                 // A vault that disconnected or lost verification resets the mark, so its next
                 // verified connection gets a fresh request.

@@ -1,4 +1,3 @@
-using SolriRio.Contracts.PresenceHold;
 using SolriRio.Common.PubSubMessages.HwVault;
 using Meta.Lib.Modules.PubSubPipe;
 using System;

@@ -192,7 +192,7 @@ namespace SolriRio.ViewModels.Dialogs
                 _logger.LogWarning(ex, "Starting dongle discovery failed.");
                 // A failed or timed-out request falls to the default branch and shows the
                 // discovery-failed message.
-                start = RangingDongleDiscoveryStart.NotAvailable;
+                start = RangingDongleDiscoveryStart.Failed;
             }
 
             switch (start)
@@ -334,11 +334,11 @@ namespace SolriRio.ViewModels.Dialogs
 
                 switch (message.Stage)
                 {
-                    case RangingDonglePairStage.ButtonPrompt:
+                    case RangingDonglePairStage.Pending:
                         IsWaitingForButton = true;
                         PairingMessage = Format("AddDongleDevice_Pairing_Message", displayName);
                         break;
-                    case RangingDonglePairStage.Completed:
+                    case RangingDonglePairStage.Paired:
                         OutcomeMessage = Format("AddDongleDevice_Paired_Message", displayName);
                         Step = AddDongleDeviceStep.Paired;
                         break;

@@ -9,8 +9,6 @@ namespace SolriRio.ViewModels.Dialogs
     /// View-model for the guided HW-vault firmware-update confirmation / progress dialog.
     /// Drives the confirmation, USB-waiting, in-progress and result states and the transport notice.
     /// </summary>
-    [global::WinRT.WinRTExposedType(typeof(global::WinRT.SolriRioVtableClasses.SolriRio_ViewModels_PasswordManager_PasswordAccountDialogViewModelWinRTTypeDetails))]
-    [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.Data.INotifyPropertyChanged")]
     public sealed partial class HwVaultFirmwareUpdateDialogViewModel : ObservableObject
     {
         /// <summary>
@@ -158,7 +156,7 @@ namespace SolriRio.ViewModels.Dialogs
             DialogMessage = LocalizationExtensions.Localize(UsbWaitMessage(blocker));
 
             // Action 1: retry detection, offered only when an unrecognized device is present.
-            ConfirmButtonText = blocker == HwVaultFirmwareUpdateBlocker.UsbRequiredUnrecognizedDevice
+            ConfirmButtonText = blocker == HwVaultFirmwareUpdateBlocker.UnrecognizedUsbKey
                 ? LocalizationExtensions.Localize("HwVaultFirmwareUpdateDialog_Button_TryAgain")
                 : string.Empty;
 
@@ -311,7 +309,7 @@ namespace SolriRio.ViewModels.Dialogs
                 case HwVaultFirmwareUpdateOutcome.Busy:
                     SetFailure("HwVaultFirmwareUpdateDialog_Title_Busy", "HwVaultFirmwareUpdateDialog_Message_Busy");
                     break;
-                case HwVaultFirmwareUpdateOutcome.UsbRequired:
+                case HwVaultFirmwareUpdateOutcome.UsbKeyRequired:
                     SetFailure("HwVaultFirmwareUpdateDialog_Title_UsbRequired", "HwVaultFirmwareUpdateDialog_Message_UsbRequired_NoKey");
                     break;
                 default:
@@ -347,9 +345,9 @@ namespace SolriRio.ViewModels.Dialogs
         {
             return blocker switch
             {
-                HwVaultFirmwareUpdateBlocker.UsbRequiredMultipleBootselCandidates => "HwVaultFirmwareUpdateDialog_Message_UsbRequired_SeveralKeys",
-                HwVaultFirmwareUpdateBlocker.UsbRequiredOtherDevicePresent => "HwVaultFirmwareUpdateDialog_Message_UsbRequired_OtherKey",
-                HwVaultFirmwareUpdateBlocker.UsbRequiredUnrecognizedDevice => "HwVaultFirmwareUpdateDialog_Message_UsbRequired_Unrecognized",
+                HwVaultFirmwareUpdateBlocker.SeveralUsbKeys => "HwVaultFirmwareUpdateDialog_Message_UsbRequired_SeveralKeys",
+                HwVaultFirmwareUpdateBlocker.OtherUsbKey => "HwVaultFirmwareUpdateDialog_Message_UsbRequired_OtherKey",
+                HwVaultFirmwareUpdateBlocker.UnrecognizedUsbKey => "HwVaultFirmwareUpdateDialog_Message_UsbRequired_Unrecognized",
                 _ => "HwVaultFirmwareUpdateDialog_Message_UsbRequired_NoKey",
             };
         }

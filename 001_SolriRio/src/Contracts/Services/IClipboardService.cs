@@ -1,0 +1,6 @@
+namespace SolriRio.Contracts.Services;
+
+public interface IClipboardService
+{
+    Task CopyPlainTextAsync(string text, CancellationToken cancellationToken = default);
+}

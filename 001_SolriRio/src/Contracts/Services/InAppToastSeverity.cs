@@ -1,0 +1,9 @@
+namespace SolriRio.Contracts.Services;
+
+public enum InAppToastSeverity
+{
+    Informational,
+    Success,
+    Warning,
+    Error,
+}
