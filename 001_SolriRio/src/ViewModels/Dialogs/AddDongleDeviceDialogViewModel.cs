@@ -41,6 +41,8 @@ namespace SolriRio.ViewModels.Dialogs
         private readonly IPubSubPipeClient _pubSubPipeClient;
         private readonly ILogger<AddDongleDeviceDialogViewModel> _logger;
         private readonly DispatcherQueue _dispatcherQueue;
+        private Func<RangingDongleCandidatesChangedMessage, Task> _candidatesHandler;
+        private Func<RangingDonglePairProgressMessage, Task> _pairProgressHandler;
         private bool _subscribed;
         private bool _discovering;
         private string _pairingAddress;
@@ -114,10 +116,10 @@ namespace SolriRio.ViewModels.Dialogs
             if (!_subscribed)
             {
                 _subscribed = true;
-                _pubSubPipeClient.MetaPubSub.Subscribe<RangingDongleCandidatesChangedMessage>(
-                    MetaPubSubUtils.GetSafeHandler<RangingDongleCandidatesChangedMessage>(OnCandidatesChanged, _logger));
-                _pubSubPipeClient.MetaPubSub.Subscribe<RangingDonglePairProgressMessage>(
-                    MetaPubSubUtils.GetSafeHandler<RangingDonglePairProgressMessage>(OnPairProgress, _logger));
+                _candidatesHandler = MetaPubSubUtils.GetSafeHandler<RangingDongleCandidatesChangedMessage>(OnCandidatesChanged, _logger);
+                _pairProgressHandler = MetaPubSubUtils.GetSafeHandler<RangingDonglePairProgressMessage>(OnPairProgress, _logger);
+                _pubSubPipeClient.MetaPubSub.Subscribe(_candidatesHandler);
+                _pubSubPipeClient.MetaPubSub.Subscribe(_pairProgressHandler);
             }
 
             return BeginDiscoveryAsync();
@@ -131,8 +133,8 @@ namespace SolriRio.ViewModels.Dialogs
             if (_subscribed)
             {
                 _subscribed = false;
-                _pubSubPipeClient.MetaPubSub.Unsubscribe<RangingDongleCandidatesChangedMessage>(OnCandidatesChanged);
-                _pubSubPipeClient.MetaPubSub.Unsubscribe<RangingDonglePairProgressMessage>(OnPairProgress);
+                _pubSubPipeClient.MetaPubSub.Unsubscribe(_candidatesHandler);
+                _pubSubPipeClient.MetaPubSub.Unsubscribe(_pairProgressHandler);
             }
 
             await StopDiscoveryAsync();
