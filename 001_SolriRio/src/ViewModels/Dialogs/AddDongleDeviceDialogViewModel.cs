@@ -41,6 +41,8 @@ namespace SolriRio.ViewModels.Dialogs
         private readonly IPubSubPipeClient _pubSubPipeClient;
         private readonly ILogger<AddDongleDeviceDialogViewModel> _logger;
         private readonly DispatcherQueue _dispatcherQueue;
+        private Func<RangingDongleCandidatesChangedMessage, Task> _candidatesHandler;
+        private Func<RangingDonglePairProgressMessage, Task> _pairProgressHandler;
         private bool _subscribed;
         private bool _discovering;
         private string _pairingAddress;
@@ -114,10 +116,10 @@ namespace SolriRio.ViewModels.Dialogs
             if (!_subscribed)
             {
                 _subscribed = true;
-                _pubSubPipeClient.MetaPubSub.Subscribe<RangingDongleCandidatesChangedMessage>(
-                    MetaPubSubUtils.GetSafeHandler<RangingDongleCandidatesChangedMessage>(OnCandidatesChanged, _logger));
-                _pubSubPipeClient.MetaPubSub.Subscribe<RangingDonglePairProgressMessage>(
-                    MetaPubSubUtils.GetSafeHandler<RangingDonglePairProgressMessage>(OnPairProgress, _logger));
+                _candidatesHandler = MetaPubSubUtils.GetSafeHandler<RangingDongleCandidatesChangedMessage>(OnCandidatesChanged, _logger);
+                _pairProgressHandler = MetaPubSubUtils.GetSafeHandler<RangingDonglePairProgressMessage>(OnPairProgress, _logger);
+                _pubSubPipeClient.MetaPubSub.Subscribe(_candidatesHandler);
+                _pubSubPipeClient.MetaPubSub.Subscribe(_pairProgressHandler);
             }
 
             return BeginDiscoveryAsync();
@@ -131,8 +133,8 @@ namespace SolriRio.ViewModels.Dialogs
             if (_subscribed)
             {
                 _subscribed = false;
-                _pubSubPipeClient.MetaPubSub.Unsubscribe<RangingDongleCandidatesChangedMessage>(OnCandidatesChanged);
-                _pubSubPipeClient.MetaPubSub.Unsubscribe<RangingDonglePairProgressMessage>(OnPairProgress);
+                _pubSubPipeClient.MetaPubSub.Unsubscribe(_candidatesHandler);
+                _pubSubPipeClient.MetaPubSub.Unsubscribe(_pairProgressHandler);
             }
 
             await StopDiscoveryAsync();
@@ -192,7 +194,7 @@ namespace SolriRio.ViewModels.Dialogs
                 _logger.LogWarning(ex, "Starting dongle discovery failed.");
                 // A failed or timed-out request falls to the default branch and shows the
                 // discovery-failed message.
-                start = RangingDongleDiscoveryStart.NotAvailable;
+                start = RangingDongleDiscoveryStart.Failed;
             }
 
             switch (start)
@@ -334,11 +336,11 @@ namespace SolriRio.ViewModels.Dialogs
 
                 switch (message.Stage)
                 {
-                    case RangingDonglePairStage.ButtonPrompt:
+                    case RangingDonglePairStage.Pending:
                         IsWaitingForButton = true;
                         PairingMessage = Format("AddDongleDevice_Pairing_Message", displayName);
                         break;
-                    case RangingDonglePairStage.Completed:
+                    case RangingDonglePairStage.Paired:
                         OutcomeMessage = Format("AddDongleDevice_Paired_Message", displayName);
                         Step = AddDongleDeviceStep.Paired;
                         break;
