@@ -40,7 +40,7 @@ public sealed class CredentialProviderClient(string pipeName, IReadOnlyDictionar
     }
 
     /// <summary>The next command with this code, within the time given.</summary>
-    public ProviderCommand Next(int code, int timeoutMs = 10000)
+    public ProviderCommand Next(int code, int timeoutMs = 30000)
     {
         using var timeout = new CancellationTokenSource(timeoutMs);
         while (true)

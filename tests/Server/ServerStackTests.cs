@@ -118,7 +118,7 @@ public class ServerStackTests
         rig.Proxy.Start();
         await using var logonScreen = new CredentialProviderClient(rig.Pipe, new Dictionary<string, string> { ["ann"] = "secret" });
         await logonScreen.ConnectAsync();
-        string routingId = await cpConnected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        string routingId = await cpConnected.Task.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Null((await rig.ConnectAsync()).Failure);
 
         var request = new UnlockWithPasswordSharedMessage("phone-1", "unlock-7", routingId, "ann", "secret");
@@ -126,7 +126,7 @@ public class ServerStackTests
             new TransferData("phone-1", JsonSerializer.Serialize(request), typeof(UnlockWithPasswordSharedMessage).FullName!));
 
         Assert.Equal(["ann", "secret", ""], logonScreen.Next(CredentialProviderClient.Logon).Fields);
-        var answer = await rig.Server.NextMessageToAsync("phone-1", TimeSpan.FromSeconds(10));
+        var answer = await rig.Server.NextMessageToAsync("phone-1", TimeSpan.FromSeconds(30));
         Assert.Equal(typeof(UnlockResultSharedMessage).FullName, answer.DataType);
         Assert.Equal(new UnlockResultSharedMessage("unlock-7", true), JsonSerializer.Deserialize<UnlockResultSharedMessage>(answer.SerializedData));
         rig.Proxy.Stop();

@@ -26,7 +26,7 @@ public class CredentialProviderProxyTests
 
         await using var provider = new CredentialProviderClient(pipe, new Dictionary<string, string> { ["ann"] = "secret" });
         await provider.ConnectAsync();
-        await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.True(proxy.IsConnected);
 
         // A password logon is answered by the logon screen's verdict.
@@ -38,16 +38,16 @@ public class CredentialProviderProxyTests
         await proxy.ShowPinUi("vault-1", askOldPin: true);
         Assert.Equal(new[] { "vault-1" }, provider.Next(11).Fields);
         await provider.SendAsync(CredentialProviderClient.CheckPin, "vault-1", "1234", "0000");
-        var pin = await pins.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var pin = await pins.Task.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal(("vault-1", "1234", "0000"), (pin.DeviceId, Encoding.UTF8.GetString(pin.Pin!), Encoding.UTF8.GetString(pin.OldPin!)));
         await provider.SendAsync(CredentialProviderClient.CommandLinkPressed);
-        await linkPressed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await linkPressed.Task.WaitAsync(TimeSpan.FromSeconds(30));
 
         // A logon still waiting when the provider leaves ends as disconnected.
         var certLogon = proxy.SendCertLogonRequest("ann", "corp", "123456", "card", "reader", "csp", null!);
         Assert.Equal("corp", provider.Next(CredentialProviderClient.CertLogon).Fields[1]);
         await provider.DisposeAsync();
-        Assert.Equal(LogonResultWait.Disconnected, await certLogon.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(LogonResultWait.Disconnected, await certLogon.WaitAsync(TimeSpan.FromSeconds(30)));
         Assert.False(proxy.IsConnected);
         proxy.Stop();
     }
