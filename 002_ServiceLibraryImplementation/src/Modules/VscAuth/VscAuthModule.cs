@@ -151,7 +151,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                         return;
                     }
 
-                    if (_workstationHelper.GetSessionName(_workstationHelper.GetSessionId()) != msg.UserName)
+                    if (_workstationHelper.GetConsoleSessionId() is not uint consoleSessionId || _workstationHelper.GetSessionName(consoleSessionId) != msg.UserName)
                     {
                         _log.LogError("Current session user name doesn't match main user name specified for PLA");
                         errorCode = VscProvisioningErrorCode.InvalidUsername;
@@ -218,7 +218,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                         byte[] adminKey = GetRandomAdminKey();
                         byte[] pin = GetRandomPin();
 
-                        await PublishProvisioningStatusChange(msg.UserName, VscProvisioningStatus.CreatingSmartcard);
+                        await PublishProvisioningStatusChange(msg.UserName, VscProvisioningStatus.Enrolling);
                         _log.LogInformation("Creating VSC: " + vscNameStr);
 
                         creationResult = await CreateSmartcard(vscNameStr, adminKey, pin);
@@ -236,7 +236,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                         var readerName = vscList.First(vsc => vsc.DeviceId == creationResult.VscInstanceId).ReaderName;
 
                         _log.LogInformation("Enrolling VSC certificate");
-                        await PublishProvisioningStatusChange(msg.UserName, VscProvisioningStatus.EnrollingCertificate);
+                        await PublishProvisioningStatusChange(msg.UserName, VscProvisioningStatus.RequestingCertificate);
 
                         var proc = new EnrollCertificateProc(_metaPubSub, _log);
                         await proc.Run(msg.UserName, msg.CspName, readerName, Encoding.ASCII.GetString(pin), msg.CertificateTemplateId, msg.CertificateConfig, 120_000);
@@ -279,7 +279,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                     {
                         _log.LogError(e, "Certificate Enrollment Exception while Provisioning Passwordless Authorization");
                         errorCode = VscProvisioningErrorCode.CertEnrollmentFailed;
-                        if (e.ErrorCode == EnrollCertificateErrorCode._ERROR &&
+                        if (e.ErrorCode == EnrollCertificateErrorCode.UnknownError &&
                             !string.IsNullOrEmpty(e.ErrorMessage))
                             errorMessage = string.Format(TranslationSource.Instance["PasswordlethAuth.Error.CertEnrollmentFailed"], e.ErrorMessage);
                         else
@@ -441,7 +441,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                         byte[] adminKey = GetRandomAdminKey();
                         byte[] pin = GetRandomPin();
 
-                        await PublishProvisioningStatusChange(msg.UserName, VscProvisioningStatus.CreatingSmartcard);
+                        await PublishProvisioningStatusChange(msg.UserName, VscProvisioningStatus.Enrolling);
                         _log.LogInformation("Creating VSC: " + vscNameStr);
 
                         creationResult = await CreateSmartcard(vscNameStr, adminKey, pin);
@@ -457,7 +457,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                         var vscList = _vscManager.GetVscList();
                         var readerName = vscList.First(vsc => vsc.DeviceId == creationResult.VscInstanceId).ReaderName;
 
-                        await PublishProvisioningStatusChange(msg.UserName, VscProvisioningStatus.EnrollingCertificate);
+                        await PublishProvisioningStatusChange(msg.UserName, VscProvisioningStatus.RequestingCertificate);
                         _log.LogInformation("Creating CSR");
                         var createCsrProc = new CreateEntraIdLogonCSRProc(_metaPubSub, _log);
                         var csr = await createCsrProc.Run(msg.UserName, msg.CspName, readerName, Encoding.ASCII.GetString(pin), 120_000);
@@ -520,7 +520,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                     {
                         _log.LogError(e, "Certificate Enrollment Exception while Provisioning Passwordless Authorization");
                         errorCode = VscProvisioningErrorCode.CertEnrollmentFailed;
-                        if (e.ErrorCode == EnrollCertificateErrorCode._ERROR
+                        if (e.ErrorCode == EnrollCertificateErrorCode.UnknownError
                             && !string.IsNullOrEmpty(e.ErrorMessage))
                         {
                             errorMessage = string.Format(TranslationSource.Instance["PasswordlethAuth.Error.CertEnrollmentFailed"], e.ErrorMessage);
@@ -833,7 +833,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                         return;
                     }
 
-                    if (_workstationHelper.GetSessionName(_workstationHelper.GetSessionId()) != pair.UserName)
+                    if (_workstationHelper.GetConsoleSessionId() is not uint consoleSessionId || _workstationHelper.GetSessionName(consoleSessionId) != pair.UserName)
                     {
                         _log.LogError("Current session user name doesn't match main user name specified for PLA");
                         errorCode = VscRenewErrorCode.InvalidUsername;
@@ -863,7 +863,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                 {
                     _log.LogError(e, "Certificate enrollment exception while renewing Vsc auth");
                     errorCode = VscRenewErrorCode.CertEnrollmentFailed;
-                    if (e.ErrorCode == EnrollCertificateErrorCode._ERROR
+                    if (e.ErrorCode == EnrollCertificateErrorCode.UnknownError
                         && !string.IsNullOrEmpty(e.ErrorMessage))
                     {
                         errorMessage = string.Format(TranslationSource.Instance["PasswordlethAuth.Error.CertEnrollmentFailed"], e.ErrorMessage);
@@ -980,7 +980,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                 {
                     _log.LogError(e, "Certificate enrollment exception while renewing Vsc auth");
                     errorCode = VscRenewErrorCode.CertEnrollmentFailed;
-                    if (e.ErrorCode == EnrollCertificateErrorCode._ERROR
+                    if (e.ErrorCode == EnrollCertificateErrorCode.UnknownError
                         && !string.IsNullOrEmpty(e.ErrorMessage))
                     {
                         errorMessage = string.Format(TranslationSource.Instance["PasswordlethAuth.Error.CertEnrollmentFailed"], e.ErrorMessage);

@@ -42,18 +42,18 @@ internal sealed class EnrollCertificateProc
             if (reply.ErrorCode == SolriRio.Common.Enums.EnrollCertificateErrorCode.COMError)
                 throw new CertificateEnrollmentCOMException(reply.COMErrorCode);
 
-            if (reply.ErrorCode != SolriRio.Common.Enums.EnrollCertificateErrorCode.Success)
+            if (reply.ErrorCode != SolriRio.Common.Enums.EnrollCertificateErrorCode.Ok)
                 throw new CertificateEnrollmentException(reply.ErrorCode, reply.ErrorMessage);
         }
         catch (NoSubscribersException ex)
         {
             _log.LogError(ex, "NoSubscribersException happend while enrolling certificate procedure");
-            throw new CertificateEnrollmentException(SolriRio.Common.Enums.EnrollCertificateErrorCode.DesktopHelperNotRunning);
+            throw new CertificateEnrollmentException(SolriRio.Common.Enums.EnrollCertificateErrorCode.EnrollerUnavailable);
         }
         catch (TimeoutException ex)
         {
             _log.LogError(ex, "TimeoutException happend while enrolling certificate procedure");
-            throw new CertificateEnrollmentException(SolriRio.Common.Enums.EnrollCertificateErrorCode.OperationTimeout);
+            throw new CertificateEnrollmentException(SolriRio.Common.Enums.EnrollCertificateErrorCode.EnrollerTimeout);
         }
     }
 }

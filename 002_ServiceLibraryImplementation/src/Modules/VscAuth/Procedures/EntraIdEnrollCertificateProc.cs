@@ -58,19 +58,19 @@ internal sealed class EntraIdEnrollCertificateProc
             }
 
             // This also covers a non-COM error that arrives on the retry.
-            if (reply.ErrorCode != EnrollCertificateErrorCode.Success)
+            if (reply.ErrorCode != EnrollCertificateErrorCode.Ok)
                 throw new CertificateEnrollmentException(reply.ErrorCode);
         }
         catch (NoSubscribersException ex)
         {
             _log.LogError(ex, "No subscribers exception while Entra Id Enroll Certificate Proc");
             // Operation failed: Desktop helper not running
-            throw new CertificateEnrollmentException(EnrollCertificateErrorCode.DesktopHelperNotRunning);
+            throw new CertificateEnrollmentException(EnrollCertificateErrorCode.EnrollerUnavailable);
         }
         catch (TimeoutException ex)
         {
             _log.LogError(ex, "Time out exception while Entra Id Enroll Certificate Proc");
-            throw new CertificateEnrollmentException(EnrollCertificateErrorCode.OperationTimeout);
+            throw new CertificateEnrollmentException(EnrollCertificateErrorCode.EnrollerTimeout);
         }
     }
 }

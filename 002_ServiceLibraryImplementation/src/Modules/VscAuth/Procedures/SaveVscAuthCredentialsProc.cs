@@ -47,7 +47,7 @@ internal sealed class SaveVscAuthCredentialsProc
 
             // Any code other than Success is raised as CredentialsSavingException carrying that
             // code.
-            if (reply.ErrorCode != CredentialsSavingErrorCode.Success)
+            if (reply.ErrorCode != CredentialsSavingErrorCode.Ok)
                 throw new CredentialsSavingException(reply.ErrorCode);
         }
         catch (NoSubscribersException ex)
