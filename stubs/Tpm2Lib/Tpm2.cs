@@ -38,7 +38,7 @@ namespace Tpm2Lib
                 throw Fault(TpmRc.Initialize);
             _device.Started = true;
             return 0;
-        });
+        }, started: false);
 
         public void DictionaryAttackLockReset(TpmHandle lockHandle) => Run(() =>
         {
@@ -178,11 +178,11 @@ namespace Tpm2Lib
 
         public void Dispose() => _device.PowerCycle();
 
-        T Run<T>(Func<T> command)
+        T Run<T>(Func<T> command, bool started = true)
         {
             try
             {
-                if (!_device.Started)
+                if (started && !_device.Started)
                     throw Fault(TpmRc.Initialize);
                 T result = command();
                 _lastResponseCode = TpmRc.Success;

@@ -1,8 +1,4 @@
-using SolriRio.Common.RegistryUtils;
-using SolriRio.Common.RegistryUtils.Values;
-using Microsoft.Win32;
 using ServiceLibrary.Implementation.Security.Tpm;
-using System.Collections.Generic;
 using Tpm2Lib;
 
 namespace ServiceLibrary.Implementation.Modules.VscAuth
@@ -12,15 +8,17 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
         private const uint PrimaryKeyPersistentHandle = 7783900u;
 
         private readonly Security.Tpm.ITpmDeviceFactory _tpmDeviceFactory;
+        private readonly IPrimaryKeyHandleStore _handleStore;
 
-        public TpmPrimaryKeyManager(Security.Tpm.ITpmDeviceFactory tpmDeviceFactory)
+        public TpmPrimaryKeyManager(Security.Tpm.ITpmDeviceFactory tpmDeviceFactory, IPrimaryKeyHandleStore handleStore)
         {
             _tpmDeviceFactory = tpmDeviceFactory;
+            _handleStore = handleStore;
         }
 
         public TpmHandle GetPrimaryKeyHandle()
         {
-            uint savedPrimaryKeyHandle = ReadPrimaryKeyHandleFromRegistry();
+            uint savedPrimaryKeyHandle = _handleStore.ReadPrimaryKeyHandle();
 
             // Zero means no saved key, either because none was created or because DeletePrimaryKey
             // cleared it.
@@ -51,7 +49,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
 
                     try
                     {
-                        SavePrimaryKeyHandleToRegistry(savedKeyHandle.handle);
+                        _handleStore.SavePrimaryKeyHandle(savedKeyHandle.handle);
                     }
                     catch
                     {
@@ -78,36 +76,8 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                 tpmSession.RemoveFromNVMemory(primaryKeyHandle);
                 // The registry is cleared only after the chip copy is removed, so a failed removal
                 // leaves the saved handle in place.
-                SavePrimaryKeyHandleToRegistry(0);
+                _handleStore.SavePrimaryKeyHandle(0);
             }
-        }
-
-        private void SavePrimaryKeyHandleToRegistry(uint handle)
-        {
-            RegistryKey rootKey = ApplicationRegistryRoot.GetRootRegistryKey(true);
-
-            if (rootKey is null)
-                throw new KeyNotFoundException(
-                    $"Couldn't find root registry key. ({ApplicationRegistryRoot.RootKeyPath})");
-
-            // The uint is stored as a signed int, so handles with the top bit set are written as
-            // negative numbers and recovered by the cast when read.
-            new RegTpmRootKeyHandle().SetValue(rootKey, (int)handle);
-        }
-
-        private uint ReadPrimaryKeyHandleFromRegistry()
-        {
-            RegistryKey rootKey = ApplicationRegistryRoot.GetRootRegistryKey(false);
-
-            if (rootKey is null)
-                throw new KeyNotFoundException(
-                    $"Couldn't find root registry key. ({ApplicationRegistryRoot.RootKeyPath})");
-
-            new RegTpmRootKeyHandle().TryGetValue(rootKey, out int handle);
-            // The handle is stored as an int, so the cast back to uint restores any handle above
-            // int.MaxValue. A missing value leaves 0, which GetPrimaryKeyHandle treats as "no
-            // key".
-            return (uint)handle;
         }
     }
 }

@@ -62,6 +62,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                              MobileLogonCurtainLifter curtainLifter,
                              ISettingsManager<PasswordlessAuthSettings> plaSettingsManager,
                              ISettingsManager<TpmSettings> tpmSettingsManager,
+                             IPrimaryKeyHandleStore primaryKeyHandleStore,
                              IServiceProperties serviceProperties,
                              VscAuthModuleConfiguration configuration,
                              CredentialProviderProxy credentialProviderProxy,
@@ -82,7 +83,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
             _provisioningTokenProvider = new ProvisioningTokenProvider();
 
             _tpmDeviceFactory = new TpmDeviceFactoryPicker(tpmSettingsManager);
-            _tpmPrimaryKeyManager = new TpmPrimaryKeyManager(_tpmDeviceFactory);
+            _tpmPrimaryKeyManager = new TpmPrimaryKeyManager(_tpmDeviceFactory, primaryKeyHandleStore);
 
             _offlineAuthDataManager = new OfflineAuthDataManager(configuration.OfflineDataStoragePath, plaSettingsManager,fileSerializer, _tpmPrimaryKeyManager, _tpmDeviceFactory);
 
