@@ -1,0 +1,78 @@
+using Meta.Lib.Modules.PubSub;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Win32;
+using ServiceLibrary.Implementation.Modules.Audit;
+using ServiceLibrary.Implementation.Modules.ClientUi;
+using ServiceLibrary.Implementation.Modules.CredentialProvider;
+using ServiceLibrary.Implementation.Modules.PowerMonitoring;
+using ServiceLibrary.Implementation.Modules.RemoteAuth;
+using ServiceLibrary.Implementation.Modules.Server;
+using ServiceLibrary.Implementation.Modules.VscAuth;
+using ServiceLibrary.Implementation.Resources;
+using ServiceLibrary.Implementation.Settings;
+using ServiceLibrary.Implementation.Settings.Registry;
+using ServiceLibrary.Implementation.WorkstationSession;
+using SolriRio.Common.Localize;
+using SolriRio.Common.Modules.ServiceProperties;
+using SolriRio.Common.Settings;
+
+namespace ServiceLibrary.Implementation
+{
+    /// <summary>
+    /// Creates and starts the service's modules, in the order their dependencies need; Build returns
+    /// once everything runs on its own.
+    /// </summary>
+    public sealed class ValvavanServiceBuilder
+    {
+        private readonly IServiceProvider _services;
+        private readonly ILogger<ValvavanServiceBuilder> _logger;
+
+        public ValvavanServiceBuilder(IServiceProvider serviceProvider)
+        {
+            _services = serviceProvider;
+            _logger = serviceProvider.GetRequiredService<ILogger<ValvavanServiceBuilder>>();
+        }
+
+        /// <summary>Registry defaults, the data folder, the settings and the service's strings.</summary>
+        public void PreBuild()
+        {
+            RegistryFirmwareReleaseStageSetting.EnsureDefaultValue(_logger);
+            RegistryAppModeSetting.EnsureDefaultValue(ApplicationRegistryRootKey(), _logger);
+            Directory.CreateDirectory(ServiceLibraryExtensions.DataFolder);
+            _services.GetRequiredService<ISettingsManager<ServiceSettings>>().LoadSettings();
+            _services.GetRequiredService<ISettingsManager<ProximitySettings>>().LoadSettings();
+            _services.GetRequiredService<ISettingsManager<PasswordlessAuthSettings>>().LoadSettings();
+            _services.GetRequiredService<ISettingsManager<TpmSettings>>().LoadSettings();
+            TranslationSource.SetResourceManagers([Strings.ResourceManager]);
+        }
+
+        public void Build()
+        {
+            Start<IServicePropertiesProvider>();
+            Start<IConsoleSessionMonitor>();
+            Start<IWorkstationLocker>();
+            var credentialProvider = Start<CredentialProviderProxy>();
+            Start<ICredentialProviderConnectionMonitor>();
+            Start<IClientUiProxyManager>();
+            Start<ServerCommunicationModule>();
+            Start<AuditModule>();
+            Start<RemoteAuthModule>();
+            Start<VscAuthModule>();
+            Start<PowerMonitoringModule>().Start();
+            Start<Modules.AssemblyVersionLogger.AssemblyVersionLoggerModule>();
+            // Last, so every subscriber exists before the logon screen can talk.
+            credentialProvider.Start();
+            _logger.LogInformation("Credential provider pipe {PipeName} is open.", CredentialProviderProxy.PipeName);
+        }
+
+        private T Start<T>() where T : notnull
+        {
+            var module = _services.GetRequiredService<T>();
+            _logger.LogInformation("{Module} started.", module.GetType().Name);
+            return module;
+        }
+
+        private RegistryKey ApplicationRegistryRootKey() => _services.GetRequiredService<RegistryKey>();
+    }
+}
