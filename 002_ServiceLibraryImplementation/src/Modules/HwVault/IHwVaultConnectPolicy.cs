@@ -1,5 +1,4 @@
 using ZALNELIO.FwUpdate;
-using SolriRio.Common.Interfaces;
 
 namespace ServiceLibrary.Implementation.Modules.HwVault;
 

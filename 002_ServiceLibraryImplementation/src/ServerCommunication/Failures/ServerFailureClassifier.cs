@@ -22,19 +22,19 @@ namespace ServiceLibrary.Implementation.ServerCommunication.Failures
             if (exception is HttpRequestException httpRequestException)
             {
                 return httpRequestException.StatusCode != HttpStatusCode.Unauthorized
-                    ? ServerFailure.Network
-                    : ServerFailure.AuthenticationFailed;
+                    ? ServerFailure.NetworkUnavailable
+                    : ServerFailure.NotAuthorized;
             }
 
             // When a connection state is supplied it wins over the exception type, and every state
-            // not listed maps to ServiceOffline.
+            // not listed maps to ServerUnavailable.
             if (connectionState.HasValue)
             {
                 return connectionState.Value switch
                 {
-                    ConnectionState.NotApproved => ServerFailure.WorkstationNotApproved,
-                    ConnectionState.NotAuthorized => ServerFailure.AuthenticationFailed,
-                    _ => ServerFailure.ServiceOffline,
+                    ConnectionState.NotApproved => ServerFailure.NotApproved,
+                    ConnectionState.NotAuthorized => ServerFailure.NotAuthorized,
+                    _ => ServerFailure.ServerUnavailable,
                 };
             }
 
@@ -42,10 +42,10 @@ namespace ServiceLibrary.Implementation.ServerCommunication.Failures
             // ServerActionException falls through to Unknown.
             return exception switch
             {
-                ServerActionException { ErrorCode: "workstation_not_approved" } => ServerFailure.WorkstationNotApproved,
-                WebApiRequestFailedException => ServerFailure.ServiceOffline,
-                TimeoutException => ServerFailure.ServiceOffline,
-                _ => ServerFailure.Unknown,
+                ServerActionException { ErrorCode: "workstation_not_approved" } => ServerFailure.NotApproved,
+                WebApiRequestFailedException => ServerFailure.ServerUnavailable,
+                TimeoutException => ServerFailure.ServerUnavailable,
+                _ => ServerFailure.Unexpected,
             };
         }
     }

@@ -1,13 +1,9 @@
 using System.Net.NetworkInformation;
 using ZALNELIO.SDK.Client.Device;
-using SolriRio.Common.WinAPI;
 using Meta.Lib.Modules.PubSub;
 using Microsoft.Extensions.Logging;
 using ServiceLibrary.Implementation.Modules.Audit;
 using ServiceLibrary.Implementation.Modules.ClientUi;
-using ServiceLibrary.Implementation.Modules.Services.Commands;
-using ServiceLibrary.Implementation.Modules.Services.Events;
-using ServiceLibrary.Implementation.Modules.Services.Messages;
 using ServiceLibrary.Implementation.ServerCommunication;
 using ServiceLibrary.Implementation.ServerCommunication.Authentication;
 

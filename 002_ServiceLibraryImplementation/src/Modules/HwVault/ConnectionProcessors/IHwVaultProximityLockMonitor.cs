@@ -1,17 +1,10 @@
 using System.Collections.Concurrent;
 using ZALNELIO.SDK.Client.Device;
-using SolriRio.Common.Interfaces;
 using SolriRio.Common.Utils;
-using SolriRio.Common.VaultStatusReport;
 using Meta.Lib.Modules.PubSub;
 using Microsoft.Extensions.Logging;
 using ServiceLibrary.Implementation.Modules.Audit;
-using ServiceLibrary.Implementation.Modules.Hes;
-using ServiceLibrary.Implementation.Modules.Hes.Messages;
 using ServiceLibrary.Implementation.Modules.HwVault.ConnectionWorkflow.Processors;
-using ServiceLibrary.Implementation.Modules.Services.Messages;
-using ServiceLibrary.Implementation.Modules.Settings;
-using ServiceLibrary.Implementation.ServerCommunication.HwVaultConnect;
 
 namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionProcessors;
 

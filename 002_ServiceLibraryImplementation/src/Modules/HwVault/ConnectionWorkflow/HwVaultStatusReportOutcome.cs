@@ -1,3 +1,5 @@
+using ServiceLibrary.Implementation.Modules.HwVault.ConnectionWorkflow.Processors;
+
 namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionWorkflow
 {
     /// <summary>

@@ -1,26 +1,15 @@
 using System.Collections.Concurrent;
-using DeviceDefinition.Headers;
 using ZALNELIO.SDK.Client.Device;
 using ZALNELIO.SDK.Client.Exceptions;
-using ZALNELIO.SDK.Client.Infrastructure.Connection;
-using ZALNELIO.SDK.Client.Usb;
-using ZALNELIO.SDK.Client.Usb.Exceptions;
 using SolriRio.Common.PubSubMessages;
 using SolriRio.Common.PubSubMessages.ClientUi;
 using SolriRio.Common.Utils;
 using Meta.Lib.Modules.PubSub;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using ServiceLibrary.Implementation.Extensions;
 using ServiceLibrary.Implementation.Modules.ClientUi;
-using ServiceLibrary.Implementation.Modules.Controllers.Messages;
 using ServiceLibrary.Implementation.Modules.HwVault.ConnectionWorkflow.Processors;
-using ServiceLibrary.Implementation.Modules.Hes;
-using ServiceLibrary.Implementation.Modules.Hes.Messages;
-using ServiceLibrary.Implementation.Modules.Services.Messages;
 using ServiceLibrary.Implementation.ServerCommunication;
-using ServiceLibrary.Implementation.ServerCommunication.HwVaultConnect;
-using ServiceLibrary.Implementation.ServerCommunication.Models.Request;
 
 namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionWorkflow;
 

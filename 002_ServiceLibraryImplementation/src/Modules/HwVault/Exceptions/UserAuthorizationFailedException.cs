@@ -1,4 +1,3 @@
-using ServiceLibrary.Implementation.Modules.HwVault.Common;
 
 namespace ServiceLibrary.Implementation.Modules.HwVault.Exceptions
 {

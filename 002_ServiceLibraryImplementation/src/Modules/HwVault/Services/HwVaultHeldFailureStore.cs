@@ -16,14 +16,13 @@ internal sealed class HwVaultHeldFailureStore : IHwVaultHeldFailureStore
     public event EventHandler<string>? Changed;
 
     /// <inheritdoc />
-    public HwVaultHeldFailureDto Get(string windowsDeviceId)
+    public HwVaultHeldFailureDto? Get(string windowsDeviceId)
     {
         ArgumentException.ThrowIfNullOrEmpty(windowsDeviceId);
 
         lock (_lock)
         {
-            // A missing entry returns the enum default, assumed here to be None.
-            return _failures.GetValueOrDefault(windowsDeviceId);
+            return _failures.TryGetValue(windowsDeviceId, out var failure) ? failure : null;
         }
     }
 

@@ -5,7 +5,6 @@ using SolriRio.Common.PubSubMessages;
 using SolriRio.Common.Utils;
 using Meta.Lib.Modules.PubSub;
 using Microsoft.Extensions.Logging;
-using ServiceLibrary.Implementation.Extensions;
 using ServiceLibrary.Implementation.Modules.ClientUi;
 using ServiceLibrary.Implementation.Modules.CredentialProvider;
 

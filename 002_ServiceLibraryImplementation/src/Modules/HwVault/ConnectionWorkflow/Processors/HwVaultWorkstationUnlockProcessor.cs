@@ -7,7 +7,6 @@ using ZALNELIO.SDK.Client.Device;
 using Microsoft.Extensions.Logging;
 using ServiceLibrary.Implementation.Modules.ClientUi;
 using ServiceLibrary.Implementation.Modules.CredentialProvider;
-using ServiceLibrary.Implementation.Modules.PasswordManager;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,9 +1,6 @@
 using ZALNELIO.SDK.Client.Device;
-using ZALNELIO.SDK.Client.Device.Commands.GetDeviceStatus;
 using SolriRio.Common.Utils;
-using SolriRio.Common.VaultStatusReport;
 using Microsoft.Extensions.Logging;
-using ServiceLibrary.Implementation.Modules.Hes;
 using ServiceLibrary.Implementation.ServerCommunication.Models;
 
 namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionWorkflow.Processors;

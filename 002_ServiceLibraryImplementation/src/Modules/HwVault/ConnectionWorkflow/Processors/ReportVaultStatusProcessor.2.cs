@@ -3,14 +3,8 @@ using System.Text.Json;
 using ZALNELIO.FwUpdate;
 using ZALNELIO.SDK.Client.Device;
 using SolriRio.Common.Utils;
-using SolriRio.Common.VaultStatusReport;
 using Microsoft.Extensions.Logging;
-using ServiceLibrary.Implementation.Extensions;
-using ServiceLibrary.Implementation.Modules.Hes;
-using ServiceLibrary.Implementation.Modules.Services.Messages;
 using ServiceLibrary.Implementation.ServerCommunication;
-using ServiceLibrary.Implementation.ServerCommunication.HwVaultConnect.CloudUpdate;
-using ServiceLibrary.Implementation.ServerCommunication.Models.Request;
 using ServiceLibrary.Implementation.ServerCommunication.Models.Response;
 
 namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionWorkflow.Processors;

@@ -213,9 +213,9 @@ internal sealed class RangingDongleIpcAdapter
         {
             State = state.Kind switch
             {
-                DonglePairingStateKind.NoVault => RangingDonglePairingState.NoVault,
-                DonglePairingStateKind.KnownPairedVault => RangingDonglePairingState.KnownPairedVault,
-                DonglePairingStateKind.OtherVault => RangingDonglePairingState.OtherVault,
+                DonglePairingStateKind.Unpaired => RangingDonglePairingState.NoVault,
+                DonglePairingStateKind.Paired => RangingDonglePairingState.KnownPairedVault,
+                DonglePairingStateKind.ArmedForAnotherVault => RangingDonglePairingState.OtherVault,
                 _ => RangingDonglePairingState.NoDongle,
             },
             OtherVaultName = state.OtherVaultName,

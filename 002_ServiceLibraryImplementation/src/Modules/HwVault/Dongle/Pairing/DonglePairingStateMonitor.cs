@@ -110,7 +110,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Pairing
                 // Only meaningful while another key is shown; a stale request after the state
                 // moved on does nothing.
                 if (current is null ||
-                    current.Kind != DonglePairingStateKind.OtherVault ||
+                    current.Kind != DonglePairingStateKind.ArmedForAnotherVault ||
                     current.OtherVault is not { } other ||
                     _host.Session is not { } session)
                     return false;
@@ -143,7 +143,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Pairing
 
                 // Known paired is published even when the dongle refused, since the record already
                 // names this key; the return value tells the caller.
-                SetState(new DonglePairingState(DonglePairingStateKind.KnownPairedVault, null, null));
+                SetState(new DonglePairingState(DonglePairingStateKind.Paired, null, null));
                 _host.PollNow();
                 return reply.IsOk;
             }
@@ -188,8 +188,8 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Pairing
 
                     // The verdict is set so that a later nothing-armed link in this session keeps
                     // Known paired without re-arming.
-                    _restoreResult = DonglePairingStateKind.KnownPairedVault;
-                    SetState(new DonglePairingState(DonglePairingStateKind.KnownPairedVault, null, null));
+                    _restoreResult = DonglePairingStateKind.Paired;
+                    SetState(new DonglePairingState(DonglePairingStateKind.Paired, null, null));
                     _host.PollNow();
                     return DongleUseKnownPairedVaultResult.Rearmed;
                 }
@@ -215,7 +215,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Pairing
                     _records.Delete(serial);
                 // No vault is published whether or not a record existed, so the user can add a
                 // device.
-                SetState(new DonglePairingState(DonglePairingStateKind.NoVault, null, null));
+                SetState(new DonglePairingState(DonglePairingStateKind.Unpaired, null, null));
                 _host.PollNow();
                 return DongleUseKnownPairedVaultResult.AddDevice;
             }
@@ -289,12 +289,12 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Pairing
                 // Armed for the recorded key: it is this workstation's key, however its arm came about.
                 if (other is null)
                 {
-                    SetState(new DonglePairingState(DonglePairingStateKind.KnownPairedVault, null, null));
+                    SetState(new DonglePairingState(DonglePairingStateKind.Paired, null, null));
                     return;
                 }
 
                 SetState(new DonglePairingState(
-                    DonglePairingStateKind.OtherVault, armedAddress, NameOf(armedAddress)));
+                    DonglePairingStateKind.ArmedForAnotherVault, armedAddress, NameOf(armedAddress)));
 
                 // While the choice is pending the other key is only held off; its bond and its record are kept.
                 await HoldOffAsync(session, armedAddress, record);
@@ -317,7 +317,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Pairing
         {
             if (record is null)
             {
-                SetState(new DonglePairingState(DonglePairingStateKind.NoVault, null, null));
+                SetState(new DonglePairingState(DonglePairingStateKind.Unpaired, null, null));
                 return;
             }
 
@@ -341,7 +341,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Pairing
 
             // The verdict is set before the bond query, so even when the query or the arm throws,
             // the session keeps answering No vault instead of retrying.
-            _restoreResult = DonglePairingStateKind.NoVault;
+            _restoreResult = DonglePairingStateKind.Unpaired;
 
             // A record whose key is no longer bonded to the dongle is dropped.
             IReadOnlyList<DongleAddress> bonds = await session.GetBondsAsync();
@@ -350,7 +350,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Pairing
                 _logger.LogInformation(
                     "Recorded key {Key} is no longer bonded to the dongle; dropping its record.", record.VaultAddress);
                 _records.Delete(serial);
-                SetState(new DonglePairingState(DonglePairingStateKind.NoVault, null, null));
+                SetState(new DonglePairingState(DonglePairingStateKind.Unpaired, null, null));
                 return;
             }
 
@@ -363,14 +363,14 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Pairing
             {
                 _logger.LogWarning(
                     "Dongle refused to arm {Key}: {Reply}", record.VaultAddress, reply.Line);
-                SetState(new DonglePairingState(DonglePairingStateKind.NoVault, null, null));
+                SetState(new DonglePairingState(DonglePairingStateKind.Unpaired, null, null));
                 return;
             }
 
             // The verdict is only upgraded after the dongle accepts the arm; a refusal leaves No
             // vault for the rest of the session.
-            _restoreResult = DonglePairingStateKind.KnownPairedVault;
-            SetState(new DonglePairingState(DonglePairingStateKind.KnownPairedVault, null, null));
+            _restoreResult = DonglePairingStateKind.Paired;
+            SetState(new DonglePairingState(DonglePairingStateKind.Paired, null, null));
 
             _host.PollNow();
         }
@@ -556,7 +556,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Pairing
                 // The name is recorded under the same lock that publishes the state, so a name
                 // seen between classification and SetState is still picked up by NameOf.
                 _advertisedNames[address] = name;
-                if (_current is { Kind: DonglePairingStateKind.OtherVault, OtherVault: { } shown } &&
+                if (_current is { Kind: DonglePairingStateKind.ArmedForAnotherVault, OtherVault: { } shown } &&
                     shown.Value == address)
                 {
                     endScan = true;

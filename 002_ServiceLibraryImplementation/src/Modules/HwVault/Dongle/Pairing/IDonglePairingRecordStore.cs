@@ -15,8 +15,8 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Pairing
         /// </summary>
         event EventHandler Changed;
 
-        DonglePairingRecord Get(string dongleSerial);
+        DonglePairingRecord? Get(string? dongleSerial);
         void Save(DonglePairingRecord record);
-        void Delete(string dongleSerial);
+        void Delete(string? dongleSerial);
     }
 }

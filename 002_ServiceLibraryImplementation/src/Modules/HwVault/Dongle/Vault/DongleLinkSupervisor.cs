@@ -193,7 +193,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Vault
             // second ranging call here would race its push handshake, and while
             // pairing is open the arm belongs to the pairing monitor, which would
             // end a verification that is waiting for tap two.
-            if (status.Armed is not null && _pairingState.Current.Kind != DonglePairingStateKind.OtherVault)
+            if (status.Armed is not null && _pairingState.Current.Kind != DonglePairingStateKind.ArmedForAnotherVault)
             {
                 reply = await session.ResumeAutoconnectAsync(CancellationToken.None);
                 if (!reply.IsOk)

@@ -1,8 +1,14 @@
 using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Pairing;
 using System;
+using ZALNELIO.SDK.Client.Connection.Dongle.Protocol;
 
 namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Vault
 {
+    /// <summary>
+    /// The dongle peer the service is told about as a vault.
+    /// </summary>
+    internal sealed record DongleTrackedVault(string VaultId, DongleAddress Address, string Name);
+
     /// <summary>
     /// What the seam knows of the single ranging vault it tracks, which the desktop reaches for the
     /// tray and for telling a vault the seam holds from one Windows does
