@@ -530,8 +530,8 @@ namespace ServiceLibrary.Implementation.Modules.ClientPipe
                     PinMinLength = hwVaultDevice != null
                         ? ResolvePinMinLength(hwVaultDevice)
                         : existing.PinMinLength,
-                    OwnerName = hwVaultDevice?.GetUserProperty("IXRENO_OwnerName") ?? existing.OwnerName,
-                    OwnerEmail = hwVaultDevice?.GetUserProperty("IXRENO_OwnerEmail") ?? existing.OwnerEmail,
+                    OwnerName = hwVaultDevice?.GetUserProperty(HwVaultUserProperties.OwnerName) ?? existing.OwnerName,
+                    OwnerEmail = hwVaultDevice?.GetUserProperty(HwVaultUserProperties.OwnerEmail) ?? existing.OwnerEmail,
                     // Carry the firmware offer forward.
                     AvailableFirmwareVersion = existing.AvailableFirmwareVersion,
                     AvailableFirmwareId = existing.AvailableFirmwareId,
@@ -618,8 +618,8 @@ namespace ServiceLibrary.Implementation.Modules.ClientPipe
                 DeviceTimeUtc = hwVaultDevice.DeviceTimeUtc,
                 RemainingPinAttemptsTotal = hwVaultDevice.RemainingPinAttemptsTotal,
                 PinMinLength = ResolvePinMinLength(hwVaultDevice),
-                OwnerName = hwVaultDevice.GetUserProperty("IXRENO_OwnerName"),
-                OwnerEmail = hwVaultDevice.GetUserProperty("IXRENO_OwnerEmail"),
+                OwnerName = hwVaultDevice.GetUserProperty(HwVaultUserProperties.OwnerName),
+                OwnerEmail = hwVaultDevice.GetUserProperty(HwVaultUserProperties.OwnerEmail),
                 // Firmware offer is not live device state: it is carried forward from the catalog.
                 AvailableFirmwareVersion = existing?.AvailableFirmwareVersion,
                 AvailableFirmwareId = existing?.AvailableFirmwareId,

@@ -12,8 +12,8 @@ namespace ServiceLibrary.Implementation.Modules.HwVault;
 
 /// <summary>
 /// The lock-triggered status report: with a vault session held, watches each vault's authentication
-/// state and reports the lock the moment the vault transitions into <see cref="AuthState.Locked"/> or
-/// <see cref="AuthState.SystemLocked"/>, instead of waiting for the next connection.
+/// state and reports the lock the moment the vault transitions into <see cref="AuthState.BootLocked"/> or
+/// <see cref="AuthState.FullLocked"/>, instead of waiting for the next connection.
 ///
 /// <para>
 /// A session only reports a transition once its connect-time status report has been marked on it.
@@ -29,7 +29,7 @@ internal sealed class HwVaultLockReportMonitor : IHwVaultLockReportMonitor
     /// The marker is read here but set elsewhere; until it equals MarkerValue a session's lock
     /// transitions are not reported.
     /// </summary>
-    private const string ConnectTimeStatusReportedProperty = "IXRENO_ConnectTimeStatusReported";
+    private const string ConnectTimeStatusReportedProperty = HwVaultUserProperties.ConnectTimeStatusReported;
     private const string MarkerValue = "1";
 
     private readonly IHwVaultManager _hwVaultManager;
@@ -178,7 +178,7 @@ internal sealed class HwVaultLockReportMonitor : IHwVaultLockReportMonitor
             return;
         }
 
-        // Only an unlocked to locked step counts; Locked to SystemLocked is not a new lock and is
+        // Only an unlocked to locked step counts; BootLocked to FullLocked is not a new lock and is
         // not reported.
         if (!IsLockTransition(e.Previous.Auth, e.Current.Auth))
         {
@@ -233,5 +233,5 @@ internal sealed class HwVaultLockReportMonitor : IHwVaultLockReportMonitor
         => !IsLocked(previous) && IsLocked(current);
 
     private static bool IsLocked(AuthState state)
-        => state is AuthState.Locked or AuthState.SystemLocked;
+        => state is AuthState.BootLocked or AuthState.FullLocked;
 }

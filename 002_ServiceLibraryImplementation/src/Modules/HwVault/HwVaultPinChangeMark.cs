@@ -11,7 +11,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault;
 /// </summary>
 internal static class HwVaultPinChangeMark
 {
-    private const string PinChangeRequiredProperty = "IXRENO_PinChangeRequired";
+    private const string PinChangeRequiredProperty = HwVaultUserProperties.PinChangeRequired;
     private const string MarkedValue = "1";
 
     public static bool IsSet(IHwVaultDevice device)

@@ -12,7 +12,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault;
 
 /// <summary>
 /// Watches each connected vault's authorized session: while the vault reports
-/// <see cref="AuthState.Authorized"/>, the session is checked with a device-info request every
+/// <see cref="AuthState.Authenticated"/>, the session is checked with a device-info request every
 /// <see cref="PollInterval"/>, so a session that ends inside the device is noticed. The watch stops
 /// when the vault leaves the authorized state or disconnects.
 /// </summary>
@@ -117,7 +117,7 @@ internal sealed class HwVaultSessionExpiryMonitor : IHwVaultSessionExpiryMonitor
         }
 
         // A vault that connects with an authorized session is watched right away.
-        if (device.CurrentAuth.Auth == AuthState.Authorized)
+        if (device.CurrentAuth.Auth == AuthState.Authenticated)
         {
             // Checked outside the lock; StartSchedule re-checks the session is still registered.
             StartSchedule(device);
@@ -150,11 +150,11 @@ internal sealed class HwVaultSessionExpiryMonitor : IHwVaultSessionExpiryMonitor
             return;
         }
 
-        if (e.Current.Auth == AuthState.Authorized)
+        if (e.Current.Auth == AuthState.Authenticated)
         {
-            // A repeated Authorized report does not restart the schedule, so the 30 s cadence is
+            // A repeated Authenticated report does not restart the schedule, so the 30 s cadence is
             // not reset.
-            if (e.Previous.Auth != AuthState.Authorized)
+            if (e.Previous.Auth != AuthState.Authenticated)
             {
                 StartSchedule(device);
             }

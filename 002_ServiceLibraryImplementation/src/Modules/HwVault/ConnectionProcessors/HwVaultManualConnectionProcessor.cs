@@ -196,7 +196,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionProcessors
                 _logger.LogInformation("Manual connection for {HwVault} declined: another trigger is in flight.",
                     deviceId is null ? "(any)" : _hwVaultManager.GetVaultId(deviceId));
                 cts.Dispose();
-                await ReportOutcomeAsync(HwVaultManualConnectionOutcome.Busy, deviceId);
+                await ReportOutcomeAsync(HwVaultManualConnectionOutcome.Dropped, deviceId);
                 return;
             }
 
@@ -224,13 +224,13 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionProcessors
             {
                 _logger.LogInformation("Manual connection for {HwVault} was superseded by a newer request.",
                     deviceId is null ? "(any)" : _hwVaultManager.GetVaultId(deviceId));
-                end = new TriggerEnd(HwVaultManualConnectionOutcome.Busy);
+                end = new TriggerEnd(HwVaultManualConnectionOutcome.Dropped);
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Manual connection for {HwVault} threw.",
                     deviceId is null ? "(any)" : _hwVaultManager.GetVaultId(deviceId));
-                end = new TriggerEnd(HwVaultManualConnectionOutcome.RunFailed, HwVaultPreRunFailure.Failed);
+                end = new TriggerEnd(HwVaultManualConnectionOutcome.Failed, HwVaultPreRunFailure.Failed);
             }
             finally
             {
@@ -311,7 +311,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionProcessors
                         _logger.LogInformation("Manual connection: {HwVault} runs firmware whose device information cannot be read.",
                             _hwVaultManager.GetVaultId(deviceId));
                         await _clientUi.SendNotificationAsync(string.Empty, 2);
-                        return new TriggerEnd(HwVaultManualConnectionOutcome.UnsupportedDevice);
+                        return new TriggerEnd(HwVaultManualConnectionOutcome.Unsupported);
                 }
             }
 
@@ -345,11 +345,11 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionProcessors
                         activateProximityLock);
                 case ProximityVerdict.OutOfRange:
                     // Samples were seen, but none came within the threshold.
-                    return new TriggerEnd(HwVaultManualConnectionOutcome.OutOfRange, HwVaultPreRunFailure.Failed);
+                    return new TriggerEnd(HwVaultManualConnectionOutcome.TooFar, HwVaultPreRunFailure.Failed);
                 default:
                     // No distance reading arrived, so the range is unknown and
                     // no unlock is attempted.
-                    return new TriggerEnd(HwVaultManualConnectionOutcome.RunFailed, HwVaultPreRunFailure.Failed);
+                    return new TriggerEnd(HwVaultManualConnectionOutcome.Failed, HwVaultPreRunFailure.Failed);
             }
         }
 
@@ -464,9 +464,9 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionProcessors
             var r = await _unlockTrigger.TryUnlockAsync(deviceId, activateProximityLock, cause, CancellationToken.None);
             return r switch
             {
-                HwVaultUnlockAttemptResult.Succeeded => new TriggerEnd(HwVaultManualConnectionOutcome.Completed, PreRunFailure: null),
-                HwVaultUnlockAttemptResult.RunFailed => new TriggerEnd(HwVaultManualConnectionOutcome.RunFailed),
-                _ => new TriggerEnd(HwVaultManualConnectionOutcome.RunFailed, HwVaultPreRunFailure.Failed, deviceId),
+                HwVaultUnlockAttemptResult.Succeeded => new TriggerEnd(HwVaultManualConnectionOutcome.Succeeded, PreRunFailure: null),
+                HwVaultUnlockAttemptResult.RunFailed => new TriggerEnd(HwVaultManualConnectionOutcome.Failed),
+                _ => new TriggerEnd(HwVaultManualConnectionOutcome.Failed, HwVaultPreRunFailure.Failed, deviceId),
             };
         }
 

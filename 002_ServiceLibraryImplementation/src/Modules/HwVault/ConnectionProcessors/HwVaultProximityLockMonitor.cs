@@ -233,7 +233,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionProcessors
                 try
                 {
                     var outcome = await _hwVaultManager.ReleaseAsync(hwVaultId);
-                    if (outcome == ReleaseOutcome.ForceDropped)
+                    if (outcome == ReleaseOutcome.Disconnected)
                     {
                         _logger.LogWarning("Console session {Reason}; {HwVault} could not be released with its link kept; its link was dropped.",
                             reason, _hwVaultManager.GetVaultId(hwVaultId));

@@ -172,9 +172,10 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionProcessors
             {
                 var result = await trigger.TryUnlockAsync(
                     deviceId,
-                    delayStartUpSequence: true,
-                    cause: WorkstationActionCause.HardwareVaultProximity(serialNumber));
-                if (result != HwVaultUnlockAttemptResult.Unlocked)
+                    activateProximityLock: true,
+                    cause: WorkstationActionCause.HardwareVaultProximity(serialNumber),
+                    CancellationToken.None);
+                if (result != HwVaultUnlockAttemptResult.Succeeded)
                 {
                     _logger.LogWarning("Unlock for {HwVault} ended as {Result}; device suppressed until out of range.",
                         _hwVaultManager.GetVaultId(deviceId), result);

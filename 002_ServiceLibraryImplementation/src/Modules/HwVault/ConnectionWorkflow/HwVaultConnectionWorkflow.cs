@@ -401,7 +401,7 @@ internal sealed partial class HwVaultConnectionWorkflow : IHwVaultConnectionWork
             WasWorkstationLocked = sessionLocked,
             // A completed wipe survives run cancellation.
             SurvivesCancellation = wipeOutcome ==
-                SolriRio.Common.PubSubMessages.HwVault.HwVaultServerWipeOutcome.Success
+                SolriRio.Common.PubSubMessages.HwVault.HwVaultServerWipeOutcome.Completed
         };
     }
 
@@ -410,7 +410,7 @@ internal sealed partial class HwVaultConnectionWorkflow : IHwVaultConnectionWork
     {
         return outcome switch
         {
-            SolriRio.Common.PubSubMessages.HwVault.HwVaultServerWipeOutcome.Success
+            SolriRio.Common.PubSubMessages.HwVault.HwVaultServerWipeOutcome.Completed
                 => HwVaultConnectionWorkflowExitKind.ServerWipeCompleted,
             SolriRio.Common.PubSubMessages.HwVault.HwVaultServerWipeOutcome.RequiresBonding
                 => HwVaultConnectionWorkflowExitKind.ServerWipeRequiresSignIn,

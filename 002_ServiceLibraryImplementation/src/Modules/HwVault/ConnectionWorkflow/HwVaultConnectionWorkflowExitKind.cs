@@ -35,4 +35,9 @@ enum HwVaultConnectionWorkflowExitKind
 	ServerWipeCompleted,
 	ServerWipeNotCompleted,
 	ServerWipeRequiresSignIn,
+
+	/// <summary>
+	/// The firmware package for the vault could not be used.
+	/// </summary>
+	FirmwarePackageInvalid,
 }

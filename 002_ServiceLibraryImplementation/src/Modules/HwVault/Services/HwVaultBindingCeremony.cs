@@ -48,7 +48,7 @@ internal sealed class HwVaultBindingCeremony : IHwVaultBindingCeremony
         if (string.IsNullOrWhiteSpace(serial))
         {
             _log.LogWarning("Binding: session has no serial number; cannot bind");
-            return HwVaultBindingOutcome.Fatal;
+            return HwVaultBindingOutcome.Failed;
         }
 
         uint deviceEpoch;
@@ -60,14 +60,14 @@ internal sealed class HwVaultBindingCeremony : IHwVaultBindingCeremony
             if (!epochReading.HasValue)
             {
                 _log.LogWarning("Binding: device epoch unavailable for {Serial}; cannot bind", serial);
-                return HwVaultBindingOutcome.Fatal;
+                return HwVaultBindingOutcome.Failed;
             }
             deviceEpoch = epochReading.Value;
         }
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Binding: failed to re-read device info for {Serial}", serial);
-            return HwVaultBindingOutcome.Fatal;
+            return HwVaultBindingOutcome.Failed;
         }
 
         byte[] grant;
@@ -80,7 +80,7 @@ internal sealed class HwVaultBindingCeremony : IHwVaultBindingCeremony
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Binding: grant request failed for {Serial}", serial);
-            return HwVaultBindingOutcome.Fatal;
+            return HwVaultBindingOutcome.Failed;
         }
 
         // The prompt opens only after a grant is in hand; from here on every exit goes through
@@ -98,23 +98,23 @@ internal sealed class HwVaultBindingCeremony : IHwVaultBindingCeremony
             catch (Exception ex)
             {
                 _log.LogWarning(ex, "Binding: BindServer threw for {Serial}", serial);
-                return await ReportAsync(windowsDeviceId, HwVaultBindingOutcome.Fatal);
+                return await ReportAsync(windowsDeviceId, HwVaultBindingOutcome.Failed);
             }
 
-            // An Accepted reply without a receipt counts as Fatal, because the server cannot be
+            // A Bound reply without a receipt counts as Failed, because the server cannot be
             // told of the bind without it.
-            if (reply.Outcome == BindServerOutcome.Accepted && reply.Receipt != null)
+            if (reply.Outcome == BindServerOutcome.Bound && reply.Receipt != null)
             {
                 break;
             }
 
-            var outcome = reply.Outcome == BindServerOutcome.TimedOut ? HwVaultBindingOutcome.TimedOut : HwVaultBindingOutcome.Fatal;
+            var outcome = reply.Outcome == BindServerOutcome.NotConfirmed ? HwVaultBindingOutcome.NotConfirmed : HwVaultBindingOutcome.Failed;
             _log.LogInformation("Binding: device did not bind for {Serial} on attempt {Attempt} (outcome {Outcome}, status 0x{Status:X2})", serial, attempt, reply.Outcome, reply.Status);
 
             // Only a timeout can be retried, at most once in all, and only if the user accepts
             // within the answer window; a refused, unanswered or non-timeout attempt reports its
             // outcome at once.
-            if (outcome != HwVaultBindingOutcome.TimedOut || attempt >= BindDispatchAttempts
+            if (outcome != HwVaultBindingOutcome.NotConfirmed || attempt >= BindDispatchAttempts
                 || !await _clientUi.TryOfferBindingRetryAsync(windowsDeviceId, outcome, RetryAnswerWindow, ct))
             {
                 return await ReportAsync(windowsDeviceId, outcome);
@@ -130,7 +130,7 @@ internal sealed class HwVaultBindingCeremony : IHwVaultBindingCeremony
             {
                 await _webApiClient.SubmitBindReceiptAsync(serverUrl, serial, receiptB64, token, ct);
                 _log.LogInformation("Binding: {Serial} bound and receipt accepted", serial);
-                return await ReportAsync(windowsDeviceId, HwVaultBindingOutcome.Success);
+                return await ReportAsync(windowsDeviceId, HwVaultBindingOutcome.Bound);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
@@ -154,7 +154,7 @@ internal sealed class HwVaultBindingCeremony : IHwVaultBindingCeremony
         _log.LogError("Binding: {Serial} is bound on the device but the receipt could not be delivered; server is out of sync", serial);
         // Reached after all posts fail or after cancellation; the user sees Fatal even though the
         // device holds the binding.
-        return await ReportAsync(windowsDeviceId, HwVaultBindingOutcome.Fatal);
+        return await ReportAsync(windowsDeviceId, HwVaultBindingOutcome.Failed);
     }
 
     private async Task<HwVaultBindingOutcome> ReportAsync(string windowsDeviceId, HwVaultBindingOutcome outcome)

@@ -95,7 +95,7 @@ internal sealed class HwVaultFirmwareUpdateService : IHwVaultFirmwareUpdateServi
         if (session is null)
         {
             _logger.LogWarning("Firmware update refused for {VaultId}: no connected session.", vaultId);
-            return HwVaultFirmwareUpdateResult.Fail(HwVaultFirmwareUpdateOutcome.NotConnected);
+            return HwVaultFirmwareUpdateResult.Fail(HwVaultFirmwareUpdateOutcome.Offline);
         }
 
         // Checked before anything disconnects: an update while a connection workflow is running
@@ -115,7 +115,7 @@ internal sealed class HwVaultFirmwareUpdateService : IHwVaultFirmwareUpdateServi
         {
             _logger.LogInformation("Firmware update refused for {VaultId}: offered {Offered} is not newer than the running {Running}.",
                 vaultId, expectedVersion, session.FirmwareVersion);
-            return HwVaultFirmwareUpdateResult.Fail(HwVaultFirmwareUpdateOutcome.AlreadyOnThatVersion);
+            return HwVaultFirmwareUpdateResult.Fail(HwVaultFirmwareUpdateOutcome.AlreadyUpToDate);
         }
 
         if (!IsOffered(vaultId, firmwareId, HwVaultFirmwareVariant.Of(session)))
@@ -132,9 +132,9 @@ internal sealed class HwVaultFirmwareUpdateService : IHwVaultFirmwareUpdateServi
         if (!plan.CanStart)
         {
             _logger.LogInformation("Firmware update refused for {VaultId}: {Blocker}.", vaultId, plan.Blocker);
-            // Every blocker from the plan is reported as KeyChanged; the exact blocker appears
+            // Every blocker from the plan is reported as UsbKeyRequired; the exact blocker appears
             // only in the log.
-            return HwVaultFirmwareUpdateResult.Fail(HwVaultFirmwareUpdateOutcome.KeyChanged);
+            return HwVaultFirmwareUpdateResult.Fail(HwVaultFirmwareUpdateOutcome.UsbKeyRequired);
         }
 
         // The checks above run outside the per-vault gate, so two calls for one vault can both
@@ -170,7 +170,7 @@ internal sealed class HwVaultFirmwareUpdateService : IHwVaultFirmwareUpdateServi
                     _logger.LogInformation("Firmware update: {VaultId} is back; running the connection workflow to restore it.", vaultId);
                     // The unlock is awaited but its result is ignored, so restored only means the
                     // session came back, not that it unlocked.
-                    await _unlockTrigger.TryUnlockAsync(vaultId, false);
+                    await _unlockTrigger.TryUnlockAsync(vaultId, false, null, CancellationToken.None);
                     await AnnounceReconnectAsync(vaultId, restored: true);
                     return;
                 }
@@ -261,8 +261,8 @@ internal sealed class HwVaultFirmwareUpdateService : IHwVaultFirmwareUpdateServi
             // A dongle session has no BLE path of its own, so it is blocked; the reason tells an
             // unreadable serial apart from a key that is someone else's.
             var reason = usbSerial is null || serial is null
-                ? HwVaultFirmwareUpdateBlocker.UsbSerialUnreadable
-                : HwVaultFirmwareUpdateBlocker.ForeignUsbDevice;
+                ? HwVaultFirmwareUpdateBlocker.UnrecognizedUsbKey
+                : HwVaultFirmwareUpdateBlocker.OtherUsbKey;
 
             return overDongle
                 ? HwVaultFirmwareUpdatePlan.Blocked(reason)
@@ -288,8 +288,8 @@ internal sealed class HwVaultFirmwareUpdateService : IHwVaultFirmwareUpdateServi
         // A dongle session reaches here only with zero or several keys on USB; the case of exactly
         // one returned above.
         return HwVaultFirmwareUpdatePlan.Blocked(attachedKeys == 0
-            ? HwVaultFirmwareUpdateBlocker.NotConnected
-            : HwVaultFirmwareUpdateBlocker.MultipleUsbDevices);
+            ? HwVaultFirmwareUpdateBlocker.NoUsbKey
+            : HwVaultFirmwareUpdateBlocker.SeveralUsbKeys);
     }
 
     private async Task<HwVaultFirmwareUpdateResult> RunUpdateAsync(string vaultId, string firmwareId,
@@ -378,7 +378,7 @@ internal sealed class HwVaultFirmwareUpdateService : IHwVaultFirmwareUpdateServi
                         // A dongle session has no BLE door to fall back to.
                         if (RangingDongleVaultId.IsDongleVault(vaultId))
                         {
-                            return HwVaultFirmwareUpdateResult.Fail(HwVaultFirmwareUpdateOutcome.KeyChanged);
+                            return HwVaultFirmwareUpdateResult.Fail(HwVaultFirmwareUpdateOutcome.UsbKeyRequired);
                         }
                         _logger.LogInformation("Firmware update for {VaultId}: the key on USB changed; updating over BLE instead.", vaultId);
                         useUsb = false;
@@ -395,12 +395,12 @@ internal sealed class HwVaultFirmwareUpdateService : IHwVaultFirmwareUpdateServi
             catch (SmpTimeoutException ex)
             {
                 _logger.LogWarning(ex, "Firmware update for {VaultId}: device stopped answering.", vaultId);
-                return HwVaultFirmwareUpdateResult.Fail(HwVaultFirmwareUpdateOutcome.TimedOut, ex.Message);
+                return HwVaultFirmwareUpdateResult.Fail(HwVaultFirmwareUpdateOutcome.Stalled, ex.Message);
             }
             catch (OperationCanceledException)
             {
                 _logger.LogWarning("Firmware update for {VaultId}: timed out or was cancelled.", vaultId);
-                return HwVaultFirmwareUpdateResult.Fail(HwVaultFirmwareUpdateOutcome.TimedOut);
+                return HwVaultFirmwareUpdateResult.Fail(HwVaultFirmwareUpdateOutcome.Stalled);
             }
             catch (SmpException ex)
             {
@@ -444,12 +444,12 @@ internal sealed class HwVaultFirmwareUpdateService : IHwVaultFirmwareUpdateServi
         // silently turns these into Failed.
         if (message.Contains("already running this exact image", StringComparison.OrdinalIgnoreCase))
         {
-            return HwVaultFirmwareUpdateOutcome.AlreadyOnThatVersion;
+            return HwVaultFirmwareUpdateOutcome.AlreadyUpToDate;
         }
         if (message.Contains("refused to swap", StringComparison.OrdinalIgnoreCase)
             || message.Contains("rebooted but is running", StringComparison.OrdinalIgnoreCase))
         {
-            return HwVaultFirmwareUpdateOutcome.ImageRejected;
+            return HwVaultFirmwareUpdateOutcome.SwapRefused;
         }
         return HwVaultFirmwareUpdateOutcome.Failed;
     }

@@ -18,7 +18,7 @@ internal static class HwVaultHeldFailureMapping
             HwVaultConnectionWorkflowExitKind.VaultNotAssigned => HwVaultHeldFailureDto.VaultNotAssigned,
             HwVaultConnectionWorkflowExitKind.VaultNotFoundOnServer => HwVaultHeldFailureDto.VaultNotFoundOnServer,
             HwVaultConnectionWorkflowExitKind.ServerVerdictUnavailable => HwVaultHeldFailureDto.ServerVerdictUnavailable,
-            HwVaultConnectionWorkflowExitKind.WorkstationNotApproved => HwVaultHeldFailureDto.WorkstationUnauthorized,
+            HwVaultConnectionWorkflowExitKind.WorkstationNotApproved => HwVaultHeldFailureDto.WorkstationNotApproved,
             HwVaultConnectionWorkflowExitKind.ServerWipeNotCompleted => HwVaultHeldFailureDto.ServerWipeNotCompleted,
             _ => null,
         };

@@ -80,13 +80,11 @@ internal sealed class HwVaultPinChanger : IHwVaultPinChanger
     }
 
     /// <summary>
-    /// Both the dedicated exception and a command error whose auth reason is expired count as an
-    /// ended session.
+    /// The SDK raises an expired session as its dedicated exception.
     /// </summary>
     private static bool IsSessionEnded(Exception ex) => ex switch
     {
         HwVaultSessionExpiredException => true,
-        HwVaultCommandException { AuthReason: ZALNELIO.SDK.Client.Protocol.Hk5AuthErrorReason.AuthExpired } => true,
         _ => false,
     };
 }

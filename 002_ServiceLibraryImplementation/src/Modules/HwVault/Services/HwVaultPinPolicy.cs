@@ -32,7 +32,7 @@ internal sealed class HwVaultPinPolicy : IHwVaultPinPolicy
 
         // Still in bootloader: this is the first PIN ever chosen for the device, and the bind task
         // is where the server states the floor for it.
-        if (device.CurrentAuth.Auth == AuthState.Bootloader)
+        if (device.CurrentAuth.Auth == AuthState.Uninitialized)
         {
             var bind = _taskDelivery.GetPendingBindProfile(device);
             var mapped = bind is null ? null : HwVaultDeviceProfileMapper.ToDeviceProfile(bind);

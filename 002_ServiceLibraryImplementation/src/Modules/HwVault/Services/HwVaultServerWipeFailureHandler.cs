@@ -36,9 +36,9 @@ internal sealed class HwVaultServerWipeFailureHandler : IHwVaultServerWipeFailur
 
         // Every outcome other than needing sign-in is reported as not completed.
         var reason = outcome == HwVaultServerWipeOutcome.RequiresSignIn ? "HwVault.ServerWipe.RequiresSignIn" : "HwVault.ServerWipe.NotCompleted";
-        if (outcome == HwVaultServerWipeOutcome.WipeFailed)
+        if (outcome == HwVaultServerWipeOutcome.NotCompleted)
         {
-            _heldFailures.Set(hwVaultId, HwVaultHeldFailureDto.ServerWipeFailed);
+            _heldFailures.Set(hwVaultId, HwVaultHeldFailureDto.ServerWipeNotCompleted);
         }
 
         await _connectionEnder.EndAsync(hwVaultId, reason).ConfigureAwait(false);

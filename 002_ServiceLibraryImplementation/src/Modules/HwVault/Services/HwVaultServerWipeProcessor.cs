@@ -126,7 +126,7 @@ internal sealed class HwVaultServerWipeProcessor : IHwVaultServerWipeProcessor
         CancellationToken ct)
     {
         // Starts as failed, so a refusal, a timeout or an exception publishes a failed outcome.
-        var outcome = HwVaultServerWipeOutcome.WipeFailed;
+        var outcome = HwVaultServerWipeOutcome.NotCompleted;
         try
         {
             if (!await AskToStartAsync(device, hwVaultId, wipeTask.Id, ct).ConfigureAwait(false))
@@ -136,7 +136,7 @@ internal sealed class HwVaultServerWipeProcessor : IHwVaultServerWipeProcessor
 
             outcome = await WipeAsync(device, ct).ConfigureAwait(false);
 
-            if (outcome == HwVaultServerWipeOutcome.Wiped)
+            if (outcome == HwVaultServerWipeOutcome.Completed)
             {
                 var unpaired = await _unpairer.UnpairAsync(hwVaultId).ConfigureAwait(false);
                 _log.LogInformation("Server wipe: {HwVault} wiped for task {TaskId}; unpaired={Unpaired}", device.Id, wipeTask.Id, unpaired);
@@ -214,16 +214,16 @@ internal sealed class HwVaultServerWipeProcessor : IHwVaultServerWipeProcessor
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Server wipe: the wipe command failed for {HwVault}", device.Id);
-            return HwVaultServerWipeOutcome.WipeFailed;
+            return HwVaultServerWipeOutcome.NotCompleted;
         }
 
         if (reply.IsWiped)
         {
-            return HwVaultServerWipeOutcome.Wiped;
+            return HwVaultServerWipeOutcome.Completed;
         }
 
         _log.LogWarning("Server wipe: {HwVault} was not wiped (outcome {Outcome}, status 0x{Status:X2}); the task stays queued",
             device.Id, reply.Outcome, reply.Status);
-        return HwVaultServerWipeOutcome.WipeFailed;
+        return HwVaultServerWipeOutcome.NotCompleted;
     }
 }

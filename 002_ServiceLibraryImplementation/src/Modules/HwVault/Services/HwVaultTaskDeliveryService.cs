@@ -27,8 +27,8 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
     /// </summary>
     internal sealed class HwVaultTaskDeliveryService : IHwVaultTaskDeliveryService
     {
-        private static readonly HwVaultIpcFailure OfflineFailure = new(HwVaultIpcErrorCode.OfflineVaultAccessFailure);
-        private static readonly HwVaultIpcFailure UntrustedFailure = new(HwVaultIpcErrorCode.UntrustedVaultAccessFailure);
+        private static readonly HwVaultIpcFailure OfflineFailure = new(HwVaultIpcErrorCode.HwVaultOffline);
+        private static readonly HwVaultIpcFailure UntrustedFailure = new(HwVaultIpcErrorCode.UntrustedHwVault);
 
         private readonly IWebApiClient _webApiClient;
         private readonly IAuthTokenProvider _tokenProvider;
@@ -83,7 +83,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
             if (string.IsNullOrWhiteSpace(serial))
             {
                 _log.LogWarning("FetchAndStoreAsync: device has no serial number, skipping task fetch");
-                return HwVaultTaskFetchOutcome.Failed(ServerFailure.Other);
+                return HwVaultTaskFetchOutcome.Failed(ServerFailure.Unexpected);
             }
 
             // Any batch still held from the last sync is discarded before a new one is fetched.
@@ -93,7 +93,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
             if (string.IsNullOrWhiteSpace(serverUrl))
             {
                 _log.LogWarning("FetchAndStoreAsync: no server address configured; skipping task fetch for {Serial}", serial);
-                return HwVaultTaskFetchOutcome.Failed(ServerFailure.Connection);
+                return HwVaultTaskFetchOutcome.Failed(ServerFailure.AddressIsEmpty);
             }
 
             string? token;
@@ -112,7 +112,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
             if (string.IsNullOrEmpty(token))
             {
                 _log.LogWarning("FetchAndStoreAsync: no auth token available for {Serial}", serial);
-                return HwVaultTaskFetchOutcome.Failed(ServerFailure.Authentication);
+                return HwVaultTaskFetchOutcome.Failed(ServerFailure.NotAuthorized);
             }
 
             try
@@ -134,7 +134,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
         }
 
         private static bool IsVaultStatusRejected(IHwVaultDevice device) =>
-            device.GetUserProperty("IXRENO_VaultStatusRejected") is "1";
+            device.GetUserProperty(HwVaultUserProperties.VaultStatusRejected) is "1";
 
         /// <inheritdoc />
         public async Task<HwVaultTaskDeliveryOutcome> DeliverPendingTasksAsync(IHwVaultDevice device, CancellationToken ct)
@@ -200,7 +200,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
                 // A vault still needing an owner PIN change after everything passed is reported as
                 // PinChangeRequired, so callers do not treat the session as ready.
                 return gate is HwVaultTaskSessionGate.Passed
-                    && device.CurrentAuth.Auth == ZALNELIO.SDK.Client.Auth.AuthState.OwnerPinChangeRequired
+                    && device.CurrentAuth.Auth == ZALNELIO.SDK.Client.Auth.AuthState.PinChangeRequired
                         ? HwVaultTaskSessionGate.PinChangeRequired
                         : gate;
             }
@@ -299,7 +299,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
         /// </summary>
         private HwVaultTaskDeliveryOutcome EndedByServerWipe(string serial, HwVaultServerWipeOutcome wipe)
         {
-            if (wipe == HwVaultServerWipeOutcome.Wiped)
+            if (wipe == HwVaultServerWipeOutcome.Completed)
                 _pendingTasks.TryRemove(serial, out _);
 
             return HwVaultTaskDeliveryOutcome.Delivered with { ServerWipe = wipe };
@@ -446,7 +446,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
             if (string.IsNullOrWhiteSpace(serial))
             {
                 _log.LogWarning("OnSyncWithServerAsync: {VaultId} has no serial number; cannot sync", vaultId);
-                dto = HwVaultIpcServerSyncResultDto.Failed(ServerFailure.Other);
+                dto = HwVaultIpcServerSyncResultDto.Failed(ServerFailure.Unexpected);
             }
             else
             {
@@ -457,7 +457,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
                 catch (Exception ex)
                 {
                     _log.LogWarning(ex, "OnSyncWithServerAsync: unexpected error for {VaultId}", vaultId);
-                    dto = HwVaultIpcServerSyncResultDto.Failed(ServerFailure.Other);
+                    dto = HwVaultIpcServerSyncResultDto.Failed(ServerFailure.Unexpected);
                 }
             }
 
@@ -486,9 +486,9 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
                 var delivery = await DeliverStoredAsync(device, serial, ct);
                 if (delivery.ServerWipe is { } serverWipe)
                     return (HwVaultIpcServerSyncResultDto.Succeeded(
-                            serverWipe == HwVaultServerWipeOutcome.Wiped
-                                ? HwVaultServerSyncOutcome.WipedVault
-                                : HwVaultServerSyncOutcome.WipeUncertain,
+                            serverWipe == HwVaultServerWipeOutcome.Completed
+                                ? HwVaultServerSyncOutcome.VaultWiped
+                                : HwVaultServerSyncOutcome.WipeNotCompleted,
                             delivery.RejectedTasks),
                         serverWipe, false);
 
@@ -501,11 +501,11 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
                     HwVaultTaskSessionGate.PinChangeRequired =>
                         (HwVaultIpcServerSyncResultDto.NeedsPinChange(), null, delivery.BindingIncomplete),
                     HwVaultTaskSessionGate.Failed =>
-                        (HwVaultIpcServerSyncResultDto.Failed(ServerFailure.Other), null, delivery.BindingIncomplete),
+                        (HwVaultIpcServerSyncResultDto.Failed(ServerFailure.Unexpected), null, delivery.BindingIncomplete),
                     _ => (HwVaultIpcServerSyncResultDto.Succeeded(
                             delivery.AccountsChanged ? HwVaultServerSyncOutcome.AccountsUpdated :
-                            delivery.AnyExecuted ? HwVaultServerSyncOutcome.SyncedOnly :
-                            HwVaultServerSyncOutcome.Nothing,
+                            delivery.AnyExecuted ? HwVaultServerSyncOutcome.DataUpdated :
+                            HwVaultServerSyncOutcome.UpToDate,
                             delivery.RejectedTasks), null, delivery.BindingIncomplete)
                 };
             }, ct);
@@ -560,7 +560,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
         {
             // A completed wipe returns nothing here: only a wipe that did not finish goes to the
             // wipe handler, and with any wipe set the binding flag is not checked.
-            if (serverWipe is { } outcome && outcome != HwVaultServerWipeOutcome.Wiped)
+            if (serverWipe is { } outcome && outcome != HwVaultServerWipeOutcome.Completed)
             {
                 return _serverWipeFailure.EndConnectionAsync(vaultId, outcome);
             }

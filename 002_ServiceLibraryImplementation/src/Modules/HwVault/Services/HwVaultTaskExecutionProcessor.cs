@@ -426,7 +426,7 @@ internal sealed class HwVaultTaskExecutionProcessor : IHwVaultTaskExecutionProce
                 }
 
                 var reply = await session.SendServerCommandAsync(commandBytes, ct);
-                if (reply.Outcome == ServerCommandOutcome.Authenticated)
+                if (reply.Outcome == ServerCommandOutcome.Applied)
                 {
                     return HwVaultTaskDispatchResult.Applied;
                 }

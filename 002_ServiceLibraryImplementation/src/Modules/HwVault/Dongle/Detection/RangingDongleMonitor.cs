@@ -331,10 +331,10 @@ internal sealed class RangingDongleMonitor : IRangingDongleMonitor
         // Two or more dongles: neither version nor serial is reported, because no single device is
         // meant.
         if (_attached.Count > 1)
-            return new(RangingDongleState.Unsupported, null, null);
+            return new(RangingDongleState.Multiple, null, null);
 
         var version = _versions.GetValueOrDefault(_attached[0].Handle);
-        return new(RangingDongleState.Present, version?.Version, version?.Serial);
+        return new(RangingDongleState.Single, version?.Version, version?.Serial);
     }
 
     private void RaiseIfChanged()

@@ -216,7 +216,7 @@ internal sealed class RangingDongleIpcAdapter
                 DonglePairingStateKind.Unpaired => RangingDonglePairingState.NoVault,
                 DonglePairingStateKind.Paired => RangingDonglePairingState.KnownPairedVault,
                 DonglePairingStateKind.ArmedForAnotherVault => RangingDonglePairingState.OtherVault,
-                _ => RangingDonglePairingState.NoDongle,
+                _ => RangingDonglePairingState.Unknown,
             },
             OtherVaultName = state.OtherVaultName,
         }, _logger);

@@ -213,14 +213,14 @@ internal sealed class HwVaultTransportModeArbiter : IHwVaultTransportModeArbiter
     }
 
     /// <summary>
-    /// Any state other than Absent or AttachedByPc leaves both transports down.
+    /// Any state other than None or Single leaves both transports down.
     /// </summary>
     private static Mode ModeFor(RangingDongleStatus status)
     {
         return status.State switch
         {
-            RangingDongleState.Absent => Mode.Bluetooth,
-            RangingDongleState.AttachedByPc => Mode.Dongle,
+            RangingDongleState.None => Mode.Bluetooth,
+            RangingDongleState.Single => Mode.Dongle,
             _ => Mode.Stopped
         };
     }
