@@ -6,7 +6,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault;
 
 /// <summary>
 /// The service-owned PIN-change-required flag. It is set once the vault reports
-/// <see cref="AuthState.PinChangeRequired"/> and cleared when it reports <see cref="AuthState.Authorized"/>.
+/// <see cref="AuthState.PinChangeRequired"/> and cleared when it reports <see cref="AuthState.Authenticated"/>.
 /// It lives with the session's user properties.
 /// </summary>
 internal static class HwVaultPinChangeMark
@@ -39,26 +39,26 @@ internal static class HwVaultPinChangeMark
         {
             Mark(device);
         }
-        else if (state == AuthState.Authorized)
+        else if (state == AuthState.Authenticated)
         {
             Clear(device);
         }
     }
 
     /// <summary>
-    /// Maps the SDK's auth state onto the transport's. A connected state is reported as
+    /// Maps the SDK's auth state onto the transport's. An unauthenticated state is reported as
     /// PIN-change-required while the mark is set.
     /// </summary>
     public static HwVaultAuthStateDto ToDto(IHwVaultDevice device, AuthState state) => state switch
     {
-        AuthState.Disconnected => HwVaultAuthStateDto.Disconnected,
-        AuthState.Connected => IsSet(device)
-            ? HwVaultAuthStateDto.LockedPinChangeRequired
-            : HwVaultAuthStateDto.LockedDisconnected,
-        AuthState.Locked => HwVaultAuthStateDto.LockedConnected,
-        AuthState.SystemLocked => HwVaultAuthStateDto.SystemLocked,
-        AuthState.PinChangeRequired => HwVaultAuthStateDto.LockedPinChangeRequired,
-        AuthState.Authorized => HwVaultAuthStateDto.Authorized,
+        AuthState.Uninitialized => HwVaultAuthStateDto.Uninitialized,
+        AuthState.Unauthenticated => IsSet(device)
+            ? HwVaultAuthStateDto.PinChangeRequired
+            : HwVaultAuthStateDto.Unauthenticated,
+        AuthState.Authenticated => HwVaultAuthStateDto.Authenticated,
+        AuthState.BootLocked => HwVaultAuthStateDto.BootLocked,
+        AuthState.FullLocked => HwVaultAuthStateDto.FullLocked,
+        AuthState.PinChangeRequired => HwVaultAuthStateDto.PinChangeRequired,
         _ => HwVaultAuthStateDto.Unknown,
     };
 }

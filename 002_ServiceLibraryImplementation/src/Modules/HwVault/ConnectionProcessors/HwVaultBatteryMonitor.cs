@@ -1,6 +1,7 @@
 using System;
 using SolriRio.Common.PubSubMessages.HwVault;
 using SolriRio.Common.Utils;
+using ZALNELIO.SDK.Client.Commands.Model.Device;
 using ZALNELIO.SDK.Client.DeviceStatus;
 using ZALNELIO.SDK.Client.Management;
 using Meta.Lib.Modules.PubSub;
@@ -49,7 +50,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionProcessors
         /// </summary>
         private void OnClientConnected(object sender, HwVaultConnectedEventArgs e)
         {
-            if (e.Device.LastBatteryStatus is not BatteryStatus status)
+            if (e.Device.LastBatteryStatus is not PowerState status)
             {
                 // No cached reading yet. OnVaultBatteryChanged publishes once the
                 // device pushes one; nothing to do here.

@@ -101,7 +101,7 @@ internal sealed class Hk5FwUpdateDfuDriver : IHwVaultDfuDriver
                 image,
                 progress,
                 new UpdateOptions(),
-                stageProgress: null,
+                stages: null,
                 cancellationToken);
             // Returns the version the dongle reports running after the upload, not a version taken
             // from the image.

@@ -477,7 +477,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
             IHwVaultDevice device, string serial, CancellationToken ct)
         {
             // One active sync per vault — shared with the connect-time pass.
-            return await WithDeliveryGateAsync(serial, async () =>
+            return await WithDeliveryGateAsync<(HwVaultIpcServerSyncResultDto, HwVaultServerWipeOutcome?, bool)>(serial, async () =>
             {
                 var fetch = await FetchAndStoreAsync(device, ct);
                 if (fetch.Failure is { } fetchFailure)
@@ -493,7 +493,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
                         serverWipe, false);
 
                 // Gates other than the named ones, including Passed, fall through to a success
-                // outcome; AccountsUpdated outranks SyncedOnly, which outranks Nothing.
+                // outcome; AccountsUpdated outranks DataUpdated, which outranks UpToDate.
                 return delivery.SessionGate switch
                 {
                     HwVaultTaskSessionGate.AuthenticationRequired =>
