@@ -110,13 +110,13 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
     {
         switch (auth)
         {
-            case AuthState.LockedBoot:
+            case AuthState.BootLocked:
                 _logger.LogWarning("ZALNELIO auth: blocked — {HwVault} is boot-locked.", session.Id);
                 throw new UserAuthorizationFailedException(
                     "Device PIN state prevents authorization: BootLocked.",
                     UserAuthorizationFailure.BootLocked);
 
-            case AuthState.LockedFull:
+            case AuthState.FullLocked:
                 _logger.LogWarning("ZALNELIO auth: blocked — {HwVault} is fully locked.", session.Id);
                 throw new UserAuthorizationFailedException(
                     "Device PIN state prevents authorization: FullLocked.",
@@ -126,24 +126,24 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
                 _logger.LogDebug("ZALNELIO auth: {HwVault} already authenticated; verifying session.", session.Id);
                 break;
 
-            case AuthState.NoInit:
+            case AuthState.Uninitialized:
                 _logger.LogInformation("ZALNELIO auth: {HwVault} uninitialized — running set-PIN workflow.", session.Id);
                 await RunSetPinWorkflowAsync(session, deviceNotificationId, timeout, cancellationToken);
                 break;
 
-            // This guarded case must stay above the plain AuthRequired case. Otherwise a session
+            // This guarded case must stay above the plain Unauthenticated case. Otherwise a session
             // marked for a PIN change would fall into the enter-PIN flow instead of resuming the
             // change.
-            case AuthState.AuthRequired when HwVaultPinChangeMark.IsSet(session):
-            case AuthState.ChangeRequired:
+            case AuthState.Unauthenticated when HwVaultPinChangeMark.IsSet(session):
+            case AuthState.PinChangeRequired:
                 _logger.LogInformation("ZALNELIO auth: {HwVault} requires a PIN change — running the change workflow with the current PIN.", session.Id);
                 // Without a known current PIN, the change workflow uses the combined prompt that
                 // asks for both the current and the new PIN.
                 await RunPinChangeWorkflowAsync(session, enteredPin: null, deviceNotificationId, timeout, cancellationToken);
                 break;
 
-            case AuthState.AuthRequired:
-            // Any auth state not listed above is treated like AuthRequired and gets the enter-PIN
+            case AuthState.Unauthenticated:
+            // Any auth state not listed above is treated like Unauthenticated and gets the enter-PIN
             // prompt.
             default:
                 _logger.LogInformation("ZALNELIO auth: {HwVault} requires PIN — running enter-PIN workflow.", session.Id);
@@ -172,15 +172,15 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
         int shortPins = 0;
         while (!ct.IsCancellationRequested)
         {
-            await _clientUi.SendNotificationAsync(TranslationSource.Instance["HwVault.Pin.NewPinMessage"], MessageBoxImage.None);
+            await _clientUi.SendNotificationAsync(TranslationSource.Instance["HwVault.Pin.NewPinMessage"], 2);
 
-            string pin = await _clientUi.GetPinAsync(session.Id, timeoutMs, HwVaultPinPromptPurpose.SetNewPin, minimumPinLength, ct);
+            string pin = await _clientUi.GetPinAsync(session.Id, timeoutMs, HwVaultPinPromptPurpose.Setup, minimumPinLength, ct);
             if (string.IsNullOrEmpty(pin))
             {
                 if (++emptyPrompts >= MaxConsecutiveEmptyPinPrompts)
                 {
                     _logger.LogInformation("ZALNELIO auth: set-PIN — canceled or timed out {Count} times for {HwVault}; giving up.", emptyPrompts, session.Id);
-                    await _clientUi.SendNotificationAsync(string.Empty, MessageBoxImage.None);
+                    await _clientUi.SendNotificationAsync(string.Empty, 2);
                     throw new UserAuthorizationFailedException("Set-PIN abandoned: the PIN prompt was canceled.",
                         UserAuthorizationFailure.Abandoned);
                 }
@@ -197,7 +197,7 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
                 if (++shortPins >= MaxConsecutivePinLengthRejections)
                 {
                     _logger.LogInformation("ZALNELIO auth: set-PIN — PIN shorter than the {Minimum}-character minimum {Count} times for {HwVault}; giving up.", minimumPinLength, shortPins, session.Id);
-                    await _clientUi.SendNotificationAsync(string.Empty, MessageBoxImage.None);
+                    await _clientUi.SendNotificationAsync(string.Empty, 2);
                     throw new UserAuthorizationFailedException("Set-PIN abandoned: the PIN did not meet the minimum length.",
                         UserAuthorizationFailure.Abandoned);
                 }
@@ -208,7 +208,7 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
             // A long-enough PIN clears the short-PIN streak, even if the device later rejects it.
             shortPins = 0;
 
-            await _clientUi.SendNotificationAsync(TranslationSource.Instance["HwVault.Pin.PleaseWait"], MessageBoxImage.None);
+            await _clientUi.SendNotificationAsync(TranslationSource.Instance["HwVault.Pin.PleaseWait"], 2);
             // This clears any inline error left from the previous attempt before the device
             // round-trip.
             await _clientUi.SendErrorAsync(string.Empty);
@@ -250,7 +250,7 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
     }
 
     /// <summary>
-    /// Normal password-prompt flow for an <see cref="AuthState.AuthRequired"/> vault:
+    /// Normal password-prompt flow for an <see cref="AuthState.Unauthenticated"/> vault:
     /// prompt the user; verify. <see cref="AuthenticatePinResult.ChangeRequired"/> switches to the
     /// change-PIN workflow. A wrong PIN with attempts left is reported and re-prompted; lock
     /// outcomes surface as <see cref="UserAuthorizationFailedException"/>.
@@ -260,17 +260,17 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
         int emptyPrompts = 0;
         while (!ct.IsCancellationRequested)
         {
-            await _clientUi.SendNotificationAsync(TranslationSource.Instance["HwVault.Pin.EnterMessage"], MessageBoxImage.None);
+            await _clientUi.SendNotificationAsync(TranslationSource.Instance["HwVault.Pin.EnterMessage"], 2);
 
             // The unlock prompt uses a fixed minimum of 4 instead of the policy minimum used by
             // the set and change flows.
-            string pin = await _clientUi.GetPinAsync(session.Id, timeoutMs, HwVaultPinPromptPurpose.UnlockExistingPin, 4, ct);
+            string pin = await _clientUi.GetPinAsync(session.Id, timeoutMs, HwVaultPinPromptPurpose.Enter, 4, ct);
             if (string.IsNullOrEmpty(pin))
             {
                 if (++emptyPrompts >= MaxConsecutiveEmptyPinPrompts)
                 {
                     _logger.LogInformation("ZALNELIO auth: enter-PIN — canceled or timed out {Count} times for {HwVault}; giving up.", emptyPrompts, session.Id);
-                    await _clientUi.SendNotificationAsync(string.Empty, MessageBoxImage.None);
+                    await _clientUi.SendNotificationAsync(string.Empty, 2);
                     throw new UserAuthorizationFailedException("PIN entry abandoned: the PIN prompt was canceled.",
                         UserAuthorizationFailure.Abandoned);
                 }
@@ -279,7 +279,7 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
             }
             emptyPrompts = 0;
 
-            await _clientUi.SendNotificationAsync(TranslationSource.Instance["HwVault.Pin.PleaseWait"], MessageBoxImage.None);
+            await _clientUi.SendNotificationAsync(TranslationSource.Instance["HwVault.Pin.PleaseWait"], 2);
             await _clientUi.SendErrorAsync(string.Empty);
 
             try
@@ -301,7 +301,7 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
                     return;
                 }
             }
-            catch (HwVaultUnsupportedPakeProfileException ex) when (ex.Compatibility == PakeProfileCompatibility.Unprovisioned)
+            catch (HwVaultUnsupportedPakeProfileException ex) when (ex.Compatibility == PakeProfileCompatibility.NotProvisioned)
             {
                 // Device PAKE not provisioned (pake_kdf_profile = 0x00). Surface as not-provisioned
                 // so the UI can send the user down the initialize-device path instead of treating
@@ -367,7 +367,7 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
         {
             await _clientUi.SendNotificationAsync(
                 TranslationSource.Instance.Format("HwVault.Pin.ChangeRequiredMessage", minimumPinLength),
-                MessageBoxImage.None);
+                2);
 
             (string? currentPin, string? newPin) = await PromptPinChangeAsync(session, enteredPin, timeoutMs, minimumPinLength, ct);
             // A missing current PIN or a missing new PIN counts as one empty prompt. The combined
@@ -379,7 +379,7 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
                     // This failure is reported as PinChangeNotCompleted rather than Abandoned,
                     // because the vault may already be unlocked at this point.
                     _logger.LogInformation("ZALNELIO auth: PIN change — canceled or timed out {Count} times for {HwVault}; giving up, the vault stays connected.", emptyPrompts, session.Id);
-                    await _clientUi.SendNotificationAsync(string.Empty, MessageBoxImage.None);
+                    await _clientUi.SendNotificationAsync(string.Empty, 2);
                     throw new UserAuthorizationFailedException("PIN change abandoned: the prompt was canceled.",
                         UserAuthorizationFailure.PinChangeNotCompleted);
                 }
@@ -395,7 +395,7 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
             {
                 if (++shortPins >= MaxConsecutivePinLengthRejections)
                 {
-                    await _clientUi.SendNotificationAsync(string.Empty, MessageBoxImage.None);
+                    await _clientUi.SendNotificationAsync(string.Empty, 2);
                     throw new UserAuthorizationFailedException("PIN change abandoned: the new PIN did not meet the minimum length.",
                         UserAuthorizationFailure.PinChangeNotCompleted);
                 }
@@ -403,7 +403,7 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
                 continue;
             }
             shortPins = 0;
-            await _clientUi.SendNotificationAsync(TranslationSource.Instance["HwVault.Pin.PleaseWait"], MessageBoxImage.None);
+            await _clientUi.SendNotificationAsync(TranslationSource.Instance["HwVault.Pin.PleaseWait"], 2);
             await _clientUi.SendErrorAsync(string.Empty);
 
             // The new PIN is sent only after the client-side length check passed. The changer's
@@ -413,7 +413,7 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
             {
                 case ChangePinResult.Success:
                     _logger.LogInformation("ZALNELIO auth: the PIN of {HwVault} was changed.", session.Id);
-                    await _clientUi.SendNotificationAsync(TranslationSource.Instance["HwVault.Pin.Changed"], MessageBoxImage.None);
+                    await _clientUi.SendNotificationAsync(TranslationSource.Instance["HwVault.Pin.Changed"], 2);
                     return;
 
                 case ChangePinResult.NewPinRejected:
@@ -466,7 +466,7 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
         if (enteredPin != null)
         {
             string? newPin = await _clientUi.GetPinAsync(session.Id, timeoutMs,
-                HwVaultPinPromptPurpose.ChangeNewPin, minimumPinLength, ct);
+                HwVaultPinPromptPurpose.ChangeRequired, minimumPinLength, ct);
             return (enteredPin, newPin);
         }
 
@@ -518,7 +518,7 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
                     ? "ZALNELIO auth: Authenticate succeeded after set-PIN."
                     : "ZALNELIO auth: Authenticate succeeded.");
                 // Clears the device popup on every successful authentication.
-                await _clientUi.SendNotificationAsync(string.Empty, MessageBoxImage.None);
+                await _clientUi.SendNotificationAsync(string.Empty, 2);
                 // Success is the only outcome that returns true. Every other path either returns
                 // false to re-prompt or throws.
                 return true;
@@ -593,9 +593,9 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
 
         switch (current)
         {
-            case AuthState.LockedBoot:
+            case AuthState.BootLocked:
                 return (UserAuthorizationFailure.BootLocked, wrong.RemainingTotal);
-            case AuthState.LockedFull:
+            case AuthState.FullLocked:
                 // No remaining total is reported for a full lock.
                 return (UserAuthorizationFailure.FullLocked, null);
             default:
