@@ -225,7 +225,7 @@ namespace ServiceLibrary.Implementation.Modules.BLE
             try
             {
                 await MetaPubSubUtils.SafePublish(_metaPubSub,
-                    new RecordWorkstationActionCauseMessage(WorkstationActionCause.MobileProximity()),
+                    new RecordWorkstationActionCauseMessage(WorkstationActionCause.MobileProximity(null)),
                     _logger);
 
                 await _workstationLocker.RequestLockAsync();

@@ -10,12 +10,13 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionWorkflow
     // ZALNELIO.SDK.Client's trust model: the caller must supply the trusted root. IHwVaultTrustAnchors is
     // the extension point.
     //
-    // This provider supplies the root certificate from a PEM file; the path can be overridden via the
+    // This provider supplies the root certificate from a PEM file in the service's data folder; the path can be set with the
     // HIDEZ_ZALNELIO_TRUSTED_ROOT_PEM environment variable. Without a root available we return null and log the
     // reason.
     internal sealed class PemFileDeviceTrustAnchors : IHwVaultTrustAnchors
     {
-        private const string DefaultPemPath = @"C:\Users\builder\Downloads\ca_cert.pem";
+        private static readonly string DefaultPemPath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SolriRio", "ca_cert.pem");
         private const string PathEnvVar = "HIDEZ_ZALNELIO_TRUSTED_ROOT_PEM";
 
         private readonly ILogger<PemFileDeviceTrustAnchors> _logger;

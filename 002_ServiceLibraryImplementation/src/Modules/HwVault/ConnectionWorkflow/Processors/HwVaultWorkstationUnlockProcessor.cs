@@ -144,16 +144,16 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionWorkflow.Proce
             cancellationToken.ThrowIfCancellationRequested();
 
             _logger.LogInformation("ZALNELIO workstation unlock: sending logon request ({HwVault}).", vaultId);
-            UnlockerResult result = await unlocker.SendLogonRequest(
-                LogonNameOf(account), password, domain: string.Empty).ConfigureAwait(false);
+            LogonResultWait result = await unlocker.SendLogonRequest(
+                LogonNameOf(account), password, previousPassword: string.Empty).ConfigureAwait(false);
 
-            if (result == UnlockerResult.Success)
+            if (result == LogonResultWait.Accepted)
             {
                 _logger.LogInformation("ZALNELIO workstation unlock: SendLogonRequest reported success ({HwVault}).", vaultId);
                 return HwVaultWorkstationUnlockOutcome.LogonSucceeded;
             }
 
-            // Every result other than Success, whatever its kind, is reported as LogonRejected.
+            // Every result other than Accepted, whatever its kind, is reported as LogonRejected.
             _logger.LogWarning("ZALNELIO workstation unlock: SendLogonRequest reported failure ({HwVault}).", vaultId);
             return HwVaultWorkstationUnlockOutcome.LogonRejected;
         }
@@ -177,7 +177,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionWorkflow.Proce
             // appears.
             await _clientUi.SendNotificationAsync(
                 TranslationSource.Instance["HwVault.Unlock.EnterPassword"],
-                NotificationImageType.Information).ConfigureAwait(false);
+                2).ConfigureAwait(false);
 
             // The prompt waits up to 120000 ms (two minutes); the same number appears in the log
             // message below and must be kept in step with it.
@@ -199,12 +199,12 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.ConnectionWorkflow.Proce
             _logger.LogInformation(
                 "ZALNELIO workstation unlock: sending logon request with a password the user typed ({HwVault}).",
                 vaultId);
-            UnlockerResult result = await unlocker.SendLogonRequest(
-                LogonNameOf(account), password, domain: string.Empty).ConfigureAwait(false);
+            LogonResultWait result = await unlocker.SendLogonRequest(
+                LogonNameOf(account), password, previousPassword: string.Empty).ConfigureAwait(false);
 
             // A rejected typed password is not stored, and the existing empty secret stays as it
             // was.
-            if (result != UnlockerResult.Success)
+            if (result != LogonResultWait.Accepted)
             {
                 _logger.LogWarning(
                     "ZALNELIO workstation unlock: the password the user typed was not accepted ({HwVault}).",
