@@ -213,10 +213,10 @@ internal sealed class RangingDongleIpcAdapter
         {
             State = state.Kind switch
             {
-                DonglePairingStateKind.NoVault => RangingDonglePairingState.NoVault,
-                DonglePairingStateKind.KnownPairedVault => RangingDonglePairingState.KnownPairedVault,
-                DonglePairingStateKind.OtherVault => RangingDonglePairingState.OtherVault,
-                _ => RangingDonglePairingState.NoDongle,
+                DonglePairingStateKind.Unpaired => RangingDonglePairingState.NoVault,
+                DonglePairingStateKind.Paired => RangingDonglePairingState.KnownPairedVault,
+                DonglePairingStateKind.ArmedForAnotherVault => RangingDonglePairingState.OtherVault,
+                _ => RangingDonglePairingState.Unknown,
             },
             OtherVaultName = state.OtherVaultName,
         }, _logger);
