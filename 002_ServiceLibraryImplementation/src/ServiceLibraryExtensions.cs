@@ -49,7 +49,10 @@ namespace ServiceLibrary.Implementation
             services.AddSingleton<IMetaPubSub, MetaPubSub>();
             services.AddSingleton<IPubSubPipeServer>(sp => new PubSubPipeServer(sp.GetRequiredService<IMetaPubSub>()));
             services.AddSingleton<IFileSerializer, JsonFileSerializer>();
-            services.AddSingleton(_ => ApplicationRegistryRoot.GetRootRegistryKey(writable: true) ?? ApplicationRegistryRoot.CreateRootRegistryKey());
+            // The machine-wide key the service keeps its values under; none where there is no registry.
+            services.AddSingleton(_ => OperatingSystem.IsWindows()
+                ? ApplicationRegistryRoot.GetRootRegistryKey(writable: true) ?? ApplicationRegistryRoot.CreateRootRegistryKey()
+                : null!);
             services.AddSingleton<IWorkstationIdProvider>(sp => new WorkstationIdProvider(sp.GetRequiredService<RegistryKey>(), sp.GetRequiredService<ILogger<WorkstationIdProvider>>()));
             services.AddSingleton<IWorkstationInfoProvider, WorkstationInfoProvider>();
             services.AddSingleton<IAppModeProvider>(sp => new AppModeProvider(sp.GetRequiredService<RegistryKey>()));

@@ -38,7 +38,7 @@ namespace ServiceLibrary.Implementation
         public void PreBuild()
         {
             RegistryFirmwareReleaseStageSetting.EnsureDefaultValue(_logger);
-            RegistryAppModeSetting.EnsureDefaultValue(ApplicationRegistryRootKey(), _logger);
+            RegistryAppModeSetting.EnsureDefaultValue(_services.GetService<RegistryKey>()!, _logger);
             Directory.CreateDirectory(ServiceLibraryExtensions.DataFolder);
             _services.GetRequiredService<ISettingsManager<ServiceSettings>>().LoadSettings();
             _services.GetRequiredService<ISettingsManager<ProximitySettings>>().LoadSettings();
@@ -72,7 +72,5 @@ namespace ServiceLibrary.Implementation
             _logger.LogInformation("{Module} started.", module.GetType().Name);
             return module;
         }
-
-        private RegistryKey ApplicationRegistryRootKey() => _services.GetRequiredService<RegistryKey>();
     }
 }

@@ -7,9 +7,17 @@ using ServiceLibrary.Implementation;
 
 namespace SolriRio.Service
 {
-    class Program
+    public class Program
     {
         static void Main(string[] args)
+        {
+            var host = CreateBuilder(args).Build();
+            // Blocks until the host stops.
+            host.Run();
+        }
+
+        /// <summary>The service's host with every registration; Main builds and runs it.</summary>
+        public static HostApplicationBuilder CreateBuilder(string[] args)
         {
             // When the process was not started by the service control manager, AddWindowsService
             // leaves the console lifetime in place, so the service also runs from a command line.
@@ -44,9 +52,7 @@ namespace SolriRio.Service
             LoggerProviderOptions.RegisterProviderOptions
                 <EventLogSettings, EventLogLoggerProvider>(builder.Services);
 
-            var host = builder.Build();
-            // Blocks until the host stops.
-            host.Run();
+            return builder;
         }
     }
 }

@@ -1,6 +1,6 @@
 namespace ServiceLibrary.Implementation.ServerCommunication
 {
-    internal interface IServerAddressProvider
+    public interface IServerAddressProvider
     {
         /// <summary>
         /// The address is read-only here; callers take it as given.

@@ -3,7 +3,7 @@ using ServiceLibrary.Implementation.Settings.Registry;
 
 namespace ServiceLibrary.Implementation.ServerCommunication
 {
-    sealed class ServerAddressProvider : IServerAddressProvider
+    public sealed class ServerAddressProvider : IServerAddressProvider
     {
         public string Address { get; private set; }
 

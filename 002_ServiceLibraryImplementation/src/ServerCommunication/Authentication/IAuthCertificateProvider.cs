@@ -2,7 +2,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace ServiceLibrary.Implementation.ServerCommunication.Authentication
 {
-    internal interface IAuthCertificateProvider
+    public interface IAuthCertificateProvider
     {
         /// <summary>
         /// This takes no server address, unlike the token calls.
