@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using ServiceLibrary.Implementation.Modules.Audit;
+using ServiceLibrary.Implementation.Modules.BLE;
 using ServiceLibrary.Implementation.Modules.ClientUi;
 using ServiceLibrary.Implementation.Modules.CredentialProvider;
 using ServiceLibrary.Implementation.Modules.PowerMonitoring;
@@ -27,6 +28,9 @@ using SolriRio.Common.RegistryUtils;
 using SolriRio.Common.Settings;
 using SolriRio.Common.Utils.WorkstationHelper;
 using SolriRio.Common.Workstation;
+using Valvavan.BLE.Windows.Helpers;
+using Valvavan.BLE.Windows.Peripheral.Helpers;
+using Valvavan.BLE.Windows.Peripheral.Interface;
 using Valvavan.VscManagement;
 
 namespace ServiceLibrary.Implementation
@@ -108,6 +112,12 @@ namespace ServiceLibrary.Implementation
             services.AddSingleton<RemoteAuthModule>();
             services.AddSingleton(_ => new VscAuthModuleConfiguration { OfflineDataStoragePath = Path.Combine(DataFolder, "OfflineAuth") });
             services.AddSingleton<VscAuthModule>();
+            services.AddSingleton<IBluetoothRadioMonitor, BluetoothRadioMonitor>();
+            services.AddSingleton<IBleManager, BleManager>();
+            services.AddSingleton<IMobileProximityLockMonitor, MobileProximityLockMonitor>();
+            services.AddSingleton<WorkstationUnlockedMethodMonitor>();
+            services.AddSingleton<IBleCommandProcessor, BleCommandProcessor>();
+            services.AddSingleton<BleControlModule>();
             services.AddSingleton<IPowerTransitionCoordinator, PowerTransitionCoordinator>();
             services.AddSingleton<PowerMonitoringModule>();
             services.AddSingleton<Modules.AssemblyVersionLogger.AssemblyVersionLoggerModule>();

@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using ServiceLibrary.Implementation.Modules.Audit;
+using ServiceLibrary.Implementation.Modules.BLE;
 using ServiceLibrary.Implementation.Modules.ClientUi;
 using ServiceLibrary.Implementation.Modules.CredentialProvider;
 using ServiceLibrary.Implementation.Modules.PowerMonitoring;
@@ -59,6 +60,7 @@ namespace ServiceLibrary.Implementation
             Start<AuditModule>();
             Start<RemoteAuthModule>();
             Start<VscAuthModule>();
+            Start<BleControlModule>();
             Start<PowerMonitoringModule>().Start();
             Start<Modules.AssemblyVersionLogger.AssemblyVersionLoggerModule>();
             // Last, so every subscriber exists before the logon screen can talk.

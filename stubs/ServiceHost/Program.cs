@@ -1,11 +1,13 @@
 // Stands in for the Windows service host's part when the service runs here: builds the host with
 // 007's own code, then puts this machine's stand-ins at the seams - the workstation (sessions), the
 // workstation id and certificate kept in files instead of the registry and the machine store, the app
-// mode, the TPM key handle, the virtual smart card manager, the logon-screen pipe in byte mode - and
+// mode, the TPM key handle, the virtual smart card manager, the logon-screen pipe in byte mode, the
+// Bluetooth peripheral with the phones around it and a radio that is on - and
 // points the server address at the stand-in management server on 127.0.0.1. Then it runs the host.
 // SOLRIRIO_DATA (default: solririo-service in the temp folder) holds the service's files;
 // SOLRIRIO_SERVER (default http://127.0.0.1:5005/) is the management server.
 using System.Security.Cryptography.X509Certificates;
+using BlePhone;
 using CredentialProvider;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -18,31 +20,49 @@ using ServiceLibrary.Implementation.WorkstationSession;
 using SolriRio.Common.AppMode;
 using SolriRio.Common.Utils.WorkstationHelper;
 using SolriRio.Common.Workstation;
+using Valvavan.BLE.Windows.Helpers;
+using Valvavan.BLE.Windows.Peripheral.Interface;
 using Valvavan.VscManagement;
 using VirtualSmartCard;
 using Workstation;
 
 var data = Environment.GetEnvironmentVariable("SOLRIRIO_DATA") ?? Path.Combine(Path.GetTempPath(), "solririo-service");
-Directory.CreateDirectory(data);
-ServiceLibraryExtensions.DataFolder = data;
-
-var workstation = new SimulatedWorkstation();
-workstation.Logon(Environment.UserName, Environment.MachineName, UnlockAccountType.Local);
-
 var builder = SolriRio.Service.Program.CreateBuilder(args);
-builder.Services.AddSingleton<IWorkstationHelper>(workstation);
-builder.Services.AddSingleton<IWorkstationIdProvider>(new FileWorkstationId(Path.Combine(data, "workstation-id")));
-builder.Services.AddSingleton<IAppModeProvider>(new AppModeStandIn(AppMode.Full));
-builder.Services.AddSingleton<IAuthCertificateProvider>(new FileCertificate(Path.Combine(data, "workstation.pfx")));
-builder.Services.AddSingleton<IPrimaryKeyHandleStore>(new FilePrimaryKeyHandleStore(Path.Combine(data, "nvkh")));
-builder.Services.AddSingleton<IVscManager, SimulatedVscManager>();
-builder.Services.AddSingleton<Func<string, ICommunicationServer>>(pipeName => new FramedPipeServer(pipeName));
-
+var workstation = StandIns.Add(builder, data);
+workstation.Logon(Environment.UserName, Environment.MachineName, UnlockAccountType.Local);
 using var host = builder.Build();
-var notifier = host.Services.GetRequiredService<ISessionSwitchNotifier>();
-workstation.SessionChanged += notifier.Notify;
-host.Services.GetRequiredService<ServerAddressProvider>().Update(Environment.GetEnvironmentVariable("SOLRIRIO_SERVER") ?? "http://127.0.0.1:5005/");
+StandIns.Join(host, workstation, Environment.GetEnvironmentVariable("SOLRIRIO_SERVER") ?? "http://127.0.0.1:5005/");
 host.Run();
+
+/// <summary>The host's part, shared by the launcher and the tests that run the service's own graph.</summary>
+public static class StandIns
+{
+    /// <summary>Puts the stand-ins at the seams of the builder 007 made; the workstation is returned for the run to drive.</summary>
+    public static SimulatedWorkstation Add(HostApplicationBuilder builder, string dataFolder)
+    {
+        Directory.CreateDirectory(dataFolder);
+        ServiceLibraryExtensions.DataFolder = dataFolder;
+        var workstation = new SimulatedWorkstation();
+        builder.Services.AddSingleton<IWorkstationHelper>(workstation);
+        builder.Services.AddSingleton<IWorkstationIdProvider>(new FileWorkstationId(Path.Combine(dataFolder, "workstation-id")));
+        builder.Services.AddSingleton<IAppModeProvider>(new AppModeStandIn(AppMode.Full));
+        builder.Services.AddSingleton<IAuthCertificateProvider>(new FileCertificate(Path.Combine(dataFolder, "workstation.pfx")));
+        builder.Services.AddSingleton<IPrimaryKeyHandleStore>(new FilePrimaryKeyHandleStore(Path.Combine(dataFolder, "nvkh")));
+        builder.Services.AddSingleton<IVscManager, SimulatedVscManager>();
+        builder.Services.AddSingleton<Func<string, ICommunicationServer>>(pipeName => new FramedPipeServer(pipeName));
+        builder.Services.AddSingleton<PhoneBleManager>();
+        builder.Services.AddSingleton<IBleManager>(sp => sp.GetRequiredService<PhoneBleManager>());
+        builder.Services.AddSingleton<IBluetoothRadioMonitor, PoweredRadioMonitor>();
+        return workstation;
+    }
+
+    /// <summary>Once the host is built: session changes go to the service, the server address to the stand-in server.</summary>
+    public static void Join(IHost host, SimulatedWorkstation workstation, string serverAddress)
+    {
+        workstation.SessionChanged += host.Services.GetRequiredService<ISessionSwitchNotifier>().Notify;
+        host.Services.GetRequiredService<ServerAddressProvider>().Update(serverAddress);
+    }
+}
 
 /// <summary>The workstation id the service keeps in the registry, kept in a file: made once, then read.</summary>
 sealed class FileWorkstationId(string path) : IWorkstationIdProvider
