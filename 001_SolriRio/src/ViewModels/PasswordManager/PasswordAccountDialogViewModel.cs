@@ -46,7 +46,7 @@ namespace SolriRio.ViewModels.PasswordManager
         /// </summary>
         private DialogSnapshot _snapshot;
         private byte[]? _editingStorageId;
-        private UnlockAccountType _resolvedWindowsAccountType = UnlockAccountType.Unknown;
+        private UnlockAccountType _resolvedWindowsAccountType = UnlockAccountType.None;
         private string _resolvedWindowsLogin = string.Empty;
         private bool _windowsUserResolved;
         private bool _applyingWindowsAccountTypeDefault;
@@ -100,7 +100,7 @@ namespace SolriRio.ViewModels.PasswordManager
         [ObservableProperty]
         private bool isEditingOtp;
         [ObservableProperty]
-        private OtpFlags otpSettings = new(false, HashAlgoritmCode.SHA1);
+        private OtpFlags otpSettings = new(false, HashAlgoritmCode.Sha1);
         [ObservableProperty]
         private AppInfo? selectedWebsiteToAdd;
         [ObservableProperty]
@@ -249,8 +249,8 @@ namespace SolriRio.ViewModels.PasswordManager
             AvailableWindowsAccountTypes =
             [
                 new WindowsAccountTypeOption(LoginType.Local, "HwVaultPasswordManager_Dialog_WindowsAccountType_Local".Localize()),
-                new WindowsAccountTypeOption(LoginType.MicrosoftAccount, "HwVaultPasswordManager_Dialog_WindowsAccountType_Microsoft".Localize()),
-                new WindowsAccountTypeOption(LoginType.AzureAD, "HwVaultPasswordManager_Dialog_WindowsAccountType_EntraId".Localize()),
+                new WindowsAccountTypeOption(LoginType.Microsoft, "HwVaultPasswordManager_Dialog_WindowsAccountType_Microsoft".Localize()),
+                new WindowsAccountTypeOption(LoginType.EntraId, "HwVaultPasswordManager_Dialog_WindowsAccountType_EntraId".Localize()),
                 new WindowsAccountTypeOption(LoginType.ActiveDirectory, "HwVaultPasswordManager_Dialog_WindowsAccountType_ActiveDirectory".Localize())
             ];
 
@@ -395,7 +395,7 @@ namespace SolriRio.ViewModels.PasswordManager
             {
                 AccountName = normalizedUrl;
                 Bindings.Add(new PasswordAccountBindingRowViewModel(
-                    text: normalizedUrl, isUrl: true, showEmailPrefix: false, showUsernamePrefix: false));
+                    displayText: normalizedUrl, isUrl: true, showEmailPrefix: false, showUsernamePrefix: false));
 
                 // Secondary row: the registrable (root) domain when it differs
                 // from the normalized URL.
@@ -404,7 +404,7 @@ namespace SolriRio.ViewModels.PasswordManager
                     && !string.Equals(registrableDomain, normalizedUrl, StringComparison.OrdinalIgnoreCase))
                 {
                     Bindings.Add(new PasswordAccountBindingRowViewModel(
-                        text: registrableDomain, isUrl: true, showEmailPrefix: false, showUsernamePrefix: false));
+                        displayText: registrableDomain, isUrl: true, showEmailPrefix: false, showUsernamePrefix: false));
                 }
 
                 return;
@@ -422,7 +422,7 @@ namespace SolriRio.ViewModels.PasswordManager
 
             AccountName = appTitle;
             Bindings.Add(new PasswordAccountBindingRowViewModel(
-                text: appTitle, isUrl: false, showEmailPrefix: false, showUsernamePrefix: false));
+                displayText: appTitle, isUrl: false, showEmailPrefix: false, showUsernamePrefix: false));
         }
 
         private static PasswordAccountBindingRowViewModel CreateBindingRowFromPersisted(string entry, bool isUrl)
@@ -654,7 +654,7 @@ namespace SolriRio.ViewModels.PasswordManager
             SetWindowsAccountTypeFromDefault(default);
             _windowsAccountTypeChosenByUser = false;
             IsEditingOtp = false;
-            OtpSettings = new OtpFlags(false, HashAlgoritmCode.SHA1);
+            OtpSettings = new OtpFlags(false, HashAlgoritmCode.Sha1);
             _editingStorageId = null;
             Bindings.Clear();
             AllowedWorkstations.Clear();
@@ -767,13 +767,13 @@ namespace SolriRio.ViewModels.PasswordManager
         }
 
         /// <summary>
-        /// Unknown falls through to Local together with any other unlisted value.
+        /// None falls through to Local together with any other unlisted value.
         /// </summary>
         private static LoginType ToLoginType(UnlockAccountType type) => type switch
         {
-            UnlockAccountType.ActiveDirectory => LoginType.ActiveDirectory,
-            UnlockAccountType.WorkAccount => LoginType.AzureAD,
-            UnlockAccountType.MicrosoftAccount => LoginType.MicrosoftAccount,
+            UnlockAccountType.Domain => LoginType.ActiveDirectory,
+            UnlockAccountType.AzureAD => LoginType.EntraId,
+            UnlockAccountType.Microsoft => LoginType.Microsoft,
             _ => LoginType.Local,
         };
 
@@ -879,13 +879,13 @@ namespace SolriRio.ViewModels.PasswordManager
         {
             UnlockAccountType accountType = _workstationHelper.GetCurrentUserAccountType();
             // An undetermined account type falls back to Local with no login.
-            if (accountType == UnlockAccountType.Unknown)
+            if (accountType == UnlockAccountType.None)
                 return (UnlockAccountType.Local, string.Empty);
 
             // Domain and work accounts use the user principal name, falling back
             // to the plain user name when it is not available.
-            bool usesPrincipalName = accountType == UnlockAccountType.ActiveDirectory
-                                || accountType == UnlockAccountType.WorkAccount;
+            bool usesPrincipalName = accountType == UnlockAccountType.Domain
+                                || accountType == UnlockAccountType.AzureAD;
             string login = usesPrincipalName
                 ? _workstationHelper.GetUserPrincipalName(_logger)
                 : string.Empty;
@@ -1011,7 +1011,7 @@ namespace SolriRio.ViewModels.PasswordManager
                 if (BindingDisplayExists(addition, true))
                     return;
 
-                Bindings.Add(new PasswordAccountBindingRowViewModel(addition, isUrl: true));
+                Bindings.Add(new PasswordAccountBindingRowViewModel(addition, isUrl: true, showEmailPrefix: false, showUsernamePrefix: false));
                 RefreshPresentationState();
             }
             finally
@@ -1041,7 +1041,7 @@ namespace SolriRio.ViewModels.PasswordManager
                 if (BindingDisplayExists(addition, false))
                     return;
 
-                Bindings.Add(new PasswordAccountBindingRowViewModel(addition, isUrl: false));
+                Bindings.Add(new PasswordAccountBindingRowViewModel(addition, isUrl: false, showEmailPrefix: false, showUsernamePrefix: false));
                 RefreshPresentationState();
             }
             finally
@@ -1223,7 +1223,7 @@ namespace SolriRio.ViewModels.PasswordManager
                     _appNotificationService.Notify(
                         "HwVaultPasswordManager_OtpQrScanFailed_Message".Localize(),
                         "HwVaultPasswordManager_OtpQrScanFailed_Title".Localize(),
-                        Common.Enums.NotificationsTypes.Default);
+                        Common.Enums.NotificationsTypes.Informational);
                     return;
                 }
 
