@@ -83,6 +83,47 @@ public class ClientLogicTests
         Assert.Empty(router.Notes.Sent);
     }
 
+    [Fact]
+    public async Task Reauthentication_prompts_a_required_pin_change_and_retries_the_action_once()
+    {
+        var vaults = new Vaults { AuthState = HwVaultAuthStateDto.Authenticated, Result = HwVaultAuthenticationResult.Authenticated };
+        int runs = 0;
+        bool done = await vaults.Reauthentication().RunAsync(_ => ++runs == 1 ? throw new HwVaultAuthenticationRequiredException(pinChangeRequired: true) : Task.CompletedTask, CancellationToken.None);
+
+        Assert.True(done);
+        Assert.Equal(2, runs);
+        Assert.Equal(HwVaultAuthStateDto.PinChangeRequired, Assert.Single(vaults.Prompted).AuthState);
+        Assert.Empty(vaults.Notes.Sent);
+    }
+
+    [Fact]
+    public async Task Reauthentication_left_unfinished_on_a_blocked_vault_asks_for_the_pin_and_does_not_retry()
+    {
+        var vaults = new Vaults { AuthState = HwVaultAuthStateDto.BootLocked, Result = HwVaultAuthenticationResult.NotCompleted };
+        int runs = 0;
+        bool done = await vaults.Reauthentication().RunAsync(_ => { runs++; throw new HwVaultAuthenticationRequiredException(); }, CancellationToken.None);
+
+        Assert.False(done);
+        Assert.Equal(1, runs);
+        Assert.Equal(HwVaultAuthStateDto.Unauthenticated, Assert.Single(vaults.Prompted).AuthState);
+        var note = Assert.Single(vaults.Notes.Sent);
+        Assert.Equal(("Key One", NotificationsTypes.Error), (note.Title, note.Type));
+    }
+
+    [Fact]
+    public void Pin_change_notice_comes_once_per_entry_into_the_state()
+    {
+        var vaults = new Vaults { AuthState = HwVaultAuthStateDto.PinChangeRequired };
+        _ = new HwVaultPinChangeRequiredNotifier(vaults, vaults, vaults.Notes, NullLogger<HwVaultPinChangeRequiredNotifier>.Instance);
+
+        vaults.Set(HwVaultAuthStateDto.PinChangeRequired);
+        vaults.Set(HwVaultAuthStateDto.PinChangeRequired);
+        vaults.Set(HwVaultAuthStateDto.Authenticated);
+        vaults.Set(HwVaultAuthStateDto.PinChangeRequired);
+
+        Assert.Equal(2, vaults.Notes.Sent.Count);
+    }
+
     private sealed class Notes : INotificationsService
     {
         public List<(string Message, string Title, NotificationsTypes Type)> Sent { get; } = [];
@@ -123,5 +164,36 @@ public class ClientLogicTests
         public ProcessTokenState? TryReadState(int processId) => new ProcessTokenState(WindowLevel, false, WindowLevel > 0x2000);
         public IEnumerable<HwVaultDeviceDto> Devices => [];
         public event NotifyCollectionChangedEventHandler? DevicesCollectionChanged { add { } remove { } }
+    }
+    private sealed class Vaults : IServiceHwVaultsManager, IHwVaultSessionAccessor, IHwVaultReauthenticationFlow, IHwVaultAuthenticationProgress
+    {
+        public HwVaultAuthStateDto AuthState;
+        public HwVaultAuthenticationResult Result;
+        public List<HwVaultDeviceDto> Prompted { get; } = [];
+        public Notes Notes { get; } = new();
+
+        public HwVaultReauthentication Reauthentication() =>
+            new(this, this, this, new PubSubPipeClient("test-reauth"), Notes, NullLogger<HwVaultReauthentication>.Instance);
+
+        public void Set(HwVaultAuthStateDto state)
+        {
+            AuthState = state;
+            DevicesCollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+        }
+
+        public IEnumerable<HwVaultDeviceDto> Devices => [new HwVaultDeviceDto { DeviceId = "v1", DeviceName = "Key One", IsConnected = true, AuthState = AuthState }];
+        public event NotifyCollectionChangedEventHandler? DevicesCollectionChanged;
+        public bool IsInProgress => false;
+        public bool TryGetClient(string hwVaultId, out IHwVaultSessionClient? client) { client = null; return false; }
+        public bool TryGetClientForPrimaryEligibleVault(out IHwVaultSessionClient? client, out string? hwVaultId)
+        {
+            (client, hwVaultId) = (null!, "v1");
+            return true;
+        }
+        public Task<HwVaultAuthenticationResult> ReauthenticateAsync(HwVaultDeviceDto device, IHwVaultSessionClient client, CancellationToken cancellationToken = default)
+        {
+            Prompted.Add(device);
+            return Task.FromResult(Result);
+        }
     }
 }
