@@ -7,6 +7,7 @@ using SolriRio.Common.RegistryUtils;
 using SolriRio.Common.Settings;
 using ZALNELIO.SDK.Client.Auth;
 using ZALNELIO.SDK.Client.Device;
+using ZALNELIO.SDK.Client.Commands.Model.Device;
 using ZALNELIO.SDK.Client.DeviceStatus;
 using ZALNELIO.SDK.Client.Discovery;
 using ZALNELIO.SDK.Client.Management;
@@ -652,13 +653,13 @@ namespace ServiceLibrary.Implementation.Modules.ClientPipe
         {
             return compatibility switch
             {
-                PakeProfileCompatibility.DeniedByClient => HwVaultIncompatibilityDto.Rejected,
-                PakeProfileCompatibility.DeniedByVaultPolicy => HwVaultIncompatibilityDto.Blocked,
+                PakeProfileCompatibility.DeviceOlder => HwVaultIncompatibilityDto.FirmwareOutdated,
+                PakeProfileCompatibility.DeviceNewer => HwVaultIncompatibilityDto.ClientOutdated,
                 _ => HwVaultIncompatibilityDto.None
             };
         }
 
-        static HwVaultBatteryDto? MapBattery(BatteryStatus? status)
+        static HwVaultBatteryDto? MapBattery(PowerState? status)
         {
             // A null status maps to a null dto, not to a zeroed gauge.
             return status is { } s
@@ -700,7 +701,7 @@ namespace ServiceLibrary.Implementation.Modules.ClientPipe
                 PinMinLength = existing.PinMinLength,
                 IsMainWorkflowRunning = false,
                 IsAuthenticated = false,
-                AuthState = HwVaultAuthStateDto.Disconnected,
+                AuthState = HwVaultAuthStateDto.Unknown,
                 IsMainWorkflowFinished = existing.IsMainWorkflowFinished,
                 OwnerName = existing.OwnerName,
                 OwnerEmail = existing.OwnerEmail

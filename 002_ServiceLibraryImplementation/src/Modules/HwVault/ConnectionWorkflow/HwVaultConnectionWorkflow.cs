@@ -298,7 +298,7 @@ internal sealed partial class HwVaultConnectionWorkflow : IHwVaultConnectionWork
 
         // The device's own auth state is also checked, so a device that locked itself during the
         // attempt is reported as DeviceLocked even when the exception does not say so.
-        if (ex.IsDeviceLocked || device.CurrentAuth.Auth == AuthState.Locked)
+        if (ex.IsDeviceLocked || device.CurrentAuth.Auth is AuthState.BootLocked or AuthState.FullLocked)
         {
             exitKind = HwVaultConnectionWorkflowExitKind.DeviceLocked;
         }
@@ -412,7 +412,7 @@ internal sealed partial class HwVaultConnectionWorkflow : IHwVaultConnectionWork
         {
             SolriRio.Common.PubSubMessages.HwVault.HwVaultServerWipeOutcome.Completed
                 => HwVaultConnectionWorkflowExitKind.ServerWipeCompleted,
-            SolriRio.Common.PubSubMessages.HwVault.HwVaultServerWipeOutcome.RequiresBonding
+            SolriRio.Common.PubSubMessages.HwVault.HwVaultServerWipeOutcome.RequiresSignIn
                 => HwVaultConnectionWorkflowExitKind.ServerWipeRequiresSignIn,
             _ => HwVaultConnectionWorkflowExitKind.ServerWipeNotCompleted
         };
@@ -427,8 +427,8 @@ internal sealed partial class HwVaultConnectionWorkflow : IHwVaultConnectionWork
     {
         return compatibility switch
         {
-            ZALNELIO.SDK.Client.Auth.PakeProfileCompatibility.FirmwareOutdated => HwVaultConnectionWorkflowExitKind.FirmwareOutdated,
-            ZALNELIO.SDK.Client.Auth.PakeProfileCompatibility.ClientOutdated => HwVaultConnectionWorkflowExitKind.ClientOutdated,
+            ZALNELIO.SDK.Client.Auth.PakeProfileCompatibility.DeviceOlder => HwVaultConnectionWorkflowExitKind.FirmwareOutdated,
+            ZALNELIO.SDK.Client.Auth.PakeProfileCompatibility.DeviceNewer => HwVaultConnectionWorkflowExitKind.ClientOutdated,
             _ => null
         };
     }
