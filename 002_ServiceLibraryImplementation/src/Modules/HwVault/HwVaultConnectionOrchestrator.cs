@@ -156,13 +156,15 @@ internal sealed class HwVaultConnectionOrchestrator : IHwVaultUnlockTrigger, IHw
         _sessionExpiryMonitor.Stop();
         _lockReportMonitor.Stop();
 
+        HwVaultRunRegistration[] runs;
         Task[] running;
         lock (_runs)
         {
-            foreach (HwVaultRunRegistration run in _runs.Values)
-                run.Cancel();
+            runs = _runs.Values.ToArray();
             running = _runTasks.ToArray();
         }
+        foreach (HwVaultRunRegistration run in runs)
+            run.Cancel();
         await Task.WhenAll(running);
     }
 
@@ -213,15 +215,16 @@ internal sealed class HwVaultConnectionOrchestrator : IHwVaultUnlockTrigger, IHw
     {
         _connectPolicy.SetLockedSession(_workstationHelper.IsConsoleSessionLocked());
 
+        // Cancelling outside the lock: a run's own ending takes it to leave the table.
+        HwVaultRunRegistration[] runs;
         lock (_runs)
+            runs = _runs.Values.ToArray();
+        foreach (HwVaultRunRegistration run in runs)
         {
-            foreach (HwVaultRunRegistration run in _runs.Values)
+            if (run.TryEndBySessionSwitch(reason))
             {
-                if (run.TryEndBySessionSwitch(reason))
-                {
-                    _logger.LogInformation("ZALNELIO orchestrator: {Reason} ends the run for {HwVault}.", reason, run.Device.Id);
-                    run.Cancel();
-                }
+                _logger.LogInformation("ZALNELIO orchestrator: {Reason} ends the run for {HwVault}.", reason, run.Device.Id);
+                run.Cancel();
             }
         }
     }
