@@ -1,0 +1,35 @@
+using BlePhone;
+using Meta.Lib.Modules.PubSub;
+using Meta.Lib.Modules.PubSubPipe;
+using Microsoft.Extensions.Logging.Abstractions;
+using ServiceLibrary.Implementation.Modules.ClientPipe;
+using ServiceLibrary.Implementation.Settings;
+using SolriRio.Common.IO;
+using SolriRio.Common.PubSubMessages;
+using SolriRio.Common.Settings;
+
+namespace Security.Tests.Service;
+
+public class ClientPipeModuleTests
+{
+    [Fact]
+    public async Task A_settings_change_reaches_the_desktop_over_the_service_pipe()
+    {
+        var bus = new MetaPubSub();
+        var settings = new SettingsManager<ServiceSettings>(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "service.json"), new JsonFileSerializer());
+        using var pipeServer = new PubSubPipeServer(bus);
+        var module = new ClientPipeModule(settings, pipeServer, new PoweredRadioMonitor(), bus, NullLogger<ClientPipeModule>.Instance);
+        module.OpenPipe();
+
+        using var desktop = new PubSubPipeClient("SolriRioServicePipe");
+        await desktop.ConnectToServer(30000);
+        var changed = new TaskCompletionSource<ServiceSettingsChangedMessage>();
+        desktop.MetaPubSub.Subscribe<ServiceSettingsChangedMessage>(m => { changed.TrySetResult(m); return Task.CompletedTask; });
+        await desktop.TrySubscribeOnServer<ServiceSettingsChangedMessage>();
+
+        var update = settings.Settings;
+        update.AutomaticallyCheckForUpdates = false;
+        settings.SaveSettings(update);
+        Assert.False((await changed.Task.WaitAsync(TimeSpan.FromSeconds(30))).AutomaticallyCheckForUpdates);
+    }
+}
