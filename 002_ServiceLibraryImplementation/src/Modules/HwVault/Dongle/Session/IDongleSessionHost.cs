@@ -59,7 +59,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Session
         /// Opening a host that already holds a session on <paramref name="dongle"/> returns its
         /// announced version without sending a second handshake
         /// </summary>
-        Task<DongleVersion> OpenAsync(UsbDeviceInfo dongle, CancellationToken cancellationToken);
+        Task<DongleVersion?> OpenAsync(UsbDeviceInfo dongle, CancellationToken cancellationToken);
 
         /// <summary>
         /// Ends the session and drops the announced version. A no-op when nothing is open
