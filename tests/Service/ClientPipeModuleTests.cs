@@ -24,12 +24,13 @@ public class ClientPipeModuleTests
         using var desktop = new PubSubPipeClient("SolriRioServicePipe");
         await desktop.ConnectToServer(30000);
         var changed = new TaskCompletionSource<ServiceSettingsChangedMessage>();
-        desktop.MetaPubSub.Subscribe<ServiceSettingsChangedMessage>(m => { changed.TrySetResult(m); return Task.CompletedTask; });
+        // The first read of the settings loads them, which is announced too; the change is the one that turns updates off.
+        desktop.MetaPubSub.Subscribe<ServiceSettingsChangedMessage>(m => { if (!m.AutomaticallyCheckForUpdates) changed.TrySetResult(m); return Task.CompletedTask; });
         await desktop.TrySubscribeOnServer<ServiceSettingsChangedMessage>();
 
         var update = settings.Settings;
         update.AutomaticallyCheckForUpdates = false;
         settings.SaveSettings(update);
-        Assert.False((await changed.Task.WaitAsync(TimeSpan.FromSeconds(30))).AutomaticallyCheckForUpdates);
+        await changed.Task.WaitAsync(TimeSpan.FromSeconds(30));
     }
 }
