@@ -5,7 +5,12 @@ using Microsoft.Win32;
 using ServiceLibrary.Implementation.Modules.Audit;
 using ServiceLibrary.Implementation.Modules.BLE;
 using ServiceLibrary.Implementation.Modules.ClientUi;
+using ServiceLibrary.Implementation.Modules.ClientPipe;
 using ServiceLibrary.Implementation.Modules.CredentialProvider;
+using ServiceLibrary.Implementation.Modules.HwVault;
+using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Ipc;
+using ServiceLibrary.Implementation.Modules.HwVault.LockScreenHelpers;
+using ServiceLibrary.Implementation.Modules.HwVault.Services;
 using ServiceLibrary.Implementation.Modules.PowerMonitoring;
 using ServiceLibrary.Implementation.Modules.RemoteAuth;
 using ServiceLibrary.Implementation.Modules.Server;
@@ -14,6 +19,7 @@ using ServiceLibrary.Implementation.Resources;
 using ServiceLibrary.Implementation.Settings;
 using ServiceLibrary.Implementation.Settings.Registry;
 using ServiceLibrary.Implementation.WorkstationSession;
+using SolriRio.Common.AppMode;
 using SolriRio.Common.Localize;
 using SolriRio.Common.Modules.ServiceProperties;
 using SolriRio.Common.Settings;
@@ -61,6 +67,17 @@ namespace ServiceLibrary.Implementation
             Start<RemoteAuthModule>();
             Start<VscAuthModule>();
             Start<BleControlModule>();
+            if (_services.GetRequiredService<IAppModeProvider>().IsHwVaultEnabled)
+            {
+                // The module initializes the orchestrator: its monitors, then the transport arbiter, which starts the vault manager.
+                Start<HwVaultModule>();
+                Start<HwVaultCommandLinkVisibilityController>();
+                Start<IHwVaultFirmwareUpdateService>();
+                // Answers the desktop's dongle requests.
+                Start<RangingDongleIpcAdapter>();
+            }
+            // After the HwVault pieces it reports on, before the desktop can connect.
+            Start<ClientPipeModule>().OpenPipe();
             Start<PowerMonitoringModule>().Start();
             Start<Modules.AssemblyVersionLogger.AssemblyVersionLoggerModule>();
             // Last, so every subscriber exists before the logon screen can talk.

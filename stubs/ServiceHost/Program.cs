@@ -2,22 +2,29 @@
 // 007's own code, then puts this machine's stand-ins at the seams - the workstation (sessions), the
 // workstation id and certificate kept in files instead of the registry and the machine store, the app
 // mode, the TPM key handle, the virtual smart card manager, the logon-screen pipe in byte mode, the
-// Bluetooth peripheral with the phones around it and a radio that is on - and
+// Bluetooth peripheral with the phones around it and a radio that is on, a hardware vault in range (for
+// the Windows Bluetooth watcher and GATT link, which are not written, and for the dongle's relay link) and
+// the ranging dongle on the USB bus with its serial port - and
 // points the server address at the stand-in management server on 127.0.0.1. Then it runs the host.
 // SOLRIRIO_DATA (default: solririo-service in the temp folder) holds the service's files;
 // SOLRIRIO_SERVER (default http://127.0.0.1:5005/) is the management server.
 using System.Security.Cryptography.X509Certificates;
 using BlePhone;
 using CredentialProvider;
+using HwVaultSim;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ServiceLibrary.Implementation;
+using ServiceLibrary.Implementation.Modules.HwVault.Distance;
+using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Session;
 using ServiceLibrary.Implementation.Modules.VscAuth;
 using ServiceLibrary.Implementation.NamedPipes;
 using ServiceLibrary.Implementation.ServerCommunication;
 using ServiceLibrary.Implementation.ServerCommunication.Authentication;
 using ServiceLibrary.Implementation.WorkstationSession;
 using SolriRio.Common.AppMode;
+using SolriRio.Common.HwVault;
 using SolriRio.Common.Utils.WorkstationHelper;
 using SolriRio.Common.Workstation;
 using Valvavan.BLE.Windows.Helpers;
@@ -25,6 +32,11 @@ using Valvavan.BLE.Windows.Peripheral.Interface;
 using Valvavan.VscManagement;
 using VirtualSmartCard;
 using Workstation;
+using ZALNELIO.FwUpdate;
+using ZALNELIO.SDK.Client.Connection;
+using ZALNELIO.SDK.Client.Connection.Dongle.Session;
+using ZALNELIO.SDK.Client.Discovery;
+using ZALNELIO.SDK.Client.Management;
 
 var data = Environment.GetEnvironmentVariable("SOLRIRIO_DATA") ?? Path.Combine(Path.GetTempPath(), "solririo-service");
 var builder = SolriRio.Service.Program.CreateBuilder(args);
@@ -53,6 +65,14 @@ public static class StandIns
         builder.Services.AddSingleton<PhoneBleManager>();
         builder.Services.AddSingleton<IBleManager>(sp => sp.GetRequiredService<PhoneBleManager>());
         builder.Services.AddSingleton<IBluetoothRadioMonitor, PoweredRadioMonitor>();
+        var vault = new SimulatedVault("HK5SIM0001", 0xC0FFEE000001);
+        var dongleUsb = new SimulatedDongleUsb(new SimulatedDongle("RD1SIM0001", 4, vault));
+        builder.Services.AddKeyedSingleton<IHwVaultWatcher>("WindowsBluetooth", new SimulatedVaultWatcher(vault));
+        builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("WindowsBluetooth", new SimulatedVaultConnectionFactory(vault));
+        builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("Dongle", new SimulatedVaultConnectionFactory(vault));
+        builder.Services.AddKeyedSingleton<IHwVaultDistanceSource>("Dongle", (sp, _) => new DongleRssiDistance(sp.GetRequiredService<IHwVaultManager>()));
+        builder.Services.AddSingleton<IUsbDeviceEnumerator>(dongleUsb);
+        builder.Services.AddSingleton<IDongleSessionFactory>(sp => new SimulatedDongleSessions(dongleUsb, sp.GetRequiredService<ILogger<DongleSession>>()));
         return workstation;
     }
 
@@ -73,6 +93,29 @@ sealed class FileWorkstationId(string path) : IWorkstationIdProvider
             File.WriteAllText(path, Guid.NewGuid().ToString());
         return File.ReadAllText(path).Trim();
     }
+}
+
+/// <summary>The dongle's serial ports, which Windows opens by name, opened on the simulated USB bus.</summary>
+sealed class SimulatedDongleSessions(SimulatedDongleUsb usb, ILogger<DongleSession> logger) : IDongleSessionFactory
+{
+    public DongleSession Create(string portName) =>
+        new(usb.Open(portName) ?? throw new IOException($"No port {portName} on the USB bus."), logger);
+}
+
+/// <summary>
+/// The dongle's distance to its vaults (not written): here the dongle's link is the simulated vault's own, so
+/// the RSSI the manager reports for a dongle vault is turned into a distance (log-distance, as for Windows RSSI).
+/// </summary>
+sealed class DongleRssiDistance : IHwVaultDistanceSource
+{
+    public DongleRssiDistance(IHwVaultManager manager) => manager.RssiReceived += (_, e) =>
+    {
+        if (RangingDongleVaultId.IsDongleVault(e.DeviceId))
+            DistanceMeasured?.Invoke(this, new HwVaultDistanceSample(e.DeviceId, e.SerialNumber,
+                Math.Pow(10, (-48.0 - e.RssiDbm) / 28.0) * 100.0, HwVaultDistanceMethod.Rssi, e.IsDetached));
+    };
+
+    public event EventHandler<HwVaultDistanceSample>? DistanceMeasured;
 }
 
 sealed class AppModeStandIn(AppMode mode) : IAppModeProvider

@@ -3,7 +3,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Distance
     // The distance-measurement method
     //
     // Rssi is the proxy the vault firmware advertises. ChannelSounding is a measured method
-    internal enum HwVaultDistanceMethod
+    public enum HwVaultDistanceMethod
     {
         /// <summary>
         /// Values are set explicitly, so reordering the members cannot renumber them.

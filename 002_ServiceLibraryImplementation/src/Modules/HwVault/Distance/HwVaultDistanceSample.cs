@@ -4,7 +4,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Distance;
 /// A single distance read.
 /// </summary>
 /// <param name="IsDetached">True when the token reported that it disconnected.</param>
-internal sealed record HwVaultDistanceSample(
+public sealed record HwVaultDistanceSample(
     string DeviceId,
     string? SerialNumber,
     double DistanceCm,

@@ -7,7 +7,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Distance
     /// backs this, switching between the RSSI proxy and a measured method at run time without the
     /// consumer changing
     /// </summary>
-    internal interface IHwVaultDistanceSource
+    public interface IHwVaultDistanceSource
     {
         /// <summary>
         /// This is the only member, so a consumer subscribes here and never learns which source

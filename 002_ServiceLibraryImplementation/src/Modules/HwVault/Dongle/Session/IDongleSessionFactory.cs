@@ -3,7 +3,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Session
     /// <summary>
     /// Builds sessions to a port's dongle firmware, so the host is not tied to one implementation
     /// </summary>
-    internal interface IDongleSessionFactory
+    public interface IDongleSessionFactory
     {
         /// <summary>
         /// A dongle is exclusive equipment, like a vault, so a second handle to the same port would
