@@ -1,6 +1,7 @@
 // Stands in for the USB bus the service watches for the ranging dongle (003's IUsbDeviceEnumerator,
 // on Windows the device manager): lists the simulated dongle (vendor 0x1915, product 0x520D) with its
-// SMP and command ports while it is plugged in, and opens its command port by name.
+// SMP and command ports while it is plugged in, and opens its command port by name; a plug or unplug is
+// announced as Windows' device watcher would.
 using ZALNELIO.FwUpdate;
 using ZALNELIO.SDK.Client.Connection.Dongle.Session;
 
@@ -10,7 +11,11 @@ public sealed class SimulatedDongleUsb(SimulatedDongle dongle, string location =
 {
     public const int VendorId = 0x1915, ProductId = 0x520D;
 
-    public bool PluggedIn { get; set; } = true;
+    private bool _pluggedIn = true;
+
+    public bool PluggedIn { get => _pluggedIn; set { _pluggedIn = value; PlugChanged?.Invoke(this, EventArgs.Empty); } }
+
+    public event EventHandler? PlugChanged;
 
     public string CommandPortName { get; } = "sim-dongle-cmd";
 

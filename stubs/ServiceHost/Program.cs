@@ -4,7 +4,7 @@
 // mode, the TPM key handle, the virtual smart card manager, the logon-screen pipe in byte mode, the
 // Bluetooth peripheral with the phones around it and a radio that is on, a hardware vault in range (for
 // the Windows Bluetooth watcher and GATT link, which are not written, and for the dongle's relay link) and
-// the ranging dongle on the USB bus with its serial port - and
+// the ranging dongle on the USB bus (with the plug watcher) and its serial port - and
 // points the server address at the stand-in management server on 127.0.0.1. Then it runs the host.
 // SOLRIRIO_DATA (default: solririo-service in the temp folder) holds the service's files;
 // SOLRIRIO_SERVER (default http://127.0.0.1:5005/) is the management server.
@@ -17,6 +17,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ServiceLibrary.Implementation;
 using ServiceLibrary.Implementation.Modules.HwVault.Distance;
+using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Detection;
 using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Session;
 using ServiceLibrary.Implementation.Modules.VscAuth;
 using ServiceLibrary.Implementation.NamedPipes;
@@ -72,6 +73,7 @@ public static class StandIns
         builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("Dongle", new SimulatedVaultConnectionFactory(vault));
         builder.Services.AddKeyedSingleton<IHwVaultDistanceSource>("Dongle", (sp, _) => new DongleRssiDistance(sp.GetRequiredService<IHwVaultManager>()));
         builder.Services.AddSingleton<IUsbDeviceEnumerator>(dongleUsb);
+        builder.Services.AddSingleton<IRangingDongleChangeTrigger>(new DonglePlugTrigger(dongleUsb));
         builder.Services.AddSingleton<IDongleSessionFactory>(sp => new SimulatedDongleSessions(dongleUsb, sp.GetRequiredService<ILogger<DongleSession>>()));
         return workstation;
     }
@@ -100,6 +102,18 @@ sealed class SimulatedDongleSessions(SimulatedDongleUsb usb, ILogger<DongleSessi
 {
     public DongleSession Create(string portName) =>
         new(usb.Open(portName) ?? throw new IOException($"No port {portName} on the USB bus."), logger);
+}
+
+/// <summary>Windows' device watcher for the dongle's serial ports: the simulated bus's plugs and unplugs.</summary>
+sealed class DonglePlugTrigger(SimulatedDongleUsb usb) : IRangingDongleChangeTrigger
+{
+    public event EventHandler? Changed;
+
+    public void Start() => usb.PlugChanged += OnPlugChanged;
+
+    public void Stop() => usb.PlugChanged -= OnPlugChanged;
+
+    private void OnPlugChanged(object? sender, EventArgs e) => Changed?.Invoke(this, e);
 }
 
 /// <summary>

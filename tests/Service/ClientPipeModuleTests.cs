@@ -10,6 +10,7 @@ using SolriRio.Common.Settings;
 
 namespace Security.Tests.Service;
 
+[Collection("service pipe")]
 public class ClientPipeModuleTests
 {
     [Fact]

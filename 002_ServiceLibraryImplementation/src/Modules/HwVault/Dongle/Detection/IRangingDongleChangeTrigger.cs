@@ -7,7 +7,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Dongle.Detection
     /// re-enumerate. Raises nothing across a plug or unplug whose device-interface notification the
     /// platform fails to deliver, so a periodic check backs this
     /// </summary>
-    internal interface IRangingDongleChangeTrigger
+    public interface IRangingDongleChangeTrigger
     {
         /// <summary>
         /// The event carries no arguments: a raise only says the set may have changed, so the
