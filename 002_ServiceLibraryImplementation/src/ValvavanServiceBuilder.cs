@@ -1,5 +1,6 @@
 using Meta.Lib.Modules.PubSub;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using ServiceLibrary.Implementation.Modules.Audit;
@@ -83,6 +84,8 @@ namespace ServiceLibrary.Implementation
             // Last, so every subscriber exists before the logon screen can talk.
             credentialProvider.Start();
             _logger.LogInformation("Credential provider pipe {PipeName} is open.", CredentialProviderProxy.PipeName);
+            // The logon screen's pipe closes with the service; the pub/sub pipe goes with the container.
+            _services.GetService<IHostApplicationLifetime>()?.ApplicationStopping.Register(credentialProvider.Stop);
         }
 
         private T Start<T>() where T : notnull
