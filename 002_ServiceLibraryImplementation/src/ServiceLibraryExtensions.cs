@@ -241,6 +241,7 @@ namespace ServiceLibrary.Implementation
             services.AddSingleton<IHwVaultUnlockTrigger>(sp => sp.GetRequiredService<HwVaultConnectionOrchestrator>());
             services.AddSingleton<IHwVaultDfuDriver, Hk5FwUpdateDfuDriver>();
             services.AddSingleton<IHwVaultFirmwareUpdateService, HwVaultFirmwareUpdateService>();
+            services.AddSingleton<HwVaultIpcRpcService>();
             services.AddSingleton<HwVaultModule>();
             services.AddSingleton<HwVaultCommandLinkVisibilityController>();
         }

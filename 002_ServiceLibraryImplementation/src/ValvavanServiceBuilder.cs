@@ -73,6 +73,8 @@ namespace ServiceLibrary.Implementation
                 Start<HwVaultModule>();
                 Start<HwVaultCommandLinkVisibilityController>();
                 Start<IHwVaultFirmwareUpdateService>();
+                // Answers the desktop's per-vault RPCs.
+                Start<HwVaultIpcRpcService>();
                 // Answers the desktop's dongle requests.
                 Start<RangingDongleIpcAdapter>();
             }

@@ -1,0 +1,55 @@
+using HwVaultSim;
+using Meta.Lib.Modules.PubSubPipe;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using SolriRio.Common.HwVault;
+using SolriRio.Common.PubSubMessages;
+using SolriRio.Common.PubSubMessages.HwVault;
+using SolriRio.Core.Modules.HwVault;
+using ZALNELIO.FwUpdate;
+
+namespace Security.Tests.Service;
+
+[Collection("service pipe")]
+public class HwVaultIpcRpcServiceTests
+{
+    [Fact]
+    public async Task The_desktop_sets_the_vaults_PIN_and_writes_and_reads_a_record_over_the_service_pipe()
+    {
+        var builder = SolriRio.Service.Program.CreateBuilder([]);
+        StandIns.Add(builder, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+        using var host = builder.Build();
+        ((SimulatedDongleUsb)host.Services.GetRequiredService<IUsbDeviceEnumerator>()).PluggedIn = false;
+        await host.StartAsync();
+
+        using var desktop = new PubSubPipeClient("SolriRioServicePipe");
+        await desktop.ConnectToServer(30000);
+        var listed = new TaskCompletionSource<HwVaultDeviceDto>();
+        desktop.MetaPubSub.Subscribe<HwVaultDevicesCollectionChangedMessage>(m =>
+        {
+            if (m.Devices.FirstOrDefault(d => d.DeviceName == "Vault HK5SIM0001") is { } vault)
+                listed.TrySetResult(vault);
+            return Task.CompletedTask;
+        });
+        Assert.True(await desktop.TrySubscribeOnServer<HwVaultDevicesCollectionChangedMessage>());
+        await desktop.PublishOnServer(new LoginClientRequestMessage(""));
+        var device = await listed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        var rpc = new HwVaultIpcRpcPendingOperations(desktop, TimeSpan.FromSeconds(30));
+        var vault = new HwVaultSessionClient(device.DeviceId, rpc);
+        var setPin = await vault.SetPinAsync("2468");
+        Assert.True(setPin.IsSuccess, setPin.Failure?.ToString());
+        var auth = await vault.AuthenticatePinAsync("2468");
+        Assert.Equal(HwVaultIpcPinAuthOutcomeKind.Success, auth.Value?.Kind);
+
+        byte[] account = "{\"name\":\"mail\",\"login\":\"me\"}"u8.ToArray();
+        var written = await vault.StorageWriteAsync(1, 1, account);
+        Assert.True(written.IsSuccess, written.Failure?.ToString());
+        var read = await vault.StorageReadAsync(1, written.Value.RecordId);
+        Assert.Equal(account, read.Value);
+
+        var unknown = await new HwVaultSessionClient("no-such-vault", rpc).StorageReadAsync(1, 1);
+        Assert.Equal(HwVaultIpcErrorCode.HwVaultOffline, unknown.Failure?.Code);
+        await host.StopAsync();
+    }
+}
