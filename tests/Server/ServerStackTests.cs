@@ -120,6 +120,8 @@ public class ServerStackTests
         await logonScreen.ConnectAsync();
         string routingId = await cpConnected.Task.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Null((await rig.ConnectAsync()).Failure);
+        // The hub may see the connection a moment after the client does.
+        for (int i = 0; i < 300 && rig.Server.ConnectionOf(rig.WorkstationId) is null; i++) await Task.Delay(20);
 
         var request = new UnlockWithPasswordSharedMessage("phone-1", "unlock-7", routingId, "ann", "secret");
         await rig.Server.SendToWorkstationAsync(rig.WorkstationId,
