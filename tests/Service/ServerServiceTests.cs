@@ -31,4 +31,40 @@ public class ServerServiceTests
         Assert.Equal(server.ConnectionOf(workstationId), reply.ServerConnectionId);
         await host.StopAsync();
     }
+
+    [Fact]
+    public async Task A_session_lock_is_kept_as_an_audit_event_and_sent_to_the_server_when_the_service_starts_again()
+    {
+        await using var server = await StandInServer.StartAsync();
+        string data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        string events = Path.Combine(data, "Events");
+
+        var builder = SolriRio.Service.Program.CreateBuilder([]);
+        var workstation = StandIns.Add(builder, data);
+        uint ann = workstation.Logon("ann", "corp", UnlockAccountType.Domain);
+        using (var host = builder.Build())
+        {
+            // No server address yet: the event stays in the store.
+            StandIns.Join(host, workstation, "");
+            await host.StartAsync();
+            // The builder runs beside the host's start; the client pipe opens once the audit module exists.
+            using (var desktop = new PubSubPipeClient("SolriRioServicePipe"))
+                await desktop.ConnectToServer(30000);
+            workstation.Lock(ann);
+            for (int i = 0; i < 300 && !(Directory.Exists(events) && Directory.EnumerateFiles(events).Any()); i++) await Task.Delay(20);
+            Assert.Single(Directory.EnumerateFiles(events));
+            await host.StopAsync();
+        }
+
+        var again = SolriRio.Service.Program.CreateBuilder([]);
+        var next = StandIns.Add(again, data);
+        using var restarted = again.Build();
+        StandIns.Join(restarted, next, server.Address.ToString());
+        await restarted.StartAsync();
+        for (int i = 0; i < 500 && server.Events.IsEmpty; i++) await Task.Delay(20);
+        Assert.Single(server.Events);
+        for (int i = 0; i < 300 && Directory.EnumerateFiles(events).Any(); i++) await Task.Delay(20);
+        Assert.Empty(Directory.EnumerateFiles(events));
+        await restarted.StopAsync();
+    }
 }
