@@ -242,6 +242,7 @@ namespace ServiceLibrary.Implementation
             services.AddSingleton<IHwVaultDfuDriver, Hk5FwUpdateDfuDriver>();
             services.AddSingleton<IHwVaultFirmwareUpdateService, HwVaultFirmwareUpdateService>();
             services.AddSingleton<HwVaultIpcRpcService>();
+            services.AddSingleton<Modules.HwVault.PresenceHold.PresenceHoldResponder>();
             services.AddSingleton<HwVaultModule>();
             services.AddSingleton<HwVaultCommandLinkVisibilityController>();
         }

@@ -76,6 +76,7 @@ namespace ServiceLibrary.Implementation
                 Start<IHwVaultFirmwareUpdateService>();
                 // Answers the desktop's per-vault RPCs.
                 Start<HwVaultIpcRpcService>();
+                Start<Modules.HwVault.PresenceHold.PresenceHoldResponder>();
                 // Answers the desktop's dongle requests.
                 Start<RangingDongleIpcAdapter>();
             }
