@@ -18,6 +18,7 @@ namespace Meta.Lib.Modules.PubSubPipe
     {
         private readonly MetaPubSub _hub;
         private readonly CancellationTokenSource _stop = new();
+        private readonly HashSet<PipeConnection> _connections = new();
 
         public PubSubPipeServer(IMetaPubSub hub)
         {
@@ -96,8 +97,12 @@ namespace Meta.Lib.Modules.PubSubPipe
                         throw new InvalidDataException($"Unknown request '{request.Kind}'.");
                 }
             });
+            lock (_connections)
+                _connections.Add(connection);
             connection.Completion.ContinueWith(_ =>
             {
+                lock (_connections)
+                    _connections.Remove(connection);
                 lock (forwarders)
                 {
                     foreach (var (type, forward) in forwarders)
@@ -107,6 +112,13 @@ namespace Meta.Lib.Modules.PubSubPipe
             });
         }
 
-        public void Dispose() => _stop.Cancel();
+        /// <summary>Stops accepting and ends the clients' connections, as the service's process ending would.</summary>
+        public void Dispose()
+        {
+            _stop.Cancel();
+            lock (_connections)
+                foreach (var connection in _connections.ToArray())
+                    connection.Close();
+        }
     }
 }
