@@ -14,11 +14,12 @@ namespace Security.Tests.Service;
 public class HwVaultIpcRpcServiceTests
 {
     [Fact]
-    public async Task The_desktop_sets_the_vaults_PIN_and_writes_and_reads_a_record_over_the_service_pipe()
+    public async Task The_desktop_gets_the_vault_list_then_sets_the_vaults_PIN_and_writes_and_reads_a_record_over_the_service_pipe()
     {
         var builder = SolriRio.Service.Program.CreateBuilder([]);
         StandIns.Add(builder, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
         using var host = builder.Build();
+        // No dongle on the bus: the vault is reached over the (simulated) Windows Bluetooth transport.
         ((SimulatedDongleUsb)host.Services.GetRequiredService<IUsbDeviceEnumerator>()).PluggedIn = false;
         await host.StartAsync();
 
@@ -34,6 +35,7 @@ public class HwVaultIpcRpcServiceTests
         Assert.True(await desktop.TrySubscribeOnServer<HwVaultDevicesCollectionChangedMessage>());
         await desktop.PublishOnServer(new LoginClientRequestMessage(""));
         var device = await listed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.StartsWith(@"BTHLEDevice\", device.DeviceId);
 
         var rpc = new HwVaultIpcRpcPendingOperations(desktop, TimeSpan.FromSeconds(30));
         var vault = new HwVaultSessionClient(device.DeviceId, rpc);
