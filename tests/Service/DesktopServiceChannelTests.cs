@@ -3,7 +3,6 @@ using HwVaultSim;
 using Meta.Lib.Modules.PubSubPipe;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging.Abstractions;
 using SolriRio.Core.Modules.HwVault;
 using SolriRio.Core.Modules.ServiceProxy;
 using SolriRio.Core.Modules.ServiceProxy.Messages;
@@ -15,7 +14,7 @@ namespace Security.Tests.Service;
 public class DesktopServiceChannelTests
 {
     [Fact]
-    public async Task The_desktop_channel_connects_fills_the_registry_with_the_simulated_vault_and_sees_the_service_stop()
+    public async Task The_desktop_started_from_its_own_graph_connects_fills_the_registry_with_the_simulated_vault_and_sees_the_service_stop()
     {
         var builder = SolriRio.Service.Program.CreateBuilder([]);
         StandIns.Add(builder, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
@@ -23,20 +22,22 @@ public class DesktopServiceChannelTests
         ((SimulatedDongleUsb)host.Services.GetRequiredService<IUsbDeviceEnumerator>()).PluggedIn = false;
         await host.StartAsync();
 
-        using var pipeClient = new PubSubPipeClient("SolriRioServicePipe");
+        // The desktop's own graph and start (App's registrations, no XAML).
+        using var client = SolriRio.App.CreateHostBuilder().Build();
+        var pipeClient = client.Services.GetRequiredService<PubSubPipeClient>();
         var states = Channel.CreateUnbounded<bool>();
         pipeClient.MetaPubSub.Subscribe<ConnectionServiceChangedMessage>(m => states.Writer.WriteAsync(m.IsConnected).AsTask());
-        var registry = new HwVaultRegistry();
+        var registry = client.Services.GetRequiredService<IHwVaultRegistry>();
         var listed = new TaskCompletionSource();
         registry.SnapshotChanged += (_, _) =>
         {
             if (registry.GetSnapshot().Any(d => d.DeviceName == "Vault HK5SIM0001"))
                 listed.TrySetResult();
         };
-        var channel = new ValvavanServiceChannel(pipeClient, registry, NullLogger<ValvavanServiceChannel>.Instance);
-        var proxy = new PipeServiceProxy(channel);
+        var channel = client.Services.GetRequiredService<IValvavanServiceChannel>();
+        var proxy = client.Services.GetRequiredService<IServiceProxy>();
 
-        await proxy.InitializeAsync();
+        await SolriRio.App.StartServicesAsync(client.Services);
         Assert.True(await states.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(30)));
         Assert.True(proxy.IsConnected);
         await channel.WaitForHwVaultCatalogReadyAsync().WaitAsync(TimeSpan.FromSeconds(30));

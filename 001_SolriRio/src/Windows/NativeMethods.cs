@@ -47,5 +47,11 @@ namespace SolriRio.Windows
         /// </summary>
         [DllImport("User32.dll")]
         public static extern int GetDpiForWindow(nint hwnd);
+
+        /// <summary>The system's default application icon, for LoadIcon with no module.</summary>
+        public const int IDI_APPLICATION = 32512;
+
+        [DllImport("User32.dll", SetLastError = true)]
+        public static extern nint LoadIcon(nint hInstance, nint lpIconName);
     }
 }
