@@ -12,10 +12,11 @@ public class SettingsAndQueueTests
     {
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "service.json");
         var manager = new SettingsManager<ServiceSettings>(path, new JsonFileSerializer());
-        Assert.Equal(10, manager.Settings.ProximityLockDistance);
-
         var changes = new List<int>();
         manager.SettingsChanged += (_, e) => changes.Add(e.NewSettings.LockDelay);
+        // The first read loads the file; only a save or a reload announces a change.
+        Assert.Equal(10, manager.Settings.ProximityLockDistance);
+
         var settings = manager.Settings;
         settings.LockDelay = 7;
         // What a reader holds is a copy until it is saved.
@@ -27,6 +28,7 @@ public class SettingsAndQueueTests
 
         File.WriteAllText(path, "{ not json");
         Assert.Equal(3, manager.LoadSettings().LockDelay);
+        Assert.Equal(new[] { 7, 3 }, changes);
     }
 
     [Fact]

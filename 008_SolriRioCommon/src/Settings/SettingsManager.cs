@@ -31,7 +31,8 @@ namespace SolriRio.Common.Settings
             {
                 lock (_gate)
                 {
-                    return (T)(_settings ?? LoadSettings()).Clone();
+                    // The first read loads the file without reporting a change.
+                    return (T)(_settings ?? ReadFile()).Clone();
                 }
             }
         }
@@ -45,20 +46,25 @@ namespace SolriRio.Common.Settings
             T loaded;
             lock (_gate)
             {
-                try
-                {
-                    loaded = File.Exists(SettingsFilePath)
-                        ? _fileSerializer.Deserialize<T>(SettingsFilePath) ?? new T()
-                        : new T();
-                }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
-                {
-                    loaded = new T();
-                }
-                _settings = loaded;
+                loaded = ReadFile();
             }
             SettingsChanged?.Invoke(this, new SettingsChangedEventArgs<T>((T)loaded.Clone()));
             return (T)loaded.Clone();
+        }
+
+        private T ReadFile()
+        {
+            try
+            {
+                _settings = File.Exists(SettingsFilePath)
+                    ? _fileSerializer.Deserialize<T>(SettingsFilePath) ?? new T()
+                    : new T();
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+            {
+                _settings = new T();
+            }
+            return _settings;
         }
 
         public T SaveSettings(T settings)
