@@ -149,21 +149,21 @@ namespace SolriRio.Modules.HwVaultAuthentication
             }
 
             var pinPath =
-                device.AuthState == HwVaultAuthStateDto.NoPin ? "set PIN (device has none)" :
+                device.AuthState == HwVaultAuthStateDto.Uninitialized ? "set PIN (device has none)" :
                 device.AuthState == HwVaultAuthStateDto.Authenticated ? "already authenticated" :
-                device.AuthState == HwVaultAuthStateDto.ChangeRequired ? "change PIN (the key requires a new one)" :
+                device.AuthState == HwVaultAuthStateDto.PinChangeRequired ? "change PIN (the key requires a new one)" :
                 "enter PIN";
             _logger.LogInformation(
                 "HwVault authentication path for {HwVault}: {Path} (auth state {AuthState}).",
                 device.ToVaultId(), pinPath, device.AuthState);
 
             // BootLocked and FullLocked have already returned, so the default arm covers
-            // RequiresPin and any other state with the enter-PIN dialog.
+            // Unauthenticated and any other state with the enter-PIN dialog.
             var authenticated = device.AuthState switch
             {
-                HwVaultAuthStateDto.NoPin => await RunSetPinFlowAsync(device, client, cancellationToken),
-                HwVaultAuthStateDto.RequiresPin => await RunEnterPinFlowAsync(device, client, cancellationToken),
-                HwVaultAuthStateDto.ChangeRequired => await RunChangeRequiredFlowAsync(device, client, cancellationToken),
+                HwVaultAuthStateDto.Uninitialized => await RunSetPinFlowAsync(device, client, cancellationToken),
+                HwVaultAuthStateDto.Unauthenticated => await RunEnterPinFlowAsync(device, client, cancellationToken),
+                HwVaultAuthStateDto.PinChangeRequired => await RunChangeRequiredFlowAsync(device, client, cancellationToken),
                 HwVaultAuthStateDto.Authenticated => true,
                 _ => await RunEnterPinFlowAsync(device, client, cancellationToken)
             };
@@ -251,7 +251,7 @@ namespace SolriRio.Modules.HwVaultAuthentication
             // A retry from this dialog calls SetPin again before authenticating. If an earlier
             // SetPin went through but the AuthenticatePin after it failed, the retry may end with
             // the AlreadySet message.
-            var pinEntry = await PromptPinAsync(device.DeviceId, HwVaultPinDialogMode.SetPin, cancellationToken, async (entry, ct) =>
+            var pinEntry = await PromptPinAsync(device.DeviceId, HwVaultPinDialogMode.WithConfirm, cancellationToken, async (entry, ct) =>
             {
                 HwVaultIpcRpcResult setResult;
                 try
@@ -318,8 +318,8 @@ namespace SolriRio.Modules.HwVaultAuthentication
         {
             string messageKey = code switch
             {
-                HwVaultIpcErrorCode.FirmwareOutdated => "HwVaultPinDialog_Error_FirmwareOutdated",
-                HwVaultIpcErrorCode.ClientOutdated => "HwVaultPinDialog_Error_ClientOutdated",
+                HwVaultIpcErrorCode.HwVaultFirmwareOutdated => "HwVaultPinDialog_Error_FirmwareOutdated",
+                HwVaultIpcErrorCode.HwVaultClientOutdated => "HwVaultPinDialog_Error_ClientOutdated",
                 _ => null
             };
             if (messageKey == null)
@@ -341,10 +341,10 @@ namespace SolriRio.Modules.HwVaultAuthentication
         {
             var messageKey = code switch
             {
-                HwVaultIpcErrorCode.PinInvalid => "HwVaultPinDialog_Error_SetPinInvalid",
-                HwVaultIpcErrorCode.DeviceLocked => "HwVaultPinDialog_Error_DeviceUnavailable",
+                HwVaultIpcErrorCode.InvalidArgument => "HwVaultPinDialog_Error_SetPinInvalid",
+                HwVaultIpcErrorCode.SessionBusy => "HwVaultPinDialog_Error_DeviceUnavailable",
                 HwVaultIpcErrorCode.Timeout => "HwVaultPinDialog_Error_DeviceUnavailable",
-                HwVaultIpcErrorCode.AlreadySet => "HwVaultPinDialog_Error_SetPinAlreadySet",
+                HwVaultIpcErrorCode.HwVaultInvalidState => "HwVaultPinDialog_Error_SetPinAlreadySet",
                 _ => "HwVaultPinDialog_Error_SetPinFailed"
             };
 
@@ -357,7 +357,7 @@ namespace SolriRio.Modules.HwVaultAuthentication
             // on asking only for the new PIN; the accepted PIN is reused as the
             // current one.
             var acceptedPin = (string)null;
-            var pinEntry = await PromptPinAsync(device.DeviceId, HwVaultPinDialogMode.EnterPin, cancellationToken, async (entry, ct) =>
+            var pinEntry = await PromptPinAsync(device.DeviceId, HwVaultPinDialogMode.EnterOnly, cancellationToken, async (entry, ct) =>
             {
                 // Once set, every later entry in this dialog is treated as the new PIN.
                 // acceptedPin is never cleared, so a wrong-PIN or same-as-old answer keeps reusing
@@ -408,7 +408,7 @@ namespace SolriRio.Modules.HwVaultAuthentication
 
                     // Example: PinMinLength null gives a minimum of 4 for the new PIN, the same
                     // default PromptPinAsync applies.
-                    var changeStep = PinCheckResult.SwitchTo(HwVaultPinDialogMode.NewPin, MinimumPinLength(device));
+                    var changeStep = PinCheckResult.SwitchTo(HwVaultPinDialogMode.ChangeRequired, MinimumPinLength(device));
                         
                     return changeStep;
                 }
@@ -421,13 +421,13 @@ namespace SolriRio.Modules.HwVaultAuthentication
         }
 
         /// <summary>
-        /// The card demands a PIN change (<see cref="HwVaultAuthStateDto.ChangeRequired"/>):
+        /// The card demands a PIN change (<see cref="HwVaultAuthStateDto.PinChangeRequired"/>):
         /// the dialog opens in its change mode, asking for the current PIN and
         /// a new one together.
         /// </summary>
         private async Task<bool> RunChangeRequiredFlowAsync(HwVaultDeviceDto device, IHwVaultSessionClient hwVaultSession, CancellationToken cancellationToken)
         {
-            var pinEntry = await PromptPinAsync(device.DeviceId, HwVaultPinDialogMode.ChangePin, cancellationToken, (entry, ct) =>
+            var pinEntry = await PromptPinAsync(device.DeviceId, HwVaultPinDialogMode.ChangeRequiredWithCurrent, cancellationToken, (entry, ct) =>
                     ChangeRequiredPinAsync(device, hwVaultSession, entry.CurrentPin ?? String.Empty, entry.Pin, ct),
                     minimumPinLength: device.PinMinLength);
 
@@ -446,7 +446,7 @@ namespace SolriRio.Modules.HwVaultAuthentication
         /// (<see cref="RunChangeRequiredFlowAsync"/>) and the in-dialog switch of the
         /// enter-PIN flow (<see cref="RunEnterPinFlowAsync"/>).
         ///
-        /// Changed ends the dialog; SameAsOldPin keeps it open with a hint; wrong-PIN
+        /// Success ends the dialog; NewPinRejected keeps it open with a hint; wrong-PIN
         /// and lock outcomes are mapped like an authentication attempt; anything else
         /// becomes a retry with a localized message.
         /// </summary>
@@ -475,9 +475,9 @@ namespace SolriRio.Modules.HwVaultAuthentication
                 // with 4.
                 return changeResult.Failure?.Code switch
                 {
-                    HwVaultIpcErrorCode.PinInvalid => PinCheckResult.Retry(
+                    HwVaultIpcErrorCode.InvalidArgument => PinCheckResult.Retry(
                         String.Format(CultureInfo.CurrentCulture, LocalizationExtensions.Localize("HwVaultPinDialog_Validation_MinLength"), MinimumPinLength(device))),
-                    HwVaultIpcErrorCode.DeviceLocked or HwVaultIpcErrorCode.Timeout
+                    HwVaultIpcErrorCode.SessionBusy or HwVaultIpcErrorCode.Timeout
                         => PinCheckResult.Retry(LocalizationExtensions.Localize("HwVaultPinDialog_Error_DeviceUnavailable")),
                     _ => PinCheckResult.Retry(LocalizationExtensions.Localize("HwVaultPinDialog_Error_ChangePinFailed"))
                 };
@@ -490,27 +490,27 @@ namespace SolriRio.Modules.HwVaultAuthentication
             {
                 // Success here closes the dialog, and RunAsync then goes on to EnsureAuthenticated
                 // like any other successful PIN.
-                case HwVaultIpcChangePinOutcomeKind.Changed:
+                case HwVaultIpcChangePinOutcomeKind.Success:
                     // The dialog closes on success; the confirmation toast is the
                     // only notification for this event.
                     _notificationService.Notify(
                         LocalizationExtensions.Localize("HwVault_Notification_PinChanged"),
                         HwVaultToastTitle.From(device.DeviceName),
-                        NotificationsTypes.Info);
+                        NotificationsTypes.Informational);
                     return PinCheckResult.Success;
 
-                case HwVaultIpcChangePinOutcomeKind.SameAsOldPin:
+                case HwVaultIpcChangePinOutcomeKind.NewPinRejected:
                     return PinCheckResult.Retry(
                         LocalizationExtensions.Localize("HwVaultPinDialog_Error_NewPinMustDiffer"));
 
-                case HwVaultIpcChangePinOutcomeKind.WrongPin:
+                case HwVaultIpcChangePinOutcomeKind.WrongCurrentPin:
                 case HwVaultIpcChangePinOutcomeKind.BootLocked:
                 case HwVaultIpcChangePinOutcomeKind.FullLocked:
                     // Mapped like an authentication attempt, so the wrong-PIN
                     // counters and lock messages read the same.
                     HwVaultIpcPinAuthOutcomeKind kind = outcome.Kind switch
                     {
-                        HwVaultIpcChangePinOutcomeKind.WrongPin => HwVaultIpcPinAuthOutcomeKind.WrongPin,
+                        HwVaultIpcChangePinOutcomeKind.WrongCurrentPin => HwVaultIpcPinAuthOutcomeKind.WrongPin,
                         HwVaultIpcChangePinOutcomeKind.BootLocked => HwVaultIpcPinAuthOutcomeKind.BootLocked,
                         _ => HwVaultIpcPinAuthOutcomeKind.FullLocked
                     };
@@ -580,7 +580,7 @@ namespace SolriRio.Modules.HwVaultAuthentication
                 // In the enter-PIN flow ChangeRequired is handled before this point, so it reaches
                 // here only from the SetPin path. Neither case notifies, so the run ends as
                 // NotCompleted.
-                case HwVaultIpcPinAuthOutcomeKind.NoPin:
+                case HwVaultIpcPinAuthOutcomeKind.InvalidState:
                 case HwVaultIpcPinAuthOutcomeKind.ChangeRequired:
                     _logger.LogWarning(
                         "HwVault authentication stopped for {HwVault} with outcome {Outcome}.",

@@ -39,7 +39,7 @@ namespace SolriRio.Modules.HwVaultFirmwareUpdate
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }
 
-        // Returns the outcome of the attempt. Closing the dialog is HwVaultFirmwareUpdateOutcome.Declined.
+        // Returns the outcome of the attempt. Closing the dialog is HwVaultFirmwareUpdateOutcome.Cancelled.
         public async Task<HwVaultFirmwareUpdateOutcome> UpdateAsync(
             HwVaultDeviceDto device,
             IHwVaultSessionClient client,
@@ -166,7 +166,7 @@ namespace SolriRio.Modules.HwVaultFirmwareUpdate
                     var result = await TryGetPlanAsync(client, vaultId, cancellationToken);
                     // Only a definite "not present" ends the wait; a null result (the query threw)
                     // or any other failure falls through to the next poll.
-                    if (result is { IsSuccess: false, Failure.Code: HwVaultIpcErrorCode.VaultNotPresent })
+                    if (result is { IsSuccess: false, Failure.Code: HwVaultIpcErrorCode.HwVaultOffline })
                     {
                         return false;
                     }
@@ -192,13 +192,20 @@ namespace SolriRio.Modules.HwVaultFirmwareUpdate
 
             // Local handlers are attached before the server subscriptions and the start request,
             // so no Started, Progress or Completed message for this vault can arrive unobserved.
-            meta.Subscribe(MetaPubSubUtils.GetSafeHandler<HwVaultFirmwareUpdateStartedMessage>(MetaPubSub_OnStarted, _logger));
-            meta.Subscribe(MetaPubSubUtils.GetSafeHandler<HwVaultFirmwareUpdateProgressMessage>(MetaPubSub_OnProgress, _logger));
-            meta.Subscribe(MetaPubSubUtils.GetSafeHandler<HwVaultFirmwareUpdateInstallingMessage>(MetaPubSub_OnInstalling, _logger));
-            meta.Subscribe(MetaPubSubUtils.GetSafeHandler<HwVaultFirmwareUpdateReconnectedMessage>(MetaPubSub_OnReconnected, _logger));
-            meta.Subscribe(MetaPubSubUtils.GetSafeHandler<HwVaultFirmwareUpdateCompletedMessage>(MetaPubSub_OnThrowable, _logger));
-            meta.Subscribe(MetaPubSubUtils.GetSafeHandler<ConnectionServiceChangedMessage>(MetaPubSub_OnConnectionServiceChanged, _logger));
-            meta.Subscribe(MetaPubSubUtils.GetSafeHandler<SessionStateChangedMessage>(MetaPubSub_OnSessionStateChanged, _logger));
+            var onStarted = MetaPubSubUtils.GetSafeHandler<HwVaultFirmwareUpdateStartedMessage>(MetaPubSub_OnStarted, _logger);
+            meta.Subscribe(onStarted);
+            var onProgress = MetaPubSubUtils.GetSafeHandler<HwVaultFirmwareUpdateProgressMessage>(MetaPubSub_OnProgress, _logger);
+            meta.Subscribe(onProgress);
+            var onInstalling = MetaPubSubUtils.GetSafeHandler<HwVaultFirmwareUpdateInstallingMessage>(MetaPubSub_OnInstalling, _logger);
+            meta.Subscribe(onInstalling);
+            var onReconnected = MetaPubSubUtils.GetSafeHandler<HwVaultFirmwareUpdateReconnectedMessage>(MetaPubSub_OnReconnected, _logger);
+            meta.Subscribe(onReconnected);
+            var onThrowable = MetaPubSubUtils.GetSafeHandler<HwVaultFirmwareUpdateCompletedMessage>(MetaPubSub_OnThrowable, _logger);
+            meta.Subscribe(onThrowable);
+            var onConnectionServiceChanged = MetaPubSubUtils.GetSafeHandler<ConnectionServiceChangedMessage>(MetaPubSub_OnConnectionServiceChanged, _logger);
+            meta.Subscribe(onConnectionServiceChanged);
+            var onSessionStateChanged = MetaPubSubUtils.GetSafeHandler<SessionStateChangedMessage>(MetaPubSub_OnSessionStateChanged, _logger);
+            meta.Subscribe(onSessionStateChanged);
 
             dialog.ConfirmRequested += OnConfirmRequested;
             dialog.RetryRequested += OnRetryRequested;
@@ -235,14 +242,14 @@ namespace SolriRio.Modules.HwVaultFirmwareUpdate
                     if (!shown.IsCompleted) dialog.ForceHide();
                     await shown;
                     _logger.LogInformation("HwVault firmware update for {HwVault} ended while waiting for the key on USB.", device.ToVaultId());
-                    return HwVaultFirmwareUpdateOutcome.Declined;
+                    return HwVaultFirmwareUpdateOutcome.Cancelled;
                 }
 
                 // Closing the dialog completes shown before confirmed, which counts as a decline.
                 if (await Task.WhenAny(confirmed.Task, shown) != confirmed.Task)
                 {
                     _logger.LogInformation("HwVault firmware update declined by the user for {HwVault}.", device.ToVaultId());
-                    return HwVaultFirmwareUpdateOutcome.Declined;
+                    return HwVaultFirmwareUpdateOutcome.Cancelled;
                 }
                 var startFailure = await StartAsync(client, vaultId, firmwareId, device.AvailableFirmwareVersion, cancellationToken);
                 if (startFailure is not null)
@@ -259,7 +266,7 @@ namespace SolriRio.Modules.HwVaultFirmwareUpdate
                 var result = await completion.Task;
                 _logger.LogInformation("HwVault firmware update finished for {HwVault} with outcome {Outcome}.", device.ToVaultId(), result.Outcome);
 
-                if (result.Outcome != HwVaultFirmwareUpdateOutcome.Updated)
+                if (result.Outcome != HwVaultFirmwareUpdateOutcome.Success)
                 {
                     dialog.ViewModel.SetResult(result.Outcome, result.RunningVersion);
                     await shown;
@@ -290,13 +297,13 @@ namespace SolriRio.Modules.HwVaultFirmwareUpdate
                 dialog.ConfirmRequested -= OnConfirmRequested;
                 dialog.RetryRequested -= OnRetryRequested;
 
-                meta.Unsubscribe<SessionStateChangedMessage>(MetaPubSub_OnSessionStateChanged);
-                meta.Unsubscribe<HwVaultFirmwareUpdateStartedMessage>(MetaPubSub_OnStarted);
-                meta.Unsubscribe<HwVaultFirmwareUpdateProgressMessage>(MetaPubSub_OnProgress);
-                meta.Unsubscribe<HwVaultFirmwareUpdateInstallingMessage>(MetaPubSub_OnInstalling);
-                meta.Unsubscribe<HwVaultFirmwareUpdateReconnectedMessage>(MetaPubSub_OnReconnected);
-                meta.Unsubscribe<HwVaultFirmwareUpdateCompletedMessage>(MetaPubSub_OnThrowable);
-                meta.Unsubscribe<ConnectionServiceChangedMessage>(MetaPubSub_OnConnectionServiceChanged);
+                meta.Unsubscribe<SessionStateChangedMessage>(onSessionStateChanged);
+                meta.Unsubscribe<HwVaultFirmwareUpdateStartedMessage>(onStarted);
+                meta.Unsubscribe<HwVaultFirmwareUpdateProgressMessage>(onProgress);
+                meta.Unsubscribe<HwVaultFirmwareUpdateInstallingMessage>(onInstalling);
+                meta.Unsubscribe<HwVaultFirmwareUpdateReconnectedMessage>(onReconnected);
+                meta.Unsubscribe<HwVaultFirmwareUpdateCompletedMessage>(onThrowable);
+                meta.Unsubscribe<ConnectionServiceChangedMessage>(onConnectionServiceChanged);
             }
         }
 
@@ -327,9 +334,9 @@ namespace SolriRio.Modules.HwVaultFirmwareUpdate
             // offered the bootloader transport.
             if (RangingDongleVaultId.IsDongleVault(vaultId))
             {
-                return HwVaultFirmwareUpdatePlan.Blocked(HwVaultFirmwareUpdateBlocker.RequiresUsbDataAccess);
+                return HwVaultFirmwareUpdatePlan.Blocked(HwVaultFirmwareUpdateBlocker.NoUsbKey);
             }
-            return HwVaultFirmwareUpdatePlan.Over(HwVaultFirmwareUpdateTransport.Bootloader);
+            return HwVaultFirmwareUpdatePlan.Over(HwVaultFirmwareUpdateTransport.Ble);
         }
 
         private async Task<HwVaultIpcRpcResult<HwVaultFirmwareUpdatePlan>?> TryGetPlanAsync(
@@ -362,10 +369,10 @@ namespace SolriRio.Modules.HwVaultFirmwareUpdate
                 }
 
                 _logger.LogWarning("HwVault firmware update was not started for {VaultId}: {Code}", vaultId, result.Failure?.Code);
-                // Only a "vault not present" failure maps to Disconnected; any other failure code,
+                // Only a "vault not present" failure maps to Offline; any other failure code,
                 // or none, is Failed.
-                return result.Failure?.Code is HwVaultIpcErrorCode.VaultNotPresent
-                    ? HwVaultFirmwareUpdateOutcome.Disconnected
+                return result.Failure?.Code is HwVaultIpcErrorCode.HwVaultOffline
+                    ? HwVaultFirmwareUpdateOutcome.Offline
                     : HwVaultFirmwareUpdateOutcome.Failed;
             }
             catch (Exception ex)

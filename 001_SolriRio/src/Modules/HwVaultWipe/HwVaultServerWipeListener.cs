@@ -49,11 +49,11 @@ namespace SolriRio.Modules.HwVaultWipe
         }
 
         /// <summary>
-        /// Only Wiped maps to success; every other outcome the service reports is shown as not
+        /// Only Completed maps to success; every other outcome the service reports is shown as not
         /// confirmed.
         /// </summary>
         internal static HwVaultWipeFlowResult ToFlowResult(HwVaultServerWipeOutcome outcome) =>
-            outcome == HwVaultServerWipeOutcome.Wiped
+            outcome == HwVaultServerWipeOutcome.Completed
                 ? HwVaultWipeFlowResult.Wiped
                 : HwVaultWipeFlowResult.NotConfirmed;
 

@@ -78,8 +78,9 @@ namespace SolriRio.Modules.HwVaultWipe
                 ForceHideOnUiThread(dispatcher, dialog);
                 return Task.CompletedTask;
             }
-            _pubSubPipeClient.MetaPubSub.Subscribe<ConnectionServiceChangedMessage>(
-                MetaPubSubUtils.GetSafeHandler<ConnectionServiceChangedMessage>(OnConnectionChanged, _logger));
+            // The wrapped handler is kept so the same delegate is unsubscribed below.
+            var onConnectionChanged = MetaPubSubUtils.GetSafeHandler<ConnectionServiceChangedMessage>(OnConnectionChanged, _logger);
+            _pubSubPipeClient.MetaPubSub.Subscribe<ConnectionServiceChangedMessage>(onConnectionChanged);
 
             try
             {
@@ -109,7 +110,7 @@ namespace SolriRio.Modules.HwVaultWipe
             {
                 // Unsubscribed even on exceptions; otherwise each wipe would leave a handler
                 // holding its dialog.
-                _pubSubPipeClient.MetaPubSub.Unsubscribe<ConnectionServiceChangedMessage>(OnConnectionChanged);
+                _pubSubPipeClient.MetaPubSub.Unsubscribe<ConnectionServiceChangedMessage>(onConnectionChanged);
             }
         }
 
@@ -133,7 +134,7 @@ namespace SolriRio.Modules.HwVaultWipe
 
                 // The vault's button was not pressed in time or was refused; reported as not
                 // confirmed rather than a failure.
-                if (wipe.Failure?.Code == HwVaultIpcErrorCode.ActionCancelled)
+                if (wipe.Failure?.Code == HwVaultIpcErrorCode.WipeNotConfirmed)
                 {
                     // The wipe was not confirmed by the button press on the vault.
                     _logger.LogInformation("HwVault wipe not confirmed by button press: {HwVault}.", vaultId);

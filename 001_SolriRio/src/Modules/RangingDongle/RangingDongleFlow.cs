@@ -196,8 +196,8 @@ internal sealed class RangingDongleFlow : IRangingDongleFlow
 
     public async Task UseKnownPairedVaultAsync()
     {
-        // A failed request is treated as Unavailable, so the add-device dialog only opens when the
-        // service answers ConnectAnotherKey.
+        // A failed request is treated as Failed, so the add-device dialog only opens when the
+        // service answers AddDevice.
         RangingDonglePubSubMessages.RangingDongleUseKnownPairedVaultResult result;
         try
         {
@@ -213,10 +213,10 @@ internal sealed class RangingDongleFlow : IRangingDongleFlow
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Back to my key / Add another key request failed.");
-            result = RangingDonglePubSubMessages.RangingDongleUseKnownPairedVaultResult.Unavailable;
+            result = RangingDonglePubSubMessages.RangingDongleUseKnownPairedVaultResult.Failed;
         }
 
-        if (result == RangingDonglePubSubMessages.RangingDongleUseKnownPairedVaultResult.ConnectAnotherKey)
+        if (result == RangingDonglePubSubMessages.RangingDongleUseKnownPairedVaultResult.AddDevice)
         {
             // Opens the same add-device flow as AddDeviceAsync, and returns only after that dialog
             // closes.
