@@ -2,6 +2,12 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
+using SolriRio.Modules.DialogFactory;
+using SolriRio.Modules.HwVaultAuthentication;
+using SolriRio.Modules.HwVaultBinding;
+using SolriRio.Modules.HwVaultFirmwareUpdate;
+using SolriRio.Modules.HwVaultWipe;
+using SolriRio.Modules.RangingDongle;
 using SolriRio.Startup;
 using SolriRio.ViewModels;
 using SolriRio.Views;
@@ -22,6 +28,21 @@ public partial class App : Application
     /// <summary>The windows, pages and dialogs, and what uses them.</summary>
     private static void ConfigureViews(IServiceCollection services)
     {
+        services.AddSingleton<IDialogFactory, DialogFactory>();
+
+        // One flow holds the one-authentication-at-a-time state for all three roles.
+        services.AddSingleton<HwVaultAuthenticationFlow>();
+        services.AddSingleton<IHwVaultAuthenticationFlow>(sp => sp.GetRequiredService<HwVaultAuthenticationFlow>());
+        services.AddSingleton<IHwVaultReauthenticationFlow>(sp => sp.GetRequiredService<HwVaultAuthenticationFlow>());
+        services.AddSingleton<IHwVaultAuthenticationProgress>(sp => sp.GetRequiredService<HwVaultAuthenticationFlow>());
+        services.AddSingleton<IHwVaultWipeFlow, HwVaultWipeFlow>();
+        services.AddSingleton<IHwVaultFirmwareUpdateFlow, HwVaultFirmwareUpdateFlow>();
+        services.AddSingleton<IRangingDongleFlow, RangingDongleFlow>();
+        services.AddSingleton<IHwVaultServerWipeListener, HwVaultServerWipeListener>();
+        services.AddSingleton<IHwVaultBindingPromptListener, HwVaultBindingPromptListener>();
+        services.AddSingleton<IHwVaultBindingResetListener, HwVaultBindingResetListener>();
+        services.AddSingleton<IHwVaultPinDialogRequestListener, HwVaultPinDialogRequestListener>();
+
         services.AddTransient<ShellPage>();
         services.AddTransient<ShellViewModel>();
     }
@@ -41,6 +62,11 @@ public partial class App : Application
 
         await Host.StartAsync();
         await StartServicesAsync(Host.Services);
+        // The listeners that show dialogs: they subscribe in their constructors or on InitializeAsync.
+        await GetService<IHwVaultPinDialogRequestListener>().InitializeAsync();
+        GetService<IHwVaultServerWipeListener>();
+        GetService<IHwVaultBindingPromptListener>();
+        GetService<IHwVaultBindingResetListener>();
 
         StartupArgumentsHandler.HandleStartupArguments(Environment.GetCommandLineArgs().Skip(1).ToArray());
     }
