@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using Meta.Lib.Modules.PubSubPipe;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Win32.SafeHandles;
 using SolriRio.Common.Enums;
 using SolriRio.Common.PubSubMessages.HwVault;
 using SolriRio.Contracts.Core;
@@ -162,6 +163,8 @@ public class ClientLogicTests
         public Task<bool> RestoreAsync(nint handle, CancellationToken cancellationToken) => Task.FromResult(true);
         public ProcessTokenState? TryReadState() => new ProcessTokenState(0x2000, false, false);
         public ProcessTokenState? TryReadState(int processId) => new ProcessTokenState(WindowLevel, false, WindowLevel > 0x2000);
+        public SafeAccessTokenHandle? TryCreateLoweredCopy(uint integrityLevel) => null;
+        public T RunImpersonated<T>(SafeAccessTokenHandle token, Func<T> call) => call();
         public IEnumerable<HwVaultDeviceDto> Devices => [];
         public event NotifyCollectionChangedEventHandler? DevicesCollectionChanged { add { } remove { } }
     }

@@ -1,3 +1,5 @@
+using Microsoft.Win32.SafeHandles;
+
 namespace SolriRio.Interop;
 
 public interface IProcessTokenIntegrity
@@ -8,4 +10,15 @@ public interface IProcessTokenIntegrity
     ProcessTokenState? TryReadState();
 
     ProcessTokenState? TryReadState(int processId);
+
+    /// <summary>
+    /// A copy of the process token for impersonation, at the given integrity level; null when it
+    /// could not be made.
+    /// </summary>
+    SafeAccessTokenHandle? TryCreateLoweredCopy(uint integrityLevel);
+
+    /// <summary>
+    /// Runs <paramref name="call"/> on the calling thread while it impersonates <paramref name="token"/>.
+    /// </summary>
+    T RunImpersonated<T>(SafeAccessTokenHandle token, Func<T> call);
 }

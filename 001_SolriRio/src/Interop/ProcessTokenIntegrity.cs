@@ -1,5 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Security.Principal;
+using Microsoft.Win32.SafeHandles;
 
 namespace SolriRio.Interop;
 
@@ -7,7 +9,8 @@ namespace SolriRio.Interop;
 /// Win32-backed implementation of <see cref="IProcessTokenIntegrity"/>. Reads the integrity
 /// level, UIAccess flag and elevation flag of the calling process (and any other process
 /// via <see cref="TryReadState(int)"/>) through a short-lived <c>OpenProcessToken</c> +
-/// <c>GetTokenInformation</c> round trip.
+/// <c>GetTokenInformation</c> round trip, and makes copies of the process token at a lower
+/// integrity level for impersonation.
 /// </summary>
 internal sealed class ProcessTokenIntegrity : IProcessTokenIntegrity
 {
@@ -15,7 +18,19 @@ internal sealed class ProcessTokenIntegrity : IProcessTokenIntegrity
     /// The limited query right is enough for OpenProcessToken with TOKEN_QUERY.
     /// </summary>
     private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
+    private const uint TOKEN_DUPLICATE = 0x0002;
+    private const uint TOKEN_IMPERSONATE = 0x0004;
     private const uint TOKEN_QUERY = 0x0008;
+    private const uint TOKEN_ADJUST_DEFAULT = 0x0080;
+
+    // SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation and TOKEN_TYPE.TokenImpersonation.
+    private const int SECURITY_IMPERSONATION = 2;
+    private const int TOKEN_TYPE_IMPERSONATION = 2;
+
+    /// <summary>
+    /// Marks the SID in a TOKEN_MANDATORY_LABEL as the integrity label.
+    /// </summary>
+    private const uint SE_GROUP_INTEGRITY = 0x00000020;
 
     // TOKEN_INFORMATION_CLASS values used below.
     private const int TOKEN_ELEVATION = 20;
@@ -65,6 +80,22 @@ internal sealed class ProcessTokenIntegrity : IProcessTokenIntegrity
         uint tokenInformationLength,
         out uint returnLength);
 
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool DuplicateTokenEx(
+        IntPtr existingToken,
+        uint desiredAccess,
+        IntPtr tokenAttributes,
+        int impersonationLevel,
+        int tokenType,
+        out IntPtr newToken);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool SetTokenInformation(
+        IntPtr tokenHandle,
+        int tokenInformationClass,
+        IntPtr tokenInformation,
+        uint tokenInformationLength);
+
     [DllImport("advapi32.dll")]
     private static extern bool IsValidSid(IntPtr sid);
 
@@ -106,6 +137,62 @@ internal sealed class ProcessTokenIntegrity : IProcessTokenIntegrity
         {
             // Closed in finally so a throw while marshalling never leaks the process handle.
             CloseHandle(h);
+        }
+    }
+
+    /// <summary>
+    /// Duplicates the process token as an impersonation token and sets its integrity label to
+    /// <paramref name="integrityLevel"/> (S-1-16-level). Lowering needs no privilege; a failure at
+    /// any step yields null.
+    /// </summary>
+    public SafeAccessTokenHandle? TryCreateLoweredCopy(uint integrityLevel)
+    {
+        if (!OpenProcessToken(GetCurrentProcess(), TOKEN_DUPLICATE | TOKEN_QUERY, out var processToken))
+            return null;
+        try
+        {
+            if (!DuplicateTokenEx(processToken, TOKEN_QUERY | TOKEN_IMPERSONATE | TOKEN_ADJUST_DEFAULT, IntPtr.Zero,
+                    SECURITY_IMPERSONATION, TOKEN_TYPE_IMPERSONATION, out var copy))
+                return null;
+
+            var handle = new SafeAccessTokenHandle(copy);
+            if (!SetIntegrityLevel(copy, integrityLevel))
+            {
+                handle.Dispose();
+                return null;
+            }
+            return handle;
+        }
+        finally
+        {
+            CloseHandle(processToken);
+        }
+    }
+
+    public T RunImpersonated<T>(SafeAccessTokenHandle token, Func<T> call) =>
+        WindowsIdentity.RunImpersonated(token, call);
+
+    /// <summary>
+    /// The label and its SID go in one buffer: the SID right after the structure, with Sid
+    /// pointing at it.
+    /// </summary>
+    private static bool SetIntegrityLevel(IntPtr token, uint integrityLevel)
+    {
+        var sid = new SecurityIdentifier($"S-1-16-{integrityLevel}");
+        var labelSize = Marshal.SizeOf<TOKEN_MANDATORY_LABEL>();
+        var size = labelSize + sid.BinaryLength;
+        var buffer = Marshal.AllocHGlobal(size);
+        try
+        {
+            var sidBytes = new byte[sid.BinaryLength];
+            sid.GetBinaryForm(sidBytes, 0);
+            Marshal.Copy(sidBytes, 0, buffer + labelSize, sidBytes.Length);
+            Marshal.StructureToPtr(new TOKEN_MANDATORY_LABEL { Sid = buffer + labelSize, Attributes = SE_GROUP_INTEGRITY }, buffer, false);
+            return SetTokenInformation(token, TOKEN_INTEGRITY_LEVEL, buffer, (uint)size);
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(buffer);
         }
     }
 
