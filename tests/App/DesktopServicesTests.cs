@@ -19,22 +19,21 @@ namespace Security.Tests.App;
 public class DesktopServicesTests
 {
     [Fact]
-    public async Task Notifications_are_kept_shown_in_app_while_the_window_shows_and_else_as_a_windows_toast_under_the_lowered_token()
+    public async Task Notifications_are_kept_and_shown_in_app_while_the_window_shows_else_as_a_windows_toast()
     {
         var workstation = new SimulatedWorkstation();
         workstation.CurrentSessionId = workstation.Logon("ann", "CORP", UnlockAccountType.Domain);
         var pipe = new PubSubPipeClient("test-notes");
-        var token = new Token();
-        var notes = new NotificationsService(pipe, workstation, new Inline(), new ToastCallRunner(token, NullLogger<ToastCallRunner>.Instance), NullLogger<NotificationsService>.Instance);
+        var windows = new RefusingToasts();
+        var notes = new NotificationsService(pipe, workstation, new Inline(), windows, NullLogger<NotificationsService>.Instance);
         var toasts = new List<ToastRequestedEventArgs>();
         notes.ToastRequested += (_, e) => toasts.Add(e);
         await notes.InitializeAsync();
 
-        // The window is hidden: a Windows toast, for which the runner tried once to lower the token to the
-        // uiAccess level; here neither the copy nor the toast can be made, and the list keeps the notification.
+        // The window is hidden: a Windows toast, which Windows refuses here; the list keeps the notification.
         notes.Notify("Battery low", "Key One", NotificationsTypes.Warning);
         Assert.Empty(toasts);
-        Assert.Equal((0x2010u, 1), (token.LoweredTo, token.Copies));
+        Assert.Equal(2, windows.Calls); // registration and the toast
 
         await pipe.MetaPubSub.Publish(new ShowingWindowStateChangedMessage(true));
         await pipe.MetaPubSub.Publish(ShowNotificationMessageFactory.GetErrorNotificationMessage("Offline sign-in", "Failed", "bob"));
@@ -42,10 +41,22 @@ public class DesktopServicesTests
 
         var toast = Assert.Single(toasts);
         Assert.Equal((InAppToastSeverity.Error, "Failed"), (toast.Severity, toast.Message));
+        Assert.Equal(2, windows.Calls);
         Assert.Equal([InfoBarSeverity.Warning, InfoBarSeverity.Error], notes.Notifications.Select(n => n.Type));
         Assert.Equal(2, notes.NewNotificationsCount);
         notes.ResetNewNotificationsCount();
         Assert.Equal((0, 2), (notes.NewNotificationsCount, notes.Notifications.Count));
+    }
+
+    [Fact]
+    public void Toast_calls_of_an_unelevated_uiaccess_process_try_once_to_lower_the_token_then_run_with_the_process_token()
+    {
+        var token = new Token();
+        var runner = new ToastCallRunner(token, NullLogger<ToastCallRunner>.Instance);
+
+        Assert.Equal(1, runner.Run(() => 1));
+        Assert.Equal(2, runner.Run(() => 2));
+        Assert.Equal((0x2010u, 1), (token.LoweredTo, token.Copies));
     }
 
     [Fact]
@@ -77,6 +88,22 @@ public class DesktopServicesTests
         Assert.True(state.IsLocked);
         Assert.Equal(1, unlocks);
         Assert.False(told.Reader.TryRead(out _));
+    }
+
+    /// <summary>
+    /// The Windows toast calls as Windows refusing them; the real calls are not made, as WinRT's
+    /// finalizer fails on this machine and ends the test run.
+    /// </summary>
+    private sealed class RefusingToasts : IToastCallRunner
+    {
+        public int Calls;
+
+        public void Run(Action call) => Run<bool>(() => true);
+        public T Run<T>(Func<T> call)
+        {
+            Calls++;
+            throw new System.Runtime.InteropServices.COMException("Refused.");
+        }
     }
 
     private sealed class Inline : IUiDispatcher
