@@ -6,15 +6,21 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.UI.Xaml;
 using SolriRio.Common.Localize;
+using SolriRio.Common.Utils.WorkstationHelper;
 using SolriRio.Contracts.Services;
 using SolriRio.Core.Modules.HwVault;
 using SolriRio.Core.Modules.ServiceProxy;
+using SolriRio.Interop;
 using SolriRio.Models;
+using SolriRio.Modules.HwVaultAuthentication;
 using SolriRio.Modules.HwVaultBattery;
 using SolriRio.Modules.HwVaultServerSync;
 using SolriRio.Modules.HwVaultUnpair;
+using SolriRio.Modules.HwVaultTaskDelivery;
 using SolriRio.Modules.PresenceHold;
+using SolriRio.Modules.ServiceSettingsObserver;
 using SolriRio.Modules.Subroutines;
+using SolriRio.Modules.WorkstationRequests;
 using SolriRio.Services;
 using SolriRio.UserActions;
 
@@ -77,6 +83,14 @@ public partial class App
         services.AddSingleton<IHwVaultNotificationTitle, HwVaultNotificationTitle>();
 
         // Services
+        services.AddSingleton<IWorkstationHelper, WorkstationHelper>();
+        services.AddSingleton<IProcessTokenIntegrity, ProcessTokenIntegrity>();
+        services.AddSingleton<IToastCallRunner, ToastCallRunner>();
+        services.AddSingleton<NotificationsService>();
+        services.AddSingleton<INotificationsService>(sp => sp.GetRequiredService<NotificationsService>());
+        services.AddSingleton<WorkstationLockState>();
+        services.AddSingleton<IWorkstationLockState>(sp => sp.GetRequiredService<WorkstationLockState>());
+        services.AddSingleton<IServiceSettingsObserver, ServiceSettingsObserver>();
         services.Configure<LocalSettingsOptions>(context.Configuration.GetSection(nameof(LocalSettingsOptions)));
         services.AddSingleton<ILocalSettingsService, LocalSettingsService>();
         services.AddSingleton<IAppRelauncher, AppRelauncher>();
@@ -88,6 +102,11 @@ public partial class App
         services.AddSingleton<IAdLogonPasswordChanger, AdLogonPasswordChanger>();
 
         // Flows and listeners
+        services.AddSingleton<IWorkstationRequestListener, WorkstationRequestListener>();
+        services.AddSingleton<IHwVaultReauthentication, HwVaultReauthentication>();
+        services.AddSingleton<IHwVaultPinChangeRequiredNotifier, HwVaultPinChangeRequiredNotifier>();
+        services.AddSingleton<IHwVaultAttachedTaskDeliveryFlow, HwVaultAttachedTaskDeliveryFlow>();
+        services.AddSingleton<PresenceHoldIdleResetter>();
         services.AddSingleton<IHwVaultBatteryWarningFlow, HwVaultBatteryWarningFlow>();
         services.AddSingleton<IHwVaultServerSyncFlow, HwVaultServerSyncFlow>();
         services.AddSingleton<IWindowsDevicePairing, WinRtWindowsDevicePairing>();
@@ -109,5 +128,10 @@ public partial class App
     {
         await services.GetRequiredService<IServiceProxy>().InitializeAsync();
         await services.GetRequiredService<IHwVaultUnpairRequestListener>().InitializeAsync();
+        await services.GetRequiredService<INotificationsService>().InitializeAsync();
+        await services.GetRequiredService<IWorkstationRequestListener>().InitializeAsync();
+        await services.GetRequiredService<IServiceSettingsObserver>().InitializeAsync();
+        services.GetRequiredService<IHwVaultBatteryWarningFlow>();
+        services.GetRequiredService<PresenceHoldIdleResetter>();
     }
 }

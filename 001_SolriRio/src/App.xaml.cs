@@ -2,12 +2,15 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
+using SolriRio.Contracts.Services;
 using SolriRio.Modules.DialogFactory;
 using SolriRio.Modules.HwVaultAuthentication;
 using SolriRio.Modules.HwVaultBinding;
 using SolriRio.Modules.HwVaultFirmwareUpdate;
 using SolriRio.Modules.HwVaultWipe;
 using SolriRio.Modules.RangingDongle;
+using SolriRio.Modules.HwVaultTaskDelivery;
+using SolriRio.Services;
 using SolriRio.Startup;
 using SolriRio.ViewModels;
 using SolriRio.Views;
@@ -28,6 +31,8 @@ public partial class App : Application
     /// <summary>The windows, pages and dialogs, and what uses them.</summary>
     private static void ConfigureViews(IServiceCollection services)
     {
+        // Work for the UI goes through the main window's thread.
+        services.AddSingleton<IUiDispatcher>(_ => new UiDispatcher(MainWindow!.DispatcherQueue));
         services.AddSingleton<IDialogFactory, DialogFactory>();
 
         // One flow holds the one-authentication-at-a-time state for all three roles.
@@ -67,6 +72,9 @@ public partial class App : Application
         GetService<IHwVaultServerWipeListener>();
         GetService<IHwVaultBindingPromptListener>();
         GetService<IHwVaultBindingResetListener>();
+        // These wait on the authentication flow's progress, which shows the PIN dialog.
+        GetService<IHwVaultPinChangeRequiredNotifier>();
+        GetService<IHwVaultAttachedTaskDeliveryFlow>();
 
         StartupArgumentsHandler.HandleStartupArguments(Environment.GetCommandLineArgs().Skip(1).ToArray());
     }

@@ -25,7 +25,7 @@ public class DesktopServicesTests
         workstation.CurrentSessionId = workstation.Logon("ann", "CORP", UnlockAccountType.Domain);
         var pipe = new PubSubPipeClient("test-notes");
         var windows = new RefusingToasts();
-        var notes = new NotificationsService(pipe, workstation, new Inline(), windows, NullLogger<NotificationsService>.Instance);
+        var notes = new NotificationsService(pipe, workstation, new InlineUiDispatcher(), windows, NullLogger<NotificationsService>.Instance);
         var toasts = new List<ToastRequestedEventArgs>();
         notes.ToastRequested += (_, e) => toasts.Add(e);
         await notes.InitializeAsync();
@@ -88,27 +88,6 @@ public class DesktopServicesTests
         Assert.True(state.IsLocked);
         Assert.Equal(1, unlocks);
         Assert.False(told.Reader.TryRead(out _));
-    }
-
-    /// <summary>
-    /// The Windows toast calls as Windows refusing them; the real calls are not made, as WinRT's
-    /// finalizer fails on this machine and ends the test run.
-    /// </summary>
-    private sealed class RefusingToasts : IToastCallRunner
-    {
-        public int Calls;
-
-        public void Run(Action call) => Run<bool>(() => true);
-        public T Run<T>(Func<T> call)
-        {
-            Calls++;
-            throw new System.Runtime.InteropServices.COMException("Refused.");
-        }
-    }
-
-    private sealed class Inline : IUiDispatcher
-    {
-        public void Run(Action action) => action();
     }
 
     /// <summary>An unelevated process with uiAccess at the high level; no token copy can be made here.</summary>

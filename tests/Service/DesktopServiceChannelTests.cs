@@ -23,7 +23,7 @@ public class DesktopServiceChannelTests
         await host.StartAsync();
 
         // The desktop's own graph and start (App's registrations, no XAML).
-        using var client = SolriRio.App.CreateHostBuilder().Build();
+        using var client = Security.Tests.App.DesktopHost.Build();
         var pipeClient = client.Services.GetRequiredService<PubSubPipeClient>();
         var states = Channel.CreateUnbounded<bool>();
         pipeClient.MetaPubSub.Subscribe<ConnectionServiceChangedMessage>(m => states.Writer.WriteAsync(m.IsConnected).AsTask());

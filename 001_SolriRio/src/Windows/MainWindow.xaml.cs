@@ -1,8 +1,10 @@
 using System.Runtime.InteropServices;
 using Meta.Lib.Modules.PubSub;
 using Microsoft.UI.Xaml;
+using SolriRio.Common.PubSubMessages.ServiceProperties;
 using SolriRio.Hotkeys;
 using SolriRio.Modules.Subroutines.Messages;
+using SolriRio.Services;
 using WinRT.Interop;
 
 namespace SolriRio.Windows;
@@ -20,6 +22,8 @@ public sealed partial class MainWindow : Window
     private readonly nint _previousWndProc;
     private readonly nint _hwnd;
     private readonly GlobalHotkeySource _hotkeys;
+    private readonly WorkstationLockState _lockState;
+    private readonly IMetaPubSub _metaPubSub;
 
     public MainWindow()
     {
@@ -27,6 +31,8 @@ public sealed partial class MainWindow : Window
         Title = Strings.ApplicationName;
 
         _hotkeys = App.GetService<GlobalHotkeySource>();
+        _lockState = App.GetService<WorkstationLockState>();
+        _metaPubSub = App.GetService<IMetaPubSub>();
 
         _hwnd = WindowNative.GetWindowHandle(this);
         _wndProc = OnWindowMessage;
@@ -38,6 +44,8 @@ public sealed partial class MainWindow : Window
         {
             args.Cancel = true;
             AppWindow.Hide();
+            // Notifications go to Windows toasts while the window is hidden.
+            _ = _metaPubSub.Publish(new ShowingWindowStateChangedMessage(false));
         };
         Closed += (_, _) =>
         {
@@ -45,7 +53,7 @@ public sealed partial class MainWindow : Window
             NativeMethods.WTSUnRegisterSessionNotification(_hwnd);
         };
 
-        App.GetService<IMetaPubSub>().Subscribe<ShowActivateMainWindowMessage>(OnShowActivateMainWindow);
+        _metaPubSub.Subscribe<ShowActivateMainWindowMessage>(OnShowActivateMainWindow);
     }
 
     private Task OnShowActivateMainWindow(ShowActivateMainWindowMessage message)
@@ -54,6 +62,7 @@ public sealed partial class MainWindow : Window
         {
             AppWindow.Show();
             Activate();
+            _ = _metaPubSub.Publish(new ShowingWindowStateChangedMessage(true));
         });
         return Task.CompletedTask;
     }
@@ -64,6 +73,9 @@ public sealed partial class MainWindow : Window
         {
             case NativeMethods.WM_HOTKEY:
                 _hotkeys.OnWmHotkey(wParam);
+                break;
+            case NativeMethods.WM_WTSSESSION_CHANGE:
+                _lockState.OnWmWtsSessionChange(wParam);
                 break;
         }
 

@@ -1,16 +1,12 @@
 using SolriRio.Common.Utils;
-using SolriRio.Common.Utils.WorkstationHelper;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Diagnostics;
 using System.Management;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 
-[assembly: InternalsVisibleTo("Security.Tests")]
-
-namespace ServiceLibrary.Implementation.Utils
+namespace SolriRio.Common.Utils.WorkstationHelper
 {
     /// <summary>
     /// Windows sessions, the current user and the TPM, as Windows reports them.

@@ -1,0 +1,42 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using SolriRio.Contracts.Services;
+using SolriRio.Interop;
+
+namespace Security.Tests.App;
+
+/// <summary>
+/// The desktop's graph from App's own registrations (no XAML), with the two pieces WinUI holds
+/// replaced: work for the UI thread runs inline, and Windows toasts are refused.
+/// </summary>
+internal static class DesktopHost
+{
+    public static IHost Build() => SolriRio.App.CreateHostBuilder()
+        .ConfigureServices(services =>
+        {
+            services.AddSingleton<IUiDispatcher, InlineUiDispatcher>();
+            services.AddSingleton<IToastCallRunner, RefusingToasts>();
+        })
+        .Build();
+}
+
+internal sealed class InlineUiDispatcher : IUiDispatcher
+{
+    public void Run(Action action) => action();
+}
+
+/// <summary>
+/// The Windows toast calls as Windows refusing them; the real calls are not made, as WinRT's
+/// finalizer fails on this machine and ends the test run.
+/// </summary>
+internal sealed class RefusingToasts : IToastCallRunner
+{
+    public int Calls;
+
+    public void Run(Action call) => Run<bool>(() => true);
+    public T Run<T>(Func<T> call)
+    {
+        Calls++;
+        throw new System.Runtime.InteropServices.COMException("Refused.");
+    }
+}
