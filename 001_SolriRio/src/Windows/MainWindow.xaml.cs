@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window
         NativeMethods.WTSRegisterSessionNotification(_hwnd, NativeMethods.NOTIFY_FOR_THIS_SESSION);
         _ = _hotkeys.RegisterAsync(_hwnd, DispatcherQueue);
 
-        AppWindow.Closing += (_, args) =>
+        AppWindow.Closing += (sender, args) =>
         {
             args.Cancel = true;
             AppWindow.Hide();
