@@ -1,0 +1,250 @@
+using HwVaultSim;
+using Meta.Lib.Modules.PubSub;
+using Meta.Lib.Modules.PubSubPipe;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
+using SolriRio.Common.HwVault;
+using SolriRio.Common.PubSubMessages;
+using SolriRio.Common.PubSubMessages.HwVault;
+using SolriRio.Common.PubSubMessages.RangingDongle;
+using SolriRio.Contracts.Services;
+using SolriRio.Core.Modules.HwVault;
+using SolriRio.Core.Modules.ServiceProxy;
+using SolriRio.Modules.HwVaultAuthentication;
+using SolriRio.Modules.HwVaultFirmwareUpdate;
+using SolriRio.Modules.HwVaultWipe;
+using SolriRio.Modules.RangingDongle;
+using SolriRio.ViewModels;
+using SolriRio.ViewModels.Controls;
+using ZALNELIO.FwUpdate;
+
+namespace Security.Tests.App;
+
+[Collection("service pipe")]
+public class HwVaultViewModelServiceTests
+{
+    [Fact]
+    public async Task The_page_follows_the_service_from_the_dongle_to_the_Bluetooth_vault_its_PIN_and_its_wipe()
+    {
+        var builder = SolriRio.Service.Program.CreateBuilder([]);
+        StandIns.Add(builder, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+        var host = builder.Build();
+        await host.StartAsync();
+
+        // Made before the connection, as the app's start makes it, so it takes the state the service sends at login.
+        using var pipe = new PubSubPipeClient("SolriRioServicePipe");
+        var page = new Page(pipe);
+        await page.Proxy.InitializeAsync();
+
+        await page.Until(vm => vm.Service.IsServiceConnected && vm.IsSingleDongle && vm.ShowAddDevice);
+        Assert.Equal("RD1SIM0001", page.Vm.DongleSerialNumber);
+        Assert.False(page.Vm.ShowConnectSurface);
+
+        ((SimulatedDongleUsb)host.Services.GetRequiredService<IUsbDeviceEnumerator>()).PluggedIn = false;
+        await page.Until(vm => vm.ShowVaultContent && !vm.IsDongleMode);
+        Assert.Equal("Vault HK5SIM0001", page.Vm.CardDeviceName);
+        Assert.True(page.Vm.IsRequiredAuthentication);
+        Assert.False(page.Vm.IsPinChangeRequired);
+
+        // What the PIN dialog's flow does once the user typed a PIN, through the client the page hands it.
+        await page.Run(page.Vm.AuthenticateCommand);
+        var (device, client) = Assert.Single(page.Flows.Authenticated);
+        Assert.Equal("Vault HK5SIM0001", device.DeviceName);
+        Assert.True((await client.SetPinAsync("2468")).IsSuccess);
+        Assert.Equal(HwVaultIpcPinAuthOutcomeKind.Success, (await client.AuthenticatePinAsync("2468")).Value?.Kind);
+        await page.Until(vm => vm.IsPasswordManagerEnabled && !vm.IsRequiredAuthentication);
+
+        page.Flows.WipeOnConfirm = true;
+        await page.Run(page.Vm.WipeCommand);
+        Assert.Equal(HwVaultWipeFlowResult.Wiped, page.Flows.WipeResult);
+        // The wiped vault leaves; the page goes back to the paired vault to connect.
+        await page.Until(vm => !vm.ShowVaultContent && vm.ShowConnectSurface && vm.HasSinglePairedVault);
+        Assert.Equal("Vault HK5SIM0001", page.Vm.PairedVaults[0].DisplayName);
+
+        await host.StopAsync();
+        host.Dispose();
+        await page.Until(vm => !vm.Service.IsServiceConnected);
+    }
+}
+
+public class HwVaultViewModelTests
+{
+    private static HwVaultDeviceDto Vault(string id, bool connected = true, HwVaultAuthStateDto state = HwVaultAuthStateDto.Authenticated)
+        => new() { DeviceId = id, DeviceName = "Key " + id, IsConnected = connected, AuthState = state, IsMainWorkflowFinished = connected };
+
+    [Fact]
+    public void The_card_shows_one_reason_at_a_time_why_the_connected_vault_cant_be_used()
+    {
+        using var pipe = new PubSubPipeClient("test-hwvault-card");
+        var page = new Page(pipe);
+        var vault = Vault("v1", state: HwVaultAuthStateDto.PinChangeRequired);
+
+        page.Registry.ApplyFullSnapshot([vault, Vault("v2", connected: false)]);
+        Assert.True(page.Vm.ShowVaultContent && page.Vm.IsRequiredAuthentication && page.Vm.IsPinChangeRequired);
+        Assert.True(page.Vm.IsPasswordManagerVisible && !page.Vm.IsPasswordManagerEnabled);
+        Assert.False(page.Vm.ShowConnectSurface);
+
+        page.Registry.Upsert(vault with { AuthState = HwVaultAuthStateDto.FullLocked });
+        Assert.True(page.Vm.IsDeviceLocked && page.Vm.IsFullLocked);
+        Assert.False(page.Vm.IsRequiredAuthentication || page.Vm.IsPasswordManagerVisible);
+
+        page.Registry.Upsert(vault with { AuthState = HwVaultAuthStateDto.FullLocked, Incompatibility = HwVaultIncompatibilityDto.FirmwareOutdated });
+        Assert.True(page.Vm.IsVaultIncompatible && page.Vm.IsFirmwareOutdated);
+        Assert.False(page.Vm.IsDeviceLocked);
+
+        page.Registry.Upsert(vault with { AuthState = HwVaultAuthStateDto.Unauthenticated, IsStatusRejected = true });
+        Assert.True(page.Vm.IsVaultStatusRejected);
+        Assert.False(page.Vm.IsRequiredAuthentication || page.Vm.AuthenticateCommand.CanExecute(null));
+
+        page.Registry.Upsert(vault with { IsConnected = false });
+        Assert.False(page.Vm.ShowVaultContent || page.Vm.IsVaultStatusRejected);
+        Assert.True(page.Vm.ShowConnectSurface && page.Vm.HasMultiplePairedVaults);
+        Assert.Equal(["Key v1", "Key v2"], page.Vm.PairedVaults.Select(v => v.DisplayName));
+    }
+
+    [Fact]
+    public async Task With_one_dongle_the_page_shows_its_own_vault_and_answers_another_armed_vault_by_its_notice()
+    {
+        using var pipe = new PubSubPipeClient("test-hwvault-dongle");
+        var page = new Page(pipe);
+        var own = Vault(RangingDongleVaultId.Prefix + "1", connected: false) with { IsFromPairingRecord = true };
+        page.Registry.ApplyFullSnapshot([own, Vault("bt1", connected: false)]);
+        await pipe.MetaPubSub.Publish(new RangingDongleStateChangedMessage(RangingDongleState.Single, "2.1", "RD1"));
+
+        Assert.True(page.Vm.ShowDongleSurface && page.Vm.ShowDongleInactiveCard && page.Vm.ShowDongleConnect);
+        Assert.Equal("Key dongle#1", page.Vm.DongleCardDeviceName);
+        Assert.False(page.Vm.ShowConnectSurface || page.Vm.ShowAddDevice);
+        Assert.Empty(page.Vm.PairedVaults);
+
+        // The dongle is armed for a vault that isn't the recorded one: the primary answer goes back to the own vault.
+        await pipe.MetaPubSub.Publish(new RangingDonglePairingStateChangedMessage { State = RangingDonglePairingState.OtherVault, OtherVaultName = "Key X" });
+        Assert.True(page.Vm.ShowDongleOtherVault);
+        Assert.False(page.Vm.ShowDongleConnect);
+        Assert.Equal("RangingDongle_OtherVault", page.Vm.OtherDongleVaultResourcePrefix);
+        await page.Run(page.Vm.OtherDongleVaultPrimaryCommand);
+        await page.Run(page.Vm.OtherDongleVaultSecondaryCommand);
+        Assert.Equal(["UseKnownPairedVault", "UseArmedVault"], page.Flows.Dongle);
+
+        page.Registry.Upsert(own with { IsBondLost = true });
+        Assert.True(page.Vm.ShowDongleBondLost);
+
+        page.Registry.Upsert(own with { IsConnected = true });
+        Assert.True(page.Vm.ShowVaultContent && page.Vm.IsSingleDongle);
+        Assert.False(page.Vm.ShowDongleSurface);
+        await page.Run(page.Vm.RemovePairCommand);
+        Assert.Equal(own.DeviceId, Assert.Single(page.Flows.RemovedPairs));
+
+        await pipe.MetaPubSub.Publish(new RangingDongleStateChangedMessage(RangingDongleState.None, "", ""));
+        Assert.False(page.Vm.IsDongleMode || page.Vm.ShowVaultContent);
+        Assert.True(page.Vm.HasSinglePairedVault && page.Vm.ConnectCommand.CanExecute(null));
+    }
+
+    [Fact]
+    public async Task A_vault_connected_from_the_list_is_busy_until_the_service_answers_and_shows_when_it_had_no_link()
+    {
+        var service = new MetaPubSub();
+        service.Subscribe<StartHwVaultPairedConnectionMessage>(m => service.Publish(
+            new HwVaultManualConnectionCompletedMessage { Outcome = HwVaultManualConnectionOutcome.NoLink, WindowsDeviceId = m.WindowsDeviceId }));
+        using var server = new PubSubPipeServer(service);
+        server.StartServer("test-hwvault-connect");
+        using var pipe = new PubSubPipeClient("test-hwvault-connect");
+        var page = new Page(pipe);
+        var answered = new TaskCompletionSource();
+        pipe.MetaPubSub.Subscribe<HwVaultManualConnectionCompletedMessage>(_ => { answered.TrySetResult(); return Task.CompletedTask; });
+        await page.Proxy.InitializeAsync();
+        page.Registry.ApplyFullSnapshot([Vault("v1", connected: false), Vault("v2", connected: false)]);
+        var item = page.Vm.PairedVaults[1];
+
+        await page.Run(item.ConnectCommand);
+        await answered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await page.Until(_ => item.HasNoLink && !item.IsBusy);
+        Assert.False(page.Vm.PairedVaults[0].HasNoLink);
+
+        // A request the pipe can't carry leaves the vault free to be tried again.
+        server.Dispose();
+        await page.Until(vm => !vm.Service.IsServiceConnected);
+        await page.Run(item.ConnectCommand);
+        Assert.False(item.IsBusy || item.HasNoLink);
+    }
+}
+
+/// <summary>The page's graph as the app builds it, with flows that record what they are given.</summary>
+internal sealed class Page
+{
+    public HwVaultRegistry Registry { get; } = new();
+    public PipeServiceProxy Proxy { get; }
+    public Flows Flows { get; } = new();
+    public UiThread Ui { get; } = new();
+    public HwVaultViewModel Vm { get; }
+
+    public Page(PubSubPipeClient pipe)
+    {
+        var channel = new ValvavanServiceChannel(pipe, Registry, NullLogger<ValvavanServiceChannel>.Instance);
+        Proxy = new PipeServiceProxy(channel);
+        var sessions = new HwVaultSessionAccessor(
+            new HwVaultSessionClientFactory(new HwVaultIpcRpcPendingOperations(pipe, TimeSpan.FromSeconds(30)), Registry),
+            new ServiceHwVaultsManager(Registry, NullLogger<ServiceHwVaultsManager>.Instance));
+        Vm = new HwVaultViewModel(new ServiceRequiredMessageControlViewModel(Proxy, pipe, Ui), Registry, sessions, pipe,
+            Flows, Flows, Flows, Flows, Ui, NullLogger<HwVaultViewModel>.Instance);
+    }
+
+    public Task Run(CommunityToolkit.Mvvm.Input.IAsyncRelayCommand command)
+    {
+        lock (Ui)
+            return command.ExecuteAsync(null);
+    }
+
+    public async Task Until(Func<HwVaultViewModel, bool> condition)
+    {
+        for (var waited = 0; waited < 30000; waited += 50)
+        {
+            lock (Ui)
+                if (condition(Vm))
+                    return;
+            await Task.Delay(50);
+        }
+
+        Assert.Fail("The page never reached the awaited state.");
+    }
+}
+
+/// <summary>The UI thread: one change at a time.</summary>
+internal sealed class UiThread : IUiDispatcher
+{
+    public void Run(Action action)
+    {
+        lock (this)
+            action();
+    }
+}
+
+internal sealed class Flows : IHwVaultAuthenticationFlow, IHwVaultWipeFlow, IHwVaultFirmwareUpdateFlow, IRangingDongleFlow
+{
+    public List<(HwVaultDeviceDto Device, IHwVaultSessionClient Client)> Authenticated { get; } = [];
+    public List<string> Dongle { get; } = [];
+    public List<string> RemovedPairs { get; } = [];
+    public bool WipeOnConfirm;
+    public HwVaultWipeFlowResult? WipeResult;
+
+    public Task<bool> AuthenticateAsync(HwVaultDeviceDto device, IHwVaultSessionClient client, CancellationToken cancellationToken = default)
+    {
+        Authenticated.Add((device, client));
+        return Task.FromResult(false);
+    }
+
+    /// <summary>What the wipe flow does once the user confirmed on the vault.</summary>
+    public async Task<HwVaultWipeFlowResult> WipeAsync(HwVaultDeviceDto device, IHwVaultSessionClient client, HwVaultWipeReason reason = HwVaultWipeReason.UserInitiated, CancellationToken cancellationToken = default)
+    {
+        WipeResult = WipeOnConfirm && (await client.WipeAsync(cancellationToken)).IsSuccess ? HwVaultWipeFlowResult.Wiped : HwVaultWipeFlowResult.Cancelled;
+        return WipeResult.Value;
+    }
+
+    public Task<HwVaultFirmwareUpdateOutcome> UpdateAsync(HwVaultDeviceDto device, IHwVaultSessionClient client, string firmwareId, CancellationToken cancellationToken = default)
+        => Task.FromResult(HwVaultFirmwareUpdateOutcome.Cancelled);
+
+    public Task AddDeviceAsync() { Dongle.Add("AddDevice"); return Task.CompletedTask; }
+    public Task<bool> RemovePairAsync(HwVaultDeviceDto device) { RemovedPairs.Add(device.DeviceId); return Task.FromResult(true); }
+    public Task<bool> UseArmedVaultAsync() { Dongle.Add("UseArmedVault"); return Task.FromResult(true); }
+    public Task UseKnownPairedVaultAsync() { Dongle.Add("UseKnownPairedVault"); return Task.CompletedTask; }
+}
