@@ -17,12 +17,15 @@ using SolriRio.Modules.HwVaultBattery;
 using SolriRio.Modules.HwVaultServerSync;
 using SolriRio.Modules.HwVaultUnpair;
 using SolriRio.Modules.HwVaultTaskDelivery;
+using SolriRio.Modules.MobileAuthenticatorsMonitor;
 using SolriRio.Modules.PresenceHold;
 using SolriRio.Modules.ServiceSettingsObserver;
 using SolriRio.Modules.Subroutines;
 using SolriRio.Modules.WorkstationRequests;
 using SolriRio.Services;
 using SolriRio.UserActions;
+using SolriRio.ViewModels;
+using SolriRio.ViewModels.Controls;
 
 namespace SolriRio;
 
@@ -113,6 +116,12 @@ public partial class App
         services.AddSingleton<IHwVaultUnpairRequestListener, HwVaultUnpairRequestListener>();
         services.AddSingleton<IPresenceHoldServiceClient, PipePresenceHoldServiceClient>();
         services.AddTransient<ShowMainWindowAfterStartupSubroutine>();
+
+        // View models
+        services.AddSingleton<ServiceRequiredMessageControlViewModel>();
+        services.AddSingleton<HwVaultViewModel>();
+        services.AddSingleton<IMobileAuthenticatorsMonitor, MobileAuthenticatorsMonitor>();
+        services.AddTransient<MobileAuthenticatorViewModel>();
 
         // User actions
         services.AddSingleton<ICredentialUserSettings, CredentialUserSettings>();

@@ -66,6 +66,8 @@ public partial class App : Application
         MainWindow.Content = GetService<ShellPage>();
 
         await Host.StartAsync();
+        // The service sends the dongle, pairing and radio state once, at the desktop's login.
+        GetService<HwVaultViewModel>();
         await StartServicesAsync(Host.Services);
         // The listeners that show dialogs: they subscribe in their constructors or on InitializeAsync.
         await GetService<IHwVaultPinDialogRequestListener>().InitializeAsync();
