@@ -11,11 +11,12 @@ namespace Security.Tests.App;
 /// </summary>
 internal static class DesktopHost
 {
-    public static IHost Build() => SolriRio.App.CreateHostBuilder()
+    public static IHost Build(Action<IServiceCollection>? replace = null) => SolriRio.App.CreateHostBuilder()
         .ConfigureServices(services =>
         {
             services.AddSingleton<IUiDispatcher, InlineUiDispatcher>();
             services.AddSingleton<IToastCallRunner, RefusingToasts>();
+            replace?.Invoke(services);
         })
         .Build();
 }

@@ -3,7 +3,6 @@ using Meta.Lib.Modules.PubSub;
 using Meta.Lib.Modules.PubSubPipe;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging.Abstractions;
 using SolriRio.Common.HwVault;
 using SolriRio.Common.PubSubMessages;
 using SolriRio.Common.PubSubMessages.HwVault;
@@ -16,7 +15,6 @@ using SolriRio.Modules.HwVaultFirmwareUpdate;
 using SolriRio.Modules.HwVaultWipe;
 using SolriRio.Modules.RangingDongle;
 using SolriRio.ViewModels;
-using SolriRio.ViewModels.Controls;
 using ZALNELIO.FwUpdate;
 
 namespace Security.Tests.App;
@@ -169,24 +167,29 @@ public class HwVaultViewModelTests
     }
 }
 
-/// <summary>The page's graph as the app builds it, with flows that record what they are given.</summary>
+/// <summary>The page's graph as the app builds it (App's registrations), over the given pipe, with flows that record what they are given.</summary>
 internal sealed class Page
 {
-    public HwVaultRegistry Registry { get; } = new();
-    public PipeServiceProxy Proxy { get; }
+    public IHwVaultRegistry Registry { get; }
+    public IServiceProxy Proxy { get; }
     public Flows Flows { get; } = new();
     public UiThread Ui { get; } = new();
     public HwVaultViewModel Vm { get; }
 
     public Page(PubSubPipeClient pipe)
     {
-        var channel = new ValvavanServiceChannel(pipe, Registry, NullLogger<ValvavanServiceChannel>.Instance);
-        Proxy = new PipeServiceProxy(channel);
-        var sessions = new HwVaultSessionAccessor(
-            new HwVaultSessionClientFactory(new HwVaultIpcRpcPendingOperations(pipe, TimeSpan.FromSeconds(30)), Registry),
-            new ServiceHwVaultsManager(Registry, NullLogger<ServiceHwVaultsManager>.Instance));
-        Vm = new HwVaultViewModel(new ServiceRequiredMessageControlViewModel(Proxy, pipe, Ui), Registry, sessions, pipe,
-            Flows, Flows, Flows, Flows, Ui, NullLogger<HwVaultViewModel>.Instance);
+        var desktop = DesktopHost.Build(services =>
+        {
+            services.AddSingleton(pipe);
+            services.AddSingleton<IUiDispatcher>(Ui);
+            services.AddSingleton<IHwVaultAuthenticationFlow>(Flows);
+            services.AddSingleton<IHwVaultWipeFlow>(Flows);
+            services.AddSingleton<IHwVaultFirmwareUpdateFlow>(Flows);
+            services.AddSingleton<IRangingDongleFlow>(Flows);
+        });
+        Registry = desktop.Services.GetRequiredService<IHwVaultRegistry>();
+        Proxy = desktop.Services.GetRequiredService<IServiceProxy>();
+        Vm = desktop.Services.GetRequiredService<HwVaultViewModel>();
     }
 
     public Task Run(CommunityToolkit.Mvvm.Input.IAsyncRelayCommand command)
