@@ -21,6 +21,7 @@ using SolriRio.Modules.MobileAuthenticatorsMonitor;
 using SolriRio.Modules.PresenceHold;
 using SolriRio.Modules.ServiceSettingsObserver;
 using SolriRio.Modules.Subroutines;
+using SolriRio.Modules.VscLogon;
 using SolriRio.Modules.WorkstationRequests;
 using SolriRio.Services;
 using SolriRio.UserActions;
@@ -106,6 +107,8 @@ public partial class App
 
         // Flows and listeners
         services.AddSingleton<IWorkstationRequestListener, WorkstationRequestListener>();
+        // Keeps the pending Entra ID request between the CSR and the install.
+        services.AddSingleton<IVscLogonCertEnroller, VscLogonCertEnroller>();
         services.AddSingleton<IHwVaultReauthentication, HwVaultReauthentication>();
         services.AddSingleton<IHwVaultPinChangeRequiredNotifier, HwVaultPinChangeRequiredNotifier>();
         services.AddSingleton<IHwVaultAttachedTaskDeliveryFlow, HwVaultAttachedTaskDeliveryFlow>();
@@ -139,6 +142,7 @@ public partial class App
         await services.GetRequiredService<IHwVaultUnpairRequestListener>().InitializeAsync();
         await services.GetRequiredService<INotificationsService>().InitializeAsync();
         await services.GetRequiredService<IWorkstationRequestListener>().InitializeAsync();
+        await services.GetRequiredService<IVscLogonCertEnroller>().InitializeAsync();
         await services.GetRequiredService<IServiceSettingsObserver>().InitializeAsync();
         services.GetRequiredService<IHwVaultBatteryWarningFlow>();
         services.GetRequiredService<PresenceHoldIdleResetter>();

@@ -1,11 +1,9 @@
 using Meta.Lib.Modules.PubSub;
-using Meta.Lib.Modules.PubSubPipe;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using ServiceLibrary.Implementation.Modules.VscAuth.Exceptions;
 using ServiceLibrary.Implementation.Modules.VscAuth.Procedures;
 using SolriRio.Common.Enums;
-using SolriRio.Modules.VscLogon;
 
 namespace Security.Tests.Service;
 
@@ -22,9 +20,9 @@ public class DesktopCertEnrollerTests
         await host.StartAsync();
         var bus = host.Services.GetRequiredService<IMetaPubSub>();
 
-        using var pipe = new PubSubPipeClient("SolriRioServicePipe");
-        await pipe.ConnectToServer(30000);
-        await new VscLogonCertEnroller(pipe, NullLogger<VscLogonCertEnroller>.Instance).InitializeAsync();
+        // The desktop as its start joins it: connected, its listeners and the enroller started.
+        using var desktop = Security.Tests.App.DesktopHost.Build();
+        await SolriRio.App.StartServicesAsync(desktop.Services);
 
         // CertEnroll's COM classes can't be made here; that failure is the desktop's answer.
         var enroll = await Assert.ThrowsAsync<CertificateEnrollmentException>(() => new EnrollCertificateProc(bus, NullLogger.Instance)
