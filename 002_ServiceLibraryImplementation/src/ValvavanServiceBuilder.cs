@@ -68,6 +68,8 @@ namespace ServiceLibrary.Implementation
             Start<RemoteAuthModule>();
             Start<VscAuthModule>();
             Start<BleControlModule>();
+            // Built before the HwVault pieces, so its catalog hears a vault that connects while they start.
+            _services.GetRequiredService<ClientPipeModule>();
             if (_services.GetRequiredService<IAppModeProvider>().IsHwVaultEnabled)
             {
                 // The module initializes the orchestrator: its monitors, then the transport arbiter, which starts the vault manager.
@@ -80,7 +82,7 @@ namespace ServiceLibrary.Implementation
                 // Answers the desktop's dongle requests.
                 Start<RangingDongleIpcAdapter>();
             }
-            // After the HwVault pieces it reports on, before the desktop can connect.
+            // Its pipe opens after the HwVault pieces it reports on, before the desktop can connect.
             Start<ClientPipeModule>().OpenPipe();
             Start<PowerMonitoringModule>().Start();
             Start<Modules.AssemblyVersionLogger.AssemblyVersionLoggerModule>();

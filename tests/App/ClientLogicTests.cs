@@ -3,6 +3,8 @@ using System.Collections.Specialized;
 using Meta.Lib.Modules.PubSubPipe;
 using Microsoft.Extensions.Logging.Abstractions;
 using SolriRio.Common.Enums;
+using SolriRio.Common.PasswordManager;
+using SolriRio.Common.PasswordManager.Storage;
 using SolriRio.Common.PubSubMessages.HwVault;
 using SolriRio.Contracts.Core;
 using SolriRio.Contracts.Services;
@@ -155,6 +157,11 @@ public class ClientLogicTests
         public Task HandleAsync(UserAction action, AppInfo foreground, CancellationToken cancellationToken) { CredentialRuns++; return Task.CompletedTask; }
         public Task HandleAsync(AppInfo foreground, CancellationToken cancellationToken) => Task.CompletedTask;
         public Task<HwVaultStoreAvailability> GetVaultAvailabilityAsync(CancellationToken cancellationToken) => Task.FromResult(Availability);
+        public Task<IReadOnlyList<AccountRecord>> LoadAccountsAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<AccountRecord> SaveOrUpdateAccountAsync(SaveAccountRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task SetPasswordAsync(byte[] storageId, byte[] password, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<byte[]?> GetPasswordAsync(byte[] storageId, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<string?> GetOtpAsync(byte[] storageId, CancellationToken cancellationToken) => throw new NotSupportedException();
         public async Task<bool> RunAsync(Func<CancellationToken, Task> action, CancellationToken cancellationToken, Func<CancellationToken, Task<bool>>? beforeRetry = null) { await action(cancellationToken); return true; }
         public Task<bool> AuthenticateAsync(CancellationToken cancellationToken) => Task.FromResult(true);
         public nint Capture() => 42;

@@ -27,7 +27,7 @@ public interface IPasswordManagerService
     /// <summary>
     /// Returns bytes rather than a string, so the caller can zero the array after use.
     /// </summary>
-    Task<byte[]> GetPasswordAsync(byte[] storageId, CancellationToken cancellationToken);
+    Task<byte[]?> GetPasswordAsync(byte[] storageId, CancellationToken cancellationToken);
 
-    Task<string> GetOtpAsync(byte[] storageId, CancellationToken cancellationToken);
+    Task<string?> GetOtpAsync(byte[] storageId, CancellationToken cancellationToken);
 }

@@ -553,6 +553,10 @@ namespace SolriRio.ViewModels.PasswordManager
         /// </summary>
         private static DispatcherQueue? TryGetDispatcherQueueForCurrentThread()
         {
+            // Off Windows there is no WinRT, so no thread has a dispatcher queue.
+            if (!OperatingSystem.IsWindows())
+                return null;
+
             try
             {
                 // Returns null on a thread without a dispatcher queue. The COMException catch

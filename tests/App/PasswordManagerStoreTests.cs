@@ -1,0 +1,106 @@
+using System.Collections.ObjectModel;
+using HwVaultSim;
+using ManagementServer;
+using Meta.Lib.Modules.PubSubPipe;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
+using SolriRio.Common.Enums;
+using SolriRio.Common.PubSubMessages.ClientUi;
+using SolriRio.Common.PubSubMessages;
+using SolriRio.Common.PubSubMessages.HwVault;
+using SolriRio.Common.Utils.WorkstationHelper;
+using SolriRio.Contracts.Services;
+using SolriRio.Core.Modules.HwVault;
+using SolriRio.Core.Modules.ServiceProxy;
+using SolriRio.Models;
+using SolriRio.Services;
+using SolriRio.ViewModels.PasswordManager;
+using Workstation;
+using ZALNELIO.FwUpdate;
+
+namespace Security.Tests.App;
+
+[Collection("service pipe")]
+public class PasswordManagerStoreTests
+{
+    [Fact]
+    public async Task The_account_dialog_saves_an_account_through_the_store_to_the_simulated_vault_and_reads_it_back()
+    {
+        await using var server = await StandInServer.StartAsync();
+        server.AssignVault("HK5SIM0001", "ann", "ann@corp.example");
+        var builder = SolriRio.Service.Program.CreateBuilder([]);
+        var workstation = StandIns.Add(builder, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+        using var host = builder.Build();
+        StandIns.Join(host, workstation, server.Address.ToString());
+        ((SimulatedDongleUsb)host.Services.GetRequiredService<IUsbDeviceEnumerator>()).PluggedIn = false;
+        await host.StartAsync();
+
+        // The desktop's side as the app joins it: the channel fills the registry, the factory and
+        // accessor hand out the vault's session client, the store runs the password manager on it.
+        using var pipeClient = new PubSubPipeClient("SolriRioServicePipe");
+        var registry = new HwVaultRegistry();
+        var factory = new HwVaultSessionClientFactory(new HwVaultIpcRpcPendingOperations(pipeClient, TimeSpan.FromSeconds(30)), registry);
+        var vaults = new ServiceHwVaultsManager(registry, NullLogger<ServiceHwVaultsManager>.Instance);
+        var accessor = new HwVaultSessionAccessor(factory, vaults);
+        var store = new HwVaultPasswordManagerStore(accessor, vaults, TimeProvider.System, NullLoggerFactory.Instance);
+        var channel = new ValvavanServiceChannel(pipeClient, registry, NullLogger<ValvavanServiceChannel>.Instance);
+        // The user's PIN dialog: sets the vault's PIN.
+        pipeClient.MetaPubSub.Subscribe<ShowHwVaultPinDialogMessage>(m => pipeClient.PublishOnServer(new HwVaultPinDialogCompletedMessage(m.HwVaultId, "2468")));
+        await pipeClient.TrySubscribeOnServer<ShowHwVaultPinDialogMessage>();
+        var finished = new TaskCompletionSource();
+        pipeClient.MetaPubSub.Subscribe<HwVaultDeviceFinishedMainFlowMessage>(_ => { finished.TrySetResult(); return Task.CompletedTask; });
+        await pipeClient.TrySubscribeOnServer<HwVaultDeviceFinishedMainFlowMessage>();
+        await new PipeServiceProxy(channel).InitializeAsync();
+        Assert.True(await Until(() => registry.GetSnapshot().Any(d => d.IsConnected)));
+        var deviceId = registry.GetSnapshot().Single().DeviceId;
+
+        // Connected while nobody is logged on, the vault is not brought up.
+        Assert.Equal(HwVaultStoreAvailability.NoVault, await store.GetVaultAvailabilityAsync(default));
+
+        // The user logs on and presses the vault's Connect button; the service brings the vault up,
+        // asking the desktop for a new PIN.
+        workstation.Logon("ann", "corp", UnlockAccountType.Local);
+        await pipeClient.PublishOnServer(new StartHwVaultPairedConnectionMessage(deviceId));
+        await finished.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        // The stand-in pipe hands each message to its own task, so the service's announcements of one
+        // change can reach the registry out of order; a login asks for the whole catalog again.
+        await pipeClient.PublishOnServer(new LoginClientRequestMessage(""));
+        Assert.True(await Until(() => accessor.TryGetClientForPrimaryEligibleVault(out _, out _)));
+        Assert.Equal(HwVaultStoreAvailability.Available, await store.GetVaultAvailabilityAsync(default));
+
+        var dialog = new PasswordAccountDialogViewModel(new PasswordSuggestionGenerator(), new ScreenOtpQrScanService(), new Notes(),
+            new OpenWindowBindingSuggestionRefresher(NullLogger<OpenWindowBindingSuggestionRefresher>.Instance), new SimulatedWorkstation(),
+            NullLogger<PasswordAccountDialogViewModel>.Instance);
+        dialog.InitializeForCreate("PasswordManagerAvatarGradientA", loadSuggestions: false, resolveWindowsUser: false,
+            foreground: new Valvavan.ARM.AppInfo { Domain = "https://mail.example.com/inbox" });
+        dialog.Login = "me@example.com";
+        dialog.Password = "s3cret!";
+        Assert.True(dialog.ValidateForSubmit());
+        var saved = await store.SaveOrUpdateAccountAsync(dialog.BuildSaveAccountRequest(), default);
+
+        var account = Assert.Single(await store.LoadAccountsAsync(default));
+        Assert.Equal(saved.StorageId, account.StorageId);
+        Assert.Equal(("me@example.com", saved.Urls), (account.Login, account.Urls));
+        Assert.Contains("mail.example.com", account.Urls);
+        Assert.Equal("s3cret!"u8.ToArray(), await store.GetPasswordAsync(account.StorageId, default));
+
+        await host.StopAsync();
+    }
+
+    private static async Task<bool> Until(Func<bool> condition)
+    {
+        for (int i = 0; i < 300 && !condition(); i++)
+            await Task.Delay(100);
+        return condition();
+    }
+
+    private sealed class Notes : INotificationsService
+    {
+        public ReadOnlyObservableCollection<NotificationModel> Notifications => throw new NotSupportedException();
+        public Task InitializeAsync() => Task.CompletedTask;
+        public void Notify(string message, string title, NotificationsTypes type, string callerFilePath = "", string callerMemberName = "") { }
+        public void NotifyWithAction(string message, string title, NotificationsTypes type, string actionContent, string actionArguments, string callerFilePath = "", string callerMemberName = "") { }
+        public void ResetNewNotificationsCount() { }
+    }
+}
