@@ -27,6 +27,23 @@ public sealed class LocalSettingsService : ILocalSettingsService
 
     public async Task<T?> ReadSettingAsync<T>(string key)
     {
+        var settings = await LoadAsync();
+        return settings.TryGetValue(key, out var value) ? value.Deserialize<T>() : default;
+    }
+
+    /// <summary>Stores <paramref name="value"/> under <paramref name="key"/> and writes the whole file.</summary>
+    public async Task SaveSettingAsync<T>(string key, T value)
+    {
+        var settings = await LoadAsync();
+        settings[key] = JsonSerializer.SerializeToElement(value);
+
+        Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
+        await using var stream = File.Create(_filePath);
+        await JsonSerializer.SerializeAsync(stream, settings);
+    }
+
+    private async Task<Dictionary<string, JsonElement>> LoadAsync()
+    {
         if (_settings is null)
         {
             if (File.Exists(_filePath))
@@ -40,6 +57,6 @@ public sealed class LocalSettingsService : ILocalSettingsService
             }
         }
 
-        return _settings.TryGetValue(key, out var value) ? value.Deserialize<T>() : default;
+        return _settings;
     }
 }
