@@ -129,7 +129,8 @@ public sealed class CredentialOrchestrator : ICredentialOrchestrator
     /// </summary>
     private async Task<AccountMatch?> ChooseAsync(IReadOnlyList<AccountMatch> matches, CancellationToken cancellationToken)
     {
-        var best = matches.Where(m => m.Precision == matches.Min(n => n.Precision)).ToList();
+        var top = matches.Min(m => m.Precision);
+        var best = matches.Where(m => m.Precision == top).ToList();
         if (best.Count == 1)
             return best[0];
 
@@ -209,27 +210,25 @@ internal static class KeyboardInput
     /// <summary>Each character as a Unicode key press, then Enter when asked; the inputs are cleared after sending.</summary>
     public static void Type(char[] text, bool addEnter)
     {
-        var inputs = new List<INPUT>(text.Length * 2 + 2);
-        foreach (char c in text)
+        var inputs = new INPUT[text.Length * 2 + (addEnter ? 2 : 0)];
+        for (int i = 0; i < text.Length; i++)
         {
-            inputs.Add(Key(0, c, KeyeventfUnicode));
-            inputs.Add(Key(0, c, KeyeventfUnicode | KeyeventfKeyup));
+            inputs[2 * i] = Key(0, text[i], KeyeventfUnicode);
+            inputs[2 * i + 1] = Key(0, text[i], KeyeventfUnicode | KeyeventfKeyup);
         }
         if (addEnter)
         {
-            inputs.Add(Key(VkReturn, '\0', 0));
-            inputs.Add(Key(VkReturn, '\0', KeyeventfKeyup));
+            inputs[^2] = Key(VkReturn, '\0', 0);
+            inputs[^1] = Key(VkReturn, '\0', KeyeventfKeyup);
         }
 
-        var array = inputs.ToArray();
         try
         {
-            SendInput((uint)array.Length, array, Marshal.SizeOf<INPUT>());
+            SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>());
         }
         finally
         {
-            Array.Clear(array);
-            inputs.Clear();
+            Array.Clear(inputs);
         }
     }
 
