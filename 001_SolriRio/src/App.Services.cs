@@ -7,11 +7,14 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.UI.Xaml;
 using SolriRio.Common.Localize;
 using SolriRio.Common.Utils.WorkstationHelper;
+using SolriRio.Contracts.Core;
 using SolriRio.Contracts.Services;
+using SolriRio.Hotkeys;
 using SolriRio.Core.Modules.HwVault;
 using SolriRio.Core.Modules.ServiceProxy;
 using SolriRio.Interop;
 using SolriRio.Models;
+using SolriRio.Modules.DialogFactory;
 using SolriRio.Modules.HwVaultAuthentication;
 using SolriRio.Modules.HwVaultBattery;
 using SolriRio.Modules.HwVaultServerSync;
@@ -27,6 +30,7 @@ using SolriRio.Services;
 using SolriRio.UserActions;
 using SolriRio.ViewModels;
 using SolriRio.ViewModels.Controls;
+using SolriRio.ViewModels.PasswordManager;
 
 namespace SolriRio;
 
@@ -85,6 +89,7 @@ public partial class App
         services.AddSingleton<IServiceHwVaultsManager, ServiceHwVaultsManager>();
         services.AddSingleton<IHwVaultSessionAccessor, HwVaultSessionAccessor>();
         services.AddSingleton<IHwVaultNotificationTitle, HwVaultNotificationTitle>();
+        services.AddSingleton<IHwVaultDisplayCatalog, HwVaultPairedRoster>();
 
         // Services
         services.AddSingleton<IWorkstationHelper, WorkstationHelper>();
@@ -126,10 +131,21 @@ public partial class App
         services.AddSingleton<IMobileAuthenticatorsMonitor, MobileAuthenticatorsMonitor>();
         services.AddTransient<MobileAuthenticatorViewModel>();
 
-        // User actions
+        services.AddTransient<PasswordAccountDialogViewModel>();
+
+        // The password manager and its user actions
+        services.AddSingleton<IHwVaultPasswordManagerStore, HwVaultPasswordManagerStore>();
+        services.AddSingleton<IPasswordAccountDialogPresenter, PasswordAccountDialogPresenter>();
         services.AddSingleton<ICredentialUserSettings, CredentialUserSettings>();
         services.AddSingleton<ILoginFormatter, LoginFormatter>();
         services.AddSingleton<IForegroundAppInfoProvider, ForegroundAppInfoProvider>();
+        services.AddSingleton<IForegroundWindow, ForegroundWindow>();
+        services.AddSingleton<IAccountMatcher, AccountMatcher>();
+        services.AddSingleton<ICredentialOrchestrator, CredentialOrchestrator>();
+        services.AddSingleton<IUserActionRouter, UserActionRouter>();
+        services.AddSingleton<IHotkeySettingsProvider, HotkeySettingsProvider>();
+        services.AddSingleton<GlobalHotkeySource>();
+        services.AddSingleton<IGlobalHotkeyRegistration>(sp => sp.GetRequiredService<GlobalHotkeySource>());
     }
 
     /// <summary>

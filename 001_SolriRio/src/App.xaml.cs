@@ -11,6 +11,7 @@ using SolriRio.Modules.HwVaultWipe;
 using SolriRio.Modules.RangingDongle;
 using SolriRio.Modules.HwVaultTaskDelivery;
 using SolriRio.Services;
+using SolriRio.UserActions;
 using SolriRio.Startup;
 using SolriRio.ViewModels;
 using SolriRio.Views;
@@ -47,6 +48,7 @@ public partial class App : Application
         services.AddSingleton<IHwVaultBindingPromptListener, HwVaultBindingPromptListener>();
         services.AddSingleton<IHwVaultBindingResetListener, HwVaultBindingResetListener>();
         services.AddSingleton<IHwVaultPinDialogRequestListener, HwVaultPinDialogRequestListener>();
+        services.AddSingleton<IAddAccountOrchestrator, AddAccountOrchestrator>();
 
         services.AddTransient<ShellPage>();
         services.AddTransient<ShellViewModel>();

@@ -6,7 +6,7 @@ namespace SolriRio.Core.Modules.HwVault;
 /// <summary>
 /// Paired roster: every vault snapshot held by the registry, whatever its connection state.
 /// </summary>
-public sealed class HwVaultPairedRoster : HwVaultRegistryProjection, IHwVaultPairedRoster
+public sealed class HwVaultPairedRoster : HwVaultRegistryProjection, IHwVaultPairedRoster, IHwVaultDisplayCatalog
 {
     public HwVaultPairedRoster(IHwVaultRegistry registry, ILogger<HwVaultPairedRoster> logger)
         : base(registry, logger)
