@@ -18,6 +18,7 @@ using SolriRio.Modules.HwVaultAuthentication;
 using SolriRio.Modules.HwVaultBattery;
 using SolriRio.UserActions;
 using Valvavan.ARM;
+using Valvavan.ISM;
 
 namespace Security.Tests.App;
 
@@ -125,6 +126,15 @@ public class ClientLogicTests
         vaults.Set(HwVaultAuthStateDto.PinChangeRequired);
 
         Assert.Equal(2, vaults.Notes.Sent.Count);
+    }
+
+    [Fact]
+    public void Input_cache_keeps_edit_and_password_fields_of_other_processes_only()
+    {
+        Assert.True(InputCache.Keeps(isEdit: true, isPassword: false, processId: 7, ownProcessId: 1));
+        Assert.True(InputCache.Keeps(isEdit: false, isPassword: true, processId: 7, ownProcessId: 1));
+        Assert.False(InputCache.Keeps(isEdit: false, isPassword: false, processId: 7, ownProcessId: 1));
+        Assert.False(InputCache.Keeps(isEdit: true, isPassword: true, processId: 1, ownProcessId: 1));
     }
 
     private sealed class Notes : INotificationsService
