@@ -12,6 +12,7 @@ using SolriRio.Modules.RangingDongle;
 using SolriRio.Modules.HwVaultTaskDelivery;
 using SolriRio.Services;
 using SolriRio.UserActions;
+using Valvavan.ISM;
 using SolriRio.Startup;
 using SolriRio.ViewModels;
 using SolriRio.Views;
@@ -49,6 +50,11 @@ public partial class App : Application
         services.AddSingleton<IHwVaultBindingResetListener, HwVaultBindingResetListener>();
         services.AddSingleton<IHwVaultPinDialogRequestListener, HwVaultPinDialogRequestListener>();
         services.AddSingleton<IAddAccountOrchestrator, AddAccountOrchestrator>();
+        // The overlays the hotkeys open next to the last focused input field of another app.
+        services.AddSingleton<InputCache>();
+        services.AddSingleton<IInputCache>(sp => sp.GetRequiredService<InputCache>());
+        services.AddSingleton<IAccountPicker, OverlayWindowAccountPicker>();
+        services.AddSingleton<IPasswordInputProvider, OverlayWindowPasswordInput>();
 
         services.AddTransient<ShellPage>();
         services.AddTransient<ShellViewModel>();
@@ -68,6 +74,7 @@ public partial class App : Application
         MainWindow.Content = GetService<ShellPage>();
 
         await Host.StartAsync();
+        await GetService<InputCache>().StartAsync();
         // The service sends the dongle, pairing and radio state once, at the desktop's login.
         GetService<HwVaultViewModel>();
         await StartServicesAsync(Host.Services);
