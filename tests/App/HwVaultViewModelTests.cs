@@ -27,7 +27,7 @@ public class HwVaultViewModelServiceTests
     {
         var builder = SolriRio.Service.Program.CreateBuilder([]);
         StandIns.Add(builder, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
-        var host = builder.Build();
+        using var host = builder.Build();
         await host.StartAsync();
 
         // Made before the connection, as the app's start makes it, so it takes the state the service sends at login.

@@ -18,7 +18,7 @@ public class DesktopServiceChannelTests
     {
         var builder = SolriRio.Service.Program.CreateBuilder([]);
         StandIns.Add(builder, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
-        var host = builder.Build();
+        using var host = builder.Build();
         ((SimulatedDongleUsb)host.Services.GetRequiredService<IUsbDeviceEnumerator>()).PluggedIn = false;
         await host.StartAsync();
 
