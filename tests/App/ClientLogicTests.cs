@@ -161,6 +161,7 @@ public class ClientLogicTests
         public Task<IReadOnlyList<AccountRecord>> LoadAccountsAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
         public Task<AccountRecord> SaveOrUpdateAccountAsync(SaveAccountRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
         public Task SetPasswordAsync(byte[] storageId, byte[] password, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task DeleteAccountAsync(byte[] storageId, CancellationToken cancellationToken) => throw new NotSupportedException();
         public Task<byte[]?> GetPasswordAsync(byte[] storageId, CancellationToken cancellationToken) => throw new NotSupportedException();
         public Task<string?> GetOtpAsync(byte[] storageId, CancellationToken cancellationToken) => throw new NotSupportedException();
         public async Task<bool> RunAsync(Func<CancellationToken, Task> action, CancellationToken cancellationToken, Func<CancellationToken, Task<bool>>? beforeRetry = null) { await action(cancellationToken); return true; }

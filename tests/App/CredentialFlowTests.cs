@@ -126,6 +126,7 @@ public class CredentialFlowTests
         public Task<string?> GetOtpAsync(byte[] storageId, CancellationToken cancellationToken) => Task.FromResult<string?>("123456");
         public Task<HwVaultStoreAvailability> GetVaultAvailabilityAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
         public Task<AccountRecord> SaveOrUpdateAccountAsync(SaveAccountRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task DeleteAccountAsync(byte[] storageId, CancellationToken cancellationToken) => throw new NotSupportedException();
 
         public Task<AccountRecord?> PickAsync(IReadOnlyList<AccountRecord> candidates, CancellationToken cancellationToken)
         {

@@ -3,18 +3,25 @@ using Meta.Lib.Modules.PubSub;
 using Meta.Lib.Modules.PubSubPipe;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.UI.Xaml.Controls;
 using SolriRio.Common.HwVault;
+using SolriRio.Common.PasswordManager;
+using SolriRio.Common.PasswordManager.Storage;
 using SolriRio.Common.PubSubMessages;
 using SolriRio.Common.PubSubMessages.HwVault;
 using SolriRio.Common.PubSubMessages.RangingDongle;
+using SolriRio.Contracts.Core;
 using SolriRio.Contracts.Services;
 using SolriRio.Core.Modules.HwVault;
 using SolriRio.Core.Modules.ServiceProxy;
+using SolriRio.Modules.DialogFactory;
 using SolriRio.Modules.HwVaultAuthentication;
 using SolriRio.Modules.HwVaultFirmwareUpdate;
 using SolriRio.Modules.HwVaultWipe;
 using SolriRio.Modules.RangingDongle;
 using SolriRio.ViewModels;
+using SolriRio.ViewModels.PasswordManager;
+using SolriRio.Views.Dialogs;
 using ZALNELIO.FwUpdate;
 
 namespace Security.Tests.App;
@@ -139,6 +146,24 @@ public class HwVaultViewModelTests
     }
 
     [Fact]
+    public async Task The_password_manager_lists_the_vaults_accounts_while_the_card_is_authenticated_and_empties_when_not()
+    {
+        using var pipe = new PubSubPipeClient("test-hwvault-accounts");
+        var page = new Page(pipe);
+        page.Flows.Accounts.Add(new AccountRecord { StorageId = [1], Name = "Mail", Login = "me@example.com" });
+        var vault = Vault("v1");
+
+        page.Registry.ApplyFullSnapshot([vault]);
+        await page.Until(vm => vm.IsPasswordManagerEnabled && vm.PasswordManagerViewModel.Accounts.Count == 1);
+        Assert.Equal("me@example.com", page.Vm.PasswordManagerViewModel.Accounts[0].Username);
+
+        // The PIN session ends: the store asks for authentication and the list empties.
+        page.Flows.Availability = HwVaultStoreAvailability.AuthenticationRequired;
+        page.Registry.Upsert(vault with { AuthState = HwVaultAuthStateDto.Unauthenticated });
+        await page.Until(vm => !vm.IsPasswordManagerEnabled && vm.PasswordManagerViewModel.Accounts.Count == 0);
+    }
+
+    [Fact]
     public async Task A_vault_connected_from_the_list_is_busy_until_the_service_answers_and_shows_when_it_had_no_link()
     {
         var service = new MetaPubSub();
@@ -186,6 +211,12 @@ internal sealed class Page
             services.AddSingleton<IHwVaultWipeFlow>(Flows);
             services.AddSingleton<IHwVaultFirmwareUpdateFlow>(Flows);
             services.AddSingleton<IRangingDongleFlow>(Flows);
+            services.AddSingleton<IHwVaultReauthenticationFlow>(Flows);
+            services.AddSingleton<IPasswordAccountDialogFactory>(Flows);
+            services.AddSingleton<IHwVaultPasswordManagerStore>(Flows);
+            // Until App registers them (App.Services.cs).
+            services.AddSingleton<PasswordManagerViewModel>();
+            services.AddSingleton<IPasswordAccountDialogPresenter, PasswordAccountDialogPresenter>();
         });
         Registry = desktop.Services.GetRequiredService<IHwVaultRegistry>();
         Proxy = desktop.Services.GetRequiredService<IServiceProxy>();
@@ -222,13 +253,16 @@ internal sealed class UiThread : IUiDispatcher
     }
 }
 
-internal sealed class Flows : IHwVaultAuthenticationFlow, IHwVaultWipeFlow, IHwVaultFirmwareUpdateFlow, IRangingDongleFlow
+internal sealed class Flows : IHwVaultAuthenticationFlow, IHwVaultWipeFlow, IHwVaultFirmwareUpdateFlow, IRangingDongleFlow,
+    IHwVaultReauthenticationFlow, IPasswordAccountDialogFactory, IHwVaultPasswordManagerStore
 {
     public List<(HwVaultDeviceDto Device, IHwVaultSessionClient Client)> Authenticated { get; } = [];
     public List<string> Dongle { get; } = [];
     public List<string> RemovedPairs { get; } = [];
     public bool WipeOnConfirm;
     public HwVaultWipeFlowResult? WipeResult;
+    public HwVaultStoreAvailability Availability;
+    public List<AccountRecord> Accounts { get; } = [];
 
     public Task<bool> AuthenticateAsync(HwVaultDeviceDto device, IHwVaultSessionClient client, CancellationToken cancellationToken = default)
     {
@@ -250,4 +284,18 @@ internal sealed class Flows : IHwVaultAuthenticationFlow, IHwVaultWipeFlow, IHwV
     public Task<bool> RemovePairAsync(HwVaultDeviceDto device) { RemovedPairs.Add(device.DeviceId); return Task.FromResult(true); }
     public Task<bool> UseArmedVaultAsync() { Dongle.Add("UseArmedVault"); return Task.FromResult(true); }
     public Task UseKnownPairedVaultAsync() { Dongle.Add("UseKnownPairedVault"); return Task.CompletedTask; }
+
+    public Task<HwVaultAuthenticationResult> ReauthenticateAsync(HwVaultDeviceDto device, IHwVaultSessionClient client, CancellationToken cancellationToken = default)
+        => Task.FromResult(HwVaultAuthenticationResult.NotCompleted);
+    public IPasswordAccountDialogAccessor GetPasswordAccountDialog() => throw new NotSupportedException();
+    public Task<ContentDialogResult> ConfirmDeletePasswordAccountAsync(string accountDisplayName) => throw new NotSupportedException();
+
+    /// <summary>The vault's password-manager store: the accounts, while the vault is available.</summary>
+    public Task<HwVaultStoreAvailability> GetVaultAvailabilityAsync(CancellationToken cancellationToken) => Task.FromResult(Availability);
+    public Task<IReadOnlyList<AccountRecord>> LoadAccountsAsync(CancellationToken cancellationToken) => Task.FromResult<IReadOnlyList<AccountRecord>>([.. Accounts]);
+    public Task<AccountRecord> SaveOrUpdateAccountAsync(SaveAccountRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
+    public Task SetPasswordAsync(byte[] storageId, byte[] password, CancellationToken cancellationToken) => throw new NotSupportedException();
+    public Task DeleteAccountAsync(byte[] storageId, CancellationToken cancellationToken) => throw new NotSupportedException();
+    public Task<byte[]?> GetPasswordAsync(byte[] storageId, CancellationToken cancellationToken) => throw new NotSupportedException();
+    public Task<string?> GetOtpAsync(byte[] storageId, CancellationToken cancellationToken) => throw new NotSupportedException();
 }

@@ -5,6 +5,7 @@ using Meta.Lib.Modules.PubSubPipe;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.UI.Xaml.Controls;
 using SolriRio.Common.Enums;
 using SolriRio.Common.PubSubMessages.ClientUi;
 using SolriRio.Common.PubSubMessages;
@@ -14,8 +15,11 @@ using SolriRio.Contracts.Services;
 using SolriRio.Core.Modules.HwVault;
 using SolriRio.Core.Modules.ServiceProxy;
 using SolriRio.Models;
+using SolriRio.Modules.DialogFactory;
+using SolriRio.Modules.HwVaultAuthentication;
 using SolriRio.Services;
 using SolriRio.ViewModels.PasswordManager;
+using SolriRio.Views.Dialogs;
 using Workstation;
 using ZALNELIO.FwUpdate;
 
@@ -25,7 +29,7 @@ namespace Security.Tests.App;
 public class PasswordManagerStoreTests
 {
     [Fact]
-    public async Task The_account_dialog_saves_an_account_through_the_store_to_the_simulated_vault_and_reads_it_back()
+    public async Task The_password_manager_adds_an_account_through_the_dialog_to_the_simulated_vault_copies_its_password_and_deletes_it()
     {
         await using var server = await StandInServer.StartAsync();
         server.AssignVault("HK5SIM0001", "ann", "ann@corp.example");
@@ -69,21 +73,27 @@ public class PasswordManagerStoreTests
         Assert.True(await Until(() => accessor.TryGetClientForPrimaryEligibleVault(out _, out _)));
         Assert.Equal(HwVaultStoreAvailability.Available, await store.GetVaultAvailabilityAsync(default));
 
-        var dialog = new PasswordAccountDialogViewModel(new PasswordSuggestionGenerator(), new ScreenOtpQrScanService(), new Notes(),
-            new OpenWindowBindingSuggestionRefresher(NullLogger<OpenWindowBindingSuggestionRefresher>.Instance), new SimulatedWorkstation(),
-            NullLogger<PasswordAccountDialogViewModel>.Instance);
-        dialog.InitializeForCreate("PasswordManagerAvatarGradientA", loadSuggestions: false, resolveWindowsUser: false,
-            foreground: new Valvavan.ARM.AppInfo { Domain = "https://mail.example.com/inbox" });
-        dialog.Login = "me@example.com";
-        dialog.Password = "s3cret!";
-        Assert.True(dialog.ValidateForSubmit());
-        var saved = await store.SaveOrUpdateAccountAsync(dialog.BuildSaveAccountRequest(), default);
+        // The vault page's password manager, with the user at the account dialog and the delete prompt.
+        var user = new User();
+        var manager = new PasswordManagerViewModel(store,
+            new HwVaultReauthentication(new Flows(), accessor, vaults, pipeClient, new Notes(), NullLogger<HwVaultReauthentication>.Instance),
+            user, user, user, new AdLogonPasswordChanger(NullLogger<AdLogonPasswordChanger>.Instance), new WindowsEnvironment(),
+            NullLogger<PasswordManagerViewModel>.Instance);
+        await manager.RefreshAsync();
+        Assert.Empty(manager.Accounts);
 
-        var account = Assert.Single(await store.LoadAccountsAsync(default));
-        Assert.Equal(saved.StorageId, account.StorageId);
-        Assert.Equal(("me@example.com", saved.Urls), (account.Login, account.Urls));
+        await manager.AddAccountCommand.ExecuteAsync(null);
+        var account = Assert.Single(manager.Accounts);
+        Assert.Equal(("Mail", "me@example.com"), (account.Name, account.Username));
         Assert.Contains("mail.example.com", account.Urls);
-        Assert.Equal("s3cret!"u8.ToArray(), await store.GetPasswordAsync(account.StorageId, default));
+
+        await manager.CopyPasswordCommand.ExecuteAsync(account);
+        Assert.Equal("s3cret!", user.Clipboard);
+
+        await manager.DeleteAccountCommand.ExecuteAsync(account);
+        Assert.Equal("Mail", user.ConfirmedDelete);
+        Assert.Empty(manager.Accounts);
+        Assert.Empty(await store.LoadAccountsAsync(default));
 
         await host.StopAsync();
     }
@@ -93,6 +103,44 @@ public class PasswordManagerStoreTests
         for (int i = 0; i < 300 && !condition(); i++)
             await Task.Delay(100);
         return condition();
+    }
+
+    /// <summary>The user at the account dialog (typing as the dialog view binds) and the delete prompt; the clipboard.</summary>
+    private sealed class User : IPasswordAccountDialogFactory, IPasswordAccountDialogPresenter, IPasswordAccountDialogAccessor, IClipboardService
+    {
+        public string? Clipboard, ConfirmedDelete;
+
+        public PasswordAccountDialogViewModel ViewModel { get; } = new(new PasswordSuggestionGenerator(), new ScreenOtpQrScanService(), new Notes(),
+            new OpenWindowBindingSuggestionRefresher(NullLogger<OpenWindowBindingSuggestionRefresher>.Instance), new SimulatedWorkstation(),
+            NullLogger<PasswordAccountDialogViewModel>.Instance);
+
+        public IPasswordAccountDialogAccessor GetPasswordAccountDialog() => this;
+
+        public async Task<ContentDialogResult> ShowAsync(IPasswordAccountDialogAccessor accessor)
+        {
+            var dialog = accessor.ViewModel;
+            dialog.AccountName = "Mail";
+            dialog.Login = "me@example.com";
+            dialog.Password = "s3cret!";
+            // "Custom..." ends the website list once the suggestions are in; it opens a row to type the address into.
+            await dialog.RefreshSuggestionsAsync();
+            dialog.SelectedWebsiteToAdd = dialog.SuggestedWebsites[^1];
+            dialog.Bindings.Single().EditText = "https://mail.example.com/inbox";
+            // The dialog's primary button.
+            return dialog.ValidateForSubmit() ? ContentDialogResult.Primary : ContentDialogResult.None;
+        }
+
+        public Task<ContentDialogResult> ConfirmDeletePasswordAccountAsync(string accountDisplayName)
+        {
+            ConfirmedDelete = accountDisplayName;
+            return Task.FromResult(ContentDialogResult.Primary);
+        }
+
+        public Task CopyPlainTextAsync(string text, CancellationToken cancellationToken = default)
+        {
+            Clipboard = text;
+            return Task.CompletedTask;
+        }
     }
 
     private sealed class Notes : INotificationsService

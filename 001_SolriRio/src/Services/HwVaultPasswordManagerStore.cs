@@ -66,6 +66,9 @@ public sealed class HwVaultPasswordManagerStore : IHwVaultPasswordManagerStore
     public Task SetPasswordAsync(byte[] storageId, byte[] password, CancellationToken cancellationToken)
         => Current().SetPasswordAsync(storageId, password, cancellationToken);
 
+    public Task DeleteAccountAsync(byte[] storageId, CancellationToken cancellationToken)
+        => Current().DeleteAccountAsync(storageId, cancellationToken);
+
     public Task<byte[]?> GetPasswordAsync(byte[] storageId, CancellationToken cancellationToken)
         => Current().GetPasswordAsync(storageId, cancellationToken);
 

@@ -19,6 +19,7 @@ using SolriRio.Modules.HwVaultFirmwareUpdate;
 using SolriRio.Modules.HwVaultWipe;
 using SolriRio.Modules.RangingDongle;
 using SolriRio.ViewModels.Controls;
+using SolriRio.ViewModels.PasswordManager;
 
 namespace SolriRio.ViewModels
 {
@@ -55,6 +56,7 @@ namespace SolriRio.ViewModels
 
         public HwVaultViewModel(
             ServiceRequiredMessageControlViewModel service,
+            PasswordManagerViewModel passwordManagerViewModel,
             IHwVaultRegistry registry,
             IHwVaultSessionAccessor sessions,
             IPubSubPipeClient pipeClient,
@@ -66,6 +68,7 @@ namespace SolriRio.ViewModels
             ILogger<HwVaultViewModel> logger)
         {
             Service = service ?? throw new ArgumentNullException(nameof(service));
+            PasswordManagerViewModel = passwordManagerViewModel ?? throw new ArgumentNullException(nameof(passwordManagerViewModel));
             _registry = registry ?? throw new ArgumentNullException(nameof(registry));
             _sessions = sessions ?? throw new ArgumentNullException(nameof(sessions));
             _pipeClient = pipeClient ?? throw new ArgumentNullException(nameof(pipeClient));
@@ -94,9 +97,10 @@ namespace SolriRio.ViewModels
         public ServiceRequiredMessageControlViewModel Service { get; }
 
         /// <summary>
-        /// What PasswordManagerControl takes as its DataContext. That control is not written, so nothing sets this.
+        /// What PasswordManagerControl takes as its DataContext; its accounts follow the card's vault, listed while it is
+        /// connected and authenticated.
         /// </summary>
-        public object? PasswordManagerViewModel { get; }
+        public PasswordManagerViewModel PasswordManagerViewModel { get; }
 
         public string PageTitle { get; }
 
@@ -169,6 +173,8 @@ namespace SolriRio.ViewModels
         [ObservableProperty] public partial bool IsPinChangeRequired { get; private set; }
         [ObservableProperty] public partial bool IsPasswordManagerVisible { get; private set; }
         [ObservableProperty] public partial bool IsPasswordManagerEnabled { get; private set; }
+
+        partial void OnIsPasswordManagerEnabledChanged(bool value) => _ = PasswordManagerViewModel.RefreshAsync();
 
         /// <summary>
         /// The service sends these only to a client that subscribed (the catalog and battery are subscribed by the

@@ -18,6 +18,8 @@ public interface IHwVaultPasswordManagerStore
 
     Task SetPasswordAsync(byte[] storageId, byte[] password, CancellationToken cancellationToken);
 
+    Task DeleteAccountAsync(byte[] storageId, CancellationToken cancellationToken);
+
     /// <summary>Null when the account has no stored password.</summary>
     Task<byte[]?> GetPasswordAsync(byte[] storageId, CancellationToken cancellationToken);
 

@@ -2,9 +2,13 @@ using System;
 using System.Globalization;
 using System.Threading.Tasks;
 using SolriRio.Common.PubSubMessages.ClientUi;
+using SolriRio.Common.Utils.WorkstationHelper;
+using SolriRio.Contracts.Services;
 using SolriRio.Helpers;
 using SolriRio.Modules.HwVaultWipe;
+using SolriRio.Services;
 using SolriRio.ViewModels.Dialogs;
+using SolriRio.ViewModels.PasswordManager;
 using SolriRio.Views.Dialogs;
 using Meta.Lib.Modules.PubSubPipe;
 using Microsoft.Extensions.Logging;
@@ -20,22 +24,45 @@ namespace SolriRio.Modules.DialogFactory
     {
         private readonly IPubSubPipeClient _pubSubPipeClient;
         private readonly ILoggerFactory _loggerFactory;
+        private readonly IPasswordSuggestionGenerator _passwordSuggestionGenerator;
+        private readonly IOtpQrScanService _otpQrScanService;
+        private readonly INotificationsService _notificationsService;
+        private readonly IOpenWindowBindingSuggestionRefresher _bindingSuggestionRefresher;
+        private readonly IWorkstationHelper _workstationHelper;
+        private readonly IWindowsEnvironment _windowsEnvironment;
 
-        public DialogFactory(IPubSubPipeClient pubSubPipeClient, ILoggerFactory loggerFactory)
+        public DialogFactory(
+            IPubSubPipeClient pubSubPipeClient,
+            ILoggerFactory loggerFactory,
+            IPasswordSuggestionGenerator passwordSuggestionGenerator,
+            IOtpQrScanService otpQrScanService,
+            INotificationsService notificationsService,
+            IOpenWindowBindingSuggestionRefresher bindingSuggestionRefresher,
+            IWorkstationHelper workstationHelper,
+            IWindowsEnvironment windowsEnvironment)
         {
             _pubSubPipeClient = pubSubPipeClient ?? throw new ArgumentNullException(nameof(pubSubPipeClient));
             _loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
+            _passwordSuggestionGenerator = passwordSuggestionGenerator ?? throw new ArgumentNullException(nameof(passwordSuggestionGenerator));
+            _otpQrScanService = otpQrScanService ?? throw new ArgumentNullException(nameof(otpQrScanService));
+            _notificationsService = notificationsService ?? throw new ArgumentNullException(nameof(notificationsService));
+            _bindingSuggestionRefresher = bindingSuggestionRefresher ?? throw new ArgumentNullException(nameof(bindingSuggestionRefresher));
+            _workstationHelper = workstationHelper ?? throw new ArgumentNullException(nameof(workstationHelper));
+            _windowsEnvironment = windowsEnvironment ?? throw new ArgumentNullException(nameof(windowsEnvironment));
         }
 
-        // The enrollment dialogs and the password-account dialog are not among the app's files.
+        // The enrollment dialogs are not among the app's files.
         public ContentDialog GetPasswordlessAuthenticatorEnrollmentDialog()
             => throw new NotSupportedException("The passwordless authenticator enrollment dialog is not part of this build.");
 
         public ContentDialog GetPasswordBasedAuthenticatorEnrollmentDialog()
             => throw new NotSupportedException("The password-based authenticator enrollment dialog is not part of this build.");
 
+        /// <summary>Made on the UI thread, whose dispatcher the view model keeps.</summary>
         public IPasswordAccountDialogAccessor GetPasswordAccountDialog()
-            => throw new NotSupportedException("The password account dialog is not part of this build.");
+            => Rooted(new PasswordAccountDialog(new PasswordAccountDialogViewModel(
+                _passwordSuggestionGenerator, _otpQrScanService, _notificationsService, _bindingSuggestionRefresher, _workstationHelper,
+                _loggerFactory.CreateLogger<PasswordAccountDialogViewModel>(), _windowsEnvironment)));
 
         public ContentDialog GetPromptDialog(string title, string message, string confirmButtonText, string cancelButtonText)
         {

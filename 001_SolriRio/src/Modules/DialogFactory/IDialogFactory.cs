@@ -2,7 +2,7 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace SolriRio.Modules.DialogFactory
 {
-    public interface IDialogFactory
+    public interface IDialogFactory : IPasswordAccountDialogFactory
     {
         /// <summary>
         /// Returns a dialog for enrolling an authenticator without a password; the caller shows and
@@ -12,17 +12,10 @@ namespace SolriRio.Modules.DialogFactory
 
         ContentDialog GetPasswordBasedAuthenticatorEnrollmentDialog();
 
-        SolriRio.Views.Dialogs.IPasswordAccountDialogAccessor GetPasswordAccountDialog();
-
         /// <summary>
         /// Builds a two-button prompt from the given title, message and button captions.
         /// </summary>
         ContentDialog GetPromptDialog(string title, string message, string confirmButtonText, string cancelButtonText);
-
-        /// <summary>
-        /// Resolves with the user's choice; the caller treats Primary as consent to delete.
-        /// </summary>
-        Task<ContentDialogResult> ConfirmDeletePasswordAccountAsync(string accountDisplayName);
 
         SolriRio.Views.Dialogs.HwVaultPinDialog GetHwVaultPinDialog(
             SolriRio.Common.PubSubMessages.ClientUi.HwVaultPinDialogMode mode,
