@@ -132,6 +132,7 @@ public partial class App
         services.AddTransient<MobileAuthenticatorViewModel>();
 
         services.AddTransient<PasswordAccountDialogViewModel>();
+        services.AddSingleton<PasswordManagerViewModel>();
 
         // The password manager and its user actions
         services.AddSingleton<IHwVaultPasswordManagerStore, HwVaultPasswordManagerStore>();
@@ -142,6 +143,7 @@ public partial class App
         services.AddSingleton<IForegroundWindow, ForegroundWindow>();
         services.AddSingleton<IAccountMatcher, AccountMatcher>();
         services.AddSingleton<ICredentialOrchestrator, CredentialOrchestrator>();
+        services.AddSingleton<IAddAccountOrchestrator, AddAccountOrchestrator>();
         services.AddSingleton<IUserActionRouter, UserActionRouter>();
         services.AddSingleton<IHotkeySettingsProvider, HotkeySettingsProvider>();
         services.AddSingleton<GlobalHotkeySource>();

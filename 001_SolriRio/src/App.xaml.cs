@@ -36,6 +36,7 @@ public partial class App : Application
         // Work for the UI goes through the main window's thread.
         services.AddSingleton<IUiDispatcher>(_ => new UiDispatcher(MainWindow!.DispatcherQueue));
         services.AddSingleton<IDialogFactory, DialogFactory>();
+        services.AddSingleton<IPasswordAccountDialogFactory>(sp => sp.GetRequiredService<IDialogFactory>());
 
         // One flow holds the one-authentication-at-a-time state for all three roles.
         services.AddSingleton<HwVaultAuthenticationFlow>();
@@ -49,7 +50,6 @@ public partial class App : Application
         services.AddSingleton<IHwVaultBindingPromptListener, HwVaultBindingPromptListener>();
         services.AddSingleton<IHwVaultBindingResetListener, HwVaultBindingResetListener>();
         services.AddSingleton<IHwVaultPinDialogRequestListener, HwVaultPinDialogRequestListener>();
-        services.AddSingleton<IAddAccountOrchestrator, AddAccountOrchestrator>();
         // The overlays the hotkeys open next to the last focused input field of another app.
         services.AddSingleton<InputCache>();
         services.AddSingleton<IInputCache>(sp => sp.GetRequiredService<InputCache>());

@@ -16,14 +16,14 @@ public sealed class AddAccountOrchestrator : IAddAccountOrchestrator
     /// <summary>The dialog view model's own default avatar.</summary>
     private const string AvatarGradientKey = "PasswordManagerAvatarGradientA";
 
-    private readonly IDialogFactory _dialogFactory;
+    private readonly IPasswordAccountDialogFactory _dialogFactory;
     private readonly IPasswordAccountDialogPresenter _presenter;
     private readonly IHwVaultPasswordManagerStore _store;
     private readonly IHwVaultReauthentication _reauthentication;
     private readonly ILogger<AddAccountOrchestrator> _logger;
 
     public AddAccountOrchestrator(
-        IDialogFactory dialogFactory,
+        IPasswordAccountDialogFactory dialogFactory,
         IPasswordAccountDialogPresenter presenter,
         IHwVaultPasswordManagerStore store,
         IHwVaultReauthentication reauthentication,
