@@ -128,8 +128,9 @@ namespace Meta.Lib.Modules.PubSubPipe
                     }
                     else
                     {
-                        // Each request runs on its own, so a handler may itself call across the pipe.
-                        _ = Task.Run(() => Answer(frame));
+                        // Started here, in the order the frames came, as a pipe delivers them; from its first
+                        // wait each request runs on its own, so a handler may itself call across the pipe.
+                        _ = Answer(frame);
                     }
                 }
             }

@@ -67,9 +67,6 @@ public class PasswordManagerStoreTests
         workstation.Logon("ann", "corp", UnlockAccountType.Local);
         await pipeClient.PublishOnServer(new StartHwVaultPairedConnectionMessage(deviceId));
         await finished.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        // The stand-in pipe hands each message to its own task, so the service's announcements of one
-        // change can reach the registry out of order; a login asks for the whole catalog again.
-        await pipeClient.PublishOnServer(new LoginClientRequestMessage(""));
         Assert.True(await Until(() => accessor.TryGetClientForPrimaryEligibleVault(out _, out _)));
         Assert.Equal(HwVaultStoreAvailability.Available, await store.GetVaultAvailabilityAsync(default));
 
