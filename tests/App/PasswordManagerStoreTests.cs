@@ -1,26 +1,21 @@
-using System.Collections.ObjectModel;
 using HwVaultSim;
 using ManagementServer;
 using Meta.Lib.Modules.PubSubPipe;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.UI.Xaml.Controls;
 using SolriRio.Common.Enums;
 using SolriRio.Common.PubSubMessages.ClientUi;
-using SolriRio.Common.PubSubMessages;
 using SolriRio.Common.PubSubMessages.HwVault;
 using SolriRio.Common.Utils.WorkstationHelper;
+using SolriRio.Contracts.Core;
 using SolriRio.Contracts.Services;
 using SolriRio.Core.Modules.HwVault;
 using SolriRio.Core.Modules.ServiceProxy;
-using SolriRio.Models;
 using SolriRio.Modules.DialogFactory;
 using SolriRio.Modules.HwVaultAuthentication;
-using SolriRio.Services;
 using SolriRio.ViewModels.PasswordManager;
 using SolriRio.Views.Dialogs;
-using Workstation;
 using ZALNELIO.FwUpdate;
 
 namespace Security.Tests.App;
@@ -40,22 +35,29 @@ public class PasswordManagerStoreTests
         ((SimulatedDongleUsb)host.Services.GetRequiredService<IUsbDeviceEnumerator>()).PluggedIn = false;
         await host.StartAsync();
 
-        // The desktop's side as the app joins it: the channel fills the registry, the factory and
-        // accessor hand out the vault's session client, the store runs the password manager on it.
-        using var pipeClient = new PubSubPipeClient("SolriRioServicePipe");
-        var registry = new HwVaultRegistry();
-        var factory = new HwVaultSessionClientFactory(new HwVaultIpcRpcPendingOperations(pipeClient, TimeSpan.FromSeconds(30)), registry);
-        var vaults = new ServiceHwVaultsManager(registry, NullLogger<ServiceHwVaultsManager>.Instance);
-        var accessor = new HwVaultSessionAccessor(factory, vaults);
-        var store = new HwVaultPasswordManagerStore(accessor, vaults, TimeProvider.System, NullLoggerFactory.Instance);
-        var channel = new ValvavanServiceChannel(pipeClient, registry, NullLogger<ValvavanServiceChannel>.Instance);
+        // The desktop as the app joins it (App's registrations), with the user at the account dialog, the delete
+        // prompt and the clipboard, on the same simulated workstation.
+        var user = new User();
+        using var desktop = DesktopHost.Build(services =>
+        {
+            services.AddSingleton<IWorkstationHelper>(workstation);
+            services.AddSingleton<IPasswordAccountDialogFactory>(user);
+            services.AddSingleton<IPasswordAccountDialogPresenter>(user);
+            services.AddSingleton<IClipboardService>(user);
+            services.AddSingleton<IHwVaultReauthenticationFlow>(new Flows());
+        });
+        user.NewDialog = desktop.Services.GetRequiredService<PasswordAccountDialogViewModel>;
+        var pipeClient = desktop.Services.GetRequiredService<PubSubPipeClient>();
+        var registry = desktop.Services.GetRequiredService<IHwVaultRegistry>();
+        var accessor = desktop.Services.GetRequiredService<IHwVaultSessionAccessor>();
+        var store = desktop.Services.GetRequiredService<IHwVaultPasswordManagerStore>();
         // The user's PIN dialog: sets the vault's PIN.
         pipeClient.MetaPubSub.Subscribe<ShowHwVaultPinDialogMessage>(m => pipeClient.PublishOnServer(new HwVaultPinDialogCompletedMessage(m.HwVaultId, "2468")));
         await pipeClient.TrySubscribeOnServer<ShowHwVaultPinDialogMessage>();
         var finished = new TaskCompletionSource();
         pipeClient.MetaPubSub.Subscribe<HwVaultDeviceFinishedMainFlowMessage>(_ => { finished.TrySetResult(); return Task.CompletedTask; });
         await pipeClient.TrySubscribeOnServer<HwVaultDeviceFinishedMainFlowMessage>();
-        await new PipeServiceProxy(channel).InitializeAsync();
+        await desktop.Services.GetRequiredService<IServiceProxy>().InitializeAsync();
         Assert.True(await Until(() => registry.GetSnapshot().Any(d => d.IsConnected)));
         var deviceId = registry.GetSnapshot().Single().DeviceId;
 
@@ -70,12 +72,8 @@ public class PasswordManagerStoreTests
         Assert.True(await Until(() => accessor.TryGetClientForPrimaryEligibleVault(out _, out _)));
         Assert.Equal(HwVaultStoreAvailability.Available, await store.GetVaultAvailabilityAsync(default));
 
-        // The vault page's password manager, with the user at the account dialog and the delete prompt.
-        var user = new User();
-        var manager = new PasswordManagerViewModel(store,
-            new HwVaultReauthentication(new Flows(), accessor, vaults, pipeClient, new Notes(), NullLogger<HwVaultReauthentication>.Instance),
-            user, user, user, new AdLogonPasswordChanger(NullLogger<AdLogonPasswordChanger>.Instance), new WindowsEnvironment(),
-            NullLogger<PasswordManagerViewModel>.Instance);
+        // The vault page's password manager.
+        var manager = desktop.Services.GetRequiredService<PasswordManagerViewModel>();
         await manager.RefreshAsync();
         Assert.Empty(manager.Accounts);
 
@@ -106,12 +104,15 @@ public class PasswordManagerStoreTests
     private sealed class User : IPasswordAccountDialogFactory, IPasswordAccountDialogPresenter, IPasswordAccountDialogAccessor, IClipboardService
     {
         public string? Clipboard, ConfirmedDelete;
+        public Func<PasswordAccountDialogViewModel> NewDialog = null!;
 
-        public PasswordAccountDialogViewModel ViewModel { get; } = new(new PasswordSuggestionGenerator(), new ScreenOtpQrScanService(), new Notes(),
-            new OpenWindowBindingSuggestionRefresher(NullLogger<OpenWindowBindingSuggestionRefresher>.Instance), new SimulatedWorkstation(),
-            NullLogger<PasswordAccountDialogViewModel>.Instance);
+        public PasswordAccountDialogViewModel ViewModel { get; private set; } = null!;
 
-        public IPasswordAccountDialogAccessor GetPasswordAccountDialog() => this;
+        public IPasswordAccountDialogAccessor GetPasswordAccountDialog()
+        {
+            ViewModel = NewDialog();
+            return this;
+        }
 
         public async Task<ContentDialogResult> ShowAsync(IPasswordAccountDialogAccessor accessor)
         {
@@ -138,14 +139,5 @@ public class PasswordManagerStoreTests
             Clipboard = text;
             return Task.CompletedTask;
         }
-    }
-
-    private sealed class Notes : INotificationsService
-    {
-        public ReadOnlyObservableCollection<NotificationModel> Notifications => throw new NotSupportedException();
-        public Task InitializeAsync() => Task.CompletedTask;
-        public void Notify(string message, string title, NotificationsTypes type, string callerFilePath = "", string callerMemberName = "") { }
-        public void NotifyWithAction(string message, string title, NotificationsTypes type, string actionContent, string actionArguments, string callerFilePath = "", string callerMemberName = "") { }
-        public void ResetNewNotificationsCount() { }
     }
 }
