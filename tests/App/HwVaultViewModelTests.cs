@@ -59,6 +59,9 @@ public class HwVaultViewModelServiceTests
         Assert.True((await client.SetPinAsync("2468")).IsSuccess);
         Assert.Equal(HwVaultIpcPinAuthOutcomeKind.Success, (await client.AuthenticatePinAsync("2468")).Value?.Kind);
         await page.Until(vm => vm.IsPasswordManagerEnabled && !vm.IsRequiredAuthentication);
+        // What the firmware-update flow asks first: a Bluetooth vault with no key on USB is updated over Bluetooth.
+        var plan = (await client.GetFirmwareUpdatePlanAsync()).Value;
+        Assert.True(plan is { Transport: HwVaultFirmwareUpdateTransport.Ble, CanStart: true });
 
         page.Flows.WipeOnConfirm = true;
         await page.Run(page.Vm.WipeCommand);
