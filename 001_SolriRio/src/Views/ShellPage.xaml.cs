@@ -3,7 +3,9 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
 using SolriRio.Behaviors;
+using SolriRio.Contracts.Services;
 using SolriRio.Helpers;
+using SolriRio.Services;
 using SolriRio.ViewModels;
 using SolriRio.Windows;
 
@@ -40,6 +42,25 @@ public sealed partial class ShellPage : Page
         };
         trayIcon.Create();
         App.MainWindow.Closed += (_, _) => trayIcon.Dispose();
+
+        // Notifications made while the window shows appear here for their duration.
+        var toastTimer = DispatcherQueue.CreateTimer();
+        toastTimer.IsRepeating = false;
+        toastTimer.Tick += (_, _) => ToastBar.IsOpen = false;
+        App.GetService<NotificationsService>().ToastRequested += (_, e) => DispatcherQueue.TryEnqueue(() =>
+        {
+            ToastBar.Severity = e.Severity switch
+            {
+                InAppToastSeverity.Success => InfoBarSeverity.Success,
+                InAppToastSeverity.Warning => InfoBarSeverity.Warning,
+                InAppToastSeverity.Error => InfoBarSeverity.Error,
+                _ => InfoBarSeverity.Informational,
+            };
+            ToastBar.Message = e.Message;
+            ToastBar.IsOpen = true;
+            toastTimer.Interval = e.Duration;
+            toastTimer.Start();
+        });
 
         Loaded += (_, _) =>
         {
