@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using SolriRio.Contracts.Services;
 using SolriRio.Modules.DialogFactory;
@@ -33,8 +34,8 @@ public partial class App : Application
     /// <summary>The windows, pages and dialogs, and what uses them.</summary>
     private static void ConfigureViews(IServiceCollection services)
     {
-        // Work for the UI goes through the main window's thread.
-        services.AddSingleton<IUiDispatcher>(_ => new UiDispatcher(MainWindow!.DispatcherQueue));
+        // Work for the UI goes through the UI thread, where it is first resolved (the main window's start).
+        services.AddSingleton<IUiDispatcher>(_ => new UiDispatcher(DispatcherQueue.GetForCurrentThread()));
         services.AddSingleton<IDialogFactory, DialogFactory>();
         services.AddSingleton<IPasswordAccountDialogFactory>(sp => sp.GetRequiredService<IDialogFactory>());
 
