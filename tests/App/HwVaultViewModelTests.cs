@@ -231,15 +231,7 @@ internal sealed class Page
 
     public async Task Until(Func<HwVaultViewModel, bool> condition)
     {
-        for (var waited = 0; waited < 30000; waited += 50)
-        {
-            lock (Ui)
-                if (condition(Vm))
-                    return;
-            await Task.Delay(50);
-        }
-
-        Assert.Fail("The page never reached the awaited state.");
+        Assert.True(await Wait.Until(() => { lock (Ui) return condition(Vm); }), "The page never reached the awaited state.");
     }
 }
 

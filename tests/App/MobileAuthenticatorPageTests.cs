@@ -40,26 +40,17 @@ public class MobileAuthenticatorPageTests
         var page = client.Services.GetRequiredService<MobileAuthenticatorViewModel>();
         await SolriRio.App.StartServicesAsync(client.Services);
 
-        await Until(() => page.Service.IsServiceConnected && page.ConfirmedAuthenticators.Count == 1);
+        Assert.True(await Wait.Until(() => page.Service.IsServiceConnected && page.ConfirmedAuthenticators.Count == 1));
         var phone = page.ConfirmedAuthenticators[0];
         Assert.Equal("Ann's phone", phone.DeviceName);
         Assert.True(phone.IsLastItem);
         Assert.False(page.IsConfirmedAuthenticatorsEmpty);
 
         await phone.DisableCommand.ExecuteAsync(null);
-        await Until(() => page.IsConfirmedAuthenticatorsEmpty);
+        Assert.True(await Wait.Until(() => page.IsConfirmedAuthenticatorsEmpty));
         Assert.Empty(pairs.Settings.PasswordlessAuthPairSettings);
         Assert.DoesNotContain(cards.GetVscList(), c => c.DeviceId == card.VscInstanceId);
 
         await host.StopAsync();
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var waited = 0; !condition(); waited += 50)
-        {
-            Assert.True(waited < 30000, "The page never reached the awaited state.");
-            await Task.Delay(50);
-        }
     }
 }

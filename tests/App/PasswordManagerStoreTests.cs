@@ -58,7 +58,7 @@ public class PasswordManagerStoreTests
         pipeClient.MetaPubSub.Subscribe<HwVaultDeviceFinishedMainFlowMessage>(_ => { finished.TrySetResult(); return Task.CompletedTask; });
         await pipeClient.TrySubscribeOnServer<HwVaultDeviceFinishedMainFlowMessage>();
         await desktop.Services.GetRequiredService<IServiceProxy>().InitializeAsync();
-        Assert.True(await Until(() => registry.GetSnapshot().Any(d => d.IsConnected)));
+        Assert.True(await Wait.Until(() => registry.GetSnapshot().Any(d => d.IsConnected)));
         var deviceId = registry.GetSnapshot().Single().DeviceId;
 
         // Connected while nobody is logged on, the vault is not brought up.
@@ -69,7 +69,7 @@ public class PasswordManagerStoreTests
         workstation.Logon("ann", "corp", UnlockAccountType.Local);
         await pipeClient.PublishOnServer(new StartHwVaultPairedConnectionMessage(deviceId));
         await finished.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        Assert.True(await Until(() => accessor.TryGetClientForPrimaryEligibleVault(out _, out _)));
+        Assert.True(await Wait.Until(() => accessor.TryGetClientForPrimaryEligibleVault(out _, out _)));
         Assert.Equal(HwVaultStoreAvailability.Available, await store.GetVaultAvailabilityAsync(default));
 
         // The vault page's password manager.
@@ -91,13 +91,6 @@ public class PasswordManagerStoreTests
         Assert.Empty(await store.LoadAccountsAsync(default));
 
         await host.StopAsync();
-    }
-
-    private static async Task<bool> Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 300 && !condition(); i++)
-            await Task.Delay(100);
-        return condition();
     }
 
     /// <summary>The user at the account dialog (typing as the dialog view binds) and the delete prompt; the clipboard.</summary>

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Meta.Lib.Exceptions;
 using Meta.Lib.Modules.PubSub;
 using Meta.Lib.Modules.PubSubPipe;
@@ -12,16 +11,6 @@ namespace Security.Tests.MetaLib;
 
 public class PubSubTests
 {
-    private static async Task Until(Func<bool> condition)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (watch.Elapsed > TimeSpan.FromSeconds(10)) throw new TimeoutException("condition not reached");
-            await Task.Delay(20);
-        }
-    }
-
     [Fact]
     public async Task The_bus_runs_handlers_in_order_answers_requests_and_reports_what_went_wrong()
     {
@@ -69,12 +58,12 @@ public class PubSubTests
         await new ServicePropertiesObserver(desktopProperties, client, NullLogger<ServicePropertiesObserver>.Instance).InitializeAsync();
 
         serviceProperties.TpmEnabled = true;
-        await Until(() => desktopProperties.TpmEnabled);
+        Assert.True(await Wait.Until(() => desktopProperties.TpmEnabled, 10_000));
 
         // The desktop's login asks the service for the whole snapshot.
         serviceProperties.PLALimitReached = true;
         await client.PublishOnServer(new LoginClientRequestMessage(""));
-        await Until(() => desktopProperties.PLALimitReached);
+        Assert.True(await Wait.Until(() => desktopProperties.PLALimitReached, 10_000));
     }
 
     [Fact]
@@ -102,11 +91,11 @@ public class PubSubTests
 
         // ... until it is gone.
         client.Dispose();
-        await Until(() =>
+        Assert.True(await Wait.Until(() =>
         {
             try { serviceBus.Publish(new LockWorkstationMessage(), options).GetAwaiter().GetResult(); return false; }
             catch (NoSubscribersException) { return true; }
             catch (Exception) { return false; }
-        });
+        }, 10_000));
     }
 }
