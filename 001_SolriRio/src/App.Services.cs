@@ -156,12 +156,13 @@ public partial class App
     /// </summary>
     internal static async Task StartServicesAsync(IServiceProvider services)
     {
+        // Subscribed before the connection, so the settings the service announces at the login reach it.
+        await services.GetRequiredService<IServiceSettingsObserver>().InitializeAsync();
         await services.GetRequiredService<IServiceProxy>().InitializeAsync();
         await services.GetRequiredService<IHwVaultUnpairRequestListener>().InitializeAsync();
         await services.GetRequiredService<INotificationsService>().InitializeAsync();
         await services.GetRequiredService<IWorkstationRequestListener>().InitializeAsync();
         await services.GetRequiredService<IVscLogonCertEnroller>().InitializeAsync();
-        await services.GetRequiredService<IServiceSettingsObserver>().InitializeAsync();
         services.GetRequiredService<IHwVaultBatteryWarningFlow>();
         services.GetRequiredService<PresenceHoldIdleResetter>();
     }

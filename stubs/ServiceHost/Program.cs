@@ -7,7 +7,8 @@
 // the ranging dongle on the USB bus (with the plug watcher) and its serial port - and
 // points the server address at the stand-in management server on 127.0.0.1. Then it runs the host.
 // SOLRIRIO_DATA (default: solririo-service in the temp folder) holds the service's files;
-// SOLRIRIO_SERVER (default http://127.0.0.1:5005/) is the management server.
+// SOLRIRIO_SERVER (default http://127.0.0.1:5005/) is the management server; SOLRIRIO_APP_MODE (Standard or Full,
+// the registry value app_mode's two meanings; default Full) is the tier.
 using System.Security.Cryptography.X509Certificates;
 using BlePhone;
 using CredentialProvider;
@@ -41,7 +42,7 @@ using ZALNELIO.SDK.Client.Management;
 
 var data = Environment.GetEnvironmentVariable("SOLRIRIO_DATA") ?? Path.Combine(Path.GetTempPath(), "solririo-service");
 var builder = SolriRio.Service.Program.CreateBuilder(args);
-var workstation = StandIns.Add(builder, data);
+var workstation = StandIns.Add(builder, data, Enum.Parse<AppMode>(Environment.GetEnvironmentVariable("SOLRIRIO_APP_MODE") ?? nameof(AppMode.Full), ignoreCase: true));
 workstation.Logon(Environment.UserName, Environment.MachineName, UnlockAccountType.Local);
 using var host = builder.Build();
 StandIns.Join(host, workstation, Environment.GetEnvironmentVariable("SOLRIRIO_SERVER") ?? "http://127.0.0.1:5005/");
@@ -51,14 +52,14 @@ host.Run();
 public static class StandIns
 {
     /// <summary>Puts the stand-ins at the seams of the builder 007 made; the workstation is returned for the run to drive.</summary>
-    public static SimulatedWorkstation Add(HostApplicationBuilder builder, string dataFolder)
+    public static SimulatedWorkstation Add(HostApplicationBuilder builder, string dataFolder, AppMode mode = AppMode.Full)
     {
         Directory.CreateDirectory(dataFolder);
         ServiceLibraryExtensions.DataFolder = dataFolder;
         var workstation = new SimulatedWorkstation();
         builder.Services.AddSingleton<IWorkstationHelper>(workstation);
         builder.Services.AddSingleton<IWorkstationIdProvider>(new FileWorkstationId(Path.Combine(dataFolder, "workstation-id")));
-        builder.Services.AddSingleton<IAppModeProvider>(new AppModeStandIn(AppMode.Full));
+        builder.Services.AddSingleton<IAppModeProvider>(new AppModeStandIn(mode));
         builder.Services.AddSingleton<IAuthCertificateProvider>(new FileCertificate(Path.Combine(dataFolder, "workstation.pfx")));
         builder.Services.AddSingleton<IPrimaryKeyHandleStore>(new FilePrimaryKeyHandleStore(Path.Combine(dataFolder, "nvkh")));
         builder.Services.AddSingleton<IVscManager, SimulatedVscManager>();
