@@ -4,7 +4,6 @@ using CredentialProvider;
 using ManagementServer;
 using Meta.Lib.Modules.PubSub;
 using Microsoft.Extensions.Logging.Abstractions;
-using ServiceLibrary.Implementation.Modules.Audit;
 using ServiceLibrary.Implementation.Modules.CredentialProvider;
 using ServiceLibrary.Implementation.Modules.CredentialProvider.Messages;
 using ServiceLibrary.Implementation.Modules.RemoteAuth;
@@ -15,9 +14,7 @@ using ServiceLibrary.Implementation.ServerCommunication.Authentication;
 using ServiceLibrary.Implementation.ServerCommunication.MessagesCommunication;
 using ServiceLibrary.Implementation.ServerCommunication.SignalR;
 using ServiceLibrary.Implementation.Utils;
-using SolriRio.Common.Audit;
 using SolriRio.Common.Enums;
-using SolriRio.Common.IO;
 using SolriRio.Common.PubSubMessages.Server.Messages;
 using SolriRio.Common.Workstation;
 using Valvavan.SharedMessages.Logon;
@@ -79,34 +76,6 @@ internal sealed class ServerRig : IAsyncDisposable
 
 public class ServerStackTests
 {
-    [Fact]
-    public async Task Connecting_signs_up_signs_the_challenge_gets_a_token_and_joins_the_hub()
-    {
-        await using var rig = await ServerRig.StartAsync();
-        var reply = await rig.ConnectAsync();
-
-        Assert.Null(reply.Failure);
-        Assert.True(rig.Server.IsRegistered(rig.WorkstationId));
-        Assert.Equal(rig.Server.ConnectionOf(rig.WorkstationId), reply.ServerConnectionId);
-        Assert.Equal("Ok", reply.VersionCompatibilityStatus);
-    }
-
-    [Fact]
-    public async Task An_audit_event_is_stored_sent_and_removed_from_the_store()
-    {
-        await using var rig = await ServerRig.StartAsync();
-        string dir = Path.Combine(Path.GetTempPath(), "audit-" + Guid.NewGuid().ToString("N"));
-        var store = new EventStore(dir, new JsonFileSerializer(), NullLogger<EventStore>.Instance);
-        var ev = new EventFactory(rig.Workstation, TimeProvider.System).Create("workstation_locked");
-        store.Save(ev);
-        using var sender = new EventSender(store, rig.Api, rig.Tokens, rig.Address, TimeProvider.System, NullLogger<EventSender>.Instance);
-
-        await sender.FlushAsync();
-
-        Assert.Equal("workstation_locked", rig.Server.Events[ev.EventId].GetProperty("eventType").GetString());
-        Assert.Empty(store.ReadAll());
-    }
-
     [Fact]
     public async Task A_phone_unlock_request_reaches_the_logon_screen_and_its_result_goes_back_to_the_phone()
     {

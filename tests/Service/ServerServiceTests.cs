@@ -29,6 +29,7 @@ public class ServerServiceTests
         string workstationId = File.ReadAllText(Path.Combine(data, "workstation-id")).Trim();
         Assert.True(server.IsRegistered(workstationId));
         Assert.Equal(server.ConnectionOf(workstationId), reply.ServerConnectionId);
+        Assert.Equal("Ok", reply.VersionCompatibilityStatus);
         await host.StopAsync();
     }
 
@@ -62,7 +63,7 @@ public class ServerServiceTests
         StandIns.Join(restarted, next, server.Address.ToString());
         await restarted.StartAsync();
         for (int i = 0; i < 500 && server.Events.IsEmpty; i++) await Task.Delay(20);
-        Assert.Single(server.Events);
+        Assert.Equal("workstation_locked", Assert.Single(server.Events).Value.GetProperty("eventType").GetString());
         for (int i = 0; i < 300 && Directory.EnumerateFiles(events).Any(); i++) await Task.Delay(20);
         Assert.Empty(Directory.EnumerateFiles(events));
         await restarted.StopAsync();

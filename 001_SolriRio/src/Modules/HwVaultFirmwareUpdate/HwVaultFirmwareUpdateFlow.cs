@@ -331,7 +331,7 @@ namespace SolriRio.Modules.HwVaultFirmwareUpdate
             _logger.LogInformation("HwVault firmware update plan unknown for {VaultId} ({Code}); prompting with the cautious default.", vaultId, result?.Failure?.Code);
             // Cautious default: a dongle vault is assumed to need USB data access, so the user
             // sees the wait page instead of a confirmation that may not work; any other vault is
-            // offered the bootloader transport.
+            // offered the wireless transport.
             if (RangingDongleVaultId.IsDongleVault(vaultId))
             {
                 return HwVaultFirmwareUpdatePlan.Blocked(HwVaultFirmwareUpdateBlocker.NoUsbKey);

@@ -74,7 +74,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                 var primaryKeyHandle = GetPrimaryKeyHandle();
                 // Удаление основного ключа из памяти 
                 tpmSession.RemoveFromNVMemory(primaryKeyHandle);
-                // The registry is cleared only after the chip copy is removed, so a failed removal
+                // The saved handle is cleared only after the chip copy is removed, so a failed removal
                 // leaves the saved handle in place.
                 _handleStore.SavePrimaryKeyHandle(0);
             }
