@@ -42,6 +42,11 @@ namespace SolriRio.Common.QrFactories
             // total.
             PixelData pixelData = writer.Write(content);
 
+            return EncodePng(pixelData);
+        }
+
+        protected virtual byte[] EncodePng(PixelData pixelData)
+        {
             using var stream = new MemoryStream();
             using var bitmap = ConvertTo2BppGrayscale(pixelData);
 

@@ -16,10 +16,10 @@ namespace SolriRio.Common.QrFactories
         readonly IWorkstationInfoProvider _workstationInfoProvider;
         readonly QrImageFactory _qrBitmapFactory;
 
-        public RemoteUnlockQrImageFactory(IWorkstationInfoProvider workstationInfoProvider)
+        public RemoteUnlockQrImageFactory(IWorkstationInfoProvider workstationInfoProvider, QrImageFactory? qrImageFactory = null)
         {
             _workstationInfoProvider = workstationInfoProvider;
-            _qrBitmapFactory = new QrImageFactory();
+            _qrBitmapFactory = qrImageFactory ?? new QrImageFactory();
         }
 
         /// <summary>
