@@ -8,6 +8,7 @@ using ServiceLibrary.Implementation.Modules.BLE;
 using ServiceLibrary.Implementation.Modules.ClientUi;
 using ServiceLibrary.Implementation.Modules.ClientPipe;
 using ServiceLibrary.Implementation.Modules.CredentialProvider;
+using ServiceLibrary.Implementation.Modules.CredentialProviderQr;
 using ServiceLibrary.Implementation.Modules.HwVault;
 using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Ipc;
 using ServiceLibrary.Implementation.Modules.HwVault.LockScreenHelpers;
@@ -68,6 +69,7 @@ namespace ServiceLibrary.Implementation
             Start<RemoteAuthModule>();
             Start<VscAuthModule>();
             Start<BleControlModule>();
+            Start<CredentialProviderQrModule>();
             // Built before the HwVault pieces, so its catalog hears a vault that connects while they start.
             _services.GetRequiredService<ClientPipeModule>();
             if (_services.GetRequiredService<IAppModeProvider>().IsHwVaultEnabled)

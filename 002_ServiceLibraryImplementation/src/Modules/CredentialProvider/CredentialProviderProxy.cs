@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 using ServiceLibrary.Implementation.Modules.CredentialProvider.Enums;
 using ServiceLibrary.Implementation.Modules.CredentialProvider.Events;
 using ServiceLibrary.Implementation.Modules.CredentialProvider.Messages;
+using ServiceLibrary.Implementation.Modules.CredentialProviderQr;
 using ServiceLibrary.Implementation.NamedPipes;
 using SolriRio.Common.Utils;
 
@@ -94,6 +95,10 @@ namespace ServiceLibrary.Implementation.Modules.CredentialProvider
             => Send(CredentialProviderCommandCode.UpdateCommandLink2, clientId, "1", text, description, closeButton);
 
         public Task HideCommandLink2(string? clientId) => Send(CredentialProviderCommandCode.UpdateCommandLink2, clientId, "0");
+
+        /// <summary>The QR code's kind as its number, the text shown with it and the PNG image in base64; None hides it.</summary>
+        public Task ShowQrCode(QrKind kind, string text, byte[]? image, string clientId)
+            => Send(CredentialProviderCommandCode.ShowQrCode, clientId, ((int)kind).ToString(), text, image is null ? string.Empty : Convert.ToBase64String(image));
 
         private async Task<LogonResultWait> SendLogonAsync(CredentialProviderCommandCode code, string username, string? clientId, params string[] fields)
         {
