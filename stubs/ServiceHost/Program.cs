@@ -26,6 +26,7 @@ using ServiceLibrary.Implementation.ServerCommunication.Authentication;
 using ServiceLibrary.Implementation.WorkstationSession;
 using SolriRio.Common.AppMode;
 using SolriRio.Common.HwVault;
+using SolriRio.Common.QrFactories;
 using SolriRio.Common.Utils.WorkstationHelper;
 using SolriRio.Common.Workstation;
 using Valvavan.BLE.Windows.Helpers;
@@ -45,6 +46,9 @@ var workstation = StandIns.Add(builder, data);
 workstation.Logon(Environment.UserName, Environment.MachineName, UnlockAccountType.Local);
 using var host = builder.Build();
 StandIns.Join(host, workstation, Environment.GetEnvironmentVariable("SOLRIRIO_SERVER") ?? "http://127.0.0.1:5005/");
+// The run switches the Bluetooth radio: "radio off" or "radio on" on standard input.
+var radio = (PoweredRadioMonitor)host.Services.GetRequiredService<IBluetoothRadioMonitor>();
+_ = Task.Run(() => { while (Console.ReadLine() is { } line) if (line is "radio on" or "radio off") radio.SetPoweredOn(line == "radio on"); });
 host.Run();
 
 /// <summary>The host's part, shared by the launcher and the tests that run the service's own graph.</summary>
@@ -62,6 +66,7 @@ public static class StandIns
         builder.Services.AddSingleton<IAuthCertificateProvider>(new FileCertificate(Path.Combine(dataFolder, "workstation.pfx")));
         builder.Services.AddSingleton<IPrimaryKeyHandleStore>(new FilePrimaryKeyHandleStore(Path.Combine(dataFolder, "nvkh")));
         builder.Services.AddSingleton<IVscManager, SimulatedVscManager>();
+        builder.Services.AddSingleton<QrImageFactory, PngQrImageFactory>();
         builder.Services.AddSingleton<Func<string, ICommunicationServer>>(pipeName => new FramedPipeServer(pipeName));
         builder.Services.AddSingleton<PhoneBleManager>();
         builder.Services.AddSingleton<IBleManager>(sp => sp.GetRequiredService<PhoneBleManager>());
