@@ -13,7 +13,7 @@ Console.WriteLine($"Connected to {PipeName}.");
 _ = Task.Run(() =>
 {
     foreach (var command in logonScreen.Received.GetConsumingEnumerable())
-        Console.WriteLine($"< {command.Code}: {string.Join(" | ", command.Fields)}");
+        Console.WriteLine($"< {command.Code}: {(command.Code == ShownQrCode.Code ? ShownQrCode.Describe(command) : string.Join(" | ", command.Fields))}");
 });
 while (Console.ReadLine() is { } line)
 {
