@@ -87,10 +87,14 @@ public sealed class StandInServer : IAsyncDisposable
     }
 
     /// <summary>What a phone sends the workstation through the hub.</summary>
-    public async Task SendToWorkstationAsync(string workstationId, TransferData data)
+    public Task SendToWorkstationAsync(string workstationId, TransferData data) =>
+        SendToConnectionAsync(ConnectionOf(workstationId) ?? throw new InvalidOperationException($"{workstationId} is not connected"), data);
+
+    /// <summary>What a phone sends a workstation's hub connection, by its id (as a QR code tells it).</summary>
+    public async Task SendToConnectionAsync(string connectionId, TransferData data)
     {
-        string connection = ConnectionOf(workstationId) ?? throw new InvalidOperationException($"{workstationId} is not connected");
-        await _app.Services.GetRequiredService<IHubContext<WorkstationHub>>().Clients.Client(connection).SendAsync("ReceiveMessage", data);
+        if (!IsConnection(connectionId)) throw new InvalidOperationException($"No workstation has connection {connectionId}");
+        await _app.Services.GetRequiredService<IHubContext<WorkstationHub>>().Clients.Client(connectionId).SendAsync("ReceiveMessage", data);
     }
 
     /// <summary>The next message the hub relayed to a recipient that is not a workstation (a phone).</summary>
