@@ -62,7 +62,7 @@ public sealed class OfflineLogonTests : IDisposable
         proxy.Start();
         var lifter = new MobileLogonCurtainLifter(new MetaPubSubScreenActivator(bus, NullLogger<MetaPubSubScreenActivator>.Instance),
             workstation, NullLogger<MobileLogonCurtainLifter>.Instance);
-        string offline = Directory.CreateDirectory(Path.Combine(_dir, "offline")).FullName;
+        string offline = Path.Combine(_dir, "offline");
         _ = new VscAuthModule(cards, workstation, proxy, lifter, pla, tpm, new FilePrimaryKeyHandleStore(Path.Combine(_dir, "nvkh")),
             new ServicePropertiesDTO(), new VscAuthModuleConfiguration { OfflineDataStoragePath = offline }, proxy, serializer, bus, _log);
         await using var logonScreen = new CredentialProviderClient(pipe, new Dictionary<string, string>());

@@ -120,6 +120,7 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
                 ProtectedOfflineAuthDataCollection protectedData = OfflineDataEncryption.Encrypt(data, secret, codeLength, maxCount,
                     tpmSession, parentKeyHandle);
 
+                Directory.CreateDirectory(_storageFolderPath);
                 // The old file is removed only after encryption has succeeded, so a failure leaves
                 // the old data usable.
                 ClearData(offlineId);
