@@ -61,7 +61,7 @@ public static class StandIns
         builder.Services.AddSingleton<IAppModeProvider>(new AppModeStandIn(AppMode.Full));
         builder.Services.AddSingleton<IAuthCertificateProvider>(new FileCertificate(Path.Combine(dataFolder, "workstation.pfx")));
         builder.Services.AddSingleton<IPrimaryKeyHandleStore>(new FilePrimaryKeyHandleStore(Path.Combine(dataFolder, "nvkh")));
-        builder.Services.AddSingleton<IVscManager, SimulatedVscManager>();
+        builder.Services.AddSingleton<IVscManager>(new SimulatedVscManager(dataFolder));
         builder.Services.AddSingleton<Func<string, ICommunicationServer>>(pipeName => new FramedPipeServer(pipeName));
         builder.Services.AddSingleton<PhoneBleManager>();
         builder.Services.AddSingleton<IBleManager>(sp => sp.GetRequiredService<PhoneBleManager>());

@@ -44,7 +44,7 @@ public sealed class OfflineLogonTests : IDisposable
         var serializer = new JsonFileSerializer();
         var workstation = new SimulatedWorkstation();
         workstation.Logon("ann", "corp", UnlockAccountType.Domain);
-        var cards = new SimulatedVscManager();
+        var cards = new SimulatedVscManager(_dir);
         var card = await cards.CreateSmartcard("u1.{hdz}.phone.{hdz}.ann", new byte[24], "card-pin-1234"u8.ToArray());
         var pla = new SettingsManager<PasswordlessAuthSettings>(Path.Combine(_dir, "pla.json"), serializer);
         pla.SaveSettings(new PasswordlessAuthSettings
