@@ -3,16 +3,19 @@
 // message is a 32-bit little-endian code and UTF-16LE text with fields split by '\n'. It keeps the
 // commands it receives, answers a logon by checking the credentials against the accounts it was given,
 // and lets a run send what a user does on the logon screen (a PIN, a password, a command-link press ...).
+// Told the service's data folder, it answers a certificate logon by the PIN of the virtual smart card
+// kept there (stubs/VirtualSmartCard).
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.IO.Pipes;
 using System.Text;
+using VirtualSmartCard;
 
 namespace CredentialProvider;
 
 public sealed record ProviderCommand(int Code, string[] Fields);
 
-public sealed class CredentialProviderClient(string pipeName, IReadOnlyDictionary<string, string> accounts) : IAsyncDisposable
+public sealed class CredentialProviderClient(string pipeName, IReadOnlyDictionary<string, string> accounts, string? dataFolder = null) : IAsyncDisposable
 {
     public const int Logon = 1, CertLogon = 17;
     public const int LogonResolution = 101, CheckPin = 105, LogonResult = 106, CheckPassword = 108, CommandLinkPressed = 109, OfflineCode = 110, AccountSelected = 111;
@@ -60,6 +63,9 @@ public sealed class CredentialProviderClient(string pipeName, IReadOnlyDictionar
             // A logon: the logon screen tries the credentials and reports the result.
             if (command.Code == Logon)
                 await SendAsync(LogonResult, accounts.TryGetValue(command.Fields[0], out var password) && password == command.Fields[1] ? "1" : "0");
+            // A certificate logon (user, domain, PIN, card, reader, CSP): the card in the reader takes the PIN or not.
+            else if (command.Code == CertLogon && dataFolder is not null)
+                await SendAsync(LogonResult, new SimulatedVscManager(dataFolder).IsPin(command.Fields[3], command.Fields[4], command.Fields[2]) ? "1" : "0");
         }
     }
 

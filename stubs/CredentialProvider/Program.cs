@@ -7,7 +7,9 @@ using CredentialProvider;
 
 const string PipeName = "SolriRioCredentialProviderPipe";   // the pipe the service's CredentialProviderProxy owns
 var accounts = args.Select(a => a.Split('=', 2)).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1]);
-await using var logonScreen = new CredentialProviderClient(PipeName, accounts);
+// A certificate logon is answered by the PIN of the virtual smart card the service keeps in its data folder.
+var data = Environment.GetEnvironmentVariable("SOLRIRIO_DATA") ?? Path.Combine(Path.GetTempPath(), "solririo-service");
+await using var logonScreen = new CredentialProviderClient(PipeName, accounts, data);
 await logonScreen.ConnectAsync(60000);
 Console.WriteLine($"Connected to {PipeName}.");
 _ = Task.Run(() =>
