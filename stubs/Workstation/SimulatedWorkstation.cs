@@ -1,7 +1,7 @@
 // Stand-in for the Windows workstation behind 008's IWorkstationHelper (on Windows: 002's
 // ServiceLibrary.Implementation.Utils.WorkstationHelper over WTS, the process token, GetUserNameEx,
 // the Entra join information and WMI's Win32_Tpm). A run drives its sessions (logon, lock, unlock,
-// disconnect); every answer is computed from that state, and each change raises the session change
+// disconnect, logoff); every answer is computed from that state, and each change raises the session change
 // Windows would send the service, for the launcher to pass on.
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
@@ -110,6 +110,23 @@ namespace Workstation
 
                 session.IsLocked = false;
                 changes.Add((sessionId, SessionSwitchReason.SessionUnlock));
+            }
+            Raise(changes);
+        }
+
+        /// <summary>The session's user logs off: the session ends, and at the console a new logon screen session takes its place.</summary>
+        public void Logoff(uint sessionId)
+        {
+            var changes = new List<(uint, SessionSwitchReason)>();
+            lock (_sync)
+            {
+                if (!_sessions.TryGetValue(sessionId, out var session) || session.UserName is null)
+                    throw new InvalidOperationException($"Session {sessionId} has no user to log off.");
+
+                changes.Add((sessionId, SessionSwitchReason.SessionLogoff));
+                if (_consoleSessionId == sessionId)
+                    LeaveConsole(changes);
+                _sessions.Remove(sessionId);
             }
             Raise(changes);
         }

@@ -33,7 +33,7 @@ public class ServerServiceTests
     }
 
     [Fact]
-    public async Task A_session_lock_is_kept_as_an_audit_event_and_sent_to_the_server_when_the_service_starts_again()
+    public async Task A_session_lock_and_logoff_are_kept_as_audit_events_and_sent_to_the_server_when_the_service_starts_again()
     {
         await using var server = await StandInServer.StartAsync();
         string data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -51,8 +51,9 @@ public class ServerServiceTests
             using (var desktop = new PubSubPipeClient("SolriRioServicePipe"))
                 await desktop.ConnectToServer(30000);
             workstation.Lock(ann);
-            for (int i = 0; i < 300 && !(Directory.Exists(events) && Directory.EnumerateFiles(events).Any()); i++) await Task.Delay(20);
-            Assert.Single(Directory.EnumerateFiles(events));
+            workstation.Logoff(ann);
+            for (int i = 0; i < 300 && !(Directory.Exists(events) && Directory.EnumerateFiles(events).Count() == 2); i++) await Task.Delay(20);
+            Assert.Equal(2, Directory.EnumerateFiles(events).Count());
             await host.StopAsync();
         }
 
@@ -61,8 +62,8 @@ public class ServerServiceTests
         using var restarted = again.Build();
         StandIns.Join(restarted, next, server.Address.ToString());
         await restarted.StartAsync();
-        for (int i = 0; i < 500 && server.Events.IsEmpty; i++) await Task.Delay(20);
-        Assert.Single(server.Events);
+        for (int i = 0; i < 500 && server.Events.Count < 2; i++) await Task.Delay(20);
+        Assert.Equal(["workstation_locked", "workstation_logged_off"], server.Events.Values.Select(e => e.GetProperty("eventType").GetString()).Order());
         for (int i = 0; i < 300 && Directory.EnumerateFiles(events).Any(); i++) await Task.Delay(20);
         Assert.Empty(Directory.EnumerateFiles(events));
         await restarted.StopAsync();
