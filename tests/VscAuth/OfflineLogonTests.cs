@@ -25,7 +25,7 @@ public sealed class OfflineLogonTests : IDisposable
     readonly LogonLog _log = new();
 
     /// <summary>Counts the module's successful offline logons, the end of its handling of a code.</summary>
-    sealed class LogonLog : ILogger<VscAuthModule>
+    internal sealed class LogonLog : ILogger<VscAuthModule>
     {
         public SemaphoreSlim LoggedOn { get; } = new(0);
         public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
