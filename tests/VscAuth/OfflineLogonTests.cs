@@ -25,7 +25,7 @@ public sealed class OfflineLogonTests : IDisposable
     readonly LogonLog _log = new();
 
     /// <summary>Counts the module's successful offline logons, the end of its handling of a code.</summary>
-    sealed class LogonLog : ILogger<VscAuthModule>
+    internal sealed class LogonLog : ILogger<VscAuthModule>
     {
         public SemaphoreSlim LoggedOn { get; } = new(0);
         public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
@@ -44,7 +44,7 @@ public sealed class OfflineLogonTests : IDisposable
         var serializer = new JsonFileSerializer();
         var workstation = new SimulatedWorkstation();
         workstation.Logon("ann", "corp", UnlockAccountType.Domain);
-        var cards = new SimulatedVscManager();
+        var cards = new SimulatedVscManager(_dir);
         var card = await cards.CreateSmartcard("u1.{hdz}.phone.{hdz}.ann", new byte[24], "card-pin-1234"u8.ToArray());
         var pla = new SettingsManager<PasswordlessAuthSettings>(Path.Combine(_dir, "pla.json"), serializer);
         pla.SaveSettings(new PasswordlessAuthSettings
@@ -62,7 +62,7 @@ public sealed class OfflineLogonTests : IDisposable
         proxy.Start();
         var lifter = new MobileLogonCurtainLifter(new MetaPubSubScreenActivator(bus, NullLogger<MetaPubSubScreenActivator>.Instance),
             workstation, NullLogger<MobileLogonCurtainLifter>.Instance);
-        string offline = Directory.CreateDirectory(Path.Combine(_dir, "offline")).FullName;
+        string offline = Path.Combine(_dir, "offline");
         _ = new VscAuthModule(cards, workstation, proxy, lifter, pla, tpm, new FilePrimaryKeyHandleStore(Path.Combine(_dir, "nvkh")),
             new ServicePropertiesDTO(), new VscAuthModuleConfiguration { OfflineDataStoragePath = offline }, proxy, serializer, bus, _log);
         await using var logonScreen = new CredentialProviderClient(pipe, new Dictionary<string, string>());
