@@ -29,7 +29,7 @@ public sealed class FirmwareUpdateClient : IAsyncDisposable
         ILogger? logger = null,
         ScanOptions? scanOptions = null,
         CancellationToken cancellationToken = default)
-        => ConnectAsync(new WinRtSmpConnector(logger), logger, scanOptions, cancellationToken);
+        => ConnectAsync(BluetoothPorts.Connector(logger), logger, scanOptions, cancellationToken);
 
     /// <summary>
     /// Connect to the panel over USB CDC instead of Bluetooth.

@@ -34,6 +34,15 @@ public static class UsbPorts
     public static Func<string, ILiveLogPort> OpenLiveLog { get; set; } = SerialLiveLogPort.Open;
 }
 
+/// <summary>
+/// How this process reaches a device's SMP service over Bluetooth LE. By default the WinRT GATT
+/// connector; a program's start may put in another implementation before it runs a command.
+/// </summary>
+public static class BluetoothPorts
+{
+    public static Func<ILogger?, ISmpConnector> Connector { get; set; } = logger => new WinRtSmpConnector(logger);
+}
+
 /// <summary>Opens the SMP port of one named port straight away, with no search and no settle delay.</summary>
 public sealed class UsbDirectSmpConnector(string portName, ILogger? logger = null) : ISmpConnector
 {

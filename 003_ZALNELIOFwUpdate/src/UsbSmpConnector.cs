@@ -12,8 +12,8 @@ namespace ZALNELIO.FwUpdate;
 /// <summary>
 /// SMP transport over USB CDC-ACM.
 ///
-/// Finding the port: the device's CDC-ACM interfaces are discovered through the
-/// <c>SYSTEM\CurrentControlSet\Enum\USB</c> registry tree. The registry can also hold stale
+/// Finding the port: the device's CDC-ACM interfaces are those <see cref="UsbPorts.Enumerator"/> lists;
+/// on Windows they are discovered through the <c>SYSTEM\CurrentControlSet\Enum\USB</c> registry tree. The registry can also hold stale
 /// instances; those don't match the live set of OS COM ports
 /// (<see cref="System.IO.Ports.SerialPort.GetPortNames"/>) and are ignored. When several live ports
 /// match, the lowest USB <c>MI_n</c> wins and the candidates are named in a debug line.
@@ -35,7 +35,7 @@ public sealed class UsbSmpConnector : ISmpConnector
         private readonly int _vendorId;
         private readonly int _productId;
         /// <summary>
-        /// Null means no fixed port, so ConnectAsync searches the registry; a set name skips the
+        /// Null means no fixed port, so ConnectAsync searches the attached devices; a set name skips the
         /// search entirely.
         /// </summary>
         private readonly string? _portName;
@@ -63,7 +63,7 @@ public sealed class UsbSmpConnector : ISmpConnector
         await Task.Delay(PostResetSettleDelay, cancellationToken).ConfigureAwait(false);
         var port = _portName ?? await FindPortAsync(options.ScanTimeout, cancellationToken).ConfigureAwait(false);
         _logger.LogDebug("Using DFU CDC-ACM interface on {Port}.", port);
-        return await UsbSmpTransport.CreateAsync(port, _logger, cancellationToken).ConfigureAwait(false);
+        return await UsbPorts.OpenSmp(port, _logger, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Polls for a matching live port until <paramref name="timeout"/> runs out; lowest MI_n wins.</summary>
@@ -104,10 +104,15 @@ public sealed class UsbSmpConnector : ISmpConnector
 
     /// <summary>Every live USB port that currently matches the product, with its interface index.</summary>
     private static IEnumerable<(int InterfaceIndex, string Port)> FindMatchingPorts(int vendorId, int productId) =>
-        EnumerateLiveInstances(vendorId, productId).Select(i => (i.InterfaceIndex, i.PortName));
+        AttachedInstances(vendorId, productId).Select(i => (i.InterfaceIndex, i.PortName));
 
     /// <summary>Number of distinct devices currently attached for the configured VID/PID.</summary>
-    public int CountAttachedDevices() => CountDistinctDevices(EnumerateLiveInstances(_vendorId, _productId));
+    public int CountAttachedDevices() => CountDistinctDevices(AttachedInstances(_vendorId, _productId));
+
+    /// <summary>The CDC-ACM interfaces of the product's devices that <see cref="UsbPorts.Enumerator"/> lists, each under its device's id.</summary>
+    private static IEnumerable<UsbCdcInstance> AttachedInstances(int vendorId, int productId) =>
+        UsbPorts.Enumerator.Enumerate().Where(d => d.VendorId == vendorId && d.ProductId == productId)
+            .SelectMany(d => d.Interfaces.Select(i => new UsbCdcInstance(i.InterfaceIndex, d.ParentInstanceId, i.PortName)));
 
     /// <summary>
     /// Counts the distinct instances that sit on the lowest interface index among the given live

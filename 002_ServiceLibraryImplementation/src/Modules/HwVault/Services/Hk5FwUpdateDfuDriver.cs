@@ -29,10 +29,8 @@ internal sealed class Hk5FwUpdateDfuDriver : IHwVaultDfuDriver
     // No single candidate, or a failed read, gives 'null'; cancellation is passed on.
     public async Task<string> ReadUsbSerialAsync(bool useCache, CancellationToken cancellationToken)
     {
-        var enumerator = new WindowsUsbDeviceEnumerator(
-            6421,
-            new[] { 21004 });
-        var properties = enumerator.Enumerate();
+        var properties = UsbPorts.Enumerator.Enumerate()
+            .Where(d => d.VendorId == 6421 && d.ProductId == 21004).ToList();
         // Anything but exactly one matching device, none or several, gives 'null' rather than
         // guessing which one to read.
         if (properties.Count != 1)
