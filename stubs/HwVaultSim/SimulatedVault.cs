@@ -12,6 +12,7 @@ using ZALNELIO.SDK.Client.Commands.Model.Pin;
 using ZALNELIO.SDK.Client.Control;
 using ZALNELIO.SDK.Client.DeviceStatus;
 using ZALNELIO.SDK.Client.Protocol;
+using ZalnelioDevice;
 
 namespace HwVaultSim;
 
@@ -40,6 +41,9 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
     public string SerialNumber { get; } = serialNumber;
     public ulong BluetoothAddress { get; } = bluetoothAddress;
     public string Name { get; init; } = "Vault " + serialNumber;
+
+    /// <summary>Its firmware and MCUboot's image manager (SMP), as the simulated ZALNELIO key has them; it reports the version it runs.</summary>
+    public SimulatedDevice Firmware { get; } = new() { Location = "PCIROOT(0)#USB(2)", Serial = serialNumber, ModelCode = "HK5", Primary = McubootImageBuilder.Firmware("SECKEY", "1.4.0") };
 
     /// <summary>Whether the user confirms the next prompt at the device (wipe, bind).</summary>
     public bool UserConfirms { get; set; } = true;
@@ -136,7 +140,7 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
         signed.AddRange(BitConverter.GetBytes(_epoch));
         signed.AddRange(BitConverter.GetBytes(_clockOffset is { } offset ? (uint)(_time.GetUtcNow() + offset).ToUnixTimeSeconds() : 0u));
         signed.AddRange([_pinMinLength, 8, 10, (byte)_sessionTimeoutSec, (byte)(_sessionTimeoutSec >> 8), _sessionTimeoutType]);
-        foreach (string text in new[] { SerialNumber, "1.4.0", "HK5", string.Empty, _serverLabel })
+        foreach (string text in new[] { SerialNumber, Firmware.Version, "HK5", string.Empty, _serverLabel })
         {
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             signed.Add((byte)bytes.Length);

@@ -4,7 +4,8 @@
 // mode, the TPM key handle, the virtual smart card manager, the logon-screen pipe in byte mode, the
 // Bluetooth peripheral with the phones around it and a radio that is on, a hardware vault in range (for
 // the Windows Bluetooth watcher and GATT link, which are not written, and for the dongle's relay link) and
-// the ranging dongle on the USB bus (with the plug watcher) and its serial port - and
+// the ranging dongle on the USB bus (with the plug watcher) and its serial port, the vault's firmware update
+// (SMP over Bluetooth, and a USB bus its key can be plugged into) - and
 // points the server address at the stand-in management server on 127.0.0.1. Then it runs the host.
 // SOLRIRIO_DATA (default: solririo-service in the temp folder) holds the service's files;
 // SOLRIRIO_SERVER (default http://127.0.0.1:5005/) is the management server.
@@ -75,6 +76,10 @@ public static class StandIns
         builder.Services.AddSingleton<IUsbDeviceEnumerator>(dongleUsb);
         builder.Services.AddSingleton<IRangingDongleChangeTrigger>(new DonglePlugTrigger(dongleUsb));
         builder.Services.AddSingleton<IDongleSessionFactory>(sp => new SimulatedDongleSessions(dongleUsb, sp.GetRequiredService<ILogger<DongleSession>>()));
+        // The vault's firmware update: its SMP over Bluetooth, and a USB bus its key (vendor 0x1915, product 0x520C) is plugged into.
+        builder.Services.AddSingleton(vault);
+        new ZalnelioDevice.SimulatedUsb().Install();
+        BluetoothPorts.Connector = _ => new SimulatedVaultSmp(vault);
         return workstation;
     }
 

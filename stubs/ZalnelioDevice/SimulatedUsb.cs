@@ -96,8 +96,8 @@ public sealed class SimulatedUsb : IUsbDeviceEnumerator
 
     // ---------- the ports ----------
 
-    /// <summary>The SMP port: each frame written is answered as one notification; gone once the device resets.</summary>
-    private sealed class SmpTransport(SimulatedDevice device, int boot) : ISmpTransport
+    /// <summary>The SMP port (or a Bluetooth link's SMP characteristic): each frame written is answered as one notification; gone once the device resets.</summary>
+    public sealed class SmpTransport(SimulatedDevice device, int boot) : ISmpTransport
     {
         public event EventHandler<ReadOnlyMemory<byte>>? NotificationReceived;
         public int MaxWriteSize => 1230;

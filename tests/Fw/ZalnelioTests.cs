@@ -6,9 +6,11 @@ using ZalnelioDevice;
 namespace Security.Tests.Fw;
 
 /// <summary>
-/// The firmware library and the `zalnelio` CLI against the simulated key and dongle. One class, so the
-/// tests that put the simulated bus at the library's static seams (UsbPorts) never run side by side.
+/// The firmware library and the `zalnelio` CLI against the simulated key and dongle. One class, in the
+/// service's collection, so the tests that put a simulated bus at the library's static seams (UsbPorts; the
+/// service's stand-ins put theirs there too) never run side by side.
 /// </summary>
+[Collection("service pipe")]
 public sealed class ZalnelioTests : IAsyncLifetime
 {
     private SimulatedUsb _usb = null!;
