@@ -269,8 +269,10 @@ internal sealed class Flows : IHwVaultAuthenticationFlow, IHwVaultWipeFlow, IHwV
         return WipeResult.Value;
     }
 
-    public Task<HwVaultFirmwareUpdateOutcome> UpdateAsync(HwVaultDeviceDto device, IHwVaultSessionClient client, string firmwareId, CancellationToken cancellationToken = default)
-        => Task.FromResult(HwVaultFirmwareUpdateOutcome.Cancelled);
+    /// <summary>What the firmware-update flow does once the user confirmed: asks the service to start (the outcome comes as a message).</summary>
+    public async Task<HwVaultFirmwareUpdateOutcome> UpdateAsync(HwVaultDeviceDto device, IHwVaultSessionClient client, string firmwareId, CancellationToken cancellationToken = default)
+        => (await client.StartFirmwareUpdateAsync(firmwareId, device.AvailableFirmwareVersion!, cancellationToken)).IsSuccess
+            ? HwVaultFirmwareUpdateOutcome.Success : HwVaultFirmwareUpdateOutcome.Failed;
 
     public Task AddDeviceAsync() { Dongle.Add("AddDevice"); return Task.CompletedTask; }
     public Task<bool> RemovePairAsync(HwVaultDeviceDto device) { RemovedPairs.Add(device.DeviceId); return Task.FromResult(true); }
