@@ -62,7 +62,7 @@ public partial class App
         return service;
     }
 
-    /// <summary>The host with every service that doesn't need the XAML compiler.</summary>
+    /// <summary>The host with every service that needs no window, page or dialog (App.xaml.cs adds those).</summary>
     internal static IHostBuilder CreateHostBuilder()
     {
         return Microsoft.Extensions.Hosting.Host
