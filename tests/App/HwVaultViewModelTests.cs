@@ -39,7 +39,7 @@ public class HwVaultViewModelServiceTests
 
         // Made before the connection, as the app's start makes it, so it takes the state the service sends at login.
         using var pipe = new PubSubPipeClient("SolriRioServicePipe");
-        var page = new Page(pipe);
+        var page = new Page(pipe, appStore: true);
         await page.Proxy.InitializeAsync();
 
         await page.Until(vm => vm.Service.IsServiceConnected && vm.IsSingleDongle && vm.ShowAddDevice);
@@ -58,7 +58,11 @@ public class HwVaultViewModelServiceTests
         Assert.Equal("Vault HK5SIM0001", device.DeviceName);
         Assert.True((await client.SetPinAsync("2468")).IsSuccess);
         Assert.Equal(HwVaultIpcPinAuthOutcomeKind.Success, (await client.AuthenticatePinAsync("2468")).Value?.Kind);
-        await page.Until(vm => vm.IsPasswordManagerEnabled && !vm.IsRequiredAuthentication);
+        await page.Until(vm => !vm.IsRequiredAuthentication);
+        // With no management server the service's main workflow for the vault doesn't finish: the store serves no
+        // vault, and the page keeps its password manager (Add) disabled.
+        Assert.Equal(HwVaultStoreAvailability.NoVault, await page.Store.GetVaultAvailabilityAsync(default));
+        Assert.False(page.Vm.IsPasswordManagerEnabled);
         // What the firmware-update flow asks first: a Bluetooth vault with no key on USB is updated over Bluetooth.
         var plan = (await client.GetFirmwareUpdatePlanAsync()).Value;
         Assert.True(plan is { Transport: HwVaultFirmwareUpdateTransport.Ble, CanStart: true });
@@ -203,8 +207,9 @@ internal sealed class Page
     public Flows Flows { get; } = new();
     public UiThread Ui { get; } = new();
     public HwVaultViewModel Vm { get; }
+    public IHwVaultPasswordManagerStore Store { get; }
 
-    public Page(PubSubPipeClient pipe)
+    public Page(PubSubPipeClient pipe, bool appStore = false)
     {
         var desktop = DesktopHost.Build(services =>
         {
@@ -216,11 +221,13 @@ internal sealed class Page
             services.AddSingleton<IRangingDongleFlow>(Flows);
             services.AddSingleton<IHwVaultReauthenticationFlow>(Flows);
             services.AddSingleton<IPasswordAccountDialogFactory>(Flows);
-            services.AddSingleton<IHwVaultPasswordManagerStore>(Flows);
+            if (!appStore)
+                services.AddSingleton<IHwVaultPasswordManagerStore>(Flows);
         });
         Registry = desktop.Services.GetRequiredService<IHwVaultRegistry>();
         Proxy = desktop.Services.GetRequiredService<IServiceProxy>();
         Vm = desktop.Services.GetRequiredService<HwVaultViewModel>();
+        Store = desktop.Services.GetRequiredService<IHwVaultPasswordManagerStore>();
     }
 
     public Task Run(CommunityToolkit.Mvvm.Input.IAsyncRelayCommand command)

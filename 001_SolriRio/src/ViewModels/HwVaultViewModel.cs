@@ -361,7 +361,8 @@ namespace SolriRio.ViewModels
             IsRequiredAuthentication = IsPasswordManagerVisible
                 && state is HwVaultAuthStateDto.Uninitialized or HwVaultAuthStateDto.Unauthenticated or HwVaultAuthStateDto.PinChangeRequired;
             IsPinChangeRequired = IsRequiredAuthentication && state == HwVaultAuthStateDto.PinChangeRequired;
-            IsPasswordManagerEnabled = IsPasswordManagerVisible && state == HwVaultAuthStateDto.Authenticated;
+            // The store's rule: it serves an authenticated vault once the service has finished its main workflow.
+            IsPasswordManagerEnabled = IsPasswordManagerVisible && state == HwVaultAuthStateDto.Authenticated && card!.IsMainWorkflowFinished;
         }
 
         /// <summary>Ready once the service has finished connecting the vault (the vault list the flows use holds it then).</summary>
