@@ -9,6 +9,8 @@ using SolriRio.Common.Localize;
 using SolriRio.Common.Utils.WorkstationHelper;
 using SolriRio.Contracts.Core;
 using SolriRio.Contracts.Services;
+using SolriRio.Core.Contracts.Services;
+using SolriRio.Core.Services;
 using SolriRio.Hotkeys;
 using SolriRio.Core.Modules.HwVault;
 using SolriRio.Core.Modules.ServiceProxy;
@@ -101,6 +103,7 @@ public partial class App
         services.AddSingleton<IWorkstationLockState>(sp => sp.GetRequiredService<WorkstationLockState>());
         services.AddSingleton<IServiceSettingsObserver, ServiceSettingsObserver>();
         services.Configure<LocalSettingsOptions>(context.Configuration.GetSection(nameof(LocalSettingsOptions)));
+        services.AddSingleton<IFileService, FileService>();
         services.AddSingleton<ILocalSettingsService, LocalSettingsService>();
         services.AddSingleton<IAppRelauncher, AppRelauncher>();
         services.AddSingleton<IClipboardService, ClipboardService>();

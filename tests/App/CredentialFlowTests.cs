@@ -7,6 +7,7 @@ using SolriRio.Common.PasswordManager;
 using SolriRio.Common.PasswordManager.Storage;
 using SolriRio.Contracts.Core;
 using SolriRio.Contracts.Services;
+using SolriRio.Core.Services;
 using SolriRio.Hotkeys;
 using SolriRio.Models;
 using SolriRio.Services;
@@ -84,7 +85,7 @@ public class CredentialFlowTests
     public async Task Saved_hotkeys_resolve_to_the_enabled_bindings_whose_chord_parses()
     {
         var options = Options.Create(new LocalSettingsOptions { ApplicationDataFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) });
-        await new HotkeySettingsProvider(new LocalSettingsService(options), NullLogger<HotkeySettingsProvider>.Instance).SaveSettingsAsync(new HotkeySettings
+        await new HotkeySettingsProvider(new LocalSettingsService(new FileService(), options), NullLogger<HotkeySettingsProvider>.Instance).SaveSettingsAsync(new HotkeySettings
         {
             Bindings =
             [
@@ -95,7 +96,7 @@ public class CredentialFlowTests
             ],
         }, CancellationToken.None);
 
-        var resolved = await new HotkeySettingsProvider(new LocalSettingsService(options), NullLogger<HotkeySettingsProvider>.Instance)
+        var resolved = await new HotkeySettingsProvider(new LocalSettingsService(new FileService(), options), NullLogger<HotkeySettingsProvider>.Instance)
             .GetResolvedBindingsAsync(CancellationToken.None);
         Assert.Equal(new ResolvedHotkeyBinding(1, UserAction.InputLogin, "Ctrl+Alt+L", 0x3, 'L'), Assert.Single(resolved));
     }

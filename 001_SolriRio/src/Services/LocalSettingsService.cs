@@ -1,62 +1,45 @@
 using System.Text.Json;
 using Microsoft.Extensions.Options;
 using SolriRio.Contracts.Services;
+using SolriRio.Core.Contracts.Services;
 using SolriRio.Models;
 
 namespace SolriRio.Services;
 
 /// <summary>
 /// The user's local settings: one JSON object, key to value, in a file under the local app data
-/// folder. The file is read once, on the first read.
+/// folder, read and written through the file service. The file is read once, on the first read.
 /// </summary>
 public sealed class LocalSettingsService : ILocalSettingsService
 {
     private const string DefaultApplicationDataFolder = "SolriRio/ApplicationData";
     private const string DefaultLocalSettingsFile = "LocalSettings.json";
 
-    private readonly string _filePath;
+    private readonly IFileService _fileService;
+    private readonly string _folderPath;
+    private readonly string _fileName;
     private Dictionary<string, JsonElement>? _settings;
 
-    public LocalSettingsService(IOptions<LocalSettingsOptions> options)
+    public LocalSettingsService(IFileService fileService, IOptions<LocalSettingsOptions> options)
     {
-        string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        _filePath = Path.Combine(localAppData,
-            options.Value.ApplicationDataFolder ?? DefaultApplicationDataFolder,
-            options.Value.LocalSettingsFile ?? DefaultLocalSettingsFile);
+        _fileService = fileService ?? throw new ArgumentNullException(nameof(fileService));
+        _folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            options.Value.ApplicationDataFolder ?? DefaultApplicationDataFolder);
+        _fileName = options.Value.LocalSettingsFile ?? DefaultLocalSettingsFile;
     }
 
-    public async Task<T?> ReadSettingAsync<T>(string key)
-    {
-        var settings = await LoadAsync();
-        return settings.TryGetValue(key, out var value) ? value.Deserialize<T>() : default;
-    }
+    public Task<T?> ReadSettingAsync<T>(string key)
+        => Task.FromResult(Load().TryGetValue(key, out var value) ? value.Deserialize<T>() : default);
 
     /// <summary>Stores <paramref name="value"/> under <paramref name="key"/> and writes the whole file.</summary>
-    public async Task SaveSettingAsync<T>(string key, T value)
+    public Task SaveSettingAsync<T>(string key, T value)
     {
-        var settings = await LoadAsync();
+        var settings = Load();
         settings[key] = JsonSerializer.SerializeToElement(value);
-
-        Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
-        await using var stream = File.Create(_filePath);
-        await JsonSerializer.SerializeAsync(stream, settings);
+        _fileService.Save(_folderPath, _fileName, settings);
+        return Task.CompletedTask;
     }
 
-    private async Task<Dictionary<string, JsonElement>> LoadAsync()
-    {
-        if (_settings is null)
-        {
-            if (File.Exists(_filePath))
-            {
-                await using var stream = File.OpenRead(_filePath);
-                _settings = await JsonSerializer.DeserializeAsync<Dictionary<string, JsonElement>>(stream) ?? [];
-            }
-            else
-            {
-                _settings = [];
-            }
-        }
-
-        return _settings;
-    }
+    private Dictionary<string, JsonElement> Load()
+        => _settings ??= _fileService.Read<Dictionary<string, JsonElement>?>(_folderPath, _fileName) ?? [];
 }
