@@ -9,6 +9,8 @@ using SolriRio.Common.Localize;
 using SolriRio.Common.Utils.WorkstationHelper;
 using SolriRio.Contracts.Core;
 using SolriRio.Contracts.Services;
+using SolriRio.Core.Contracts.Services;
+using SolriRio.Core.Services;
 using SolriRio.Hotkeys;
 using SolriRio.Core.Modules.HwVault;
 using SolriRio.Core.Modules.ServiceProxy;
@@ -62,7 +64,7 @@ public partial class App
         return service;
     }
 
-    /// <summary>The host with every service that doesn't need the XAML compiler.</summary>
+    /// <summary>The host with every service that needs no window, page or dialog (App.xaml.cs adds those).</summary>
     internal static IHostBuilder CreateHostBuilder()
     {
         return Microsoft.Extensions.Hosting.Host
@@ -101,6 +103,7 @@ public partial class App
         services.AddSingleton<IWorkstationLockState>(sp => sp.GetRequiredService<WorkstationLockState>());
         services.AddSingleton<IServiceSettingsObserver, ServiceSettingsObserver>();
         services.Configure<LocalSettingsOptions>(context.Configuration.GetSection(nameof(LocalSettingsOptions)));
+        services.AddSingleton<IFileService, FileService>();
         services.AddSingleton<ILocalSettingsService, LocalSettingsService>();
         services.AddSingleton<IAppRelauncher, AppRelauncher>();
         services.AddSingleton<IClipboardService, ClipboardService>();
