@@ -1,5 +1,6 @@
 // Stand-in for a hardware vault on the far side of the secure link: it answers the control plane
-// (IControlTransport) from its own state - identity, PIN tries per boot and in total, locks, a PIN that
+// (IControlTransport) from its own state - identity (a certificate from its VaultRoot for the key that signs its
+// device-info record), PIN tries per boot and in total, locks, a PIN that
 // must change, the device profile and session timeout, storage tables with a change counter, TOTP from
 // stored secrets (RFC 6238), wipe, server binding and its clock - and pushes RSSI, battery and button
 // reports. The PAKE handshake and the encrypted envelope are not simulated: the link hands commands over as is.
@@ -36,10 +37,17 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
     private uint _epoch = 1;
     private string _serverLabel = string.Empty;
     private TimeSpan? _clockOffset;
+    private byte[]? _certificate;
 
     public string SerialNumber { get; } = serialNumber;
     public ulong BluetoothAddress { get; } = bluetoothAddress;
     public string Name { get; init; } = "Vault " + serialNumber;
+
+    /// <summary>The root that issued the vault's certificate when it was made.</summary>
+    public VaultRoot Issuer { get; init; } = VaultRoot.StandIn;
+
+    /// <summary>Whether the device-info record is altered after it is signed (a tampered vault).</summary>
+    public bool DeviceInfoAltered { get; set; }
 
     /// <summary>Whether the user confirms the next prompt at the device (wipe, bind).</summary>
     public bool UserConfirms { get; set; } = true;
@@ -80,6 +88,7 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
             return cmd switch
             {
                 Hk5CommandCode.GetDeviceInfo => DeviceInfo(),
+                Hk5CommandCode.GetCertificate => _certificate ??= Issuer.Issue(SerialNumber, _signingKey),
                 Hk5CommandCode.SyncTime => SyncTime(payload),
                 Hk5CommandCode.SetPin => SetPin(payload),
                 Hk5CommandCode.EnterPin => EnterPin(payload),
@@ -143,6 +152,8 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
             signed.AddRange(bytes);
         }
         byte[] signature = _signingKey.SignData(signed.ToArray(), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+        if (DeviceInfoAltered)
+            signed[2]++; // more PIN tries than the vault signed
         return [DeviceInfoSignature.SignatureSize, .. signature, .. signed];
     }
 

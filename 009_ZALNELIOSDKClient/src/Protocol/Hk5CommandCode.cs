@@ -16,6 +16,8 @@ public static class Hk5CommandCode
     /// </summary>
     public const byte ChangePin         = 0x11;
     public const byte EnterPin          = 0x12;
+    /// <summary>GET_CERT, the byte the older command list gives it.</summary>
+    public const byte GetCertificate    = 0x15;
     public const byte SetDeviceProfile  = 0x18;
     public const byte BindServer        = 0x20;
     public const byte ServerCommand     = 0x21;
