@@ -50,6 +50,7 @@ using Valvavan.BLE.Windows.Peripheral.Interface;
 using Valvavan.VscManagement;
 using ZALNELIO.FwUpdate;
 using ZALNELIO.SDK.Client.Adapters;
+using ZALNELIO.SDK.Client.Auth.Trust;
 using ZALNELIO.SDK.Client.Connection;
 using ZALNELIO.SDK.Client.Discovery;
 using ZALNELIO.SDK.Client.Management;
@@ -200,7 +201,8 @@ namespace ServiceLibrary.Implementation
             services.AddSingleton<IHwVaultConnectionFactory>(sp => new HwVaultTransportConnectionFactory(sp.GetRequiredService<IHwVaultTransportSelection>(), sp.GetRequiredKeyedService<IHwVaultConnectionFactory>(Windows), sp.GetRequiredKeyedService<IHwVaultConnectionFactory>(Dongle)));
             services.AddKeyedSingleton<IHwVaultDistanceSource>(Windows, (sp, _) => new WindowsBluetoothDistanceSource(sp.GetRequiredService<IHwVaultManager>()));
             services.AddSingleton<IHwVaultDistanceSource>(sp => new HwVaultTransportDistanceSource(sp.GetRequiredService<IHwVaultTransportSelection>(), sp.GetRequiredKeyedService<IHwVaultDistanceSource>(Windows), sp.GetRequiredKeyedService<IHwVaultDistanceSource>(Dongle)));
-            services.AddSingleton<IHwVaultManager>(sp => new HwVaultManager(sp.GetRequiredService<HwVaultTransportWatcher>(), sp.GetRequiredService<IHwVaultConnectionFactory>(), sp.GetRequiredService<ILogger<HwVaultManager>>(), sp.GetRequiredService<IWindowsPairingRemover>(), sp.GetRequiredService<TimeProvider>()));
+            services.AddSingleton<IHwVaultTrustAnchors, PemFileDeviceTrustAnchors>();
+            services.AddSingleton<IHwVaultManager>(sp => new HwVaultManager(sp.GetRequiredService<HwVaultTransportWatcher>(), sp.GetRequiredService<IHwVaultConnectionFactory>(), sp.GetRequiredService<IHwVaultTrustAnchors>(), sp.GetRequiredService<ILogger<HwVaultManager>>(), sp.GetRequiredService<IWindowsPairingRemover>(), sp.GetRequiredService<TimeProvider>()));
 
             // Server side: status reports, owner, tasks, binding, wipe, firmware offers
             services.AddSingleton<IReportVaultStatusProcessor, ReportVaultStatusProcessor>();

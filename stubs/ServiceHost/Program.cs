@@ -4,7 +4,8 @@
 // mode, the TPM key handle, the virtual smart card manager, the logon-screen pipe in byte mode, the
 // Bluetooth peripheral with the phones around it and a radio that is on, a hardware vault in range (for
 // the Windows Bluetooth watcher and GATT link, which are not written, and for the dongle's relay link) and
-// the ranging dongle on the USB bus (with the plug watcher) and its serial port - and
+// the ranging dongle on the USB bus (with the plug watcher) and its serial port, and the root that issued the vault's
+// certificate (its PEM in the data folder, named by HIDEZ_ZALNELIO_TRUSTED_ROOT_PEM) - and
 // points the server address at the stand-in management server on 127.0.0.1. Then it runs the host.
 // SOLRIRIO_DATA (default: solririo-service in the temp folder) holds the service's files;
 // SOLRIRIO_SERVER (default http://127.0.0.1:5005/) is the management server.
@@ -66,6 +67,9 @@ public static class StandIns
         builder.Services.AddSingleton<PhoneBleManager>();
         builder.Services.AddSingleton<IBleManager>(sp => sp.GetRequiredService<PhoneBleManager>());
         builder.Services.AddSingleton<IBluetoothRadioMonitor, PoweredRadioMonitor>();
+        // The root the service checks vault certificates against, where the anchors read it.
+        File.WriteAllText(Path.Combine(dataFolder, "ca_cert.pem"), VaultRoot.StandIn.Pem);
+        Environment.SetEnvironmentVariable("HIDEZ_ZALNELIO_TRUSTED_ROOT_PEM", Path.Combine(dataFolder, "ca_cert.pem"));
         var vault = new SimulatedVault("HK5SIM0001", 0xC0FFEE000001);
         var dongleUsb = new SimulatedDongleUsb(new SimulatedDongle("RD1SIM0001", 4, vault));
         builder.Services.AddKeyedSingleton<IHwVaultWatcher>("WindowsBluetooth", new SimulatedVaultWatcher(vault));

@@ -25,7 +25,7 @@ public class HwVaultModuleTests
     private async Task<IHwVaultDevice> AuthenticatedVaultAsync(string pin)
     {
         var vault = new SimulatedVault("HK5-0011", 0xC0FFEE001111, _clock);
-        var manager = new HwVaultManager(new SimulatedVaultWatcher(vault), new SimulatedVaultConnectionFactory(vault),
+        var manager = new HwVaultManager(new SimulatedVaultWatcher(vault), new SimulatedVaultConnectionFactory(vault), VaultRoot.StandIn,
             NullLogger<HwVaultManager>.Instance, time: _clock);
         var connected = new TaskCompletionSource<IHwVaultDevice>();
         manager.ClientConnected += (_, e) => connected.TrySetResult(e.Device);

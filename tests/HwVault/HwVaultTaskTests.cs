@@ -55,7 +55,7 @@ public class HwVaultTaskTests
     private static async Task<IHwVaultDevice> VaultAsync(string serial, string? pin)
     {
         var vault = new SimulatedVault(serial, 0xC0FFEE002222, TimeProvider.System);
-        var manager = new HwVaultManager(new SimulatedVaultWatcher(vault), new SimulatedVaultConnectionFactory(vault),
+        var manager = new HwVaultManager(new SimulatedVaultWatcher(vault), new SimulatedVaultConnectionFactory(vault), VaultRoot.StandIn,
             NullLogger<HwVaultManager>.Instance);
         var connected = new TaskCompletionSource<IHwVaultDevice>();
         manager.ClientConnected += (_, e) => connected.TrySetResult(e.Device);

@@ -27,7 +27,7 @@ public class HwVaultDeviceTests
     public HwVaultDeviceTests()
     {
         _vault = new SimulatedVault("HK5-0001", 0xC0FFEE001234, _clock);
-        _manager = new HwVaultManager(new SimulatedVaultWatcher(_vault), new SimulatedVaultConnectionFactory(_vault),
+        _manager = new HwVaultManager(new SimulatedVaultWatcher(_vault), new SimulatedVaultConnectionFactory(_vault), VaultRoot.StandIn,
             NullLogger<HwVaultManager>.Instance, time: _clock);
     }
 

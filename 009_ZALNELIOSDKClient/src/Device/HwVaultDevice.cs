@@ -1,7 +1,10 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using ZALNELIO.SDK.Client.Auth;
+using ZALNELIO.SDK.Client.Auth.Trust;
 using ZALNELIO.SDK.Client.Commands.Model.Device;
 using ZALNELIO.SDK.Client.Commands.Model.Pin;
 using ZALNELIO.SDK.Client.Commands.Model.Storage;
@@ -19,6 +22,7 @@ namespace ZALNELIO.SDK.Client.Device;
 public sealed class HwVaultDevice : IHwVaultDevice
 {
     private readonly IControlTransport _control;
+    private readonly IHwVaultTrustAnchors _trustAnchors;
     private readonly TimeProvider _time;
     private readonly ConcurrentDictionary<string, string> _userProperties = new();
     private readonly TaskCompletionSource _initialized = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -26,15 +30,18 @@ public sealed class HwVaultDevice : IHwVaultDevice
     private HwVaultAuth _auth = new(AuthState.Uninitialized);
     private byte? _remainingTotal;
     private DateTimeOffset? _deviceTimeUtc;
+    // Set when the identity did not validate: every later command is refused on the host for this reason.
+    private Hk5AuthErrorReason? _refusal;
 
     internal HwVaultDevice(string id, string windowsDeviceId, string deviceName, ulong bluetoothAddress,
-        IHwVaultConnection connection, IControlTransport control, TimeProvider time)
+        IHwVaultConnection connection, IControlTransport control, IHwVaultTrustAnchors trustAnchors, TimeProvider time)
     {
         Id = id;
         WindowsDeviceId = windowsDeviceId;
         DeviceName = deviceName;
         BluetoothAddress = bluetoothAddress;
         _control = control;
+        _trustAnchors = trustAnchors;
         _time = time;
         connection.ConnectionLost += (_, _) => ConnectionStateChanged?.Invoke(this, new HwVaultConnectionStateChangedEventArgs(true, false));
         connection.PowerStateReceived += (_, state) => LastBatteryStatus = state;
@@ -56,6 +63,7 @@ public sealed class HwVaultDevice : IHwVaultDevice
     public string? ServerLabel => string.IsNullOrEmpty(_info?.ServerLabel) ? null : _info.ServerLabel;
     public uint? DeviceEpoch => _info?.DeviceEpoch;
     public HwVaultAuth CurrentAuth => _auth;
+    public DeviceTrust Trust { get; private set; }
 
     public event EventHandler<HwVaultAuthStateChangedEventArgs>? AuthStateChanged;
     public event EventHandler<HwVaultConnectionStateChangedEventArgs>? ConnectionStateChanged;
@@ -64,19 +72,68 @@ public sealed class HwVaultDevice : IHwVaultDevice
 
     public string? GetUserProperty(string key) => _userProperties.GetValueOrDefault(key);
 
-    /// <summary>Loads the device info; <see cref="WaitInitializationAsync"/> waits for this.</summary>
+    /// <summary>
+    /// Loads the device info and checks the identity; <see cref="WaitInitializationAsync"/> waits for this. A vault
+    /// whose identity did not validate stays connected, so that its run can report it: the wait throws the refusal.
+    /// </summary>
     internal async Task InitializeAsync(CancellationToken cancellationToken)
     {
         try
         {
-            await GetDeviceInfoAsync(cancellationToken);
+            await ValidateIdentityAsync(await GetDeviceInfoAsync(cancellationToken), cancellationToken);
             _initialized.TrySetResult();
+        }
+        catch (HwVaultCommandException ex) when (ex.AuthReason is not null)
+        {
+            _initialized.TrySetException(ex);
         }
         catch (Exception ex)
         {
             _initialized.TrySetException(ex);
             throw;
         }
+    }
+
+    /// <summary>
+    /// Reads the device's certificate (GET_CERT), checks that it chains to the root the trust anchors give and that
+    /// its key signed the device-info record, and sets <see cref="Trust"/>; throws the refusal unless Validated.
+    /// </summary>
+    private async Task ValidateIdentityAsync(GetDeviceInfoReply info, CancellationToken cancellationToken)
+    {
+        var reply = new GetCertificateReply((await CommandAsync(Hk5CommandCode.GetCertificate, [], cancellationToken))!);
+        X509Certificate2? root = await _trustAnchors.GetTrustedRootAsync();
+        if (root is not null)
+        {
+            try
+            {
+                using X509Certificate2 certificate = X509CertificateLoader.LoadCertificate(reply.CertificateDer);
+                using var chain = new X509Chain();
+                chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                chain.ChainPolicy.CustomTrustStore.Add(root);
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                Trust = chain.Build(certificate) && DeviceInfoSignature.Verify(info.Data, certificate) == DeviceInfoSignatureStatus.Valid
+                    ? DeviceTrust.Validated
+                    : DeviceTrust.Untrusted;
+            }
+            catch (CryptographicException)
+            {
+                // Bytes that are no certificate vouch for nothing.
+                Trust = DeviceTrust.Untrusted;
+            }
+        }
+        _refusal = Trust switch
+        {
+            DeviceTrust.Validated => null,
+            DeviceTrust.Untrusted => Hk5AuthErrorReason.UntrustedDevice,
+            _ => Hk5AuthErrorReason.IdentityNotValidated,
+        };
+        ThrowIfRefused();
+    }
+
+    private void ThrowIfRefused()
+    {
+        if (_refusal is { } reason)
+            throw new HwVaultCommandException(Hk5StatusCode.ErrInvalidState, reason);
     }
 
     public Task WaitInitializationAsync(CancellationToken cancellationToken, int initializationTimeoutMilliseconds = 15000) =>
@@ -231,6 +288,7 @@ public sealed class HwVaultDevice : IHwVaultDevice
 
     public async Task<ServerCommandReply> SendServerCommandAsync(byte[] pdu, CancellationToken cancellationToken = default)
     {
+        ThrowIfRefused();
         try
         {
             byte[] reply = await _control.SendServerCommandAsync(pdu, ControlTimeouts.UserPresence, cancellationToken);
@@ -301,9 +359,13 @@ public sealed class HwVaultDevice : IHwVaultDevice
         }
     }
 
-    /// <summary>A "not authenticated" answer inside an open session means the device's session timed out.</summary>
+    /// <summary>
+    /// A vault whose identity did not validate is refused before anything is sent. A "not authenticated" answer inside
+    /// an open session means the device's session timed out.
+    /// </summary>
     private async Task<ControlReply> SendAsync(byte cmd, byte[] payload, ControlTimeouts? timeouts, CancellationToken cancellationToken)
     {
+        ThrowIfRefused();
         try
         {
             return timeouts is null

@@ -1,4 +1,5 @@
 using ZALNELIO.SDK.Client.Auth;
+using ZALNELIO.SDK.Client.Auth.Trust;
 using ZALNELIO.SDK.Client.Commands.Model.Device;
 using ZALNELIO.SDK.Client.Commands.Model.Pin;
 using ZALNELIO.SDK.Client.Commands.Model.Storage;
@@ -34,6 +35,12 @@ public interface IHwVaultDevice
 
     HwVaultAuth CurrentAuth { get; }
 
+    /// <summary>
+    /// Set at initialization: Validated when the device's certificate chains to the trusted root and signs its
+    /// device-info record, Untrusted when it does not; Unknown while no root is available to check it against.
+    /// </summary>
+    DeviceTrust Trust { get; }
+
     event EventHandler<HwVaultAuthStateChangedEventArgs>? AuthStateChanged;
     event EventHandler<HwVaultConnectionStateChangedEventArgs>? ConnectionStateChanged;
 
@@ -41,7 +48,11 @@ public interface IHwVaultDevice
     void SetUserProperty(string key, string value);
     string? GetUserProperty(string key);
 
-    /// <summary>Waits until the device info has loaded; throws <see cref="TimeoutException"/> past the limit.</summary>
+    /// <summary>
+    /// Waits until the device info has loaded and the identity is checked; throws <see cref="TimeoutException"/> past
+    /// the limit, and a HwVaultCommandException with the AuthReason UntrustedDevice or IdentityNotValidated when the
+    /// identity did not validate.
+    /// </summary>
     Task WaitInitializationAsync(CancellationToken cancellationToken, int initializationTimeoutMilliseconds = 15000);
 
     Task<AuthenticatePinResult> AuthenticateAsync(string pin, CancellationToken cancellationToken = default);

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using ZALNELIO.SDK.Client.Adapters;
+using ZALNELIO.SDK.Client.Auth.Trust;
 using ZALNELIO.SDK.Client.Connection;
 using ZALNELIO.SDK.Client.Device;
 using ZALNELIO.SDK.Client.Discovery;
@@ -14,6 +15,7 @@ public sealed class HwVaultManager : IHwVaultManager
 {
     private readonly IHwVaultWatcher _watcher;
     private readonly IHwVaultConnectionFactory _connectionFactory;
+    private readonly IHwVaultTrustAnchors _trustAnchors;
     private readonly IWindowsPairingRemover? _pairingRemover;
     private readonly ILogger<HwVaultManager> _logger;
     private readonly TimeProvider _time;
@@ -24,11 +26,12 @@ public sealed class HwVaultManager : IHwVaultManager
     private readonly HashSet<string> _connecting = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, Link> _links = new(StringComparer.OrdinalIgnoreCase);
 
-    public HwVaultManager(IHwVaultWatcher watcher, IHwVaultConnectionFactory connectionFactory, ILogger<HwVaultManager> logger,
-        IWindowsPairingRemover? pairingRemover = null, TimeProvider? time = null)
+    public HwVaultManager(IHwVaultWatcher watcher, IHwVaultConnectionFactory connectionFactory, IHwVaultTrustAnchors trustAnchors,
+        ILogger<HwVaultManager> logger, IWindowsPairingRemover? pairingRemover = null, TimeProvider? time = null)
     {
         _watcher = watcher;
         _connectionFactory = connectionFactory;
+        _trustAnchors = trustAnchors;
         _logger = logger;
         _pairingRemover = pairingRemover;
         _time = time ?? TimeProvider.System;
@@ -99,7 +102,7 @@ public sealed class HwVaultManager : IHwVaultManager
         try
         {
             var control = await connection.ConnectAsync(vault.BluetoothAddress, cancellationToken);
-            var device = new HwVaultDevice(vault.Id, vault.WindowsDeviceId, vault.DeviceName, vault.BluetoothAddress, connection, control, _time);
+            var device = new HwVaultDevice(vault.Id, vault.WindowsDeviceId, vault.DeviceName, vault.BluetoothAddress, connection, control, _trustAnchors, _time);
             await device.InitializeAsync(cancellationToken);
             var link = new Link(device, connection);
             connection.ConnectionLost += (_, _) => _ = DropAsync(vault.Id, link, disconnect: false);

@@ -2,6 +2,8 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using ZALNELIO.SDK.Client.Device;
+using ZALNELIO.SDK.Client.Exceptions;
+using ZALNELIO.SDK.Client.Protocol;
 using Microsoft.Extensions.Logging;
 using ServiceLibrary.Implementation.Modules.HwVault.ConnectionWorkflow.Processors;
 using ServiceLibrary.Implementation.Modules.HwVault.Exceptions;
@@ -46,10 +48,10 @@ internal sealed partial class HwVaultConnectionWorkflow
             {
                 return Exit(HwVaultConnectionWorkflowExitKind.DeviceInitializationTimeout, sessionLocked);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (HwVaultCommandException ex) when (ex.AuthReason is Hk5AuthErrorReason.UntrustedDevice or Hk5AuthErrorReason.IdentityNotValidated)
             {
                 // The device's identity is read and checked while it initializes.
-                _logger.LogWarning(ex, "ZALNELIO workflow ({FlowId}): {HwVault} failed to initialize.", flowId, device.Id);
+                _logger.LogWarning("ZALNELIO workflow ({FlowId}): {HwVault} failed its identity check ({Reason}, trust {Trust}).", flowId, device.Id, ex.AuthReason, device.Trust);
                 return Exit(HwVaultConnectionWorkflowExitKind.IdentityValidationFailed, sessionLocked);
             }
 

@@ -3,6 +3,7 @@ using SolriRio.Common.PubSubMessages.HwVault;
 using SolriRio.Common.PubSubMessages.HwVault.IPC;
 using SolriRio.Common.Utils;
 using ZALNELIO.SDK.Client.Auth;
+using ZALNELIO.SDK.Client.Auth.Trust;
 using ZALNELIO.SDK.Client.Commands.Model.Device;
 using ZALNELIO.SDK.Client.Commands.Model.Pin;
 using ZALNELIO.SDK.Client.Commands.Model.Storage;
@@ -63,11 +64,10 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
                     return new(r.Context, HwVaultIpcRpcResult.Ok());
                 },
                 (c, f) => new(c, HwVaultIpcRpcResult.Err(f)));
-            // A connected vault passed the identity check of its connection; only a vault whose
-            // status the server rejected on this connection reads as not validated.
+            // Answered from the trust the identity check of the vault's connection set.
             Serve<HwVaultIpcValidateIdentityRequest, HwVaultIpcValidateIdentityReply>(r => r.HwVaultId, r => r.Context,
                 (r, d) => Task.FromResult(new HwVaultIpcValidateIdentityReply(r.Context,
-                    HwVaultIpcRpcResult<bool>.Ok(d.GetUserProperty(HwVaultUserProperties.VaultStatusRejected) is not "1"))),
+                    HwVaultIpcRpcResult<bool>.Ok(d.Trust == DeviceTrust.Validated))),
                 (c, f) => new(c, HwVaultIpcRpcResult<bool>.Err(f)));
             Serve<HwVaultIpcGetVaultInfoRequest, HwVaultIpcGetVaultInfoReply>(r => r.HwVaultId, r => r.Context,
                 (r, d) => Task.FromResult(new HwVaultIpcGetVaultInfoReply(r.Context, HwVaultIpcRpcResult<HwVaultIpcVaultInfoDto>.Ok(
