@@ -209,9 +209,8 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
         _bootTriesLeft--;
         _totalTriesLeft--;
         _sessionOpen = false;
-        throw _totalTriesLeft == 0 ? new ControlException(Hk5StatusCode.ErrPinBlocked)
-            : _bootTriesLeft == 0 ? new ControlException(Hk5StatusCode.ErrPinAuthBlocked, Tries())
-            : new ControlException(Hk5StatusCode.ErrPinInvalid, Tries());
+        // The attempt that uses the last try is a wrong PIN like the others; the next ones meet the lock.
+        throw new ControlException(Hk5StatusCode.ErrPinInvalid, Tries());
     }
 
     private PinFailureInfo Tries() => new() { RemainingSession = (byte)_bootTriesLeft, RemainingTotal = (byte)_totalTriesLeft };

@@ -86,20 +86,21 @@ public class HwVaultDeviceTests
 
         Assert.Equal(new AuthenticatePinResult.WrongPin(2, 7), await device.AuthenticateAsync("1111"));
         Assert.Equal(new AuthenticatePinResult.WrongPin(1, 6), await device.AuthenticateAsync("1111"));
-        Assert.Equal(new AuthenticatePinResult.BootLocked(5), await device.AuthenticateAsync("1111"));
-        // The right PIN does not open a boot-locked device.
-        Assert.IsType<AuthenticatePinResult.BootLocked>(await device.AuthenticateAsync("2468"));
+        // The wrong PIN that uses the boot's last try locks the boot.
+        Assert.Equal(new AuthenticatePinResult.WrongPin(0, 5), await device.AuthenticateAsync("1111"));
         Assert.Equal(AuthState.BootLocked, device.CurrentAuth.Auth);
+        // The right PIN does not open a boot-locked device.
+        Assert.Equal(new AuthenticatePinResult.BootLocked(5), await device.AuthenticateAsync("2468"));
 
         _vault.Reboot();
         for (int i = 0; i < 3; i++)
             await device.AuthenticateAsync("1111");
         _vault.Reboot();
         Assert.Equal(new AuthenticatePinResult.WrongPin(1, 1), await device.AuthenticateAsync("1111"));
-        Assert.IsType<AuthenticatePinResult.FullLocked>(await device.AuthenticateAsync("1111"));
+        Assert.Equal(new AuthenticatePinResult.WrongPin(0, 0), await device.AuthenticateAsync("1111"));
+        Assert.Equal(AuthState.FullLocked, device.CurrentAuth.Auth);
         _vault.Reboot();
         Assert.IsType<AuthenticatePinResult.FullLocked>(await device.AuthenticateAsync("2468"));
-        Assert.Equal(AuthState.FullLocked, device.CurrentAuth.Auth);
     }
 
     [Fact]

@@ -100,6 +100,7 @@ public sealed class HwVaultDevice : IHwVaultDevice
             {
                 case Hk5StatusCode.ErrPinInvalid:
                     _remainingTotal = ex.PinFailure?.RemainingTotal;
+                    SetLockFrom(ex.PinFailure);
                     return new AuthenticatePinResult.WrongPin(ex.PinFailure?.RemainingSession, ex.PinFailure?.RemainingTotal);
                 case Hk5StatusCode.ErrPinAuthBlocked:
                     _remainingTotal = ex.PinFailure?.RemainingTotal;
@@ -135,6 +136,7 @@ public sealed class HwVaultDevice : IHwVaultDevice
             {
                 case Hk5StatusCode.ErrPinInvalid:
                     _remainingTotal = ex.PinFailure?.RemainingTotal;
+                    SetLockFrom(ex.PinFailure);
                     return new ChangePinResult.WrongCurrentPin(ex.PinFailure?.RemainingSession, ex.PinFailure?.RemainingTotal);
                 case Hk5StatusCode.ErrPinAuthBlocked:
                     SetAuth(AuthState.BootLocked);
@@ -315,6 +317,15 @@ public sealed class HwVaultDevice : IHwVaultDevice
             SetAuth(AuthState.Unauthenticated);
             throw new HwVaultSessionExpiredException();
         }
+    }
+
+    /// <summary>A wrong PIN that used the last try locked the device: no tries left in total is a full lock, none this boot a boot lock.</summary>
+    private void SetLockFrom(PinFailureInfo? failure)
+    {
+        if (failure?.RemainingTotal == 0)
+            SetAuth(AuthState.FullLocked);
+        else if (failure?.RemainingSession == 0)
+            SetAuth(AuthState.BootLocked);
     }
 
     private void SetAuth(AuthState state)
