@@ -6,6 +6,8 @@ using SolriRio.Helpers;
 
 namespace Security.Tests.App;
 
+// The string source is the process's own; the service tests read the service's texts from it.
+[Collection("service pipe")]
 public class AppStringsTests
 {
     [Fact]

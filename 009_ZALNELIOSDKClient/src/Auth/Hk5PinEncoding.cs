@@ -46,11 +46,11 @@ public static class Hk5PinEncoding
         byte[] raw = Encode(pin);
         try
         {
-            if (!PakeKeyDerivation.IsValidPin(raw, 4))
+            if (!PakeKeyDerivation.IsValidPin(raw, Hk5CredentialLimits.MinPinLength))
             {
                 throw new ArgumentException(
-                    $"{label} must be 4 to 63 bytes of " +
-                    "UTF-8, at least 4 characters, with no NUL.",
+                    $"{label} must be {Hk5CredentialLimits.MinPinLength} to {Hk5CredentialLimits.MaxPinLength} bytes of " +
+                    $"UTF-8, at least {Hk5CredentialLimits.MinPinLength} characters, with no NUL.",
                     nameof(pin));
             }
             byte[] token = new byte[1 + raw.Length];

@@ -222,7 +222,10 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
             catch (ArgumentException ex)
             {
                 _logger.LogDebug(ex, "ZALNELIO auth: SetPin rejected PIN length/format for {HwVault}.", session.Id);
-                await _clientUi.SendErrorAsync(TranslationSource.Instance["HwVault.Pin.TooShort"]);
+                // Only a PIN under the minimum is too short; one the SDK refuses otherwise (too long, a NUL)
+                // gets the set-PIN rule again.
+                await _clientUi.SendErrorAsync(TranslationSource.Instance[Hk5PinEncoding.CodePoints(pin) < Hk5CredentialLimits.MinPinLength
+                    ? "HwVault.Pin.TooShort" : "HwVault.Pin.NewPinMessage"]);
                 // Rejections raised by SetPin itself do not count toward either cap. They
                 // re-prompt until the user cancels or the token is cancelled.
                 continue;
