@@ -19,6 +19,7 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
 {
     private const int MaxRecordSize = 16 * 1024;
     private const int EnumeratePageSize = 16;
+    private const byte PukMinLength = 8, PukAttemptsMax = 10;
 
     private readonly TimeProvider _time = time ?? TimeProvider.System;
     private readonly ECDsa _signingKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
@@ -26,7 +27,7 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
     private readonly object _gate = new();
     private byte[]? _pin;
     private bool _changeRequired;
-    private int _bootTriesLeft = 3, _totalTriesLeft = 8;
+    private int _bootTriesLeft = 3, _totalTriesLeft = 8, _pukTriesLeft = PukAttemptsMax;
     private bool _sessionOpen;
     private DateTimeOffset _sessionStart, _lastActivity;
     private byte _pinMinLength = 4;
@@ -40,6 +41,9 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
     public string SerialNumber { get; } = serialNumber;
     public ulong BluetoothAddress { get; } = bluetoothAddress;
     public string Name { get; init; } = "Vault " + serialNumber;
+
+    /// <summary>The PUK the vault was made with; none: a PUK unlock answers "PUK not set".</summary>
+    public string? Puk { get; init; }
 
     /// <summary>Whether the user confirms the next prompt at the device (wipe, bind).</summary>
     public bool UserConfirms { get; set; } = true;
@@ -84,6 +88,7 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
                 Hk5CommandCode.SetPin => SetPin(payload),
                 Hk5CommandCode.EnterPin => EnterPin(payload),
                 Hk5CommandCode.ChangePin => ChangePin(payload),
+                Hk5CommandCode.UnlockPuk => UnlockPuk(payload),
                 Hk5CommandCode.Wipe => Wipe(),
                 _ when !open => throw new ControlException(Hk5StatusCode.ErrNotAuthenticated),
                 Hk5CommandCode.SetDeviceProfile => SetProfile(payload),
@@ -135,7 +140,7 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
         var signed = new List<byte> { (byte)status, (byte)_bootTriesLeft, (byte)_totalTriesLeft, _pin is null ? (byte)0 : PakeProfileSupported };
         signed.AddRange(BitConverter.GetBytes(_epoch));
         signed.AddRange(BitConverter.GetBytes(_clockOffset is { } offset ? (uint)(_time.GetUtcNow() + offset).ToUnixTimeSeconds() : 0u));
-        signed.AddRange([_pinMinLength, 8, 10, (byte)_sessionTimeoutSec, (byte)(_sessionTimeoutSec >> 8), _sessionTimeoutType]);
+        signed.AddRange([_pinMinLength, PukMinLength, PukAttemptsMax, (byte)_sessionTimeoutSec, (byte)(_sessionTimeoutSec >> 8), _sessionTimeoutType]);
         foreach (string text in new[] { SerialNumber, "1.4.0", "HK5", string.Empty, _serverLabel })
         {
             byte[] bytes = Encoding.UTF8.GetBytes(text);
@@ -211,6 +216,26 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
         _sessionOpen = false;
         // The attempt that uses the last try is a wrong PIN like the others; the next ones meet the lock.
         throw new ControlException(Hk5StatusCode.ErrPinInvalid, Tries());
+    }
+
+    /// <summary>Lifts a full lock: the PIN is gone and must be set again. Wrong PUKs count against the profile's PUK attempts.</summary>
+    private byte[] UnlockPuk(byte[] payload)
+    {
+        if (Puk is null)
+            throw new ControlException(Hk5StatusCode.ErrPukNotSet);
+        if (_pukTriesLeft == 0)
+            throw new ControlException(Hk5StatusCode.ErrPukBlocked);
+        if (_pin is null || _totalTriesLeft != 0)
+            throw new ControlException(Hk5StatusCode.ErrInvalidState);
+        if (!CryptographicOperations.FixedTimeEquals(payload[1..(1 + payload[0])], Encoding.UTF8.GetBytes(Puk)))
+        {
+            _pukTriesLeft--;
+            throw new ControlException(Hk5StatusCode.ErrPukInvalid);
+        }
+        _pin = null;
+        _changeRequired = false;
+        (_bootTriesLeft, _totalTriesLeft, _pukTriesLeft) = (3, 8, PukAttemptsMax);
+        return [];
     }
 
     private PinFailureInfo Tries() => new() { RemainingSession = (byte)_bootTriesLeft, RemainingTotal = (byte)_totalTriesLeft };

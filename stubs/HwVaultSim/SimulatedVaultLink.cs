@@ -11,6 +11,9 @@ namespace HwVaultSim;
 
 public sealed class SimulatedVaultConnectionFactory(params SimulatedVault[] vaults) : IHwVaultConnectionFactory
 {
+    /// <summary>The vaults its links reach.</summary>
+    public IReadOnlyList<SimulatedVault> Vaults => vaults;
+
     public IHwVaultConnection CreateConnection() => new SimulatedVaultConnection(vaults);
 }
 

@@ -50,6 +50,9 @@ host.Run();
 /// <summary>The host's part, shared by the launcher and the tests that run the service's own graph.</summary>
 public static class StandIns
 {
+    /// <summary>The PUK the simulated vault is made with.</summary>
+    public const string SimulatedVaultPuk = "13572468";
+
     /// <summary>Puts the stand-ins at the seams of the builder 007 made; the workstation is returned for the run to drive.</summary>
     public static SimulatedWorkstation Add(HostApplicationBuilder builder, string dataFolder)
     {
@@ -66,7 +69,7 @@ public static class StandIns
         builder.Services.AddSingleton<PhoneBleManager>();
         builder.Services.AddSingleton<IBleManager>(sp => sp.GetRequiredService<PhoneBleManager>());
         builder.Services.AddSingleton<IBluetoothRadioMonitor, PoweredRadioMonitor>();
-        var vault = new SimulatedVault("HK5SIM0001", 0xC0FFEE000001);
+        var vault = new SimulatedVault("HK5SIM0001", 0xC0FFEE000001) { Puk = SimulatedVaultPuk };
         var dongleUsb = new SimulatedDongleUsb(new SimulatedDongle("RD1SIM0001", 4, vault));
         builder.Services.AddKeyedSingleton<IHwVaultWatcher>("WindowsBluetooth", new SimulatedVaultWatcher(vault));
         builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("WindowsBluetooth", new SimulatedVaultConnectionFactory(vault));

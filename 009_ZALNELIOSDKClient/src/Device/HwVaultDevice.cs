@@ -159,6 +159,32 @@ public sealed class HwVaultDevice : IHwVaultDevice
         await GetDeviceInfoAsync(cancellationToken);
     }
 
+    public async Task<UnlockPukReply> UnlockPukAsync(UnlockPukRequest request, CancellationToken cancellationToken = default)
+    {
+        // The device profile may ask for a longer PUK than the protocol's minimum.
+        int minLength = Math.Max(Hk5CredentialLimits.MinPukLength, (int?)_info?.Profile.PukMinLen ?? 0);
+        int length = Hk5PinEncoding.CodePoints(request.Puk);
+        if (length < minLength || length > Hk5CredentialLimits.MaxPukLength)
+            throw new ArgumentException($"PUK must be {minLength} to {Hk5CredentialLimits.MaxPukLength} characters.", nameof(request));
+        try
+        {
+            ControlReply reply = await SendAsync(Hk5CommandCode.UnlockPuk, Hk5PinEncoding.BuildLengthPrefixed(request.Puk, "PUK"), null, cancellationToken);
+            await GetDeviceInfoAsync(cancellationToken);
+            return new UnlockPukReply(UnlockPukErrorKind.None, reply.Status);
+        }
+        catch (ControlException ex)
+        {
+            return new UnlockPukReply(ex.Status switch
+            {
+                Hk5StatusCode.ErrPukNotSet => UnlockPukErrorKind.PukNotSet,
+                Hk5StatusCode.ErrPukInvalid => UnlockPukErrorKind.PukInvalid,
+                Hk5StatusCode.ErrPukBlocked => UnlockPukErrorKind.PukBlocked,
+                Hk5StatusCode.ErrInvalidState => UnlockPukErrorKind.NotFullLocked,
+                _ => UnlockPukErrorKind.Other,
+            }, ex.Status);
+        }
+    }
+
     public async Task EnsureAuthenticatedAsync(CancellationToken cancellationToken = default)
     {
         if (_auth.Auth == AuthState.PinChangeRequired)

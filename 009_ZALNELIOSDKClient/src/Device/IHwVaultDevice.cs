@@ -48,6 +48,8 @@ public interface IHwVaultDevice
     Task<ChangePinResult> ChangePinAsync(string currentPin, string newPin, CancellationToken cancellationToken = default);
     /// <summary>First PIN. Throws ArgumentException for a malformed PIN, HwVaultCommandException when refused.</summary>
     Task SetPinAsync(SetPinRequest request, CancellationToken cancellationToken = default);
+    /// <summary>Lifts a full lock with the PUK (the PIN must then be set again). Throws ArgumentException for a PUK outside the limits.</summary>
+    Task<UnlockPukReply> UnlockPukAsync(UnlockPukRequest request, CancellationToken cancellationToken = default);
     /// <summary>Throws HwVaultSessionExpiredException, or HwVaultCommandException with an AuthReason, unless the session is open.</summary>
     Task EnsureAuthenticatedAsync(CancellationToken cancellationToken = default);
 

@@ -16,6 +16,7 @@ public static class Hk5CommandCode
     /// </summary>
     public const byte ChangePin         = 0x11;
     public const byte EnterPin          = 0x12;
+    public const byte UnlockPuk         = 0x14;
     public const byte SetDeviceProfile  = 0x18;
     public const byte BindServer        = 0x20;
     public const byte ServerCommand     = 0x21;

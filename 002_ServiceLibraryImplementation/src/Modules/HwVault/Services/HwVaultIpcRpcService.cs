@@ -104,11 +104,9 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
                 async (r, d) => new(r.Context, HwVaultIpcRpcResult<HwVaultIpcChangePinOutcomeDto>.Ok(
                     ToIpc(await _pinChanger.ChangeAsync(d, r.CurrentPin, r.NewPin, CancellationToken.None)))),
                 (c, f) => new(c, HwVaultIpcRpcResult<HwVaultIpcChangePinOutcomeDto>.Err(f)));
-            // The SDK has no PUK command, so a PUK unlock cannot be run on the vault.
             Serve<HwVaultIpcUnlockPukRequest, HwVaultIpcUnlockPukReply>(r => r.HwVaultId, r => r.Context,
-                (r, d) => Task.FromResult(new HwVaultIpcUnlockPukReply(r.Context,
-                    HwVaultIpcRpcResult<HwVaultIpcUnlockPukOutcomeDto>.Err(new(HwVaultIpcErrorCode.VersionNotSupported, "PUK unlock is not supported")))),
-                (c, f) => new(c, HwVaultIpcRpcResult<HwVaultIpcUnlockPukOutcomeDto>.Err(f)), gated: false);
+                async (r, d) => new(r.Context, HwVaultIpcRpcResult<HwVaultIpcUnlockPukOutcomeDto>.Ok(ToIpc(await d.UnlockPukAsync(new UnlockPukRequest(r.Puk))))),
+                (c, f) => new(c, HwVaultIpcRpcResult<HwVaultIpcUnlockPukOutcomeDto>.Err(f)));
             Serve<HwVaultIpcEnsureAuthenticatedRequest, HwVaultIpcEnsureAuthenticatedReply>(r => r.HwVaultId, r => r.Context,
                 async (r, d) =>
                 {
@@ -257,6 +255,17 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
             ChangePinResult.FullLocked => new(HwVaultIpcChangePinOutcomeKind.FullLocked, 0, 0),
             _ => new(HwVaultIpcChangePinOutcomeKind.Failed, null, null),
         };
+
+        /// <summary>The device's status byte goes with every failure.</summary>
+        private static HwVaultIpcUnlockPukOutcomeDto ToIpc(UnlockPukReply reply) => new(reply.Error switch
+        {
+            UnlockPukErrorKind.None => HwVaultIpcUnlockPukOutcomeKind.Success,
+            UnlockPukErrorKind.PukNotSet => HwVaultIpcUnlockPukOutcomeKind.PukNotSet,
+            UnlockPukErrorKind.PukInvalid => HwVaultIpcUnlockPukOutcomeKind.PukInvalid,
+            UnlockPukErrorKind.PukBlocked => HwVaultIpcUnlockPukOutcomeKind.PukBlocked,
+            UnlockPukErrorKind.NotFullLocked => HwVaultIpcUnlockPukOutcomeKind.NotFullLocked,
+            _ => HwVaultIpcUnlockPukOutcomeKind.Error,
+        }, reply.Error == UnlockPukErrorKind.None ? null : reply.Status);
 
         /// <summary>
         /// Runs the update and reports it to the desktop: started (with the transport, again on a
