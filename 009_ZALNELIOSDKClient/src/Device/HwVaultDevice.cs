@@ -157,6 +157,7 @@ public sealed class HwVaultDevice : IHwVaultDevice
             {
                 case Hk5StatusCode.ErrPinInvalid:
                     _remainingTotal = ex.PinFailure?.RemainingTotal;
+                    SetLockFrom(ex.PinFailure);
                     return new AuthenticatePinResult.WrongPin(ex.PinFailure?.RemainingSession, ex.PinFailure?.RemainingTotal);
                 case Hk5StatusCode.ErrPinAuthBlocked:
                     _remainingTotal = ex.PinFailure?.RemainingTotal;
@@ -192,6 +193,7 @@ public sealed class HwVaultDevice : IHwVaultDevice
             {
                 case Hk5StatusCode.ErrPinInvalid:
                     _remainingTotal = ex.PinFailure?.RemainingTotal;
+                    SetLockFrom(ex.PinFailure);
                     return new ChangePinResult.WrongCurrentPin(ex.PinFailure?.RemainingSession, ex.PinFailure?.RemainingTotal);
                 case Hk5StatusCode.ErrPinAuthBlocked:
                     SetAuth(AuthState.BootLocked);
@@ -212,6 +214,32 @@ public sealed class HwVaultDevice : IHwVaultDevice
         byte[] payload = [.. Hk5PinEncoding.BuildLengthPrefixed(request.NewPin, "PIN"), request.RequireChange ? (byte)1 : (byte)0, .. request.Profile?.ToBytes() ?? []];
         await CommandAsync(Hk5CommandCode.SetPin, payload, cancellationToken);
         await GetDeviceInfoAsync(cancellationToken);
+    }
+
+    public async Task<UnlockPukReply> UnlockPukAsync(UnlockPukRequest request, CancellationToken cancellationToken = default)
+    {
+        // The device profile may ask for a longer PUK than the protocol's minimum.
+        int minLength = Math.Max(Hk5CredentialLimits.MinPukLength, (int?)_info?.Profile.PukMinLen ?? 0);
+        int length = Hk5PinEncoding.CodePoints(request.Puk);
+        if (length < minLength || length > Hk5CredentialLimits.MaxPukLength)
+            throw new ArgumentException($"PUK must be {minLength} to {Hk5CredentialLimits.MaxPukLength} characters.", nameof(request));
+        try
+        {
+            ControlReply reply = await SendAsync(Hk5CommandCode.UnlockPuk, Hk5PinEncoding.BuildLengthPrefixed(request.Puk, "PUK"), null, cancellationToken);
+            await GetDeviceInfoAsync(cancellationToken);
+            return new UnlockPukReply(UnlockPukErrorKind.None, reply.Status);
+        }
+        catch (ControlException ex)
+        {
+            return new UnlockPukReply(ex.Status switch
+            {
+                Hk5StatusCode.ErrPukNotSet => UnlockPukErrorKind.PukNotSet,
+                Hk5StatusCode.ErrPukInvalid => UnlockPukErrorKind.PukInvalid,
+                Hk5StatusCode.ErrPukBlocked => UnlockPukErrorKind.PukBlocked,
+                Hk5StatusCode.ErrInvalidState => UnlockPukErrorKind.NotFullLocked,
+                _ => UnlockPukErrorKind.Other,
+            }, ex.Status);
+        }
     }
 
     public async Task EnsureAuthenticatedAsync(CancellationToken cancellationToken = default)
@@ -377,6 +405,15 @@ public sealed class HwVaultDevice : IHwVaultDevice
             SetAuth(AuthState.Unauthenticated);
             throw new HwVaultSessionExpiredException();
         }
+    }
+
+    /// <summary>A wrong PIN that used the last try locked the device: no tries left in total is a full lock, none this boot a boot lock.</summary>
+    private void SetLockFrom(PinFailureInfo? failure)
+    {
+        if (failure?.RemainingTotal == 0)
+            SetAuth(AuthState.FullLocked);
+        else if (failure?.RemainingSession == 0)
+            SetAuth(AuthState.BootLocked);
     }
 
     private void SetAuth(AuthState state)
