@@ -114,6 +114,7 @@ public class HwVaultCredentialTests
         await host.StartAsync();
         await using var logonScreen = new CredentialProviderClient(CredentialProviderProxy.PipeName, new Dictionary<string, string>());
         await logonScreen.ConnectAsync();
+        Assert.True(await Wait.Until(() => host.Services.GetRequiredService<ICredentialProviderConnectionMonitor>().IsCredentialProviderConnected));
         var manager = host.Services.GetRequiredService<IHwVaultManager>();
         IHwVaultDevice? device = null;
         Assert.True(await Wait.Until(() => (device = manager.ConnectedVaultIds.Select(manager.TryGetConnectedDevice).FirstOrDefault()) is not null));
