@@ -50,8 +50,11 @@ host.Run();
 /// <summary>The host's part, shared by the launcher and the tests that run the service's own graph.</summary>
 public static class StandIns
 {
-    /// <summary>Puts the stand-ins at the seams of the builder 007 made; the workstation is returned for the run to drive.</summary>
-    public static SimulatedWorkstation Add(HostApplicationBuilder builder, string dataFolder)
+    /// <summary>
+    /// Puts the stand-ins at the seams of the builder 007 made, with the vaults given in range (none given: one);
+    /// the workstation is returned for the run to drive.
+    /// </summary>
+    public static SimulatedWorkstation Add(HostApplicationBuilder builder, string dataFolder, params SimulatedVault[] vaults)
     {
         Directory.CreateDirectory(dataFolder);
         ServiceLibraryExtensions.DataFolder = dataFolder;
@@ -66,11 +69,12 @@ public static class StandIns
         builder.Services.AddSingleton<PhoneBleManager>();
         builder.Services.AddSingleton<IBleManager>(sp => sp.GetRequiredService<PhoneBleManager>());
         builder.Services.AddSingleton<IBluetoothRadioMonitor, PoweredRadioMonitor>();
-        var vault = new SimulatedVault("HK5SIM0001", 0xC0FFEE000001);
-        var dongleUsb = new SimulatedDongleUsb(new SimulatedDongle("RD1SIM0001", 4, vault));
-        builder.Services.AddKeyedSingleton<IHwVaultWatcher>("WindowsBluetooth", new SimulatedVaultWatcher(vault));
-        builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("WindowsBluetooth", new SimulatedVaultConnectionFactory(vault));
-        builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("Dongle", new SimulatedVaultConnectionFactory(vault));
+        if (vaults.Length == 0)
+            vaults = [new SimulatedVault("HK5SIM0001", 0xC0FFEE000001)];
+        var dongleUsb = new SimulatedDongleUsb(new SimulatedDongle("RD1SIM0001", 4, vaults));
+        builder.Services.AddKeyedSingleton<IHwVaultWatcher>("WindowsBluetooth", new SimulatedVaultWatcher(vaults));
+        builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("WindowsBluetooth", new SimulatedVaultConnectionFactory(vaults));
+        builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("Dongle", new SimulatedVaultConnectionFactory(vaults));
         builder.Services.AddKeyedSingleton<IHwVaultDistanceSource>("Dongle", (sp, _) => new DongleRssiDistance(sp.GetRequiredService<IHwVaultManager>()));
         builder.Services.AddSingleton<IUsbDeviceEnumerator>(dongleUsb);
         builder.Services.AddSingleton<IRangingDongleChangeTrigger>(new DonglePlugTrigger(dongleUsb));
