@@ -36,9 +36,9 @@ public sealed class HwVaultManager : IHwVaultManager
 
     public IReadOnlyList<PairedHwVault> PairedVaults { get { lock (_gate) return [.. _paired.Values]; } }
 
-    public IReadOnlyCollection<string> ConnectedVaultIds { get { lock (_gate) return [.. _links.Where(l => !l.Value.Detached).Select(l => l.Key)]; } }
+    public IReadOnlyCollection<string> ConnectedVaultIds { get { lock (_gate) return [.. _links.Values.Where(l => !l.Detached).Select(l => l.Device.WindowsDeviceId)]; } }
 
-    public IReadOnlyCollection<string> DetachedVaultIds { get { lock (_gate) return [.. _links.Where(l => l.Value.Detached).Select(l => l.Key)]; } }
+    public IReadOnlyCollection<string> DetachedVaultIds { get { lock (_gate) return [.. _links.Values.Where(l => l.Detached).Select(l => l.Device.WindowsDeviceId)]; } }
 
     public event EventHandler<HwVaultConnectedEventArgs>? ClientConnected;
     public event EventHandler<HwVaultDisconnectingEventArgs>? ClientDisconnecting;
@@ -75,11 +75,9 @@ public sealed class HwVaultManager : IHwVaultManager
                 return new ConnectResult(ConnectStatus.UnknownDevice);
             if (_links.TryGetValue(vault.Id, out Link? link))
             {
-                // Only the user's own request brings a released vault back into a session.
+                // A request brings a released vault back into a session; discovery's own connects never reach a linked vault.
                 if (!link.Detached)
                     return new ConnectResult(ConnectStatus.SkippedAlreadyConnected);
-                if (request is null)
-                    return new ConnectResult(ConnectStatus.SkippedDetached);
                 link.Detached = false;
                 reattached = link;
             }

@@ -37,5 +37,5 @@ public sealed record PairedHwVault(string WindowsDeviceId, string DeviceName, ul
 
 public sealed record ConnectResult(ConnectStatus Status, Exception? Error = null);
 
-/// <summary>A connection the user asked for: it re-attaches a released (detached) vault.</summary>
+/// <summary>A connection the user asked for.</summary>
 public sealed class ManualConnectRequest;

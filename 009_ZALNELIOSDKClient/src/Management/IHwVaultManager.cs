@@ -10,10 +10,10 @@ public interface IHwVaultManager
 {
     IReadOnlyList<PairedHwVault> PairedVaults { get; }
 
-    /// <summary>Vault ids with an open session.</summary>
+    /// <summary>Windows device ids of the vaults with an open session.</summary>
     IReadOnlyCollection<string> ConnectedVaultIds { get; }
 
-    /// <summary>Vault ids released from their session whose link is kept.</summary>
+    /// <summary>Windows device ids of the vaults released from their session whose link is kept.</summary>
     IReadOnlyCollection<string> DetachedVaultIds { get; }
 
     event EventHandler<HwVaultConnectedEventArgs>? ClientConnected;

@@ -176,6 +176,9 @@ internal sealed class HwVaultConnectionOrchestrator : IHwVaultUnlockTrigger, IHw
 
     public async Task<HwVaultUnlockAttemptResult> TryUnlockAsync(string hwVaultId, bool activateProximityLock, WorkstationActionCause cause, CancellationToken cancellationToken)
     {
+        // A vault released at a session lock kept its link and PIN session: the unlock brings it back.
+        if (_hwVaultManager.IsDetached(hwVaultId))
+            await _hwVaultManager.ConnectAsync(hwVaultId, null, cancellationToken);
         IHwVaultDevice? device = _hwVaultManager.TryGetConnectedDevice(hwVaultId);
         if (device is null)
         {
