@@ -100,6 +100,8 @@ public sealed class HwVaultDevice : IHwVaultDevice
             {
                 case Hk5StatusCode.ErrPinInvalid:
                     _remainingTotal = ex.PinFailure?.RemainingTotal;
+                    // Tries are left, so a boot lock held from before the vault's power cycle is over; the tries are reported.
+                    SetAuth(_auth.Auth == AuthState.BootLocked ? AuthState.Unauthenticated : _auth.Auth, report: true);
                     return new AuthenticatePinResult.WrongPin(ex.PinFailure?.RemainingSession, ex.PinFailure?.RemainingTotal);
                 case Hk5StatusCode.ErrPinAuthBlocked:
                     _remainingTotal = ex.PinFailure?.RemainingTotal;
@@ -317,10 +319,11 @@ public sealed class HwVaultDevice : IHwVaultDevice
         }
     }
 
-    private void SetAuth(AuthState state)
+    /// <summary>Raises <see cref="AuthStateChanged"/> on a new state, or on every <paramref name="report"/>.</summary>
+    private void SetAuth(AuthState state, bool report = false)
     {
         HwVaultAuth previous = _auth;
-        if (previous.Auth == state)
+        if (previous.Auth == state && !report)
             return;
         _auth = new HwVaultAuth(state);
         AuthStateChanged?.Invoke(this, new HwVaultAuthStateChangedEventArgs(previous, _auth));
