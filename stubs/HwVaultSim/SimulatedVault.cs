@@ -41,6 +41,9 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
     public ulong BluetoothAddress { get; } = bluetoothAddress;
     public string Name { get; init; } = "Vault " + serialNumber;
 
+    /// <summary>A firmware whose device-info record ends after the PIN status, a layout the host can't read.</summary>
+    public bool ShortDeviceInfo { get; init; }
+
     /// <summary>Whether the user confirms the next prompt at the device (wipe, bind).</summary>
     public bool UserConfirms { get; set; } = true;
 
@@ -142,6 +145,8 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
             signed.Add((byte)bytes.Length);
             signed.AddRange(bytes);
         }
+        if (ShortDeviceInfo)
+            signed.RemoveRange(1, signed.Count - 1);
         byte[] signature = _signingKey.SignData(signed.ToArray(), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         return [DeviceInfoSignature.SignatureSize, .. signature, .. signed];
     }
