@@ -3,6 +3,7 @@ using ZALNELIO.SDK.Client.Adapters;
 using ZALNELIO.SDK.Client.Connection;
 using ZALNELIO.SDK.Client.Device;
 using ZALNELIO.SDK.Client.Discovery;
+using ZALNELIO.SDK.Client.Exceptions;
 
 namespace ZALNELIO.SDK.Client.Management;
 
@@ -47,6 +48,7 @@ public sealed class HwVaultManager : IHwVaultManager
     public event EventHandler<HwVaultRssiEventArgs>? RssiReceived;
     public event EventHandler<HwVaultButtonGestureEventArgs>? VaultButtonGestureReceived;
     public event EventHandler<HwVaultBatteryEventArgs>? VaultBatteryChanged;
+    public event EventHandler<HwVaultUnsupportedEventArgs>? DeviceUnsupported;
 
     public void Start()
     {
@@ -120,6 +122,8 @@ public sealed class HwVaultManager : IHwVaultManager
             if (ex is OperationCanceledException && cancellationToken.IsCancellationRequested)
                 throw;
             _logger.LogWarning(ex, "Vault {VaultId} failed to connect.", vault.Id);
+            if (ex is HwVaultUnsupportedDeviceInfoException unsupported)
+                DeviceUnsupported?.Invoke(this, new HwVaultUnsupportedEventArgs { WindowsDeviceId = vault.WindowsDeviceId, DeviceName = vault.DeviceName, Error = unsupported });
             return new ConnectResult(ConnectStatus.Failed, ex);
         }
     }

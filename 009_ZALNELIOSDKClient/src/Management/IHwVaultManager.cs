@@ -24,6 +24,9 @@ public interface IHwVaultManager
     event EventHandler<HwVaultButtonGestureEventArgs>? VaultButtonGestureReceived;
     event EventHandler<HwVaultBatteryEventArgs>? VaultBatteryChanged;
 
+    /// <summary>A vault failed to connect because its device info could not be parsed.</summary>
+    event EventHandler<HwVaultUnsupportedEventArgs>? DeviceUnsupported;
+
     void Start();
 
     Task StopAsync();

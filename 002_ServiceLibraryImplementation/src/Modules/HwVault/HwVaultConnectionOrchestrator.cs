@@ -45,6 +45,7 @@ internal sealed class HwVaultConnectionOrchestrator : IHwVaultUnlockTrigger, IHw
     private readonly IHwVaultTransportModeArbiter _transportModeArbiter;
     private readonly IHwVaultTapProcessor? _tapProcessor;
     private readonly IHwVaultHeldFailureStore _heldFailures;
+    private readonly IHwVaultAttemptFailureReporter _failureReporter;
     private readonly AdvertisementIgnoreList _ignoreList;
     private readonly IMetaPubSub _metaPubSub;
     private readonly ILogger<HwVaultConnectionOrchestrator> _logger;
@@ -69,6 +70,7 @@ internal sealed class HwVaultConnectionOrchestrator : IHwVaultUnlockTrigger, IHw
         IHwVaultSessionExpiryMonitor sessionExpiryMonitor,
         IHwVaultTransportModeArbiter transportModeArbiter,
         IHwVaultHeldFailureStore heldFailures,
+        IHwVaultAttemptFailureReporter failureReporter,
         AdvertisementIgnoreList ignoreList,
         IMetaPubSub metaPubSub,
         ILogger<HwVaultConnectionOrchestrator> logger,
@@ -88,6 +90,7 @@ internal sealed class HwVaultConnectionOrchestrator : IHwVaultUnlockTrigger, IHw
         _sessionExpiryMonitor = sessionExpiryMonitor ?? throw new ArgumentNullException(nameof(sessionExpiryMonitor));
         _transportModeArbiter = transportModeArbiter ?? throw new ArgumentNullException(nameof(transportModeArbiter));
         _heldFailures = heldFailures ?? throw new ArgumentNullException(nameof(heldFailures));
+        _failureReporter = failureReporter ?? throw new ArgumentNullException(nameof(failureReporter));
         _ignoreList = ignoreList ?? throw new ArgumentNullException(nameof(ignoreList));
         _metaPubSub = metaPubSub ?? throw new ArgumentNullException(nameof(metaPubSub));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
@@ -124,6 +127,7 @@ internal sealed class HwVaultConnectionOrchestrator : IHwVaultUnlockTrigger, IHw
         _connectPolicy.SetLockedSession(_workstationHelper.IsConsoleSessionLocked());
         _consoleSessionMonitor.SessionSwitch += OnSessionSwitch;
         _hwVaultManager.ClientConnected += OnClientConnected;
+        _hwVaultManager.DeviceUnsupported += OnDeviceUnsupported;
 
         _lockReportMonitor.Start();
         _sessionExpiryMonitor.Start();
@@ -145,6 +149,7 @@ internal sealed class HwVaultConnectionOrchestrator : IHwVaultUnlockTrigger, IHw
             return;
 
         _hwVaultManager.ClientConnected -= OnClientConnected;
+        _hwVaultManager.DeviceUnsupported -= OnDeviceUnsupported;
         _consoleSessionMonitor.SessionSwitch -= OnSessionSwitch;
         _transportModeArbiter.Stop();
         _tapProcessor?.Stop();
@@ -213,6 +218,9 @@ internal sealed class HwVaultConnectionOrchestrator : IHwVaultUnlockTrigger, IHw
 
         _ = RunAsync(e.Device, unlockPending: false, cause: null, CancellationToken.None);
     }
+
+    private void OnDeviceUnsupported(object? sender, HwVaultUnsupportedEventArgs e) =>
+        _ = _failureReporter.ReportUnsupportedDeviceAsync(e.DeviceName ?? string.Empty);
 
     private void OnSessionSwitch(object? sender, SessionSwitchReason reason)
     {
