@@ -57,6 +57,9 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
     /// <summary>The PUK the vault was made with; none: a PUK unlock answers "PUK not set".</summary>
     public string? Puk { get; init; }
 
+    /// <summary>A firmware whose device-info record ends after the PIN status, a layout the host can't read.</summary>
+    public bool ShortDeviceInfo { get; init; }
+
     /// <summary>Whether the user confirms the next prompt at the device (wipe, bind).</summary>
     public bool UserConfirms { get; set; } = true;
 
@@ -160,6 +163,8 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
             signed.Add((byte)bytes.Length);
             signed.AddRange(bytes);
         }
+        if (ShortDeviceInfo)
+            signed.RemoveRange(1, signed.Count - 1);
         byte[] signature = _signingKey.SignData(signed.ToArray(), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         if (DeviceInfoAltered)
             signed[2]++; // more PIN tries than the vault signed

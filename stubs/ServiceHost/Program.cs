@@ -60,8 +60,15 @@ public static class StandIns
     /// <summary>The PUK the simulated vault is made with.</summary>
     public const string SimulatedVaultPuk = "13572468";
 
-    /// <summary>Puts the stand-ins at the seams of the builder 007 made; the workstation is returned for the run to drive.</summary>
-    public static SimulatedWorkstation Add(HostApplicationBuilder builder, string dataFolder, AppMode mode = AppMode.Full)
+    /// <summary>
+    /// Puts the stand-ins at the seams of the builder 007 made, with the vaults given in range (none given: one);
+    /// the workstation is returned for the run to drive.
+    /// </summary>
+    public static SimulatedWorkstation Add(HostApplicationBuilder builder, string dataFolder, params SimulatedVault[] vaults) =>
+        Add(builder, dataFolder, AppMode.Full, vaults);
+
+    /// <summary>The same, in the tier given.</summary>
+    public static SimulatedWorkstation Add(HostApplicationBuilder builder, string dataFolder, AppMode mode, params SimulatedVault[] vaults)
     {
         Directory.CreateDirectory(dataFolder);
         ServiceLibraryExtensions.DataFolder = dataFolder;
@@ -80,11 +87,13 @@ public static class StandIns
         // The root the service checks vault certificates against, where the anchors read it.
         File.WriteAllText(Path.Combine(dataFolder, "ca_cert.pem"), VaultRoot.StandIn.Pem);
         Environment.SetEnvironmentVariable("HIDEZ_ZALNELIO_TRUSTED_ROOT_PEM", Path.Combine(dataFolder, "ca_cert.pem"));
-        var vault = new SimulatedVault("HK5SIM0001", 0xC0FFEE000001) { Puk = SimulatedVaultPuk };
-        var dongleUsb = new SimulatedDongleUsb(new SimulatedDongle("RD1SIM0001", 4, vault));
-        builder.Services.AddKeyedSingleton<IHwVaultWatcher>("WindowsBluetooth", new SimulatedVaultWatcher(vault));
-        builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("WindowsBluetooth", new SimulatedVaultConnectionFactory(vault));
-        builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("Dongle", new SimulatedVaultConnectionFactory(vault));
+        if (vaults.Length == 0)
+            vaults = [new SimulatedVault("HK5SIM0001", 0xC0FFEE000001) { Puk = SimulatedVaultPuk }];
+        var vault = vaults[0];
+        var dongleUsb = new SimulatedDongleUsb(new SimulatedDongle("RD1SIM0001", 4, vaults));
+        builder.Services.AddKeyedSingleton<IHwVaultWatcher>("WindowsBluetooth", new SimulatedVaultWatcher(vaults));
+        builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("WindowsBluetooth", new SimulatedVaultConnectionFactory(vaults));
+        builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("Dongle", new SimulatedVaultConnectionFactory(vaults));
         builder.Services.AddKeyedSingleton<IHwVaultDistanceSource>("Dongle", (sp, _) => new DongleRssiDistance(sp.GetRequiredService<IHwVaultManager>()));
         builder.Services.AddSingleton<IUsbDeviceEnumerator>(dongleUsb);
         builder.Services.AddSingleton<IRangingDongleChangeTrigger>(new DonglePlugTrigger(dongleUsb));

@@ -407,19 +407,25 @@ public sealed class HwVaultDevice : IHwVaultDevice
         }
     }
 
-    /// <summary>A wrong PIN that used the last try locked the device: no tries left in total is a full lock, none this boot a boot lock.</summary>
+    /// <summary>
+    /// A wrong PIN that used the last try locked the device: no tries left in total is a full lock, none this boot a
+    /// boot lock. With tries left, a boot lock held from before the vault's power cycle is over. The tries are reported.
+    /// </summary>
     private void SetLockFrom(PinFailureInfo? failure)
     {
         if (failure?.RemainingTotal == 0)
-            SetAuth(AuthState.FullLocked);
+            SetAuth(AuthState.FullLocked, report: true);
         else if (failure?.RemainingSession == 0)
-            SetAuth(AuthState.BootLocked);
+            SetAuth(AuthState.BootLocked, report: true);
+        else
+            SetAuth(_auth.Auth == AuthState.BootLocked ? AuthState.Unauthenticated : _auth.Auth, report: true);
     }
 
-    private void SetAuth(AuthState state)
+    /// <summary>Raises <see cref="AuthStateChanged"/> on a new state, or on every <paramref name="report"/>.</summary>
+    private void SetAuth(AuthState state, bool report = false)
     {
         HwVaultAuth previous = _auth;
-        if (previous.Auth == state)
+        if (previous.Auth == state && !report)
             return;
         _auth = new HwVaultAuth(state);
         AuthStateChanged?.Invoke(this, new HwVaultAuthStateChangedEventArgs(previous, _auth));

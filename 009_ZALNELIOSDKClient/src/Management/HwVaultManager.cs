@@ -4,6 +4,7 @@ using ZALNELIO.SDK.Client.Auth.Trust;
 using ZALNELIO.SDK.Client.Connection;
 using ZALNELIO.SDK.Client.Device;
 using ZALNELIO.SDK.Client.Discovery;
+using ZALNELIO.SDK.Client.Exceptions;
 
 namespace ZALNELIO.SDK.Client.Management;
 
@@ -39,9 +40,9 @@ public sealed class HwVaultManager : IHwVaultManager
 
     public IReadOnlyList<PairedHwVault> PairedVaults { get { lock (_gate) return [.. _paired.Values]; } }
 
-    public IReadOnlyCollection<string> ConnectedVaultIds { get { lock (_gate) return [.. _links.Where(l => !l.Value.Detached).Select(l => l.Key)]; } }
+    public IReadOnlyCollection<string> ConnectedVaultIds { get { lock (_gate) return [.. _links.Values.Where(l => !l.Detached).Select(l => l.Device.WindowsDeviceId)]; } }
 
-    public IReadOnlyCollection<string> DetachedVaultIds { get { lock (_gate) return [.. _links.Where(l => l.Value.Detached).Select(l => l.Key)]; } }
+    public IReadOnlyCollection<string> DetachedVaultIds { get { lock (_gate) return [.. _links.Values.Where(l => l.Detached).Select(l => l.Device.WindowsDeviceId)]; } }
 
     public event EventHandler<HwVaultConnectedEventArgs>? ClientConnected;
     public event EventHandler<HwVaultDisconnectingEventArgs>? ClientDisconnecting;
@@ -50,6 +51,7 @@ public sealed class HwVaultManager : IHwVaultManager
     public event EventHandler<HwVaultRssiEventArgs>? RssiReceived;
     public event EventHandler<HwVaultButtonGestureEventArgs>? VaultButtonGestureReceived;
     public event EventHandler<HwVaultBatteryEventArgs>? VaultBatteryChanged;
+    public event EventHandler<HwVaultUnsupportedEventArgs>? DeviceUnsupported;
 
     public void Start()
     {
@@ -78,11 +80,9 @@ public sealed class HwVaultManager : IHwVaultManager
                 return new ConnectResult(ConnectStatus.UnknownDevice);
             if (_links.TryGetValue(vault.Id, out Link? link))
             {
-                // Only the user's own request brings a released vault back into a session.
+                // A request brings a released vault back into a session; discovery's own connects never reach a linked vault.
                 if (!link.Detached)
                     return new ConnectResult(ConnectStatus.SkippedAlreadyConnected);
-                if (request is null)
-                    return new ConnectResult(ConnectStatus.SkippedDetached);
                 link.Detached = false;
                 reattached = link;
             }
@@ -125,6 +125,8 @@ public sealed class HwVaultManager : IHwVaultManager
             if (ex is OperationCanceledException && cancellationToken.IsCancellationRequested)
                 throw;
             _logger.LogWarning(ex, "Vault {VaultId} failed to connect.", vault.Id);
+            if (ex is HwVaultUnsupportedDeviceInfoException unsupported)
+                DeviceUnsupported?.Invoke(this, new HwVaultUnsupportedEventArgs { WindowsDeviceId = vault.WindowsDeviceId, DeviceName = vault.DeviceName, Error = unsupported });
             return new ConnectResult(ConnectStatus.Failed, ex);
         }
     }
