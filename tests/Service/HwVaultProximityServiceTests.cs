@@ -171,7 +171,7 @@ public class HwVaultProximityServiceTests
         /// <summary>A vault with a PIN and the unlock account CORP\ann, as the user set it up before.</summary>
         private static async Task WithUnlockAccountAsync(SimulatedVault vault)
         {
-            var manager = new HwVaultManager(new SimulatedVaultWatcher(vault), new SimulatedVaultConnectionFactory(vault), NullLogger<HwVaultManager>.Instance);
+            var manager = new HwVaultManager(new SimulatedVaultWatcher(vault), new SimulatedVaultConnectionFactory(vault), VaultRoot.StandIn, NullLogger<HwVaultManager>.Instance);
             var connected = new TaskCompletionSource<IHwVaultDevice>();
             manager.ClientConnected += (_, e) => connected.TrySetResult(e.Device);
             manager.Start();
