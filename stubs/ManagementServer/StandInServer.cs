@@ -1,7 +1,8 @@
 // Stands in for: the management server (REST + SignalR hub) that 002's WebApiClient and SignalRConnection
 // talk to, on 127.0.0.1. It keeps its state: registered workstations with their certificates, issued
 // challenges (each good for one token, checked against the RSA signature), the tokens it signed (HS256,
-// with an expiry), audit events by id, vault tasks, owners and firmware, and the phones' mailboxes.
+// with an expiry), audit events by id, vault tasks, owners (a vault with none has its status refused as
+// not assigned) and firmware, and the phones' mailboxes.
 using System.Collections.Concurrent;
 using System.Security.Claims;
 using System.Security.Cryptography;
@@ -16,6 +17,7 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace ManagementServer;
@@ -194,7 +196,12 @@ public sealed class StandInServer : IAsyncDisposable
             return Results.Text(Convert.ToBase64String([.. grant, .. signature]));
         });
         vaults.MapPost("/bind-receipt", (string serial, JsonElement body) => { BindReceipts[serial] = body.GetProperty("receipt").GetString()!; return Results.Ok(); });
-        vaults.MapPost("/status", (string serial, JsonElement body) => { VaultStatus[serial] = body.GetProperty("data").GetString()!; return Results.Ok(); });
+        vaults.MapPost("/status", (string serial, JsonElement body) =>
+        {
+            if (!_owners.ContainsKey(serial)) return Error(404, "hardwarevault_not_assigned", $"Vault {serial} is not assigned.");
+            VaultStatus[serial] = body.GetProperty("data").GetString()!;
+            return Results.Ok();
+        });
     }
 
     private static IResult Error(int status, string code, string message) =>
@@ -227,6 +234,9 @@ public sealed class StandInServer : IAsyncDisposable
     }
 
     private static string B64(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    /// <summary>Completes once the host is told to stop: SIGINT (Ctrl+C) or SIGTERM, as an ASP.NET Core host stops.</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 }

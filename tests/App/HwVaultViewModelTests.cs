@@ -1,4 +1,5 @@
 using HwVaultSim;
+using ManagementServer;
 using Meta.Lib.Modules.PubSub;
 using Meta.Lib.Modules.PubSubPipe;
 using Microsoft.Extensions.DependencyInjection;
@@ -7,6 +8,7 @@ using Microsoft.UI.Xaml.Controls;
 using SolriRio.Common.HwVault;
 using SolriRio.Common.PasswordManager;
 using SolriRio.Common.PasswordManager.Storage;
+using SolriRio.Common.Utils.WorkstationHelper;
 using SolriRio.Common.PubSubMessages;
 using SolriRio.Common.PubSubMessages.HwVault;
 using SolriRio.Common.PubSubMessages.RangingDongle;
@@ -73,6 +75,26 @@ public class HwVaultViewModelServiceTests
         await host.StopAsync();
         host.Dispose();
         await page.Until(vm => !vm.Service.IsServiceConnected);
+    }
+
+    [Fact]
+    public async Task A_vault_the_server_holds_without_an_owner_ends_its_run_as_not_assigned_and_the_page_lists_it_so()
+    {
+        await using var server = await StandInServer.StartAsync();
+        var builder = SolriRio.Service.Program.CreateBuilder([]);
+        var workstation = StandIns.Add(builder, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+        workstation.Logon("ann", "corp", UnlockAccountType.Local);
+        using var host = builder.Build();
+        StandIns.Join(host, workstation, server.Address.ToString());
+        ((SimulatedDongleUsb)host.Services.GetRequiredService<IUsbDeviceEnumerator>()).PluggedIn = false;
+        await host.StartAsync();
+
+        using var pipe = new PubSubPipeClient("SolriRioServicePipe");
+        var page = new Page(pipe);
+        await page.Proxy.InitializeAsync();
+        await page.Until(vm => vm.PairedVaults.Count == 1 && vm.PairedVaults[0].HeldFailure == HwVaultHeldFailureDto.VaultNotAssigned);
+        Assert.Empty(server.VaultStatus);
+        await host.StopAsync();
     }
 }
 
