@@ -1,7 +1,9 @@
 // Stand-in for the ranging dongle on its serial port (IDongleSerialPort): it reads the command lines the
 // host writes and answers them from its own state - firmware identity, a bond pool of fixed size, the
 // armed vault and its link, scanning - with the replies and the +ADV/+PAIR/+CONN/+DISC/+FAIL lines the
-// real firmware sends. The vaults it can hear are the SimulatedVaults it was given.
+// real firmware sends; while it scans it reports each vault it hears again at an interval. The vaults it
+// can hear are the SimulatedVaults it was given, at the signal strength each reports now. Unplugged, it
+// forgets all (SimulatedDongleUsb).
 using System.Collections.Concurrent;
 using System.Text;
 using ZALNELIO.SDK.Client.Connection.Dongle.Session;
@@ -10,14 +12,40 @@ namespace HwVaultSim;
 
 public sealed class SimulatedDongle(string serial, int bondCapacity, params SimulatedVault[] inRange) : IDongleSerialPort
 {
-    private readonly BlockingCollection<byte[]> _output = new();
+    /// <summary>How often a scan reports what it hears.</summary>
+    private static readonly TimeSpan ReportInterval = TimeSpan.FromMilliseconds(500);
+
+    private readonly object _gate = new();
     private readonly List<ulong> _bonds = [];
+    private BlockingCollection<byte[]> _output = new();
+    private Timer? _reports;
     private ulong? _armed, _peer;
     private bool _scanning, _open;
 
     public bool IsOpen => _open;
 
-    public void Open() => _open = true;
+    /// <summary>The port opened, also again after it was closed (the dongle plugged in again).</summary>
+    public void Open()
+    {
+        lock (_gate)
+        {
+            if (_output.IsAddingCompleted)
+                _output = new();
+            _open = true;
+            _reports ??= new Timer(_ => Report(), null, ReportInterval, ReportInterval);
+        }
+    }
+
+    /// <summary>Unplugged: bonds, arm, link and scan are gone, as with a dongle new from its box.</summary>
+    internal void PowerOff()
+    {
+        lock (_gate)
+        {
+            _bonds.Clear();
+            _armed = _peer = null;
+            _scanning = false;
+        }
+    }
 
     public int Read(byte[] buffer, int offset, int count)
     {
@@ -31,14 +59,38 @@ public sealed class SimulatedDongle(string serial, int bondCapacity, params Simu
 
     public void Write(string text)
     {
-        foreach (string line in text.Split('\n', StringSplitOptions.RemoveEmptyEntries))
-            Answer(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        lock (_gate)
+            foreach (string line in text.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+                Answer(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries));
     }
 
     public void Dispose()
     {
-        _open = false;
-        _output.CompleteAdding();
+        lock (_gate)
+        {
+            _open = false;
+            _reports?.Dispose();
+            _reports = null;
+            _output.CompleteAdding();
+        }
+    }
+
+    /// <summary>What the radio heard since the last report: the scan's advertisements.</summary>
+    private void Report()
+    {
+        lock (_gate)
+        {
+            if (_output.IsAddingCompleted)
+                return;
+            if (_scanning)
+                Advertise();
+        }
+    }
+
+    private void Advertise()
+    {
+        foreach (SimulatedVault vault in inRange)
+            Send($"+ADV addr={vault.BluetoothAddress:X12} type=random rssi={vault.RssiDbm} name={vault.Name}");
     }
 
     private void Answer(string[] words)
@@ -57,8 +109,7 @@ public sealed class SimulatedDongle(string serial, int bondCapacity, params Simu
                 _scanning = arg == "on";
                 Send("OK");
                 if (_scanning)
-                    foreach (SimulatedVault vault in inRange)
-                        Send($"+ADV addr={vault.BluetoothAddress:X12} type=random rssi=-52 name={vault.Name}");
+                    Advertise();
                 break;
             case "bonds":
                 Send($"OK capacity={bondCapacity} bonds={string.Join(',', _bonds.Select(b => b.ToString("X12")))}");

@@ -1,7 +1,7 @@
 // Stands in for the USB bus the service watches for the ranging dongle (003's IUsbDeviceEnumerator,
 // on Windows the device manager): lists the simulated dongle (vendor 0x1915, product 0x520D) with its
 // SMP and command ports while it is plugged in, and opens its command port by name; a plug or unplug is
-// announced as Windows' device watcher would.
+// announced as Windows' device watcher would; unplugged, the dongle loses its power.
 using ZALNELIO.FwUpdate;
 using ZALNELIO.SDK.Client.Connection.Dongle.Session;
 
@@ -13,7 +13,16 @@ public sealed class SimulatedDongleUsb(SimulatedDongle dongle, string location =
 
     private bool _pluggedIn = true;
 
-    public bool PluggedIn { get => _pluggedIn; set { _pluggedIn = value; PlugChanged?.Invoke(this, EventArgs.Empty); } }
+    public bool PluggedIn
+    {
+        get => _pluggedIn;
+        set
+        {
+            if (!(_pluggedIn = value))
+                dongle.PowerOff();
+            PlugChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
 
     public event EventHandler? PlugChanged;
 

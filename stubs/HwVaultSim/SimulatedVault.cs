@@ -44,12 +44,15 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
     /// <summary>Whether the user confirms the next prompt at the device (wipe, bind).</summary>
     public bool UserConfirms { get; set; } = true;
 
+    /// <summary>The signal strength it was last heard at (a ranging dongle's reports follow it).</summary>
+    public int RssiDbm { get; private set; } = -52;
+
     internal event EventHandler<int>? Rssi;
     internal event EventHandler<PowerState>? Power;
     internal event EventHandler<ButtonGesture>? Gesture;
     internal event EventHandler? LinkDropped;
 
-    public void ReportRssi(int dbm) => Rssi?.Invoke(this, dbm);
+    public void ReportRssi(int dbm) => Rssi?.Invoke(this, RssiDbm = dbm);
     public void ReportBattery(byte flags, byte percent) => Power?.Invoke(this, PowerState.FromBytes(flags, percent));
     public void PressButton(ButtonGesture gesture) => Gesture?.Invoke(this, gesture);
     public void DropLink() => LinkDropped?.Invoke(this, EventArgs.Empty);
