@@ -155,8 +155,7 @@ namespace ServiceLibrary.Implementation
         /// (the transport arbiter picks). Seams with two roles take each role by the key <see cref="HwVaultTransport"/> names.
         /// Not written, so the host puts its own there: the Windows Bluetooth watcher (IHwVaultWatcher) and GATT
         /// connection factory (IHwVaultConnectionFactory), keyed WindowsBluetooth; the dongle relay connection factory
-        /// (DongleConnectionFactory is out of the build, see the project) and the dongle's distance source
-        /// (IHwVaultDistanceSource), keyed Dongle.
+        /// (DongleConnectionFactory is out of the build, see the project), keyed Dongle.
         /// </summary>
         private static void AddHwVault(IServiceCollection services)
         {
@@ -199,6 +198,7 @@ namespace ServiceLibrary.Implementation
             services.AddSingleton<IWindowsPairingRemover>(sp => new HwVaultTransportPairingRemover(sp.GetRequiredService<IHwVaultTransportSelection>(), sp.GetRequiredService<DesktopWindowsPairingRemover>(), sp.GetRequiredService<DongleWindowsPairingRemover>()));
             services.AddSingleton<IHwVaultConnectionFactory>(sp => new HwVaultTransportConnectionFactory(sp.GetRequiredService<IHwVaultTransportSelection>(), sp.GetRequiredKeyedService<IHwVaultConnectionFactory>(Windows), sp.GetRequiredKeyedService<IHwVaultConnectionFactory>(Dongle)));
             services.AddKeyedSingleton<IHwVaultDistanceSource>(Windows, (sp, _) => new WindowsBluetoothDistanceSource(sp.GetRequiredService<IHwVaultManager>()));
+            services.AddKeyedSingleton<IHwVaultDistanceSource>(Dongle, (sp, _) => new DongleDistanceSource(sp.GetRequiredService<IDongleSessionHost>(), sp.GetRequiredService<IDongleVaultStatus>(), sp.GetRequiredService<IHwVaultManager>()));
             services.AddSingleton<IHwVaultDistanceSource>(sp => new HwVaultTransportDistanceSource(sp.GetRequiredService<IHwVaultTransportSelection>(), sp.GetRequiredKeyedService<IHwVaultDistanceSource>(Windows), sp.GetRequiredKeyedService<IHwVaultDistanceSource>(Dongle)));
             services.AddSingleton<IHwVaultManager>(sp => new HwVaultManager(sp.GetRequiredService<HwVaultTransportWatcher>(), sp.GetRequiredService<IHwVaultConnectionFactory>(), sp.GetRequiredService<ILogger<HwVaultManager>>(), sp.GetRequiredService<IWindowsPairingRemover>(), sp.GetRequiredService<TimeProvider>()));
 

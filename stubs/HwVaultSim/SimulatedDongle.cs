@@ -1,10 +1,13 @@
 // Stand-in for the ranging dongle on its serial port (IDongleSerialPort): it reads the command lines the
 // host writes and answers them from its own state - firmware identity, a bond pool of fixed size, the
 // armed vault and its link, scanning - with the replies and the +ADV/+PAIR/+CONN/+DISC/+FAIL lines the
-// real firmware sends; while it scans it reports each vault it hears again at an interval. The vaults it
-// can hear are the SimulatedVaults it was given, at the signal strength each reports now. Unplugged, it
-// forgets all (SimulatedDongleUsb).
+// real firmware sends; while it scans it reports each vault it hears again at an interval, and while it
+// is linked to its armed vault it ranges it (+DIST, nan when too faint). The vaults it can hear are the
+// SimulatedVaults it was given, at the signal strength each reports now; below its link floor a vault is
+// out of reach: its link is lost, and an armed one is linked again once it is back. Unplugged, it forgets
+// all (SimulatedDongleUsb).
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text;
 using ZALNELIO.SDK.Client.Connection.Dongle.Session;
 
@@ -12,8 +15,9 @@ namespace HwVaultSim;
 
 public sealed class SimulatedDongle(string serial, int bondCapacity, params SimulatedVault[] inRange) : IDongleSerialPort
 {
-    /// <summary>How often a scan reports what it hears.</summary>
+    /// <summary>How often a scan reports what it hears and the link reports its ranging.</summary>
     private static readonly TimeSpan ReportInterval = TimeSpan.FromMilliseconds(500);
+    private const int RangingFloorDbm = -85, LinkFloorDbm = -95;
 
     private readonly object _gate = new();
     private readonly List<ulong> _bonds = [];
@@ -75,21 +79,46 @@ public sealed class SimulatedDongle(string serial, int bondCapacity, params Simu
         }
     }
 
-    /// <summary>What the radio heard since the last report: the scan's advertisements.</summary>
+    /// <summary>
+    /// What the radio hears since the last report: the scan's advertisements, the armed vault back in reach
+    /// (linked again), the linked vault's distance, or its link lost once it is out of reach.
+    /// </summary>
     private void Report()
     {
+        SimulatedVault? lost = null;
         lock (_gate)
         {
             if (_output.IsAddingCompleted)
                 return;
             if (_scanning)
                 Advertise();
+            Link();
+            if (Heard(_peer) is { } vault)
+            {
+                // Metres on the log-distance path-loss curve of a vault heard at -48 dBm from 1 m; one heard
+                // below the ranging floor is too faint for an estimate the firmware stands behind (nan).
+                string metres = vault.RssiDbm < RangingFloorDbm ? "nan"
+                    : Math.Pow(10, (-48.0 - vault.RssiDbm) / 28.0).ToString("F2", CultureInfo.InvariantCulture);
+                Send($"+DIST {metres} {metres} {metres} {metres} {vault.RssiDbm} {vault.RssiDbm}");
+            }
+            else if (_peer is { } peer)
+            {
+                lost = inRange.First(v => v.BluetoothAddress == peer);
+                _peer = null;
+                Send("+DISC timeout");
+            }
         }
+        // The vault's relay link runs over this one.
+        lost?.DropLink();
     }
+
+    /// <summary>The vault at this address, when it is in reach (heard at the link floor or above).</summary>
+    private SimulatedVault? Heard(ulong? address) =>
+        inRange.FirstOrDefault(v => v.BluetoothAddress == address && v.RssiDbm >= LinkFloorDbm);
 
     private void Advertise()
     {
-        foreach (SimulatedVault vault in inRange)
+        foreach (SimulatedVault vault in inRange.Where(v => v.RssiDbm >= LinkFloorDbm))
             Send($"+ADV addr={vault.BluetoothAddress:X12} type=random rssi={vault.RssiDbm} name={vault.Name}");
     }
 
@@ -103,7 +132,7 @@ public sealed class SimulatedDongle(string serial, int bondCapacity, params Simu
                 Send($"OK variant=dongle version=2.1.0 serial={serial} model=RD1");
                 break;
             case "status":
-                Send($"OK connected={YesNo(_peer is not null)}{Address(" peer=", _peer)} relay={YesNo(_peer is not null)} relaymax=244{Address(" auto=", _armed)} scanning={YesNo(_scanning)} ranging=no");
+                Send($"OK connected={YesNo(_peer is not null)}{Address(" peer=", _peer)} relay={YesNo(_peer is not null)} relaymax=244{Address(" auto=", _armed)} scanning={YesNo(_scanning)} ranging={YesNo(_peer is not null)}");
                 break;
             case "scan":
                 _scanning = arg == "on";
@@ -160,7 +189,7 @@ public sealed class SimulatedDongle(string serial, int bondCapacity, params Simu
     /// <summary>A pairing runs to its end at once: the vault's owner confirms it or not.</summary>
     private void Pair(ulong key)
     {
-        SimulatedVault? vault = inRange.FirstOrDefault(v => v.BluetoothAddress == key);
+        SimulatedVault? vault = Heard(key);
         if (_bonds.Count >= bondCapacity && !_bonds.Contains(key))
         {
             Send("+FAIL bonds-full 28");
@@ -183,10 +212,10 @@ public sealed class SimulatedDongle(string serial, int bondCapacity, params Simu
         Send($"+PAIR ok {key:X12}");
     }
 
-    /// <summary>Connects to the armed vault when it is in range.</summary>
+    /// <summary>Connects to the armed vault when it is in reach.</summary>
     private void Link()
     {
-        if (_armed is { } armed && _peer is null && inRange.Any(v => v.BluetoothAddress == armed))
+        if (_armed is { } armed && _peer is null && Heard(armed) is not null)
         {
             _peer = armed;
             Send($"+CONN {armed:X12}");

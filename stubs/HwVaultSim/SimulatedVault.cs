@@ -52,7 +52,11 @@ public sealed class SimulatedVault(string serialNumber, ulong bluetoothAddress, 
     internal event EventHandler<ButtonGesture>? Gesture;
     internal event EventHandler? LinkDropped;
 
-    public void ReportRssi(int dbm) => Rssi?.Invoke(this, RssiDbm = dbm);
+    public void ReportRssi(int dbm)
+    {
+        RssiDbm = dbm;
+        Rssi?.Invoke(this, dbm);
+    }
     public void ReportBattery(byte flags, byte percent) => Power?.Invoke(this, PowerState.FromBytes(flags, percent));
     public void PressButton(ButtonGesture gesture) => Gesture?.Invoke(this, gesture);
     public void DropLink() => LinkDropped?.Invoke(this, EventArgs.Empty);

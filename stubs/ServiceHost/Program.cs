@@ -16,7 +16,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ServiceLibrary.Implementation;
-using ServiceLibrary.Implementation.Modules.HwVault.Distance;
 using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Detection;
 using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Session;
 using ServiceLibrary.Implementation.Modules.VscAuth;
@@ -25,7 +24,6 @@ using ServiceLibrary.Implementation.ServerCommunication;
 using ServiceLibrary.Implementation.ServerCommunication.Authentication;
 using ServiceLibrary.Implementation.WorkstationSession;
 using SolriRio.Common.AppMode;
-using SolriRio.Common.HwVault;
 using SolriRio.Common.Utils.WorkstationHelper;
 using SolriRio.Common.Workstation;
 using Valvavan.BLE.Windows.Helpers;
@@ -37,7 +35,6 @@ using ZALNELIO.FwUpdate;
 using ZALNELIO.SDK.Client.Connection;
 using ZALNELIO.SDK.Client.Connection.Dongle.Session;
 using ZALNELIO.SDK.Client.Discovery;
-using ZALNELIO.SDK.Client.Management;
 
 var data = Environment.GetEnvironmentVariable("SOLRIRIO_DATA") ?? Path.Combine(Path.GetTempPath(), "solririo-service");
 var builder = SolriRio.Service.Program.CreateBuilder(args);
@@ -67,11 +64,11 @@ public static class StandIns
         builder.Services.AddSingleton<IBleManager>(sp => sp.GetRequiredService<PhoneBleManager>());
         builder.Services.AddSingleton<IBluetoothRadioMonitor, PoweredRadioMonitor>();
         var vault = new SimulatedVault("HK5SIM0001", 0xC0FFEE000001);
+        builder.Services.AddSingleton(vault);
         var dongleUsb = new SimulatedDongleUsb(new SimulatedDongle("RD1SIM0001", 4, vault));
         builder.Services.AddKeyedSingleton<IHwVaultWatcher>("WindowsBluetooth", new SimulatedVaultWatcher(vault));
         builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("WindowsBluetooth", new SimulatedVaultConnectionFactory(vault));
         builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("Dongle", new SimulatedVaultConnectionFactory(vault));
-        builder.Services.AddKeyedSingleton<IHwVaultDistanceSource>("Dongle", (sp, _) => new DongleRssiDistance(sp.GetRequiredService<IHwVaultManager>()));
         builder.Services.AddSingleton<IUsbDeviceEnumerator>(dongleUsb);
         builder.Services.AddSingleton<IRangingDongleChangeTrigger>(new DonglePlugTrigger(dongleUsb));
         builder.Services.AddSingleton<IDongleSessionFactory>(sp => new SimulatedDongleSessions(dongleUsb, sp.GetRequiredService<ILogger<DongleSession>>()));
@@ -114,22 +111,6 @@ sealed class DonglePlugTrigger(SimulatedDongleUsb usb) : IRangingDongleChangeTri
     public void Stop() => usb.PlugChanged -= OnPlugChanged;
 
     private void OnPlugChanged(object? sender, EventArgs e) => Changed?.Invoke(this, e);
-}
-
-/// <summary>
-/// The dongle's distance to its vaults (not written): here the dongle's link is the simulated vault's own, so
-/// the RSSI the manager reports for a dongle vault is turned into a distance (log-distance, as for Windows RSSI).
-/// </summary>
-sealed class DongleRssiDistance : IHwVaultDistanceSource
-{
-    public DongleRssiDistance(IHwVaultManager manager) => manager.RssiReceived += (_, e) =>
-    {
-        if (RangingDongleVaultId.IsDongleVault(e.DeviceId))
-            DistanceMeasured?.Invoke(this, new HwVaultDistanceSample(e.DeviceId, e.SerialNumber,
-                Math.Pow(10, (-48.0 - e.RssiDbm) / 28.0) * 100.0, HwVaultDistanceMethod.Rssi, e.IsDetached));
-    };
-
-    public event EventHandler<HwVaultDistanceSample>? DistanceMeasured;
 }
 
 sealed class AppModeStandIn(AppMode mode) : IAppModeProvider
