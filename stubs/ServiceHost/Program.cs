@@ -47,7 +47,10 @@ host.Run();
 /// <summary>The host's part, shared by the launcher and the tests that run the service's own graph.</summary>
 public static class StandIns
 {
-    /// <summary>Puts the stand-ins at the seams of the builder 007 made; the workstation is returned for the run to drive.</summary>
+    /// <summary>
+    /// Puts the stand-ins at the seams of the builder 007 made; the workstation is returned for the run to drive, and
+    /// the simulated vault is in the container for it to move.
+    /// </summary>
     public static SimulatedWorkstation Add(HostApplicationBuilder builder, string dataFolder)
     {
         Directory.CreateDirectory(dataFolder);
