@@ -19,7 +19,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ServiceLibrary.Implementation;
-using ServiceLibrary.Implementation.Modules.HwVault.Distance;
 using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Detection;
 using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Session;
 using ServiceLibrary.Implementation.Modules.VscAuth;
@@ -28,7 +27,6 @@ using ServiceLibrary.Implementation.ServerCommunication;
 using ServiceLibrary.Implementation.ServerCommunication.Authentication;
 using ServiceLibrary.Implementation.WorkstationSession;
 using SolriRio.Common.AppMode;
-using SolriRio.Common.HwVault;
 using SolriRio.Common.QrFactories;
 using SolriRio.Common.Utils.WorkstationHelper;
 using SolriRio.Common.Workstation;
@@ -41,7 +39,6 @@ using ZALNELIO.FwUpdate;
 using ZALNELIO.SDK.Client.Connection;
 using ZALNELIO.SDK.Client.Connection.Dongle.Session;
 using ZALNELIO.SDK.Client.Discovery;
-using ZALNELIO.SDK.Client.Management;
 
 var data = Environment.GetEnvironmentVariable("SOLRIRIO_DATA") ?? Path.Combine(Path.GetTempPath(), "solririo-service");
 var builder = SolriRio.Service.Program.CreateBuilder(args);
@@ -62,7 +59,7 @@ public static class StandIns
 
     /// <summary>
     /// Puts the stand-ins at the seams of the builder 007 made, with the vaults given in range (none given: one);
-    /// the workstation is returned for the run to drive.
+    /// the workstation is returned for the run to drive, and the first vault is in the container for it to move.
     /// </summary>
     public static SimulatedWorkstation Add(HostApplicationBuilder builder, string dataFolder, params SimulatedVault[] vaults) =>
         Add(builder, dataFolder, AppMode.Full, vaults);
@@ -94,7 +91,6 @@ public static class StandIns
         builder.Services.AddKeyedSingleton<IHwVaultWatcher>("WindowsBluetooth", new SimulatedVaultWatcher(vaults));
         builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("WindowsBluetooth", new SimulatedVaultConnectionFactory(vaults));
         builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("Dongle", new SimulatedVaultConnectionFactory(vaults));
-        builder.Services.AddKeyedSingleton<IHwVaultDistanceSource>("Dongle", (sp, _) => new DongleRssiDistance(sp.GetRequiredService<IHwVaultManager>()));
         builder.Services.AddSingleton<IUsbDeviceEnumerator>(dongleUsb);
         builder.Services.AddSingleton<IRangingDongleChangeTrigger>(new DonglePlugTrigger(dongleUsb));
         builder.Services.AddSingleton<IDongleSessionFactory>(sp => new SimulatedDongleSessions(dongleUsb, sp.GetRequiredService<ILogger<DongleSession>>()));
@@ -141,22 +137,6 @@ sealed class DonglePlugTrigger(SimulatedDongleUsb usb) : IRangingDongleChangeTri
     public void Stop() => usb.PlugChanged -= OnPlugChanged;
 
     private void OnPlugChanged(object? sender, EventArgs e) => Changed?.Invoke(this, e);
-}
-
-/// <summary>
-/// The dongle's distance to its vaults (not written): here the dongle's link is the simulated vault's own, so
-/// the RSSI the manager reports for a dongle vault is turned into a distance (log-distance, as for Windows RSSI).
-/// </summary>
-sealed class DongleRssiDistance : IHwVaultDistanceSource
-{
-    public DongleRssiDistance(IHwVaultManager manager) => manager.RssiReceived += (_, e) =>
-    {
-        if (RangingDongleVaultId.IsDongleVault(e.DeviceId))
-            DistanceMeasured?.Invoke(this, new HwVaultDistanceSample(e.DeviceId, e.SerialNumber,
-                Math.Pow(10, (-48.0 - e.RssiDbm) / 28.0) * 100.0, HwVaultDistanceMethod.Rssi, e.IsDetached));
-    };
-
-    public event EventHandler<HwVaultDistanceSample>? DistanceMeasured;
 }
 
 sealed class AppModeStandIn(AppMode mode) : IAppModeProvider
