@@ -125,7 +125,7 @@ public class DongleDistanceTests
     /// <summary>What the user did before: a PIN and the Windows account, with its password, stored on the vault.</summary>
     private static async Task GiveUnlockAccountAsync(SimulatedVault vault, string pin, string login, string password)
     {
-        var manager = new HwVaultManager(new SimulatedVaultWatcher(vault), new SimulatedVaultConnectionFactory(vault), NullLogger<HwVaultManager>.Instance);
+        var manager = new HwVaultManager(new SimulatedVaultWatcher(vault), new SimulatedVaultConnectionFactory(vault), VaultRoot.StandIn, NullLogger<HwVaultManager>.Instance);
         var connected = new TaskCompletionSource<IHwVaultDevice>();
         manager.ClientConnected += (_, e) => connected.TrySetResult(e.Device);
         manager.Start();
