@@ -35,6 +35,7 @@ using ServiceLibrary.Implementation.ServerCommunication.Authentication;
 using ServiceLibrary.Implementation.ServerCommunication.MessagesCommunication;
 using ServiceLibrary.Implementation.ServerCommunication.SignalR;
 using ServiceLibrary.Implementation.Settings;
+using ServiceLibrary.Implementation.Settings.Registry;
 using ServiceLibrary.Implementation.Utils;
 using ServiceLibrary.Implementation.WorkstationSession;
 using SolriRio.Common.AppMode;
@@ -99,6 +100,7 @@ namespace ServiceLibrary.Implementation
             services.AddSingleton<ISessionSwitchNotifier>(sp => sp.GetRequiredService<SessionSwitchMonitor>());
             services.AddSingleton<IAuthCertificateProvider>(sp => new AuthCertificateProvider(sp.GetRequiredService<RegistryKey>()));
             services.AddSingleton<IPrimaryKeyHandleStore, RegistryPrimaryKeyHandleStore>();
+            services.AddSingleton<IServerAddressSetting, RegistryServerAddressSetting>();
             services.AddSingleton<IVscManager, VscManager>();
             services.AddSingleton<IKernelPowerEventSource, KernelPowerEventSource>();
             services.AddSingleton<IPowerEventPublisher, PowerEventPublisher>();
@@ -150,7 +152,7 @@ namespace ServiceLibrary.Implementation
             // The desktop's pipe; the HwVault pieces it reports on only where the app mode has the vault
             services.AddSingleton(sp => sp.GetRequiredService<IAppModeProvider>().IsHwVaultEnabled
                 ? ActivatorUtilities.CreateInstance<ClientPipeModule>(sp)
-                : new ClientPipeModule(sp.GetRequiredService<ISettingsManager<ServiceSettings>>(), sp.GetRequiredService<IPubSubPipeServer>(), sp.GetRequiredService<IBluetoothRadioMonitor>(), sp.GetRequiredService<IMetaPubSub>(), sp.GetRequiredService<ILogger<ClientPipeModule>>()));
+                : new ClientPipeModule(sp.GetRequiredService<ISettingsManager<ServiceSettings>>(), sp.GetRequiredService<IPubSubPipeServer>(), sp.GetRequiredService<IBluetoothRadioMonitor>(), sp.GetRequiredService<IMetaPubSub>(), sp.GetRequiredService<IServerAddressSetting>(), sp.GetRequiredService<ILogger<ClientPipeModule>>()));
             return services;
         }
 

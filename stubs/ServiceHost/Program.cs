@@ -1,6 +1,6 @@
 // Stands in for the Windows service host's part when the service runs here: builds the host with
 // 007's own code, then puts this machine's stand-ins at the seams - the workstation (sessions), the
-// workstation id and certificate kept in files instead of the registry and the machine store, the app
+// workstation id, server address and certificate kept in files instead of the registry and the machine store, the app
 // mode, the TPM key handle, the virtual smart card manager, the logon-screen pipe in byte mode, the
 // Bluetooth peripheral with the phones around it and a radio that is on, a hardware vault in range (for
 // the Windows Bluetooth watcher and GATT link, which are not written, and for the dongle's relay link) and
@@ -22,8 +22,8 @@ using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Detection;
 using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Session;
 using ServiceLibrary.Implementation.Modules.VscAuth;
 using ServiceLibrary.Implementation.NamedPipes;
-using ServiceLibrary.Implementation.ServerCommunication;
 using ServiceLibrary.Implementation.ServerCommunication.Authentication;
+using ServiceLibrary.Implementation.Settings.Registry;
 using ServiceLibrary.Implementation.WorkstationSession;
 using SolriRio.Common.AppMode;
 using SolriRio.Common.HwVault;
@@ -66,6 +66,7 @@ public static class StandIns
         builder.Services.AddSingleton<IAppModeProvider>(new AppModeStandIn(mode));
         builder.Services.AddSingleton<IAuthCertificateProvider>(new FileCertificate(Path.Combine(dataFolder, "workstation.pfx")));
         builder.Services.AddSingleton<IPrimaryKeyHandleStore>(new FilePrimaryKeyHandleStore(Path.Combine(dataFolder, "nvkh")));
+        builder.Services.AddSingleton<IServerAddressSetting>(new FileServerAddressSetting(Path.Combine(dataFolder, "server-address")));
         builder.Services.AddSingleton<IVscManager, SimulatedVscManager>();
         builder.Services.AddSingleton<QrImageFactory, PngQrImageFactory>();
         builder.Services.AddSingleton<Func<string, ICommunicationServer>>(pipeName => new FramedPipeServer(pipeName));
@@ -84,11 +85,11 @@ public static class StandIns
         return workstation;
     }
 
-    /// <summary>Once the host is built: session changes go to the service, the server address to the stand-in server.</summary>
+    /// <summary>Once the host is built: session changes go to the service; the server address, where none is saved yet, is saved.</summary>
     public static void Join(IHost host, SimulatedWorkstation workstation, string serverAddress)
     {
         workstation.SessionChanged += host.Services.GetRequiredService<ISessionSwitchNotifier>().Notify;
-        host.Services.GetRequiredService<ServerAddressProvider>().Update(serverAddress);
+        ((FileServerAddressSetting)host.Services.GetRequiredService<IServerAddressSetting>()).Seed(serverAddress);
     }
 }
 

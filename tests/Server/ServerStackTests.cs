@@ -38,6 +38,7 @@ internal sealed class ServerRig : IAsyncDisposable
     public readonly MetaPubSub Bus = new();
     public readonly string WorkstationId = Guid.NewGuid().ToString();
     public readonly SimulatedWorkstation Workstation = new();
+    public readonly FileServerAddressSetting Setting = new(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
     public ServerAddressProvider Address = null!;
     public WebApiClient Api = null!;
     public AuthTokenProvider Tokens = null!;
@@ -49,7 +50,7 @@ internal sealed class ServerRig : IAsyncDisposable
     {
         var rig = new ServerRig { Server = await StandInServer.StartAsync() };
         configure?.Invoke(rig.Server);
-        rig.Address = new ServerAddressProvider(NullLogger<ServerAddressProvider>.Instance);
+        rig.Address = new ServerAddressProvider(rig.Setting, NullLogger<ServerAddressProvider>.Instance);
         rig.Address.Update(ServerAddress.Format(rig.Server.Address.ToString()));
         rig.Api = new WebApiClient(rig.Address);
         rig.Tokens = new AuthTokenProvider(rig.Api, new Certificate(),
@@ -59,7 +60,7 @@ internal sealed class ServerRig : IAsyncDisposable
         rig.Connection = new SignalRConnection(rig.Tokens, handler, NullLogger<SignalRConnection>.Instance);
         var sender = new MessagesSender(rig.Connection, rig.Bus, NullLogger<MessagesSender>.Instance);
         _ = new ServerCommunicationModule(rig.Connection, rig.Workstation, rig.Bus, rig.Api, rig.Proxy, sender, handler, rig.Address,
-            NullLogger<ServerCommunicationModule>.Instance);
+            rig.Setting, NullLogger<ServerCommunicationModule>.Instance);
         return rig;
     }
 
@@ -139,11 +140,12 @@ public class ServerFailureTests
     {
         var bus = new MetaPubSub();
         var hub = new HubStandIn();
-        var address = new ServerAddressProvider(NullLogger<ServerAddressProvider>.Instance);
+        var setting = new FileServerAddressSetting(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+        var address = new ServerAddressProvider(setting, NullLogger<ServerAddressProvider>.Instance);
         address.Update("http://127.0.0.1:1/");
         var proxy = new CredentialProviderProxy(bus, NullLogger<CredentialProviderProxy>.Instance);
         _ = new ServerCommunicationModule(hub, new SimulatedWorkstation(), bus, new WebApiClient(address), proxy, null!,
-            null!, address, NullLogger<ServerCommunicationModule>.Instance);
+            null!, address, setting, NullLogger<ServerCommunicationModule>.Instance);
         int announced = 0;
         bus.Subscribe<AutoReconnectedToServerMessage>(_ => { Interlocked.Increment(ref announced); return Task.CompletedTask; });
         await bus.Process<ConnectToServerMessage, ConnectToServerMessageReply>(new ConnectToServerMessage(), 20000);

@@ -19,7 +19,8 @@ public class ClientPipeModuleTests
         var bus = new MetaPubSub();
         var settings = new SettingsManager<ServiceSettings>(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "service.json"), new JsonFileSerializer());
         using var pipeServer = new PubSubPipeServer(bus);
-        var module = new ClientPipeModule(settings, pipeServer, new PoweredRadioMonitor(), bus, NullLogger<ClientPipeModule>.Instance);
+        var module = new ClientPipeModule(settings, pipeServer, new PoweredRadioMonitor(), bus,
+            new FileServerAddressSetting(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))), NullLogger<ClientPipeModule>.Instance);
         module.OpenPipe();
 
         using var desktop = new PubSubPipeClient("SolriRioServicePipe");

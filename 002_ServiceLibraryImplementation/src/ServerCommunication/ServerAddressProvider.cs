@@ -8,15 +8,15 @@ namespace ServiceLibrary.Implementation.ServerCommunication
         public string Address { get; private set; }
 
         /// <summary>
-        /// Reads the registry once. An empty Address means that read failed.
+        /// Reads the saved setting once. An empty Address means that read failed.
         /// </summary>
-        public ServerAddressProvider(ILogger<ServerAddressProvider> logger)
+        public ServerAddressProvider(IServerAddressSetting setting, ILogger<ServerAddressProvider> logger)
         {
-            this.Address = RegistryServerAddressSetting.GetServerAddress(logger);
+            this.Address = setting.GetServerAddress(logger);
         }
 
         /// <summary>
-        /// Changes Address in memory only, without validation or a registry write.
+        /// Changes Address in memory only, without validation or saving the setting.
         /// </summary>
         public void Update(string address)
         {

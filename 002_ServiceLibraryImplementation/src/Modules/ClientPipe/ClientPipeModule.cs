@@ -46,6 +46,7 @@ namespace ServiceLibrary.Implementation.Modules.ClientPipe
         // DI dependencies
         readonly ISettingsManager<ServiceSettings> _serviceSettingsManager;
         readonly IPubSubPipeServer _pubSubPipeServer;
+        readonly IServerAddressSetting _serverAddressSetting;
         readonly IMetaPubSub _metaPubSub;
         readonly IHwVaultManager? _hwVaultManager;
         readonly HwVaultConnectionOrchestrator? _hwVaultOrchestrator;
@@ -75,6 +76,7 @@ namespace ServiceLibrary.Implementation.Modules.ClientPipe
                                 IPubSubPipeServer pubSubPipeServer,
                                 IBluetoothRadioMonitor bluetoothRadioMonitor,
                                 IMetaPubSub metaPubSub,
+                                IServerAddressSetting serverAddressSetting,
                                 ILogger<ClientPipeModule> logger,
                                 IHwVaultManager? hwVaultManager = null,
                                 HwVaultConnectionOrchestrator? hwVaultOrchestrator = null,
@@ -85,6 +87,7 @@ namespace ServiceLibrary.Implementation.Modules.ClientPipe
         {
             _serviceSettingsManager = serviceSettingsManager;
             _pubSubPipeServer = pubSubPipeServer;
+            _serverAddressSetting = serverAddressSetting;
             _hwVaultManager = hwVaultManager;
             _hwVaultOrchestrator = hwVaultOrchestrator;
             _bluetoothRadioMonitor = bluetoothRadioMonitor;
@@ -191,7 +194,7 @@ namespace ServiceLibrary.Implementation.Modules.ClientPipe
         {
             // Because of null parameter, messages will be published without logging.
             await _metaPubSub.SafePublish(new ServiceSettingsChangedMessage(
-                RegistryServerAddressSetting.GetServerAddress(_logger),
+                _serverAddressSetting.GetServerAddress(_logger),
                 _serviceSettingsManager.Settings.AutomaticallyCheckForUpdates),
                 logger: null);
 

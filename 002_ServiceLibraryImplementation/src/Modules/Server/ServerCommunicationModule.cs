@@ -45,6 +45,7 @@ namespace ServiceLibrary.Implementation.Modules.Server
         readonly ILogger<ServerCommunicationModule> _logger;
         readonly IMetaPubSub _metaPubSub;
         readonly ServerAddressProvider _serverAddressProvider;
+        readonly IServerAddressSetting _serverAddressSetting;
         private bool _wasRecommendedVersionNotified = false;
         private bool _wasRequiredVersionNotified = false;
 
@@ -66,6 +67,7 @@ namespace ServiceLibrary.Implementation.Modules.Server
             IMessagesSender messagesSender,
             IServerMessagesHandler serverMessagesHandler,
             IServerAddressProvider serverAddressProvider,
+            IServerAddressSetting serverAddressSetting,
             ILogger<ServerCommunicationModule> logger)
         {
             _connection = connection;
@@ -76,6 +78,7 @@ namespace ServiceLibrary.Implementation.Modules.Server
             _credentialProviderProxy = credentialProviderProxy;
             _workstationHelper = workstationHelper;
             _serverAddressProvider = (ServerAddressProvider)serverAddressProvider;
+            _serverAddressSetting = serverAddressSetting;
             _logger = logger;
 
             _address = serverAddressProvider.Address;
@@ -204,7 +207,7 @@ namespace ServiceLibrary.Implementation.Modules.Server
                     {
                         _logger.LogInformation($"Passed connectivity check to {_address}");
 
-                        RegistryServerAddressSetting.SetServerAddress(_address);
+                        _serverAddressSetting.SetServerAddress(_address);
                         await MetaPubSubUtils.SafePublish(_metaPubSub,
                             new ChangeServerAddressMessageReply(null, _address));
 
@@ -224,7 +227,7 @@ namespace ServiceLibrary.Implementation.Modules.Server
                 {
                     // A not-approved answer shows the server is reachable at this address, so the
                     // address is saved even though the reply carries a failure.
-                    RegistryServerAddressSetting.SetServerAddress(_address);
+                    _serverAddressSetting.SetServerAddress(_address);
                     await MetaPubSubUtils.SafePublish(_metaPubSub,
                         new ChangeServerAddressMessageReply(ServerFailureClassifier.Classify(sx)));
 

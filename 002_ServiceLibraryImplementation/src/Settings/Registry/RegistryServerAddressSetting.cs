@@ -5,9 +5,21 @@ using System.Collections.Generic;
 
 namespace ServiceLibrary.Implementation.Settings.Registry
 {
-    class RegistryServerAddressSetting
+    /// <summary>
+    /// Where the management server's address is kept between runs; empty where none is kept or it isn't valid.
+    /// </summary>
+    public interface IServerAddressSetting
     {
-        public static string GetServerAddress(ILogger log)
+        string GetServerAddress(ILogger log);
+        void SetServerAddress(string address);
+    }
+
+    /// <summary>
+    /// Keeps the address in the string value client_server_address under the application's registry key.
+    /// </summary>
+    internal sealed class RegistryServerAddressSetting : IServerAddressSetting
+    {
+        public string GetServerAddress(ILogger log)
         {
             try
             {
@@ -60,7 +72,7 @@ namespace ServiceLibrary.Implementation.Settings.Registry
         /// Writes a string value with no validation. Unlike the getter, a missing root key throws
         /// to the caller.
         /// </summary>
-        public static void SetServerAddress(string address)
+        public void SetServerAddress(string address)
         {
             var rootKey = ApplicationRegistryRoot.GetRootRegistryKey(true);
             if (rootKey is null)
