@@ -20,6 +20,7 @@ using ServiceLibrary.Implementation;
 using ServiceLibrary.Implementation.Modules.HwVault.Distance;
 using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Detection;
 using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Session;
+using ServiceLibrary.Implementation.Modules.PowerMonitoring.ModernStandby;
 using ServiceLibrary.Implementation.Modules.VscAuth;
 using ServiceLibrary.Implementation.NamedPipes;
 using ServiceLibrary.Implementation.ServerCommunication.Authentication;
@@ -47,9 +48,16 @@ var workstation = StandIns.Add(builder, data, Enum.Parse<AppMode>(Environment.Ge
 workstation.Logon(Environment.UserName, Environment.MachineName, UnlockAccountType.Local);
 using var host = builder.Build();
 StandIns.Join(host, workstation, Environment.GetEnvironmentVariable("SOLRIRIO_SERVER") ?? "http://127.0.0.1:5005/");
-// The run switches the Bluetooth radio: "radio off" or "radio on" on standard input.
+// The run switches the Bluetooth radio: "radio off" or "radio on" on standard input; "suspend" and "resume" publish the
+// power broadcasts Windows would send the service's power window.
 var radio = (PoweredRadioMonitor)host.Services.GetRequiredService<IBluetoothRadioMonitor>();
-_ = Task.Run(() => { while (Console.ReadLine() is { } line) if (line is "radio on" or "radio off") radio.SetPoweredOn(line == "radio on"); });
+var power = host.Services.GetRequiredService<IPowerEventPublisher>();
+_ = Task.Run(() =>
+{
+    while (Console.ReadLine() is { } line)
+        if (line is "radio on" or "radio off") radio.SetPoweredOn(line == "radio on");
+        else if (line is "suspend" or "resume") power.Publish(line == "suspend" ? PowerBroadcastStatus.Suspend : PowerBroadcastStatus.ResumeSuspend);
+});
 host.Run();
 
 /// <summary>The host's part, shared by the launcher and the tests that run the service's own graph.</summary>
@@ -68,6 +76,8 @@ public static class StandIns
         builder.Services.AddSingleton<IPrimaryKeyHandleStore>(new FilePrimaryKeyHandleStore(Path.Combine(dataFolder, "nvkh")));
         builder.Services.AddSingleton<IServerAddressSetting>(new FileServerAddressSetting(Path.Combine(dataFolder, "server-address")));
         builder.Services.AddSingleton<IVscManager, SimulatedVscManager>();
+        // No window for the power broadcasts can be made here: a run publishes them through IPowerEventPublisher.
+        builder.Services.AddSingleton<Func<Action<PowerBroadcastStatus>, IDisposable?>>(_ => _ => null);
         builder.Services.AddSingleton<QrImageFactory, PngQrImageFactory>();
         builder.Services.AddSingleton<Func<string, ICommunicationServer>>(pipeName => new FramedPipeServer(pipeName));
         builder.Services.AddSingleton<PhoneBleManager>();
