@@ -25,19 +25,25 @@ public class ServerAddressServiceTests
         {
             StandIns.Join(host, workstation, first.Address.ToString());
             await host.StartAsync();
-            using var desktop = Security.Tests.App.DesktopHost.Build();
-            await SolriRio.App.StartServicesAsync(desktop.Services);
-            var settings = desktop.Services.GetRequiredService<IServiceSettingsObserver>();
-            Assert.True(await Wait.Until(() => settings.ServerAddress == first.Address.ToString()));
+            try
+            {
+                using var desktop = Security.Tests.App.DesktopHost.Build();
+                await SolriRio.App.StartServicesAsync(desktop.Services);
+                var settings = desktop.Services.GetRequiredService<IServiceSettingsObserver>();
+                Assert.True(await Wait.Until(() => settings.ServerAddress == first.Address.ToString()));
 
-            var pipe = desktop.Services.GetRequiredService<IPubSubPipeClient>();
-            var changed = await pipe.ProcessOnServer<ChangeServerAddressMessage, ChangeServerAddressMessageReply>(new ChangeServerAddressMessage(second.Address.ToString()), 60000);
-            Assert.Null(changed.Failure);
-            Assert.True(await Wait.Until(() => settings.ServerAddress == second.Address.ToString()));
-            Assert.Equal(second.Address.ToString(), File.ReadAllText(Path.Combine(data, "server-address")));
-            var blank = await pipe.ProcessOnServer<ChangeServerAddressMessage, ChangeServerAddressMessageReply>(new ChangeServerAddressMessage(" "), 60000);
-            Assert.Equal(ServerFailure.AddressIsEmpty, blank.Failure);
-            await host.StopAsync();
+                var pipe = desktop.Services.GetRequiredService<IPubSubPipeClient>();
+                var changed = await pipe.ProcessOnServer<ChangeServerAddressMessage, ChangeServerAddressMessageReply>(new ChangeServerAddressMessage(second.Address.ToString()), 60000);
+                Assert.Null(changed.Failure);
+                Assert.True(await Wait.Until(() => settings.ServerAddress == second.Address.ToString()));
+                Assert.Equal(second.Address.ToString(), File.ReadAllText(Path.Combine(data, "server-address")));
+                var blank = await pipe.ProcessOnServer<ChangeServerAddressMessage, ChangeServerAddressMessageReply>(new ChangeServerAddressMessage(" "), 60000);
+                Assert.Equal(ServerFailure.AddressIsEmpty, blank.Failure);
+            }
+            finally
+            {
+                await host.StopAsync();
+            }
         }
 
         // The run gives the first server again; the saved address wins.
@@ -46,11 +52,19 @@ public class ServerAddressServiceTests
         using var restarted = again.Build();
         StandIns.Join(restarted, next, first.Address.ToString());
         await restarted.StartAsync();
-        using var client = new PubSubPipeClient("SolriRioServicePipe");
-        await client.ConnectToServer(30000);
-        var reply = await client.ProcessOnServer<ConnectToServerMessage, ConnectToServerMessageReply>(new ConnectToServerMessage(), 60000);
-        Assert.Null(reply.Failure);
-        Assert.Equal(second.ConnectionOf(File.ReadAllText(Path.Combine(data, "workstation-id")).Trim()), reply.ServerConnectionId);
-        await restarted.StopAsync();
+        try
+        {
+            using var client = new PubSubPipeClient("SolriRioServicePipe");
+            await client.ConnectToServer(30000);
+            var reply = await client.ProcessOnServer<ConnectToServerMessage, ConnectToServerMessageReply>(new ConnectToServerMessage(), 60000);
+            Assert.Null(reply.Failure);
+            // The hub may see the connection a moment after the client does.
+            string workstationId = File.ReadAllText(Path.Combine(data, "workstation-id")).Trim();
+            Assert.True(await Wait.Until(() => second.ConnectionOf(workstationId) == reply.ServerConnectionId));
+        }
+        finally
+        {
+            await restarted.StopAsync();
+        }
     }
 }
