@@ -1,6 +1,6 @@
 // Stands in for the Windows service host's part when the service runs here: builds the host with
 // 007's own code, then puts this machine's stand-ins at the seams - the workstation (sessions), the
-// workstation id and certificate kept in files instead of the registry and the machine store, the app
+// workstation id, server address and certificate kept in files instead of the registry and the machine store, the app
 // mode, the TPM key handle, the virtual smart card manager, the logon-screen pipe in byte mode, the
 // Bluetooth peripheral with the phones around it and a radio that is on, a hardware vault in range (for
 // the Windows Bluetooth watcher and GATT link, which are not written, and for the dongle's relay link) and
@@ -21,10 +21,11 @@ using Microsoft.Extensions.Hosting;
 using ServiceLibrary.Implementation;
 using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Detection;
 using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Session;
+using ServiceLibrary.Implementation.Modules.PowerMonitoring.ModernStandby;
 using ServiceLibrary.Implementation.Modules.VscAuth;
 using ServiceLibrary.Implementation.NamedPipes;
-using ServiceLibrary.Implementation.ServerCommunication;
 using ServiceLibrary.Implementation.ServerCommunication.Authentication;
+using ServiceLibrary.Implementation.Settings.Registry;
 using ServiceLibrary.Implementation.WorkstationSession;
 using SolriRio.Common.AppMode;
 using SolriRio.Common.QrFactories;
@@ -46,9 +47,16 @@ var workstation = StandIns.Add(builder, data, Enum.Parse<AppMode>(Environment.Ge
 workstation.Logon(Environment.UserName, Environment.MachineName, UnlockAccountType.Local);
 using var host = builder.Build();
 StandIns.Join(host, workstation, Environment.GetEnvironmentVariable("SOLRIRIO_SERVER") ?? "http://127.0.0.1:5005/");
-// The run switches the Bluetooth radio: "radio off" or "radio on" on standard input.
+// The run switches the Bluetooth radio: "radio off" or "radio on" on standard input; "suspend" and "resume" publish the
+// power broadcasts Windows would send the service's power window.
 var radio = (PoweredRadioMonitor)host.Services.GetRequiredService<IBluetoothRadioMonitor>();
-_ = Task.Run(() => { while (Console.ReadLine() is { } line) if (line is "radio on" or "radio off") radio.SetPoweredOn(line == "radio on"); });
+var power = host.Services.GetRequiredService<IPowerEventPublisher>();
+_ = Task.Run(() =>
+{
+    while (Console.ReadLine() is { } line)
+        if (line is "radio on" or "radio off") radio.SetPoweredOn(line == "radio on");
+        else if (line is "suspend" or "resume") power.Publish(line == "suspend" ? PowerBroadcastStatus.Suspend : PowerBroadcastStatus.ResumeSuspend);
+});
 host.Run();
 
 /// <summary>The host's part, shared by the launcher and the tests that run the service's own graph.</summary>
@@ -75,7 +83,10 @@ public static class StandIns
         builder.Services.AddSingleton<IAppModeProvider>(new AppModeStandIn(mode));
         builder.Services.AddSingleton<IAuthCertificateProvider>(new FileCertificate(Path.Combine(dataFolder, "workstation.pfx")));
         builder.Services.AddSingleton<IPrimaryKeyHandleStore>(new FilePrimaryKeyHandleStore(Path.Combine(dataFolder, "nvkh")));
+        builder.Services.AddSingleton<IServerAddressSetting>(new FileServerAddressSetting(Path.Combine(dataFolder, "server-address")));
         builder.Services.AddSingleton<IVscManager>(new SimulatedVscManager(dataFolder));
+        // No window for the power broadcasts can be made here: a run publishes them through IPowerEventPublisher.
+        builder.Services.AddSingleton<Func<Action<PowerBroadcastStatus>, IDisposable?>>(_ => _ => null);
         builder.Services.AddSingleton<QrImageFactory, PngQrImageFactory>();
         builder.Services.AddSingleton<Func<string, ICommunicationServer>>(pipeName => new FramedPipeServer(pipeName));
         builder.Services.AddSingleton<PhoneBleManager>();
@@ -101,11 +112,11 @@ public static class StandIns
         return workstation;
     }
 
-    /// <summary>Once the host is built: session changes go to the service, the server address to the stand-in server.</summary>
+    /// <summary>Once the host is built: session changes go to the service; the server address, where none is saved yet, is saved.</summary>
     public static void Join(IHost host, SimulatedWorkstation workstation, string serverAddress)
     {
         workstation.SessionChanged += host.Services.GetRequiredService<ISessionSwitchNotifier>().Notify;
-        host.Services.GetRequiredService<ServerAddressProvider>().Update(serverAddress);
+        ((FileServerAddressSetting)host.Services.GetRequiredService<IServerAddressSetting>()).Seed(serverAddress);
     }
 }
 
