@@ -13,7 +13,8 @@ namespace Valvavan.BLE.Windows.Peripheral
     /// <summary>
     /// The workstation side of the phone protocol over an <see cref="IBleManager"/>: tracks the
     /// connected phones, hands each command frame a phone writes to the command processor and
-    /// notifies the phone with its answer, and tells the phones whether the workstation can log on.
+    /// notifies the phone with its answer, raises the RSSI a phone reports, and tells the phones
+    /// whether the workstation can log on.
     /// </summary>
     public sealed class BlePeripheral : IDisposable
     {
@@ -22,6 +23,8 @@ namespace Valvavan.BLE.Windows.Peripheral
         /// update 100, disconnect request 103).
         /// </summary>
         private const byte DesktopStatusCommandCode = 101;
+
+        private const byte RssiUpdateCommandCode = 100;
 
         private readonly IBleManager _bleManager;
         private readonly IBleCommandProcessor _commandProcessor;
@@ -32,6 +35,11 @@ namespace Valvavan.BLE.Windows.Peripheral
 
         public event EventHandler<BleConnectedDevice>? DeviceConnected;
         public event EventHandler<BleConnectedDevice>? DeviceDisconnected;
+
+        /// <summary>
+        /// A phone's <see cref="RssiUpdateCommand"/>: its device id and the signal it hears, in dBm.
+        /// </summary>
+        public event EventHandler<(string DeviceId, int Rssi)>? RssiReceived;
 
         /// <summary>
         /// TRUE while advertising is active
@@ -111,6 +119,12 @@ namespace Valvavan.BLE.Windows.Peripheral
                 if (message == null)
                 {
                     _logger.LogWarning("Dropped {Length} bytes from {DeviceId}: shorter than a command header", e.Data.Length, e.DeviceId);
+                    return;
+                }
+
+                if (message.CommandCode == RssiUpdateCommandCode)
+                {
+                    RssiReceived?.Invoke(this, (e.DeviceId, new RssiUpdateCommand(message).Rssi));
                     return;
                 }
 

@@ -108,6 +108,7 @@ namespace ServiceLibrary.Implementation.Modules.BLE
         {
             _blePeripheral.DeviceConnected += ConnectedDeviceHandler;
             _blePeripheral.DeviceDisconnected += DisconnectedDeviceHandler;
+            _blePeripheral.RssiReceived += RssiReceivedHandler;
             _blePeripheral.AdvertisingStateChanged += OnPeripheralAdvertisingStateChanged;
         }
 
@@ -207,6 +208,18 @@ namespace ServiceLibrary.Implementation.Modules.BLE
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error while handling of device disconnection");
+            }
+        }
+
+        async void RssiReceivedHandler(object sender, (string DeviceId, int Rssi) e)
+        {
+            try
+            {
+                await _lockMonitor.EvaluateRssi(e.DeviceId, e.Rssi);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error while handling of device RSSI");
             }
         }
 
@@ -404,6 +417,7 @@ namespace ServiceLibrary.Implementation.Modules.BLE
                 // reach this module from a disposed peripheral.
                 _blePeripheral.DeviceConnected -= ConnectedDeviceHandler;
                 _blePeripheral.DeviceDisconnected -= DisconnectedDeviceHandler;
+                _blePeripheral.RssiReceived -= RssiReceivedHandler;
                 _blePeripheral.AdvertisingStateChanged -= OnPeripheralAdvertisingStateChanged;
 
                 // Give some time for BLE stack to clean up
