@@ -1,11 +1,13 @@
 // Stand-in for 006's Windows GATT server (Peripheral.Helpers.BleManager with its BleTransceiver) and for
 // the phones around it: a phone connects only while the workstation advertises, reads the CanLogon byte,
-// writes command frames and collects the notifications sent to it. Not the product's own code.
+// writes command frames and collects the notifications sent to it; a phone given a signal strength reports it
+// (006's RssiUpdateCommand) at each desktop status the workstation sends it, as its heartbeat. Not the product's own code.
 using System.Collections.Concurrent;
 using System.Text;
 using Valvavan.BLE.Common;
 using Valvavan.BLE.Common.Commands;
 using Valvavan.BLE.Windows;
+using Valvavan.BLE.Windows.Peripheral.Commands;
 using Valvavan.BLE.Windows.Peripheral.Interface;
 
 namespace BlePhone;
@@ -13,6 +15,7 @@ namespace BlePhone;
 public sealed class PhoneBleManager : IBleManager, IBleTransceiver
 {
     private readonly ConcurrentDictionary<string, ConcurrentQueue<byte[]>> _phones = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, int> _rssi = new(StringComparer.OrdinalIgnoreCase);
     private Guid? _workstationId;
     private bool _isInitialized;
     private bool _isAdvertising;
@@ -63,6 +66,9 @@ public sealed class PhoneBleManager : IBleManager, IBleTransceiver
         if (!_phones.TryGetValue(deviceId, out var inbox))
             return Task.FromResult(false);
         inbox.Enqueue(data);
+        // The phone answers the desktop status (code 101) with the signal it hears, after the send returns.
+        if (BleIncomingMessage.FromBytes(data)?.CommandCode == 101 && _rssi.TryGetValue(deviceId, out var rssi))
+            _ = Task.Run(() => { if (_phones.ContainsKey(deviceId)) Write(deviceId, new RssiUpdateCommand(rssi).ToBytes()); });
         return Task.FromResult(true);
     }
 
@@ -80,6 +86,15 @@ public sealed class PhoneBleManager : IBleManager, IBleTransceiver
     {
         if (_phones.TryRemove(deviceId, out _))
             BleClientDisconnected?.Invoke(this, deviceId);
+    }
+
+    /// <summary>The signal strength (dBm) the phone hears and reports from now on; null: it stops reporting.</summary>
+    public void SetRssi(string deviceId, int? rssi)
+    {
+        if (rssi is int value)
+            _rssi[deviceId] = value;
+        else
+            _rssi.TryRemove(deviceId, out _);
     }
 
     public byte ReadCanLogon(string deviceId)
