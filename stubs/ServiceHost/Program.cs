@@ -88,10 +88,13 @@ public static class StandIns
         // No window for the power broadcasts can be made here: a run publishes them through IPowerEventPublisher.
         builder.Services.AddSingleton<Func<Action<PowerBroadcastStatus>, IDisposable?>>(_ => _ => null);
         builder.Services.AddSingleton<QrImageFactory, PngQrImageFactory>();
-        builder.Services.AddSingleton<Func<string, ICommunicationServer>>(pipeName => new FramedPipeServer(pipeName));
+        builder.Services.AddSingleton<LogonScreenPipes>();
+        builder.Services.AddSingleton<Func<string, ICommunicationServer>>(sp => sp.GetRequiredService<LogonScreenPipes>().Open);
         builder.Services.AddSingleton<PhoneBleManager>();
         builder.Services.AddSingleton<IBleManager>(sp => sp.GetRequiredService<PhoneBleManager>());
         builder.Services.AddSingleton<IBluetoothRadioMonitor, PoweredRadioMonitor>();
+        // The machine's TPM keeps its state beside the rest of this machine's (the key handle, the smart cards).
+        Environment.SetEnvironmentVariable("TPM2LIB_STATE_DIR", Path.Combine(dataFolder, "tpm"));
         // The root the service checks vault certificates against, where the anchors read it.
         File.WriteAllText(Path.Combine(dataFolder, "ca_cert.pem"), VaultRoot.StandIn.Pem);
         Environment.SetEnvironmentVariable("HIDEZ_ZALNELIO_TRUSTED_ROOT_PEM", Path.Combine(dataFolder, "ca_cert.pem"));
@@ -117,6 +120,28 @@ public static class StandIns
     {
         workstation.SessionChanged += host.Services.GetRequiredService<ISessionSwitchNotifier>().Notify;
         ((FileServerAddressSetting)host.Services.GetRequiredService<IServerAddressSetting>()).Seed(serverAddress);
+    }
+}
+
+/// <summary>
+/// The logon screen's pipe instances; as a process that ends closes its pipes, they close when the container goes,
+/// also where a run ends without stopping the host.
+/// </summary>
+sealed class LogonScreenPipes : IDisposable
+{
+    private readonly System.Collections.Concurrent.ConcurrentBag<FramedPipeServer> _opened = [];
+
+    public ICommunicationServer Open(string pipeName)
+    {
+        var pipe = new FramedPipeServer(pipeName);
+        _opened.Add(pipe);
+        return pipe;
+    }
+
+    public void Dispose()
+    {
+        foreach (var pipe in _opened)
+            pipe.Stop();
     }
 }
 

@@ -10,6 +10,8 @@ using VirtualSmartCard;
 
 namespace Security.Tests.Tpm;
 
+// The service's stand-ins point the TPM's state folder at their data folder, so these run apart from the service's tests.
+[Collection("service pipe")]
 public sealed class TpmSealingTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("tpm-test-").FullName;
@@ -78,6 +80,6 @@ public sealed class TpmSealingTests : IDisposable
     public void Dispose()
     {
         Directory.Delete(_dir, true);
-        File.Delete(Path.Combine(Path.GetTempPath(), "tpm2lib-sim", $"mssim-127.0.0.1-{_port}.json"));
+        File.Delete(Path.Combine(Environment.GetEnvironmentVariable("TPM2LIB_STATE_DIR") ?? Path.Combine(Path.GetTempPath(), "tpm2lib-sim"), $"mssim-127.0.0.1-{_port}.json"));
     }
 }
