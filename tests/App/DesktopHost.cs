@@ -21,6 +21,23 @@ internal static class DesktopHost
         .Build();
 }
 
+/// <summary>
+/// WinRT off Windows: the first activation makes WinRT's module, whose constructor fails here (no COM) and whose
+/// finalizer then fails again on the finalizer thread, ending the test host. A module made without its constructor,
+/// and never finalized, stands in for it, so a WinRT call here fails where it is made (as the code under test expects).
+/// </summary>
+internal static class WinRtOffWindows
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Init()
+    {
+        var module = typeof(WinRT.IObjectReference).Assembly.GetType("WinRT.WinRTModule")!;
+        object instance = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(module);
+        GC.SuppressFinalize(instance);
+        module.GetField("_instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, instance);
+    }
+}
+
 internal sealed class InlineUiDispatcher : IUiDispatcher
 {
     public void Run(Action action) => action();
