@@ -44,7 +44,7 @@ public class HwVaultViewModelServiceTests
         var page = new Page(pipe, appStore: true);
         await page.Proxy.InitializeAsync();
 
-        await page.Until(vm => vm.Service.IsServiceConnected && vm.IsSingleDongle && vm.ShowAddDevice);
+        await page.Until(vm => vm.Service.IsServiceConnected && vm.IsSingleDongle && vm.ShowAddDevice && vm.DongleSerialNumber != null);
         Assert.Equal("RD1SIM0001", page.Vm.DongleSerialNumber);
         Assert.False(page.Vm.ShowConnectSurface);
 

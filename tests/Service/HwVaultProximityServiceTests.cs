@@ -24,7 +24,7 @@ namespace Security.Tests.Service;
 
 /// <summary>
 /// The service's own graph with simulated vaults in range and the stand-in logon screen: the vaults' RSSI
-/// walks them near (-45 dBm) and away (-90 dBm), with lock at 500 cm, unlock at 150 cm and a 2 s lock delay.
+/// walks them near (-45 dBm) and away (-80 dBm, about 14 m, still ranged by the dongle), with lock at 500 cm, unlock at 150 cm and a 2 s lock delay.
 /// </summary>
 [Collection("service pipe")]
 public class HwVaultProximityServiceTests
@@ -41,7 +41,7 @@ public class HwVaultProximityServiceTests
         Assert.Equal(1, rig.PinPrompts);
 
         // Walking away locks the session; the second vault, near at the lock, is released and suppressed.
-        Assert.True(await rig.WhileReportingAsync(() => rig.Locked, (vault, -90), (other, -45)));
+        Assert.True(await rig.WhileReportingAsync(() => rig.Locked, (vault, -80), (other, -45)));
         Assert.False(await rig.WhileReportingAsync(() => !rig.Locked, 3000, (other, -45)));
 
         // The vault that walked away comes back: it unlocks with its kept PIN session.
