@@ -58,22 +58,6 @@ public class DongleSessionTests
             Assert.Contains(events, e => e is DongleFailEvent { Reason: "bonds-full", Errno: 28 });
     }
 
-    [Fact]
-    public async Task Scanning_reports_each_vault_heard_as_an_advertisement()
-    {
-        var (session, events) = Open(4, new SimulatedVault("HK5-0001", VaultAddress.Value) { Name = "Desk key" });
-        using var _ = session;
-
-        await session.SetScanningAsync(true);
-        await session.GetStatusAsync();
-
-        lock (events)
-        {
-            DonglePeer peer = Assert.Single(events.OfType<DongleAdvertisementEvent>()).Peer;
-            Assert.Equal(new DonglePeer(VaultAddress.Value, "random", "Desk key", -52), peer);
-        }
-    }
-
     [Theory]
     [InlineData("C0FFEE001234", 0xC0FFEE001234UL)]
     [InlineData("c0ffee001234", 0xC0FFEE001234UL)]

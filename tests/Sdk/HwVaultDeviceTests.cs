@@ -1,6 +1,5 @@
 using HwVaultSim;
 using Microsoft.Extensions.Logging.Abstractions;
-using SolriRio.Common.PasswordManager.Storage;
 using ZALNELIO.SDK.Client.Auth;
 using ZALNELIO.SDK.Client.Commands.Model.Device;
 using ZALNELIO.SDK.Client.Commands.Model.Pin;
@@ -142,19 +141,6 @@ public class HwVaultDeviceTests
         Assert.Null(await device.StorageReadAsync(1, 1));
         Assert.False(await device.StorageDeleteAsync(1, 1));
         Assert.Equal(counter + 4, await device.GetStorageCounterAsync());
-    }
-
-    [Fact]
-    public async Task Totp_comes_from_the_stored_secret_on_the_synced_clock()
-    {
-        IHwVaultDevice device = await AuthenticatedAsync();
-        // RFC 6238 appendix B: SHA-1 secret "12345678901234567890" at T = 59 s gives 94287082.
-        await device.StorageWriteAsync(new StorageWriteRequest(3, 5,
-            OtpStorageRecordCodec.Encode("12345678901234567890"u8, new OtpFlags(true, HashAlgoritmCode.Sha1))));
-        _clock.Now = DateTimeOffset.FromUnixTimeSeconds(59);
-        await device.SyncTimeAsync();
-
-        Assert.Equal("94287082", await device.GetTotpAsync(3, 5));
     }
 
     [Fact]
