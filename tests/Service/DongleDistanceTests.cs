@@ -5,7 +5,7 @@ using ManagementServer;
 using Meta.Lib.Modules.PubSub;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Testing;
 using Microsoft.Extensions.Logging.Abstractions;
 using ServiceLibrary.Implementation.Modules.CredentialProvider;
 using ServiceLibrary.Implementation.Modules.HwVault;
@@ -36,15 +36,14 @@ public class DongleDistanceTests
         await using var server = await StandInServer.StartAsync();
         server.AssignVault("HK5SIM0001", "ann", "ann@corp.example");
         var builder = SolriRio.Service.Program.CreateBuilder([]);
-        var log = new LogLines();
-        builder.Logging.AddProvider(log);
+        builder.Services.AddFakeLogging();
         var workstation = StandIns.Add(builder, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
         uint ann = workstation.Logon("ann", "corp", UnlockAccountType.Domain);
         workstation.Lock(ann);
         using var host = builder.Build();
         StandIns.Join(host, workstation, server.Address.ToString());
         var vault = host.Services.GetRequiredService<SimulatedVault>();
-        await GiveUnlockAccountAsync(vault, "2468", @"corp\ann", "secret");
+        await VaultSetup.GiveUnlockAccountAsync(vault, "2468", @"corp\ann", "secret");
         await host.StartAsync();
         var settings = host.Services.GetRequiredService<ISettingsManager<ProximitySettings>>();
         var proximity = settings.Settings;
@@ -61,7 +60,7 @@ public class DongleDistanceTests
 
         vault.ReportRssi(-80);   // 14 m
         Assert.True(await Wait.Until(workstation.IsConsoleSessionLocked));
-        Assert.Contains(log.Lines, l => l.Contains("cm (ChannelSounding)"));
+        Assert.Contains(host.Services.GetFakeLogCollector().GetSnapshot(), r => r.Message.Contains("cm (ChannelSounding)"));
 
         // Out of the dongle's reach its link goes; back near, the dongle links it again and it unlocks.
         var manager = host.Services.GetRequiredService<IHwVaultManager>();
@@ -122,29 +121,4 @@ public class DongleDistanceTests
         Assert.True(await Wait.Until(() => host.Services.GetRequiredService<IHwVaultManager>().ConnectedVaultIds.Count == 1));
     }
 
-    /// <summary>What the user did before: a PIN and the Windows account, with its password, stored on the vault.</summary>
-    private static async Task GiveUnlockAccountAsync(SimulatedVault vault, string pin, string login, string password)
-    {
-        var manager = new HwVaultManager(new SimulatedVaultWatcher(vault), new SimulatedVaultConnectionFactory(vault), VaultRoot.StandIn, NullLogger<HwVaultManager>.Instance);
-        var connected = new TaskCompletionSource<IHwVaultDevice>();
-        manager.ClientConnected += (_, e) => connected.TrySetResult(e.Device);
-        manager.Start();
-        var device = await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        await device.WaitInitializationAsync(CancellationToken.None);
-        await device.SetPinAsync(new SetPinRequest(pin));
-        await device.AuthenticateAsync(pin);
-        await new PasswordManagerService(new HwVaultAccountStorage(device), TimeProvider.System, NullLogger<PasswordManagerService>.Instance)
-            .SaveOrUpdateAccountAsync(new SaveAccountRequest { Name = "Windows", Login = login, Password = System.Text.Encoding.UTF8.GetBytes(password), LoginType = LoginType.ActiveDirectory }, default);
-        await manager.StopAsync();
-    }
-
-    private sealed class LogLines : ILoggerProvider, ILogger
-    {
-        public ConcurrentQueue<string> Lines { get; } = new();
-        public ILogger CreateLogger(string categoryName) => this;
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-        public bool IsEnabled(LogLevel logLevel) => true;
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) => Lines.Enqueue(formatter(state, exception));
-        public void Dispose() { }
-    }
 }

@@ -4,11 +4,8 @@ using ManagementServer;
 using Meta.Lib.Modules.PubSub;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging.Abstractions;
 using ServiceLibrary.Implementation.Modules.HwVault;
 using ServiceLibrary.Implementation.Settings;
-using SolriRio.Common.PasswordManager;
-using SolriRio.Common.PasswordManager.Storage;
 using SolriRio.Common.PubSubMessages.HwVault;
 using SolriRio.Common.PubSubMessages.RangingDongle;
 using SolriRio.Common.PubSubMessages.ServiceProperties;
@@ -16,8 +13,6 @@ using SolriRio.Common.Settings;
 using SolriRio.Common.Utils.WorkstationHelper;
 using Workstation;
 using ZALNELIO.FwUpdate;
-using ZALNELIO.SDK.Client.Commands.Model.Pin;
-using ZALNELIO.SDK.Client.Device;
 using ZALNELIO.SDK.Client.Management;
 
 namespace Security.Tests.Service;
@@ -97,7 +92,7 @@ public class HwVaultProximityServiceTests
             var rig = new Rig { _server = await StandInServer.StartAsync() };
             foreach (var vault in vaults)
             {
-                await WithUnlockAccountAsync(vault);
+                await VaultSetup.GiveUnlockAccountAsync(vault, Pin, @"CORP\ann", "secret");
                 rig._server.AssignVault(vault.SerialNumber, "ann", "ann@corp.example");
             }
             var builder = SolriRio.Service.Program.CreateBuilder([]);
@@ -167,25 +162,6 @@ public class HwVaultProximityServiceTests
         /// <summary>The vaults near until the session unlocks.</summary>
         public async Task UnlockNearAsync(params SimulatedVault[] vaults) =>
             Assert.True(await WhileReportingAsync(() => !Locked, [.. vaults.Select(v => (v, -45))]));
-
-        /// <summary>A vault with a PIN and the unlock account CORP\ann, as the user set it up before.</summary>
-        private static async Task WithUnlockAccountAsync(SimulatedVault vault)
-        {
-            var manager = new HwVaultManager(new SimulatedVaultWatcher(vault), new SimulatedVaultConnectionFactory(vault), VaultRoot.StandIn, NullLogger<HwVaultManager>.Instance);
-            var connected = new TaskCompletionSource<IHwVaultDevice>();
-            manager.ClientConnected += (_, e) => connected.TrySetResult(e.Device);
-            manager.Start();
-            IHwVaultDevice device = await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
-            await device.WaitInitializationAsync(CancellationToken.None);
-            await device.SetPinAsync(new SetPinRequest(Pin));
-            await device.AuthenticateAsync(Pin);
-            await new PasswordManagerService(new HwVaultAccountStorage(device), TimeProvider.System, NullLogger<PasswordManagerService>.Instance)
-                .SaveOrUpdateAccountAsync(new SaveAccountRequest
-                {
-                    Name = "Windows", Login = @"CORP\ann", LoginType = LoginType.ActiveDirectory, Password = "secret"u8.ToArray(),
-                }, CancellationToken.None);
-            await manager.StopAsync();
-        }
 
         public async ValueTask DisposeAsync()
         {

@@ -114,6 +114,5 @@ public sealed class VscLogonServiceTests : IDisposable
     public void Dispose()
     {
         Directory.Delete(_data, true);
-        File.Delete(Path.Combine(Path.GetTempPath(), "tpm2lib-sim", $"mssim-127.0.0.1-{_port}.json"));
     }
 }

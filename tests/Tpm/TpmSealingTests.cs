@@ -10,7 +10,8 @@ using VirtualSmartCard;
 
 namespace Security.Tests.Tpm;
 
-// The service's stand-ins point the TPM's state folder at their data folder, so these run apart from the service's tests.
+// The TPM's state folder is the process's (TPM2LIB_STATE_DIR, which the service's stand-ins set too): each test keeps
+// its TPM in its own folder, apart from the service's tests.
 [Collection("service pipe")]
 public sealed class TpmSealingTests : IDisposable
 {
@@ -21,6 +22,7 @@ public sealed class TpmSealingTests : IDisposable
 
     public TpmSealingTests()
     {
+        Environment.SetEnvironmentVariable("TPM2LIB_STATE_DIR", _dir);
         var settings = new SettingsManager<TpmSettings>(Path.Combine(_dir, "tpm.json"), new JsonFileSerializer());
         settings.SaveSettings(new TpmSettings { UseSimulator = true, SimulatorPort = _port });
         _tpm = new TpmDeviceFactoryPicker(settings);
@@ -80,6 +82,5 @@ public sealed class TpmSealingTests : IDisposable
     public void Dispose()
     {
         Directory.Delete(_dir, true);
-        File.Delete(Path.Combine(Environment.GetEnvironmentVariable("TPM2LIB_STATE_DIR") ?? Path.Combine(Path.GetTempPath(), "tpm2lib-sim"), $"mssim-127.0.0.1-{_port}.json"));
     }
 }

@@ -17,6 +17,8 @@ using Workstation;
 
 namespace Security.Tests.VscAuth;
 
+// Its TPM is kept in its own folder (TPM2LIB_STATE_DIR, the process's), apart from the service's tests.
+[Collection("service pipe")]
 public sealed class OfflineLogonTests : IDisposable
 {
     const int CertLogon = 17, Error = 2;
@@ -55,6 +57,7 @@ public sealed class OfflineLogonTests : IDisposable
                 MobileDeviceId = "phone-1", UserName = "ann", DomainName = "corp", CspName = "csp", OfflineId = 'B',
             }],
         });
+        Environment.SetEnvironmentVariable("TPM2LIB_STATE_DIR", _dir);
         var tpm = new SettingsManager<TpmSettings>(Path.Combine(_dir, "tpm.json"), serializer);
         tpm.SaveSettings(new TpmSettings { UseSimulator = true, SimulatorPort = _port });
         string pipe = "test-vsc-" + Guid.NewGuid().ToString("N");
@@ -101,6 +104,5 @@ public sealed class OfflineLogonTests : IDisposable
     public void Dispose()
     {
         Directory.Delete(_dir, true);
-        File.Delete(Path.Combine(Path.GetTempPath(), "tpm2lib-sim", $"mssim-127.0.0.1-{_port}.json"));
     }
 }
