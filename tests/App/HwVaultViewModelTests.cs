@@ -5,6 +5,7 @@ using Meta.Lib.Modules.PubSubPipe;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.UI.Xaml.Controls;
+using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Detection;
 using SolriRio.Common.HwVault;
 using SolriRio.Common.PasswordManager;
 using SolriRio.Common.PasswordManager.Storage;
@@ -38,13 +39,15 @@ public class HwVaultViewModelServiceTests
         StandIns.Add(builder, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
         using var host = builder.Build();
         await host.StartAsync();
+        // The dongle has answered before the desktop starts (its serial and the login's state would otherwise race).
+        Assert.True(await Wait.Until(() => host.Services.GetRequiredService<IRangingDongleMonitor>().Current.SerialNumber is not null));
 
         // Made before the connection, as the app's start makes it, so it takes the state the service sends at login.
         using var pipe = new PubSubPipeClient("SolriRioServicePipe");
         var page = new Page(pipe, appStore: true);
         await page.Proxy.InitializeAsync();
 
-        await page.Until(vm => vm.Service.IsServiceConnected && vm.IsSingleDongle && vm.ShowAddDevice && vm.DongleSerialNumber != null);
+        await page.Until(vm => vm.Service.IsServiceConnected && vm.IsSingleDongle && vm.ShowAddDevice);
         Assert.Equal("RD1SIM0001", page.Vm.DongleSerialNumber);
         Assert.False(page.Vm.ShowConnectSurface);
 
