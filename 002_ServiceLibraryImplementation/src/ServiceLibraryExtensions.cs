@@ -121,6 +121,7 @@ namespace ServiceLibrary.Implementation
             // The management server
             services.AddSingleton<ServerAddressProvider>();
             services.AddSingleton<IServerAddressProvider>(sp => sp.GetRequiredService<ServerAddressProvider>());
+            services.AddSingleton<IServerHostReadinessProbe, ServerHostReadinessProbe>();
             services.AddSingleton<IWebApiClient, WebApiClient>();
             services.AddSingleton<IAuthTokenProvider, AuthTokenProvider>();
             services.AddSingleton<IServerMessagesHandler, ServerMessagesHandler>();

@@ -60,7 +60,7 @@ internal sealed class ServerRig : IAsyncDisposable
         rig.Connection = new SignalRConnection(rig.Tokens, handler, NullLogger<SignalRConnection>.Instance);
         var sender = new MessagesSender(rig.Connection, rig.Bus, NullLogger<MessagesSender>.Instance);
         _ = new ServerCommunicationModule(rig.Connection, rig.Workstation, rig.Bus, rig.Api, rig.Proxy, sender, handler, rig.Address,
-            rig.Setting, NullLogger<ServerCommunicationModule>.Instance);
+            rig.Setting, new ServerHostReadinessProbe(rig.Address, NullLogger<ServerHostReadinessProbe>.Instance), NullLogger<ServerCommunicationModule>.Instance);
         return rig;
     }
 
@@ -145,7 +145,7 @@ public class ServerFailureTests
         address.Update("http://127.0.0.1:1/");
         var proxy = new CredentialProviderProxy(bus, NullLogger<CredentialProviderProxy>.Instance);
         _ = new ServerCommunicationModule(hub, new SimulatedWorkstation(), bus, new WebApiClient(address), proxy, null!,
-            null!, address, setting, NullLogger<ServerCommunicationModule>.Instance);
+            null!, address, setting, new ServerHostReadinessProbe(address, NullLogger<ServerHostReadinessProbe>.Instance), NullLogger<ServerCommunicationModule>.Instance);
         int announced = 0;
         bus.Subscribe<AutoReconnectedToServerMessage>(_ => { Interlocked.Increment(ref announced); return Task.CompletedTask; });
         await bus.Process<ConnectToServerMessage, ConnectToServerMessageReply>(new ConnectToServerMessage(), 20000);
@@ -154,6 +154,26 @@ public class ServerFailureTests
         hub.Raise(ConnectionState.Connected);
         await Task.Delay(200);
         Assert.Equal(2, announced);
+    }
+
+    [Fact]
+    public async Task A_connect_waits_while_the_server_host_does_not_resolve_and_goes_on_once_it_does()
+    {
+        var bus = new MetaPubSub();
+        var setting = new FileServerAddressSetting(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+        var address = new ServerAddressProvider(setting, NullLogger<ServerAddressProvider>.Instance);
+        address.Update("http://unresolvable.invalid/");
+        var proxy = new CredentialProviderProxy(bus, NullLogger<CredentialProviderProxy>.Instance);
+        _ = new ServerCommunicationModule(new HubStandIn(), new SimulatedWorkstation(), bus, new WebApiClient(address), proxy, null!,
+            null!, address, setting, new ServerHostReadinessProbe(address, NullLogger<ServerHostReadinessProbe>.Instance), NullLogger<ServerCommunicationModule>.Instance);
+        var connect = bus.Process<ConnectToServerMessage, ConnectToServerMessageReply>(new ConnectToServerMessage(), 20000);
+        await Task.Delay(1000);
+        Assert.False(connect.IsCompleted);
+
+        // While the connect waits, the address is changed to one that resolves; the next try finds it.
+        var changed = await bus.Process<ChangeServerAddressMessage, ChangeServerAddressMessageReply>(new ChangeServerAddressMessage("http://127.0.0.1:1/"), 20000);
+        Assert.Null(changed.Failure);
+        Assert.Equal("c1", (await connect).ServerConnectionId);
     }
 
     [Theory]

@@ -9,7 +9,6 @@ using ServiceLibrary.Implementation.Modules.CredentialProvider;
 using ServiceLibrary.Implementation.Modules.Server.Enums;
 using ServiceLibrary.Implementation.ServerCommunication;
 using ServiceLibrary.Implementation.Modules.Server.Messages;
-using ServiceLibrary.Implementation.Modules.Server.Utils;
 using ServiceLibrary.Implementation.ServerCommunication.Exceptions;
 using ServiceLibrary.Implementation.ServerCommunication.SignalR;
 using ServiceLibrary.Implementation.Settings;
@@ -46,6 +45,7 @@ namespace ServiceLibrary.Implementation.Modules.Server
         readonly IMetaPubSub _metaPubSub;
         readonly ServerAddressProvider _serverAddressProvider;
         readonly IServerAddressSetting _serverAddressSetting;
+        readonly IServerHostReadinessProbe _serverHostReadinessProbe;
         private bool _wasRecommendedVersionNotified = false;
         private bool _wasRequiredVersionNotified = false;
 
@@ -57,6 +57,8 @@ namespace ServiceLibrary.Implementation.Modules.Server
         /// 300000 ms is 5 min × 60 s × 1000 ms.
         /// </summary>
         private const int DISCONNECT_DELAY_MS = 300000; // 5 minut
+        private const int DNS_ATTEMPTS = 10;
+        private static readonly TimeSpan DnsRetryDelay = TimeSpan.FromSeconds(3);
 
         public ServerCommunicationModule(
             ISignalRConnection connection,
@@ -68,6 +70,7 @@ namespace ServiceLibrary.Implementation.Modules.Server
             IServerMessagesHandler serverMessagesHandler,
             IServerAddressProvider serverAddressProvider,
             IServerAddressSetting serverAddressSetting,
+            IServerHostReadinessProbe serverHostReadinessProbe,
             ILogger<ServerCommunicationModule> logger)
         {
             _connection = connection;
@@ -79,6 +82,7 @@ namespace ServiceLibrary.Implementation.Modules.Server
             _workstationHelper = workstationHelper;
             _serverAddressProvider = (ServerAddressProvider)serverAddressProvider;
             _serverAddressSetting = serverAddressSetting;
+            _serverHostReadinessProbe = serverHostReadinessProbe;
             _logger = logger;
 
             _address = serverAddressProvider.Address;
@@ -274,22 +278,23 @@ namespace ServiceLibrary.Implementation.Modules.Server
         }
 
         /// <summary>
-        /// Returns the DNS-readiness result for the host in the URL. An address that cannot be
-        /// parsed as a URI skips the DNS wait and returns true, so the caller goes ahead and the
-        /// later request surfaces the error.
+        /// Waits until the server host resolves, asking the probe for about 30 s (the service may
+        /// start before the network); false when it never did. An address that cannot be parsed as
+        /// a URI skips the DNS wait and returns true, so the caller goes ahead and the later request
+        /// surfaces the error.
         /// </summary>
-        private Task<bool> WaitForNetworkBeforeServerOperationsAsync(string serverAddress)
+        private async Task<bool> WaitForNetworkBeforeServerOperationsAsync(string serverAddress)
         {
-            try
+            for (int attempt = 1; !await _serverHostReadinessProbe.IsServerHostResolvableAsync(CancellationToken.None); attempt++)
             {
-                Uri uri = new Uri(serverAddress);
-                return NetworkReadiness.WaitForDnsReadyAsync(uri.Host, _logger);
+                if (attempt == DNS_ATTEMPTS)
+                {
+                    _logger.LogWarning("Server host of {Url} did not resolve", serverAddress);
+                    return false;
+                }
+                await Task.Delay(DnsRetryDelay);
             }
-            catch (UriFormatException ex)
-            {
-                _logger.LogWarning(ex, "Invalid server URL format: {Url}, skipping DNS check", serverAddress);
-                return Task.FromResult(true);
-            }
+            return true;
         }
 
         /// <summary>
