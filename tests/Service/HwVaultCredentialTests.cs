@@ -134,4 +134,21 @@ public class HwVaultCredentialTests
         Assert.Equal(AuthState.Authenticated, device.CurrentAuth.Auth);
         await host.StopAsync();
     }
+
+    [Fact]
+    public async Task A_record_over_16_KiB_is_refused_by_the_desktops_client_and_by_the_service()
+    {
+        using var host = Build();
+        await host.StartAsync();
+        using var desktop = new PubSubPipeClient("SolriRioServicePipe");
+        var (vault, _, _) = await OpenAsync(host, desktop);
+        byte[] record = new byte[17 * 1024];
+        var rpc = new HwVaultIpcRpcPendingOperations(desktop, TimeSpan.FromSeconds(30));
+
+        // The client refuses it without asking: the service would answer this id HwVaultOffline.
+        Assert.Equal(HwVaultIpcErrorCode.InvalidArgument, (await new HwVaultSessionClient("no-such-vault", rpc).StorageWriteAsync(1, 1, record)).Failure?.Code);
+        // The service refuses the request as a client that skips the cap would send it.
+        Assert.Equal(HwVaultIpcErrorCode.InvalidArgument, (await rpc.ExecuteStorageWriteAsync(vault.HwVaultId, 1, 1, record, CancellationToken.None)).Failure?.Code);
+        await host.StopAsync();
+    }
 }

@@ -47,11 +47,14 @@ public sealed class HwVaultSessionClient : IHwVaultSessionClient
 
     /// <summary>
     /// Table ids fit in a byte (0-255) and record ids in a ushort (0-65535) across the storage and
-    /// TOTP calls. Only null data is rejected; an empty array is forwarded.
+    /// TOTP calls. Null data is rejected and data over the record cap is answered InvalidArgument
+    /// without a call; an empty array is forwarded.
     /// </summary>
     public Task<HwVaultIpcRpcResult<HwVaultIpcStorageWriteResultDto>> StorageWriteAsync(byte tableId, ushort recordId, byte[] data, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(data);
+        if (data.Length > HwVaultIpcStoragePolicy.MaxInlinePayloadBytes)
+            return Task.FromResult(HwVaultIpcRpcResult<HwVaultIpcStorageWriteResultDto>.Err(new HwVaultIpcFailure(HwVaultIpcErrorCode.InvalidArgument)));
         return _pendingOperations.ExecuteStorageWriteAsync(_hwVaultId, tableId, recordId, data, cancellationToken);
     }
 

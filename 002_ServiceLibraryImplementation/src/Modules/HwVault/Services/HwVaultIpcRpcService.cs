@@ -30,6 +30,7 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
     {
         private static readonly HwVaultIpcFailure OfflineFailure = new(HwVaultIpcErrorCode.HwVaultOffline);
         private static readonly HwVaultIpcFailure RecordNotFoundFailure = new(HwVaultIpcErrorCode.RecordNotFound);
+        private static readonly HwVaultIpcFailure InvalidArgumentFailure = new(HwVaultIpcErrorCode.InvalidArgument);
 
         private readonly IHwVaultManager _hwVaultManager;
         private readonly IHwVaultPinChanger _pinChanger;
@@ -126,6 +127,8 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
             Serve<HwVaultIpcStorageWriteRequest, HwVaultIpcStorageWriteReply>(r => r.HwVaultId, r => r.Context,
                 async (r, d) =>
                 {
+                    if (r.Data.Length > HwVaultIpcStoragePolicy.MaxInlinePayloadBytes)
+                        return new(r.Context, HwVaultIpcRpcResult<HwVaultIpcStorageWriteResultDto>.Err(InvalidArgumentFailure));
                     var written = await d.StorageWriteAsync(new StorageWriteRequest(r.TableId, r.RecordId, r.Data));
                     return new(r.Context, HwVaultIpcRpcResult<HwVaultIpcStorageWriteResultDto>.Ok(new(written.RecordId, written.IsCreated)));
                 },
@@ -144,8 +147,13 @@ namespace ServiceLibrary.Implementation.Modules.HwVault.Services
                 async (r, d) =>
                 {
                     var page = await d.StorageEnumerateAsync(r.TableId, r.StartRecordId);
+                    // A page keeps to the record and value-byte bounds; the desktop asks for the rest
+                    // from after the last record id it got.
+                    int valueBytes = 0;
                     return new(r.Context, HwVaultIpcRpcResult<HwVaultIpcStorageEnumerateResultDto>.Ok(
-                        new(page.Records.Select(x => new HwVaultIpcStorageEnumeratedRecordDto(x.RecordId, x.Value)).ToList())));
+                        new(page.Records.Take(HwVaultIpcStoragePolicy.MaxEnumerateRecords)
+                            .TakeWhile(x => (valueBytes += x.Value.Length) <= HwVaultIpcStoragePolicy.MaxEnumerateTotalValueBytes)
+                            .Select(x => new HwVaultIpcStorageEnumeratedRecordDto(x.RecordId, x.Value)).ToList())));
                 },
                 (c, f) => new(c, HwVaultIpcRpcResult<HwVaultIpcStorageEnumerateResultDto>.Err(f)));
             Serve<HwVaultIpcGetStorageSessionCounterRequest, HwVaultIpcGetStorageSessionCounterReply>(r => r.HwVaultId, r => r.Context,
