@@ -9,8 +9,6 @@ using SolriRio.Common.Utils.WorkstationHelper;
 using SolriRio.Core.Modules.HwVault;
 using ZALNELIO.FwUpdate;
 using ZALNELIO.SDK.Client.Auth.Trust;
-using ZALNELIO.SDK.Client.Connection;
-using ZALNELIO.SDK.Client.Discovery;
 using ZALNELIO.SDK.Client.Management;
 
 namespace Security.Tests.Service;
@@ -29,14 +27,9 @@ public class HwVaultIdentityTests
     {
         var builder = SolriRio.Service.Program.CreateBuilder([]);
         string data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        StandIns.Add(builder, data).Logon("ann", "corp", UnlockAccountType.Domain);
+        StandIns.Add(builder, data, vaults).Logon("ann", "corp", UnlockAccountType.Domain);
         if (!withRoot)
             File.Delete(Path.Combine(data, "ca_cert.pem"));
-        if (vaults.Length > 0)
-        {
-            builder.Services.AddKeyedSingleton<IHwVaultWatcher>("WindowsBluetooth", new SimulatedVaultWatcher(vaults));
-            builder.Services.AddKeyedSingleton<IHwVaultConnectionFactory>("WindowsBluetooth", new SimulatedVaultConnectionFactory(vaults));
-        }
         var host = builder.Build();
         await host.StartAsync();
         var desktop = new PubSubPipeClient("SolriRioServicePipe");
