@@ -5,6 +5,7 @@ using Meta.Lib.Modules.PubSub;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ServiceLibrary.Implementation.Modules.HwVault;
+using ServiceLibrary.Implementation.Modules.HwVault.Dongle.Session;
 using ServiceLibrary.Implementation.Settings;
 using SolriRio.Common.PubSubMessages.HwVault;
 using SolriRio.Common.PubSubMessages.RangingDongle;
@@ -112,15 +113,26 @@ public class HwVaultProximityServiceTests
             // The desktop locks the session when the service asks.
             rig.Bus.Subscribe<LockWorkstationMessage>(_ => { rig.Workstation.Lock(rig.Ann); return Task.CompletedTask; });
             await rig._host.StartAsync();
+            try
+            {
+                rig.LogonScreen = new CredentialProviderClient("SolriRioCredentialProviderPipe", new Dictionary<string, string> { [@"CORP\ann"] = "secret" });
+                await rig.LogonScreen.ConnectAsync(30000);
+                _ = Task.Run(() => rig.AnswerAsync(rig._stop.Token));
 
-            rig.LogonScreen = new CredentialProviderClient("SolriRioCredentialProviderPipe", new Dictionary<string, string> { [@"CORP\ann"] = "secret" });
-            await rig.LogonScreen.ConnectAsync(30000);
-            _ = Task.Run(() => rig.AnswerAsync(rig._stop.Token));
-
-            if (dongle)
-                await rig.Bus.Publish(new RangingDonglePairMessage { Address = vaults[0].BluetoothAddress.ToString("X12") });
-            Assert.True(await Wait.Until(() => rig.Manager.ConnectedVaultIds.Count == (dongle ? 1 : vaults.Length)));
-            return rig;
+                if (dongle)
+                {
+                    // The Add device dialog offers a pair once the dongle has answered.
+                    Assert.True(await Wait.Until(() => rig._host.Services.GetRequiredService<IDongleSessionHost>().Link.IsRead));
+                    await rig.Bus.Publish(new RangingDonglePairMessage { Address = vaults[0].BluetoothAddress.ToString("X12") });
+                }
+                Assert.True(await Wait.Until(() => rig.Manager.ConnectedVaultIds.Count == (dongle ? 1 : vaults.Length)));
+                return rig;
+            }
+            catch
+            {
+                await rig.DisposeAsync();
+                throw;
+            }
         }
 
         /// <summary>The user at the logon screen: enters the PIN when asked; Windows unlocks the session on an accepted logon.</summary>
@@ -166,7 +178,8 @@ public class HwVaultProximityServiceTests
         public async ValueTask DisposeAsync()
         {
             _stop.Cancel();
-            await LogonScreen.DisposeAsync();
+            if (LogonScreen is not null)
+                await LogonScreen.DisposeAsync();
             await _host.StopAsync();
             _host.Dispose();
             await _server.DisposeAsync();
