@@ -14,7 +14,7 @@ namespace Security.Tests.App;
 public class AddDongleDeviceDialogTests
 {
     [Fact]
-    public async Task The_add_device_dialog_lists_the_vault_the_dongle_hears_pairs_it_and_does_so_again_after_the_dongle_is_plugged_in_again()
+    public async Task The_add_device_dialog_lists_the_vault_the_dongle_hears_pairs_it_and_does_so_again_after_the_vault_ran_over_Bluetooth_while_the_dongle_was_out()
     {
         var builder = SolriRio.Service.Program.CreateBuilder([]);
         StandIns.Add(builder, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
@@ -25,6 +25,8 @@ public class AddDongleDeviceDialogTests
         using var desktop = DesktopHost.Build();
         await SolriRio.App.StartServicesAsync(desktop.Services);
         await desktop.Services.GetRequiredService<IValvavanServiceChannel>().WaitForHwVaultCatalogReadyAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        var vaults = desktop.Services.GetRequiredService<IHwVaultRegistry>();
+        bool Connected(string id) => vaults.TryGet(id, out var vault) && vault.IsConnected;
 
         foreach (var round in new[] { "plugged in", "plugged in again" })
         {
@@ -39,9 +41,13 @@ public class AddDongleDeviceDialogTests
 
             await dialog.Candidates[0].PairCommand.ExecuteAsync(null);
             Assert.True(await Wait.Until(() => dialog.IsPaired), round);
+            // The vault connects under the dongle's id, also after it ran over Windows Bluetooth under its own.
+            Assert.True(await Wait.Until(() => Connected("dongle#C0FFEE000001")), round);
             await dialog.StopAsync();
             usb.PluggedIn = false;
             Assert.True(await Wait.Until(() => dongle.Session is null), round);
+            // Without the dongle the vault is connected over Windows Bluetooth.
+            Assert.True(await Wait.Until(() => Connected(@"BTHLEDevice\C0FFEE000001")), round);
             usb.PluggedIn = true;
         }
         await host.StopAsync();

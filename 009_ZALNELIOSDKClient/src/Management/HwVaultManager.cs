@@ -202,7 +202,7 @@ public sealed class HwVaultManager : IHwVaultManager
             if (!_suspended.Remove(vault.Id) || !_available.Contains(vault.WindowsDeviceId))
                 return;
         }
-        _ = ConnectAsync(vault.Id, null);
+        _ = ConnectAsync(vault.WindowsDeviceId, null);
     }
 
     public IHwVaultDevice? TryGetConnectedDevice(string id)
@@ -238,7 +238,7 @@ public sealed class HwVaultManager : IHwVaultManager
         if (changed)
             PairedVaultsChanged?.Invoke(this, EventArgs.Empty);
         if (connect)
-            _ = ConnectAsync(vault.Id, null);
+            _ = ConnectAsync(e.WindowsDeviceId, null);
     }
 
     /// <summary>Ends a session: by request (<paramref name="disconnect"/>) or because the link was lost.</summary>
