@@ -68,6 +68,17 @@ public class DongleDistanceTests
         Assert.True(await Wait.Until(() => manager.ConnectedVaultIds.Count + manager.DetachedVaultIds.Count == 0));
         vault.ReportRssi(-52);
         await UnlockAtTheLogonScreenAsync(logonScreen, "2468");
+
+        // Walked away again, it is released at the lock and keeps its link; brought near, it logs on with no PIN asked,
+        // and the unlock names it.
+        workstation.Unlock(ann);
+        Assert.True(await Wait.Until(() => host.Services.GetRequiredService<IHwVaultProximityLockMonitor>().TrackedVaultId is not null));
+        vault.ReportRssi(-80);
+        Assert.True(await Wait.Until(() => workstation.IsConsoleSessionLocked() && manager.DetachedVaultIds.Count == 1));
+        host.Services.GetFakeLogCollector().Clear();
+        vault.ReportRssi(-52);
+        Assert.Equal([@"corp\ann", "secret", ""], logonScreen.Next(CredentialProviderClient.Logon).Fields);
+        Assert.Contains(host.Services.GetFakeLogCollector().GetSnapshot(), r => r.Message.Contains("(SN HK5SIM0001) within unlock range"));
         await host.StopAsync();
     }
 

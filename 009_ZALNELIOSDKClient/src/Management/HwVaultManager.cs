@@ -211,6 +211,11 @@ public sealed class HwVaultManager : IHwVaultManager
             return Find(id) is { } vault && _links.TryGetValue(vault.Id, out Link? link) && !link.Detached ? link.Device : null;
     }
 
+    public string? GetSerialNumber(string id)
+    {
+        lock (_gate) return Find(id) is { } vault && _links.TryGetValue(vault.Id, out Link? link) ? link.Device.SerialNumber : null;
+    }
+
     public string? GetVaultId(string id)
     {
         lock (_gate) return Find(id)?.Id;

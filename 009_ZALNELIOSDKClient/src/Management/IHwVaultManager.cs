@@ -46,6 +46,9 @@ public interface IHwVaultManager
 
     IHwVaultDevice? TryGetConnectedDevice(string id);
 
+    /// <summary>The serial number of a vault with a link, its session open or released (detached).</summary>
+    string? GetSerialNumber(string id);
+
     string? GetVaultId(string id);
 
     bool IsDetached(string id);

@@ -39,7 +39,7 @@ internal sealed class DongleDistanceSource : IHwVaultDistanceSource, IDisposable
             return;
 
         DistanceMeasured?.Invoke(this, new HwVaultDistanceSample(
-            vault.VaultId, _hwVaultManager.TryGetConnectedDevice(vault.VaultId)?.SerialNumber, metres * 100.0,
+            vault.VaultId, _hwVaultManager.GetSerialNumber(vault.VaultId), metres * 100.0,
             HwVaultDistanceMethod.ChannelSounding, _hwVaultManager.IsDetached(vault.VaultId)));
     }
 }
