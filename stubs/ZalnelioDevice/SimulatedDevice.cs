@@ -84,7 +84,8 @@ public sealed class SimulatedDevice
         w.WriteTextString("images");
         w.WriteStartArray(null);
         WriteSlot(w, 0, Primary, active: true, confirmed: PrimaryConfirmed, pending: false);
-        if (Secondary is { } staged) WriteSlot(w, 1, staged, active: false, confirmed: false, pending: SecondaryPending);
+        // As MCUmgr's image manager, a slot whose image (its header and hash) can't be read is not listed.
+        if (Secondary is { } staged && McubootImageBuilder.Inspect(staged).Hash.Length > 0) WriteSlot(w, 1, staged, active: false, confirmed: false, pending: SecondaryPending);
         w.WriteEndArray();
         w.WriteEndMap();
     }
