@@ -84,8 +84,7 @@ public sealed class SimulatedDevice
         w.WriteTextString("images");
         w.WriteStartArray(null);
         WriteSlot(w, 0, Primary, active: true, confirmed: PrimaryConfirmed, pending: false);
-        // As MCUmgr's image manager, a slot whose image (its header and hash) can't be read is not listed.
-        if (Secondary is { } staged && McubootImageBuilder.Inspect(staged).Hash.Length > 0) WriteSlot(w, 1, staged, active: false, confirmed: false, pending: SecondaryPending);
+        if (Secondary is { } staged) WriteSlot(w, 1, staged, active: false, confirmed: false, pending: SecondaryPending);
         w.WriteEndArray();
         w.WriteEndMap();
     }
@@ -93,6 +92,8 @@ public sealed class SimulatedDevice
     private static void WriteSlot(CborWriter w, int slot, byte[] image, bool active, bool confirmed, bool pending)
     {
         var (version, hash, valid, _) = McubootImageBuilder.Inspect(image);
+        // As MCUmgr's image manager, a slot whose image (its header and hash) can't be read is not listed.
+        if (hash.Length == 0) return;
         w.WriteStartMap(9);
         w.WriteTextString("image"); w.WriteInt32(0);
         w.WriteTextString("slot"); w.WriteInt32(slot);

@@ -150,7 +150,7 @@ public sealed class HwVaultManager : IHwVaultManager
         Link? link;
         lock (_gate)
         {
-            link = Find(id) is { } vault ? _links.GetValueOrDefault(vault.Id) : null;
+            link = LinkOf(id);
             if (link is null || link.Detached)
                 return ReleaseOutcome.NotConnected;
             if (!drop)
@@ -208,12 +208,12 @@ public sealed class HwVaultManager : IHwVaultManager
     public IHwVaultDevice? TryGetConnectedDevice(string id)
     {
         lock (_gate)
-            return Find(id) is { } vault && _links.TryGetValue(vault.Id, out Link? link) && !link.Detached ? link.Device : null;
+            return LinkOf(id) is { Detached: false } link ? link.Device : null;
     }
 
     public string? GetSerialNumber(string id)
     {
-        lock (_gate) return Find(id) is { } vault && _links.TryGetValue(vault.Id, out Link? link) ? link.Device.SerialNumber : null;
+        lock (_gate) return LinkOf(id)?.Device.SerialNumber;
     }
 
     public string? GetVaultId(string id)
@@ -223,7 +223,7 @@ public sealed class HwVaultManager : IHwVaultManager
 
     public bool IsDetached(string id)
     {
-        lock (_gate) return Find(id) is { } vault && _links.TryGetValue(vault.Id, out Link? link) && link.Detached;
+        lock (_gate) return LinkOf(id)?.Detached == true;
     }
 
     private void OnAvailabilityChanged(object? sender, HwVaultAvailabilityChangedEventArgs e)
@@ -274,6 +274,9 @@ public sealed class HwVaultManager : IHwVaultManager
 
     private PairedHwVault? Find(string id) =>
         _paired.GetValueOrDefault(id) ?? _paired.Values.FirstOrDefault(v => string.Equals(v.Id, id, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The link of the vault the id names, open or released (detached); null when it has none.</summary>
+    private Link? LinkOf(string id) => Find(id) is { } vault ? _links.GetValueOrDefault(vault.Id) : null;
 
     private sealed class Link(HwVaultDevice device, IHwVaultConnection connection)
     {
