@@ -15,7 +15,8 @@ public static class ShownQrCode
         if (base64Png.Length == 0)
             return null;
         var image = ImageResult.FromMemory(Convert.FromBase64String(base64Png), ColorComponents.RedGreenBlueAlpha);
-        var reader = new BarcodeReaderGeneric { Options = { PossibleFormats = [BarcodeFormat.QR_CODE] } };
+        // The image is the code alone, as drawn: read as such, since the finder search misses about one in a hundred.
+        var reader = new BarcodeReaderGeneric { Options = { PossibleFormats = [BarcodeFormat.QR_CODE], PureBarcode = true } };
         return reader.Decode(new RGBLuminanceSource(image.Data, image.Width, image.Height, RGBLuminanceSource.BitmapFormat.RGBA32))?.Text;
     }
 
