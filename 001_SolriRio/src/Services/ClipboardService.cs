@@ -25,7 +25,8 @@ namespace SolriRio.Services
                 return Task.CompletedTask;
             }
 
-            var dispatcherQueue = DispatcherQueue.GetForCurrentThread();
+            // Off the UI thread there is no queue for this thread, so the main window's is used.
+            var dispatcherQueue = DispatcherQueue.GetForCurrentThread() ?? App.MainWindow!.DispatcherQueue;
 
             // The clipboard is set directly when already on the queue's thread, so no marshalling
             // is needed.
