@@ -52,8 +52,10 @@ namespace SolriRio.UserActions
             double scale = GetDpiForWindow(WindowNative.GetWindowHandle(App.MainWindow)) / 96.0;
 
             // Same placement as OverlayWindowAccountPicker, with a fixed height.
-            var work = DisplayArea.Primary.WorkArea;
             var field = _inputCache.CachedField?.Current.BoundingRectangle;
+            var work = (field is { } fb
+                ? DisplayArea.GetFromPoint(new global::Windows.Graphics.PointInt32((int)fb.Left, (int)fb.Top), DisplayAreaFallback.Nearest)
+                : DisplayArea.Primary).WorkArea;
             int width = (int)Math.Max(280 * scale, field?.Width ?? 0);
             // At scale 1 this is 150 pixels; at 150% it is 225.
             int height = (int)(150 * scale);
