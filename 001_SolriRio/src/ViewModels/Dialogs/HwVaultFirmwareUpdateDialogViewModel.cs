@@ -32,6 +32,8 @@ namespace SolriRio.ViewModels.Dialogs
         /// <summary>True while the confirmation step is shown (offer + Yes/Cancel).</summary>
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(IsCompleted))]
+        [NotifyPropertyChangedFor(nameof(IsSuccess))]
+        [NotifyPropertyChangedFor(nameof(IsFailure))]
         [NotifyPropertyChangedFor(nameof(IsUpdateIconVisible))]
         [NotifyPropertyChangedFor(nameof(IsPrimaryActionEnabled))]
         private bool isConfirming = true;
@@ -39,6 +41,8 @@ namespace SolriRio.ViewModels.Dialogs
         /// <summary>True while waiting for the user to connect / confirm a USB bootsel.</summary>
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(IsCompleted))]
+        [NotifyPropertyChangedFor(nameof(IsSuccess))]
+        [NotifyPropertyChangedFor(nameof(IsFailure))]
         [NotifyPropertyChangedFor(nameof(IsUpdateIconVisible))]
         [NotifyPropertyChangedFor(nameof(IsPrimaryActionEnabled))]
         private bool isWaitingForUsb;
