@@ -51,7 +51,7 @@ namespace ServiceLibrary.Implementation.Modules.BLE
             _logger = logger;
             _metaPubSub.Subscribe<SessionStateChangedMessage>(MetaPubSubUtils.GetSafeAsyncHandler<SessionStateChangedMessage>(SessionStateChanged, _logger));
             _proximityLockDistance = serviceSettingsManager.Settings.ProximityLockDistance;
-            InitializeBluetoothLE();
+            InitializeBluetoothLE().ContinueWith(t => _logger.LogError("Failed to initialize BLE: " + t.Exception?.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private async Task InitializeBluetoothLE()
