@@ -523,6 +523,8 @@ namespace ServiceLibrary.Implementation.Modules.ClientPipe
                     AuthState = existing.AuthState,
                     IsMainWorkflowFinished = e.IsSuccess,
                     IsStatusRejected = e.IsStatusRejected,
+                    IsBondLost = existing.IsBondLost,
+                    IsDetached = existing.IsDetached,
                     Incompatibility = ResolveIncompatibilityUnsafe(existing.DeviceId),
                     IsMainWorkflowRunning = false,
                     SerialNumber = existing.SerialNumber,
