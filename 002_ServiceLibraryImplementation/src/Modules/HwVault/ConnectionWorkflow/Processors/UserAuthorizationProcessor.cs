@@ -624,10 +624,10 @@ internal sealed class UserAuthorizationProcessor : IUserAuthorizationProcessor
         {
             // The total counter runs out no later than the boot counter, so the next lock is the
             // total one.
-            message = wrong.RemainingBoot == 1
+            message = wrong.RemainingTotal == 1
                 ? TranslationSource.Instance["HwVault.Pin.WrongPinLock_One"]
                 : string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                    TranslationSource.Instance["HwVault.Pin.WrongPinLock_Many"], wrong.RemainingBoot);
+                    TranslationSource.Instance["HwVault.Pin.WrongPinLock_Many"], wrong.RemainingTotal);
         }
         else if (wrong.RemainingTotal != null && wrong.RemainingTotal <= 5)
         {
