@@ -175,7 +175,7 @@ internal sealed class HwVaultTransportModeArbiter : IHwVaultTransportModeArbiter
             _applied = Mode.Stopped;
             // The state can flip again while the slow BLE enumeration stop is
             // in flight: re-target from what the monitor reports at handoff.
-            target = ModeFor(_monitor.Current);
+            target = _stopped ? Mode.Stopped : ModeFor(_monitor.Current);
         }
 
         StartIn(target);
