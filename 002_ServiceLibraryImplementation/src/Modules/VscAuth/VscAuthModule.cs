@@ -625,6 +625,10 @@ namespace ServiceLibrary.Implementation.Modules.VscAuth
             {
                 _log.LogError("PLA is not enrolled for  user");
             }
+            catch (Exception ex)
+            {
+                _log.LogError(ex, "Exception during offline logon");
+            }
 
             if (logonSuccessful)
             {
