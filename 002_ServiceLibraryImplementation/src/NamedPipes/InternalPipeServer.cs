@@ -84,7 +84,10 @@ namespace ServiceLibrary.Implementation.NamedPipes
         /// </summary>
         public void Stop()
         {
-            _isStopping = true;
+            lock (_lockingObject)
+            {
+                _isStopping = true;
+            }
             try
             {
                 if (_pipeServer.IsConnected)
@@ -160,7 +163,15 @@ namespace ServiceLibrary.Implementation.NamedPipes
 
         private void EndReadCallBack(IAsyncResult result)
         {
-            var readBytes = _pipeServer.EndRead(result);
+            int readBytes;
+            try
+            {
+                readBytes = _pipeServer.EndRead(result);
+            }
+            catch (Exception) when (_isStopping)
+            {
+                return;
+            }
             // Zero bytes means the client closed its end. A positive count is one chunk to
             // publish, and then the next read is queued.
             if (readBytes > 0)
