@@ -74,6 +74,7 @@ namespace ServiceLibrary.Implementation.NamedPipes
 
             // After Stop nothing listens until Start is called again.
             _servers.Clear();
+            ConnectedClientsCount = 0;
         }
 
         public async Task WriteToAllAsync(byte[] buf)
