@@ -186,9 +186,8 @@ namespace ServiceLibrary.Implementation.Security
 
             RSA rsa = x509Certificate2.GetRSAPublicKey();
 
-            // With no RSA public key, eight zero bytes are returned instead of throwing, so
-            // callers cannot tell this apart from real ciphertext by length alone.
-            if (null == rsa) return new byte[8];
+            // With no RSA public key, an exception is thrown.
+            if (null == rsa) throw new CryptographicException("Certificate not contains an RSA public key.");
 
             // OAEP with SHA-256 limits the input size; for a 2048-bit key that is 256 − 66 = 190
             // bytes, and longer data throws.
@@ -208,8 +207,8 @@ namespace ServiceLibrary.Implementation.Security
 
             RSA rsa = x509Certificate2.GetRSAPrivateKey();
 
-            // With no RSA private key, eight zero bytes are returned.
-            if (null == rsa) return new byte[8];
+            // With no RSA private key, an exception is thrown.
+            if (null == rsa) throw new CryptographicException("Certificate not contains an RSA private key.");
 
             // Decryption must use the same OAEP-SHA256 padding that was used to encrypt.
             return rsa.Decrypt(data, rsaEncryptionPadding);
