@@ -207,7 +207,9 @@ public sealed class DeviceInspector
                 Provisioned = provisioned,
             };
         }
-        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or IOException)
+        catch (Exception ex) when (
+            ex is InvalidOperationException or TimeoutException or IOException
+                or UnauthorizedAccessException)
         {
             // Logged at debug only, because a silent port is an expected answer from a best-effort
             // read.
