@@ -205,7 +205,15 @@ public sealed class FirmwareUpdateClient : IAsyncDisposable
                 var session = new SmpSession(transport, _logger, ownsTransport: true);
                 // A state read must succeed before _session is replaced, so a device that connects
                 // but does not answer counts as a failed attempt.
-                await session.ReadImageStateAsync(cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await session.ReadImageStateAsync(cancellationToken).ConfigureAwait(false);
+                }
+                catch
+                {
+                    await session.DisposeAsync().ConfigureAwait(false);
+                    throw;
+                }
                 _session = session;
                 _logger.LogInformation("Reconnected to the swapped image.");
                 return;
