@@ -292,8 +292,6 @@ public sealed class SmpSession : IAsyncDisposable
                 if (_waiters.Remove(seq))
                 {
                     _abandoned.Add(seq);
-                    // This also drops any partly reassembled frame in the receive buffer.
-                    _rx.Clear();
                 }
             }
             tcs.TrySetCanceled();

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Reflection;
 using ZALNELIO.Cli;
 using ZALNELIO.FwUpdate;
@@ -85,6 +86,23 @@ public sealed class ZalnelioTests : IAsyncLifetime
         var refused = await Assert.ThrowsAsync<SmpException>(() => client.UpdateAsync(older));
         Assert.Contains("refused to swap", refused.Message);
         Assert.Equal("5.1.0", Key.Version);
+    }
+
+    [Fact]
+    public async Task A_reply_cut_by_its_timeout_is_read_whole_and_dropped_so_the_next_request_gets_its_own()
+    {
+        var link = new HeldReplies(Key);
+        await using var session = new SmpSession(link) { RequestTimeout = TimeSpan.FromMilliseconds(200) };
+        var first = session.ReadImageStateAsync();
+        var late = link.Replies.Take();
+        link.Deliver(late[..10]);
+        await Assert.ThrowsAsync<SmpTimeoutException>(() => first);
+
+        link.Deliver(late[10..]);
+        session.RequestTimeout = TimeSpan.FromSeconds(2);
+        var second = session.ReadImageStateAsync();
+        link.Deliver(link.Replies.Take());
+        Assert.Equal("5.1.0", (await second).Active?.Version);
     }
 
     [Fact]
@@ -193,6 +211,23 @@ public sealed class ZalnelioTests : IAsyncLifetime
         var entries = new[] { new FirmwareCatalogEntry("a", "5.2.0", "SECKEY"), new FirmwareCatalogEntry("b", "5.10.0", "SECKEY"), new FirmwareCatalogEntry("c", "9.0.0", "DONGLE") };
         Assert.Equal(["b", "a"], FirmwareSelector.ForVariant(entries, "SECKEY").Select(e => e.Id));
         Assert.False(FirmwareSelector.IsNewerThanRunning(entries[1], "5.10.0"));
+    }
+
+    /// <summary>The key's SMP answers, held until the test hands them on in the pieces it chooses.</summary>
+    private sealed class HeldReplies(SimulatedDevice device) : ISmpTransport
+    {
+        public BlockingCollection<byte[]> Replies { get; } = [];
+        public event EventHandler<ReadOnlyMemory<byte>>? NotificationReceived;
+        public int MaxWriteSize => 1230;
+
+        public Task SendFrameAsync(ReadOnlyMemory<byte> frame, CancellationToken cancellationToken = default)
+        {
+            Replies.Add(device.HandleSmp(frame.ToArray()));
+            return Task.CompletedTask;
+        }
+
+        public void Deliver(byte[] bytes) => NotificationReceived?.Invoke(this, bytes);
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     private sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
