@@ -322,6 +322,7 @@ namespace Valvavan.BLE.Windows.Peripheral.Helpers
         private void RemoveConnectedDevice(GattSession sender)
         {
             GattSubscribedClient? removedClient;
+            string deviceId = sender.DeviceId.Id;
             lock (_clientsLock)
             {
                 // Both TryGetValue and Remove tolerate an unknown id, so a repeated status change
@@ -339,8 +340,8 @@ namespace Valvavan.BLE.Windows.Peripheral.Helpers
                 removedClient.Session.Dispose(); // Dispose the session to free up resources
             }
 
-            _logger.LogInformation("Connected device removed: {DeviceId}", sender.DeviceId.Id);
-            BleClientDisconnected?.Invoke(this, sender.DeviceId.Id);
+            _logger.LogInformation("Connected device removed: {DeviceId}", deviceId);
+            BleClientDisconnected?.Invoke(this, deviceId);
         }
 
         private void ClearClientsAndUnsubscribe()
