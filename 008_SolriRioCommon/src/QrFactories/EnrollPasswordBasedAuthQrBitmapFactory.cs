@@ -48,10 +48,10 @@ namespace SolriRio.Common.QrFactories
             sb.Append("valvavan://authenticator/?");
             sb.Append($"action=la");
             sb.Append($"&wid={machineInfo.Id}");
-            sb.Append($"&name={machineInfo.MachineName}");
-            sb.Append($"&username={userName}");
+            sb.Append($"&name={Uri.EscapeDataString(machineInfo.MachineName ?? string.Empty)}");
+            sb.Append($"&username={Uri.EscapeDataString(userName ?? string.Empty)}");
             // The domain comes from the process environment, not from the account lookup above.
-            sb.Append($"&domain={Environment.UserDomainName}");
+            sb.Append($"&domain={Uri.EscapeDataString(Environment.UserDomainName)}");
             // This is written as the enum member's name, such as AzureAD or Domain, not as its
             // number.
             sb.Append($"&accounttype={accountType}");
