@@ -46,9 +46,12 @@ public sealed class OverlayWindowAccountPicker : IHotkeyAccountPicker
             App.MainWindow!)) / 96.0;
 
         // Window position
-        var screen = DisplayArea.Primary.WorkArea;
-
         var elementBounds = _inputCache.CachedField?.Current.BoundingRectangle;
+        var screen = elementBounds is not null
+            ? DisplayArea.GetFromPoint(
+                new PointInt32((int)elementBounds.Value.Left, (int)elementBounds.Value.Top),
+                DisplayAreaFallback.Nearest).WorkArea
+            : DisplayArea.Primary.WorkArea;
         // The window is at least 280 logical pixels wide and widens to match the field.
         var physicalWidth = (int)(280.0 * dpi);
         if (elementBounds is not null)

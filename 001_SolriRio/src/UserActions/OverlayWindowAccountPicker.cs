@@ -57,8 +57,10 @@ namespace SolriRio.UserActions
 
             // At least 280 wide or as wide as the cached field; the height grows with the number
             // of candidates, clamped between a minimum and a maximum.
-            var work = DisplayArea.Primary.WorkArea;
             var field = _inputCache.CachedField?.Current.BoundingRectangle;
+            var work = (field is { } fb
+                ? DisplayArea.GetFromPoint(new global::Windows.Graphics.PointInt32((int)fb.Left, (int)fb.Top), DisplayAreaFallback.Nearest)
+                : DisplayArea.Primary).WorkArea;
             int width = (int)Math.Max(280 * scale, field?.Width ?? 0);
             // Example at scale 1: 3 candidates give 3 * 67 + 59 = 260; 1 candidate gives 126; 6 or
             // more reach the 394 cap, and the 80 floor is never hit while the count is at least
