@@ -474,6 +474,8 @@ namespace ServiceLibrary.Implementation.Modules.ClientPipe
                     AuthState = existing.AuthState,
                     IsMainWorkflowFinished = existing.IsMainWorkflowFinished,
                     IsStatusRejected = existing.IsStatusRejected,
+                    IsBondLost = existing.IsBondLost,
+                    IsDetached = existing.IsDetached,
                     Incompatibility = ResolveIncompatibilityUnsafe(existing.DeviceId),
                     // Changed workflow state.
                     IsMainWorkflowRunning = e.IsRunning,
