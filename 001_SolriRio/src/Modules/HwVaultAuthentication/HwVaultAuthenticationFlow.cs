@@ -605,7 +605,7 @@ namespace SolriRio.Modules.HwVaultAuthentication
 
             // The _One variants are used without String.Format, so only the _Many patterns take
             // the count.
-            var hitsBoot = remainingBoot == 1 
+            var hitsBoot = remainingTotal == 1 
                 ? LocalizationExtensions.Localize("HwVaultPinDialog_Error_WrongPinLock_One") 
                 : LocalizationExtensions.Localize("HwVaultPinDialog_Error_WrongPinLock_Many");
 
@@ -613,9 +613,9 @@ namespace SolriRio.Modules.HwVaultAuthentication
             // Example: boot 3 and total 3 give the _Many text formatted with 3 and no total
             // warning.
             if (remainingTotal is not null && remainingBoot >= remainingTotal)
-                return remainingBoot == 1 
+                return remainingTotal == 1 
                     ? hitsBoot 
-                    : String.Format(CultureInfo.CurrentCulture, hitsBoot, remainingBoot);
+                    : String.Format(CultureInfo.CurrentCulture, hitsBoot, remainingTotal);
 
             var remainingPinAttempts = remainingBoot == 1 
                 ? LocalizationExtensions.Localize("HwVaultPinDialog_Error_WrongPinBoot_One") 
