@@ -35,15 +35,14 @@ namespace SolriRio.Common.QrFactories
             sb.Append("valvavan://authenticator/?");
             sb.Append("action=la");
             sb.Append($"&wid={wsInfo.Id}");
-            sb.Append($"&name={wsInfo.MachineName}");
-            sb.Append($"&username={_workstationHelper.GetCurrentUserName()}");
-            sb.Append($"&domain={Environment.UserDomainName}");
+            sb.Append($"&name={Uri.EscapeDataString(wsInfo.MachineName ?? string.Empty)}");
+            sb.Append($"&username={Uri.EscapeDataString(_workstationHelper.GetCurrentUserName() ?? string.Empty)}");
+            sb.Append($"&domain={Uri.EscapeDataString(Environment.UserDomainName)}");
             sb.Append($"&accounttype={_workstationHelper.GetCurrentUserAccountType()}");
             sb.Append($"&url={serverAddress}");
             sb.Append($"&connectionId={connectionId}");
 
-            // The values are appended exactly as returned, with no escaping. The link text is
-            // fixed before dimension and margin are applied to the image.
+            // The link text is fixed before dimension and margin are applied to the image.
             var strData = sb.ToString();
             return _qrBitmapFactory.GenerateQrImageBytes(strData, dimension, margin);
         }

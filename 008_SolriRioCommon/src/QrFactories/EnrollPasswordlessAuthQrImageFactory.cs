@@ -38,11 +38,11 @@ namespace SolriRio.Common.QrFactories
 			//
 			qrString.Append("action=pla");
 			qrString.Append($"&wid={wsInfo.Id}");
-			qrString.Append($"&name={wsInfo.MachineName}");
+			qrString.Append($"&name={Uri.EscapeDataString(wsInfo.MachineName ?? string.Empty)}");
 			qrString.Append($"&token={token}");
 			// Username and domain come from the account this process runs as.
-			qrString.Append($"&username={Environment.UserName}");
-			qrString.Append($"&domain={Environment.UserDomainName}");
+			qrString.Append($"&username={Uri.EscapeDataString(Environment.UserName)}");
+			qrString.Append($"&domain={Uri.EscapeDataString(Environment.UserDomainName)}");
 			qrString.Append($"&fulldomain={_workstationHelper.GetFullDomainName()}");
 			qrString.Append($"&url={serverAddress}");
 			qrString.Append($"&connectionId={connectionId}");
@@ -62,15 +62,15 @@ namespace SolriRio.Common.QrFactories
 			//
 			qrString.Append("action=entrapla");
 			qrString.Append($"&wid={wsInfo.Id}");
-			qrString.Append($"&name={wsInfo.MachineName}");
+			qrString.Append($"&name={Uri.EscapeDataString(wsInfo.MachineName ?? string.Empty)}");
 			qrString.Append($"&token={token}");
 
 			// This variant sends the user principal name as username and has no fulldomain
 			// parameter. The action value tells the app which form to expect.
 			var upn = _workstationHelper.GetUserPrincipalName(_logger);
-			qrString.Append($"&username={upn}");
+			qrString.Append($"&username={Uri.EscapeDataString(upn ?? string.Empty)}");
 
-			qrString.Append($"&domain={Environment.UserDomainName}");
+			qrString.Append($"&domain={Uri.EscapeDataString(Environment.UserDomainName)}");
 			qrString.Append($"&url={serverAddress}");
 			qrString.Append($"&connectionId={connectionId}");
 			var cfgString = qrString.ToString();

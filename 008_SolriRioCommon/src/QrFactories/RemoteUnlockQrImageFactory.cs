@@ -34,7 +34,7 @@ namespace SolriRio.Common.QrFactories
             string url = "valvavan://authenticator/?" +
                 $"action=u&" +
                 $"wid={machineInfo.Id}&" +
-                $"name={machineInfo.MachineName}&" +
+                $"name={Uri.EscapeDataString(machineInfo.MachineName ?? string.Empty)}&" +
                 $"url={serverAddress}&" +
                 $"connectionId={serverConnectionId}&" +
                 $"routingId={clientId}";
@@ -54,7 +54,7 @@ namespace SolriRio.Common.QrFactories
             string url = "valvavan://authenticator/?" +
                 $"action=ble-u&" +
                 $"wid={machineInfo.Id}&" +
-                $"name={machineInfo.MachineName}&" +
+                $"name={Uri.EscapeDataString(machineInfo.MachineName ?? string.Empty)}&" +
                 $"routingId={clientId}";
 
             return _qrBitmapFactory.GenerateQrImageBytes(url, CP_ICON_DIMENSION, CP_ICON_QR_MARGIN);
