@@ -146,7 +146,7 @@ namespace ServiceLibrary.Implementation.NamedPipes
         {
             if (!_isStopping)
             {
-                // Lock here to ensure no race condition leads to the startup of a broken server MBG-212
+                // Lock here to ensure no race condition leads to the startup of a broken server
                 lock (_lockingObject)
                 {
                     if (!_isStopping)

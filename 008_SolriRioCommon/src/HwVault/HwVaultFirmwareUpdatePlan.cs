@@ -1,7 +1,7 @@
 namespace SolriRio.Common.HwVault
 {
     /// <summary>
-    /// Combines transport capabilities with the firmware replace gate (HWS-157 / HWS-181 / HWS-182).
+    /// Combines transport capabilities with the firmware replace gate.
     /// </summary>
     public sealed class HwVaultFirmwareUpdatePlan
     {

@@ -2,7 +2,7 @@
 namespace SolriRio.Common.HwVault
 {
     /// <summary>Structured change-PIN result for Desktop consumers.</summary>
-    /// <remarks>HWS-196: must NEVER carry PIN material.</remarks>
+    /// <remarks>Must NEVER carry PIN material.</remarks>
     public sealed record HwVaultIpcChangePinOutcomeDto(
         HwVaultIpcChangePinOutcomeKind Kind,
         byte? RemainingBootAttempts,
@@ -11,7 +11,7 @@ namespace SolriRio.Common.HwVault
     /// <summary>
     /// Structured IPC failure for application-level error branching (e.g. retry limit vs wrong UID).
     ///
-    /// <para>HWS-196: must NEVER carry PIN material in <see cref="Detail"/>.</para>
+    /// <para>Must NEVER carry PIN material in <see cref="Detail"/>.</para>
     /// </summary>
     public sealed record HwVaultIpcFailure(HwVaultIpcErrorCode Code, string Detail = null);
 }
