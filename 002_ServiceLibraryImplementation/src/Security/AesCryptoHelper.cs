@@ -54,16 +54,16 @@ namespace ServiceLibrary.Implementation.Security
                 using (var cryptoStream = new CryptoStream(stream, aes.CreateEncryptor(), CryptoStreamMode.Write))
                 {
                     //body
-                    var data1 = new byte[HEADER_LENGTH];
+                    var header = new byte[HEADER_LENGTH];
 
                     //  0x00-0x01 - version
-                    VERSION.CopyTo(data1, 0);
+                    VERSION.CopyTo(header, 0);
 
                     //  0x02-0x05 - encrypted payload magic
-                    MAGIC.CopyTo(data1, VERSION.Length);
+                    MAGIC.CopyTo(header, VERSION.Length);
 
                     // The rest of the 128-byte header after the magic is left as zeros.
-                    cryptoStream.Write(data1, 0, data1.Length);
+                    cryptoStream.Write(header, 0, header.Length);
 
                     serializer.Serialize(cryptoStream, data);
 

@@ -605,7 +605,7 @@ namespace SolriRio.Modules.HwVaultAuthentication
 
             // The _One variants are used without String.Format, so only the _Many patterns take
             // the count.
-            var hitsBoot = remainingTotal == 1 
+            var hitsLock = remainingTotal == 1 
                 ? LocalizationExtensions.Localize("HwVaultPinDialog_Error_WrongPinLock_One") 
                 : LocalizationExtensions.Localize("HwVaultPinDialog_Error_WrongPinLock_Many");
 
@@ -614,8 +614,8 @@ namespace SolriRio.Modules.HwVaultAuthentication
             // warning.
             if (remainingTotal is not null && remainingBoot >= remainingTotal)
                 return remainingTotal == 1 
-                    ? hitsBoot 
-                    : String.Format(CultureInfo.CurrentCulture, hitsBoot, remainingTotal);
+                    ? hitsLock 
+                    : String.Format(CultureInfo.CurrentCulture, hitsLock, remainingTotal);
 
             var remainingPinAttempts = remainingBoot == 1 
                 ? LocalizationExtensions.Localize("HwVaultPinDialog_Error_WrongPinBoot_One") 

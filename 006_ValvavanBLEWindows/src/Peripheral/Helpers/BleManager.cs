@@ -328,8 +328,8 @@ namespace Valvavan.BLE.Windows.Peripheral.Helpers
                 // Both TryGetValue and Remove tolerate an unknown id, so a repeated status change
                 // for a device is harmless to the dictionary. BleClientDisconnected is still
                 // raised each time.
-                _clientsByDeviceId.TryGetValue(sender.DeviceId.Id, out removedClient);
-                _clientsByDeviceId.Remove(sender.DeviceId.Id);
+                _clientsByDeviceId.TryGetValue(deviceId, out removedClient);
+                _clientsByDeviceId.Remove(deviceId);
             }
 
             if (removedClient?.Session != null)
