@@ -106,6 +106,12 @@ namespace ServiceLibrary.Implementation.Modules.BLE
 
         void SubscribeEvents()
         {
+            // A peripheral that was not cleaned up is initialized again as it is (a resume and the radio
+            // coming back both do it), so its handlers are moved rather than added twice.
+            _blePeripheral.DeviceConnected -= ConnectedDeviceHandler;
+            _blePeripheral.DeviceDisconnected -= DisconnectedDeviceHandler;
+            _blePeripheral.RssiReceived -= RssiReceivedHandler;
+            _blePeripheral.AdvertisingStateChanged -= OnPeripheralAdvertisingStateChanged;
             _blePeripheral.DeviceConnected += ConnectedDeviceHandler;
             _blePeripheral.DeviceDisconnected += DisconnectedDeviceHandler;
             _blePeripheral.RssiReceived += RssiReceivedHandler;
