@@ -30,15 +30,20 @@ namespace SolriRio.Common.QrFactories
             // unchanged. The url parameter below gets the adjusted value.
             StringUtils.EnsureNotTrailingChar(ref serverAddress, "/");
             var wsInfo = _workstationInfoProvider.GetWorkstationInfo();
+            var accountType = _workstationHelper.GetCurrentUserAccountType();
+            // Azure AD and domain accounts are identified by their user principal name.
+            var userName = accountType == UnlockAccountType.AzureAD || accountType == UnlockAccountType.Domain
+                ? _workstationHelper.GetUserPrincipalName(null)
+                : _workstationHelper.GetCurrentUserName();
 
             var sb = new StringBuilder();
             sb.Append("valvavan://authenticator/?");
             sb.Append("action=la");
             sb.Append($"&wid={wsInfo.Id}");
             sb.Append($"&name={Uri.EscapeDataString(wsInfo.MachineName ?? string.Empty)}");
-            sb.Append($"&username={Uri.EscapeDataString(_workstationHelper.GetCurrentUserName() ?? string.Empty)}");
+            sb.Append($"&username={Uri.EscapeDataString(userName ?? string.Empty)}");
             sb.Append($"&domain={Uri.EscapeDataString(Environment.UserDomainName)}");
-            sb.Append($"&accounttype={_workstationHelper.GetCurrentUserAccountType()}");
+            sb.Append($"&accounttype={accountType}");
             sb.Append($"&url={serverAddress}");
             sb.Append($"&connectionId={connectionId}");
 
