@@ -25,8 +25,8 @@ internal sealed class HwVaultServerWipeFailureHandler : IHwVaultServerWipeFailur
     }
 
     /// <summary>
-    /// Only a failed wipe is stored as a held failure; a refusal or an unanswered request just ends
-    /// the connection.
+    /// Only a wipe that did not complete is stored as a held failure (the processor reports a refusal
+    /// or an unanswered request as not completed too); a wipe that needs sign-in just ends the connection.
     /// </summary>
     public async Task EndConnectionAsync(string hwVaultId, HwVaultServerWipeOutcome outcome)
     {
